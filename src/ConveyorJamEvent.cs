@@ -39,7 +39,7 @@ namespace EndlessContainment
         /// </summary>
         internal static ulong Create(int seed)
         {
-            LayoutRandom routeChoices = new LayoutRandom(seed);
+            LayoutRandom routeChoices = new LayoutRandom(seed, 0);
             int[] route = new int[Cells]; int cell = 0, row = 1;
             route[Inlet] = West;
             while (cell < Size)

@@ -564,14 +564,14 @@ internal sealed class FacilityMenu : MonoBehaviour
             var paint = ToolPaintStore.Finishes[index];
             GUILayout.BeginHorizontal();
             var swatch = GUILayoutUtility.GetRect(28f, 28f, GUILayout.Width(28f), GUILayout.Height(28f));
-            // Swatches are painted only on Repaint. A finish with grip gets a 4-pixel stripe mixed
+            // Swatches are painted only on Repaint. A metallic finish gets a 4-pixel stripe mixed
             // 65% towards white.
             if (Event.current.type == EventType.Repaint)
             {
                 var oldColor = GUI.color;
                 GUI.color = paint.color;
                 GUI.DrawTexture(swatch, Texture2D.whiteTexture);
-                if (paint.grip > 0f)
+                if (paint.metallic > 0f)
                 {
                     GUI.color = Color.Lerp(paint.color, Color.white, 0.65f);
                     GUI.DrawTexture(new Rect(swatch.x, swatch.y + 7f, swatch.width, 4f), Texture2D.whiteTexture);

@@ -16,66 +16,6 @@ using UnityEngine;
 
 namespace EndlessContainment
 {
-    /// <summary>
-    /// Small deterministic generator: the same seed and number always give the same sequence.
-    /// </summary>
-    internal struct LayoutRandom
-    {
-        uint state;
-        /// <summary>
-        /// Mixes the number into the seed so that different numbers under one seed start from
-        /// different states; the +1 keeps number zero from leaving the seed unchanged.
-        /// </summary>
-        internal LayoutRandom(int seed, int number) { state = unchecked((uint)(seed ^ (number + 1) * unchecked((int)2654435769u))); }
-        uint Next()
-        {
-            unchecked
-            {
-                // Advances the state by a fixed step and scrambles it with xor-shifts and
-                // multiplies; all of the arithmetic wraps.
-                uint z = state += 0x9E3779B9u;
-                z = (z ^ (z >> 16)) * 0x85EBCA6Bu;
-                z = (z ^ (z >> 13)) * 0xC2B2AE35u;
-                return z ^ (z >> 16);
-            }
-        }
-        /// <summary>
-        /// Modulo on the unsigned draw keeps the index in 0..count-1; a count below one throws
-        /// instead of dividing by zero.
-        /// </summary>
-        internal int Index(int count) { if (count < 1) throw new ArgumentOutOfRangeException(nameof(count)); return (int)(Next() % (uint)count); }
-        /// <summary>
-        /// The top 24 bits are scaled by 2^-24 into [0,1), which a float holds exactly, so the
-        /// result lies in [lo, hi).
-        /// </summary>
-        internal float Between(float lo, float hi) { return lo + (hi - lo) * ((Next() >> 8) * (1f / (1 << 24))); }
-    }
-
-    // Layer bands are derived from the host seed, each starting a seeded
-    // distance after the previous one.
-    internal struct Layout
-    {
-        internal int SizeIndex, LookIndex;
-        internal float Core, PlatingStart, MembraneStart, InnerTissueStart, Richness;
-        /// <summary>
-        /// Values are drawn in a fixed order, so reordering these calls changes every layout for
-        /// existing seeds. The bands nest: with plating at its 0.53 maximum, inner tissue starts at
-        /// most 0.53 + 0.12 + 0.10 = 0.75.
-        /// </summary>
-        internal static Layout Roll(int seed, int number, int templates)
-        {
-            LayoutRandom random = new LayoutRandom(seed, number);
-            Layout layout = new Layout {
-                SizeIndex = random.Index(templates), LookIndex = random.Index(templates),
-                Core = random.Between(.10f, .20f), PlatingStart = random.Between(.30f, .53f)
-            };
-            layout.MembraneStart = layout.PlatingStart + random.Between(.075f, .12f);
-            layout.InnerTissueStart = layout.MembraneStart + random.Between(.065f, .10f);
-            layout.Richness = random.Between(.80f, 1.25f);
-            return layout;
-        }
-    }
-
     // Repeated deliberate hits harden a site around the successful pick. The
     // site locks briefly once hardened; moving to another face opens a new
     // site. This stresses choices without making a point-locked area

@@ -35,7 +35,7 @@ internal static class Members
     /// <summary>
     /// Lazily yields matching components under every root of the scene, inactive objects included.
     /// </summary>
-    internal static IEnumerable<T> InScene<T>(Scene scene) where T : Component
+    internal static IEnumerable<T> InScene<T>(this Scene scene) where T : Component
     {
         foreach (var root in scene.GetRootGameObjects())
         foreach (var component in root.GetComponentsInChildren<T>(true))

@@ -605,16 +605,14 @@ namespace EndlessContainment
             ((List<ShopDelivery.Order>)queue.GetValue(null)).FirstOrDefault();
 
         /// <summary>
-        /// A gear key counts as delivered if it appears in the queue, in a spawned box, or in the
+        /// An order key counts as delivered if it appears in the queue, in a spawned box, or in the
         /// saved orders.
         /// </summary>
         internal static bool HasDelivery(string key)
-            => ((List<ShopDelivery.Order>)queue.GetValue(null)).Any(order =>
-                order.kind == ShopDelivery.Kind.Gear && order.key == key)
-            || ((List<DeliveryBox>)boxes.GetValue(null)).Any(box => box != null
-                && box.Order?.kind == ShopDelivery.Kind.Gear && box.Order.key == key)
+            => ((List<ShopDelivery.Order>)queue.GetValue(null)).Any(order => order.key == key)
+            || ((List<DeliveryBox>)boxes.GetValue(null)).Any(box => box != null && box.Order?.key == key)
             || (savedOrders.GetValue(null) is ShopDelivery.SaveData[] saved
-                && saved.Any(order => order != null && order.kind == (int)ShopDelivery.Kind.Gear && order.key == key));
+                && saved.Any(order => order != null && order.key == key));
 
         /// <summary>
         /// Destroys boxes through NetworkServer, so this is for server use.
@@ -625,7 +623,7 @@ namespace EndlessContainment
             // Matching boxes are copied to an array first, so the loop never walks the live list
             // while destroying.
             foreach (DeliveryBox box in ((List<DeliveryBox>)boxes.GetValue(null)).Where(box =>
-                box != null && box.Order?.kind == ShopDelivery.Kind.Gear && box.Order.key == key).ToArray())
+                box != null && box.Order?.key == key).ToArray())
             {
                 NetworkServer.Destroy(box.gameObject);
                 changed = true;
@@ -640,11 +638,10 @@ namespace EndlessContainment
         internal static bool RemoveQueued(string key)
         {
             bool changed = ((List<ShopDelivery.Order>)queue.GetValue(null))
-                .RemoveAll(order => order.kind == ShopDelivery.Kind.Gear && order.key == key) > 0;
+                .RemoveAll(order => order.key == key) > 0;
             if (savedOrders.GetValue(null) is ShopDelivery.SaveData[] saved)
             {
-                var remaining = saved.Where(order => order.kind != (int)ShopDelivery.Kind.Gear
-                    || order.key != key).ToArray();
+                var remaining = saved.Where(order => order.key != key).ToArray();
                 if (remaining.Length != saved.Length)
                 {
                     // When no saved orders remain, null is stored instead of an empty array.

@@ -339,6 +339,14 @@ namespace EndlessContainment
         }
 
         /// <summary>
+        /// Lower-case letters and digits of the name only, so "_BaseMap" gives "basemap"; null gives "".
+        /// </summary>
+        internal static string NameKey(string value)
+        {
+            return new string((value ?? "").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        }
+
+        /// <summary>
         /// Tests the transform itself and every ancestor up to the root.
         /// </summary>
         private static bool InWorkbotBranch(Transform transform)

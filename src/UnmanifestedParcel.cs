@@ -234,7 +234,7 @@ internal static class RestoreQuietParcel
     }
 
     static bool IsParcel(ShopDelivery.SaveData order) => order != null &&
-        order.kind == ShopDelivery.Kind.Morsel && order.key == UnmanifestedParcelEvent.ParcelKey;
+        order.kind == (int)ShopDelivery.Kind.Morsel && order.key == UnmanifestedParcelEvent.ParcelKey;
 }
 
 // Vanilla has no sound flag on the door. Mark this parcel's hatch actuation in the sent state,
