@@ -304,6 +304,7 @@ namespace EndlessContainment
         { internal int delivery; internal int layers; internal Vector3 position; }
         internal struct ShopReceipt : NetworkMessage { internal string text; }
         internal struct Notice : NetworkMessage { internal string text; internal bool chat; }
+        internal struct Shake : NetworkMessage { }
         internal struct Coats : NetworkMessage { internal ulong owned; internal ulong additional; internal ulong gradients; internal bool gold; }
         internal struct ToolFinish : NetworkMessage { internal uint itemId; internal byte variant; }
         internal struct StalkerView : NetworkMessage

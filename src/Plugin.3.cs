@@ -35,7 +35,7 @@ public sealed class Plugin : BaseUnityPlugin
         {
             // If any install step throws, every patch already applied is removed before the
             // exception is rethrown, so the game is not left partly hooked.
-            patches.UnpatchSelf();
+            patches.UnpatchAll(Id);
             throw;
         }
     }

@@ -281,7 +281,7 @@ internal sealed class BlackoutStalker : MonoBehaviour
     // Check both edges of each skeletal silhouette height. A neighboring obstacle must hide every line from the camera.
     foreach (var part in silhouette)
     {
-      var axis = feet + Vector3.up * (height * part.height), halfSide = side * part.half;
+      Vector3 axis = feet + Vector3.up * (height * part.height), halfSide = side * part.half;
       if (SeePoint(view, axis) || SeePoint(view, axis + halfSide) || SeePoint(view, axis - halfSide)) return true;
     }
     return false;

@@ -1,0 +1,23 @@
+// Stand-in for BepInEx's ConfigDescription (host loader, not rebuilt): the text, acceptable values and tags of a setting.
+using System;
+
+namespace BepInEx.Configuration
+{
+    public class ConfigDescription
+    {
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description ?? throw new ArgumentNullException(nameof(description));
+            AcceptableValues = acceptableValues;
+            Tags = tags ?? new object[0];
+        }
+
+        public string Description { get; }
+
+        public AcceptableValueBase AcceptableValues { get; }
+
+        public object[] Tags { get; }
+
+        public static ConfigDescription Empty { get; } = new ConfigDescription("");
+    }
+}

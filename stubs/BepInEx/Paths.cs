@@ -1,0 +1,14 @@
+// Stand-in for BepInEx's Paths (host loader, not rebuilt): the folders the host's part chooses.
+using System.IO;
+
+namespace BepInEx
+{
+    public static class Paths
+    {
+        public static string BepInExRootPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
+
+        public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+
+        public static string PluginPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "plugins");
+    }
+}

@@ -1,0 +1,74 @@
+// Stand-in for the game's ComputerApp (host program, not rebuilt): an app on a computer station's
+// screen; puzzle apps report solved or cancelled to whoever opened them.
+using System;
+using Mirror;
+using UnityEngine;
+
+public class ComputerApp : NetworkBehaviour
+{
+    public static int CurrentDay;
+
+    [SerializeField] private ComputerStation ownerStation;
+    private GameObject _source;
+    private int _difficulty;
+    private Action _onSolved;
+    private Action _onCancelled;
+    private bool _finished;
+
+    public ComputerStation OwnerStation { get => ownerStation; set => ownerStation = value; }
+    public int Difficulty => _difficulty;
+    public GameObject Source => _source;
+
+    public static int GetCurrentDay()
+    {
+        return CurrentDay;
+    }
+
+    // One puzzle per day in turn, skipping empty slots.
+    public static GameObject PickPuzzlePrefab(GameObject[] prefabs, int day)
+    {
+        if (prefabs == null || prefabs.Length == 0)
+            return null;
+        int start = ((day % prefabs.Length) + prefabs.Length) % prefabs.Length;
+        for (int i = 0; i < prefabs.Length; i++)
+        {
+            GameObject prefab = prefabs[(start + i) % prefabs.Length];
+            if (prefab != null)
+                return prefab;
+        }
+        return null;
+    }
+
+    internal void Open(ComputerStation station, GameObject source, int difficulty, Action onSolved, Action onCancelled)
+    {
+        ownerStation = station;
+        _source = source;
+        _difficulty = difficulty;
+        _onSolved = onSolved;
+        _onCancelled = onCancelled;
+        _finished = false;
+    }
+
+    public void Solve()
+    {
+        if (_finished)
+            return;
+        _finished = true;
+        PuzzleHistory.Record(_source, true);
+        _onSolved?.Invoke();
+    }
+
+    public void Cancel()
+    {
+        if (_finished)
+            return;
+        _finished = true;
+        PuzzleHistory.Record(_source, false);
+        _onCancelled?.Invoke();
+    }
+
+    internal void Closed()
+    {
+        _finished = true;
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the game's DepositMachine (host program, not rebuilt): the story sales chute; an item
+// falling into its trigger is sold on the server for its scrap value.
+using System.Runtime.CompilerServices;
+using Mirror;
+using UnityEngine;
+
+public class DepositMachine : NetworkBehaviour
+{
+    public int SoldCount { get; private set; }
+
+    private void OnTriggerEnter(Collider other)
+    {
+        HandleTriggerEnter(other);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleTriggerEnter(Collider other)
+    {
+        if (!NetworkServer.active || other == null)
+            return;
+        HeldItem item = other.GetComponentInParent<HeldItem>();
+        if (item == null || !item.LiesLoose)
+            return;
+        SoldCount++;
+        IncrementalTools.CrewMoney += item.scrapValue;
+        if (item.netId != 0)
+            NetworkServer.Destroy(item.gameObject);
+        else
+            Object.Destroy(item.gameObject);
+    }
+}

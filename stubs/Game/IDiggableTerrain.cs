@@ -1,0 +1,12 @@
+// Stand-in for the game's IDiggableTerrain (host program, not rebuilt): anything a digging tool can
+// carve (the egg terrain and the plug-in's tendrils).
+using UnityEngine;
+
+public interface IDiggableTerrain
+{
+    float VoxelSize { get; }
+    TerrainType TypeAt(Vector3 worldPoint);
+    void RequestDig(Vector3 worldPoint, float strength, float radius, Vector3 hitNormal, TerrainType[] breakable);
+    void ServerExplode(Vector3 worldCentre, float strength, float radius, float maxVolumePerPickup,
+        TerrainType[] breakable, ulong creditSteamId);
+}

@@ -1,0 +1,26 @@
+// Stand-in for the game's IncrementalAnnouncements (host program, not rebuilt): the lab intercom of
+// the endless mode; only announcements allowed in this mode are spoken.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class IncrementalAnnouncements : MonoBehaviour
+{
+    [SerializeField] private List<string> allowed = new List<string> { "EggArrived", "EggFinished", "PowerOut" };
+    private readonly List<string> _spoken = new List<string>();
+
+    public IReadOnlyList<string> Spoken => _spoken;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Speaks(string id)
+    {
+        return !string.IsNullOrEmpty(id) && allowed.Contains(id);
+    }
+
+    public bool Say(string id)
+    {
+        if (!Speaks(id)) return false;
+        _spoken.Add(id);
+        return true;
+    }
+}

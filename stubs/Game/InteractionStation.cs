@@ -1,0 +1,55 @@
+// Stand-in for the game's InteractionStation (host program, not rebuilt): a seat or console a player
+// enters; the server admits one occupant at a time.
+using System.Runtime.CompilerServices;
+using Mirror;
+using UnityEngine;
+
+public class InteractionStation : NetworkBehaviour
+{
+    [SerializeField] protected Transform seatPoint;
+    protected Player _occupant;
+    protected double _enteredAt;
+
+    public Player Occupant => _occupant;
+    public Transform SeatPoint { get => seatPoint; set => seatPoint = value; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanEnter(Player player)
+    {
+        return isActiveAndEnabled && player != null && (_occupant == null || _occupant == player);
+    }
+
+    public void CmdRequestEnter(uint playerNetId, double requestTime)
+    {
+        UserCode_CmdRequestEnter__UInt32__Double__NetworkConnectionToClient(playerNetId, requestTime, null);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UserCode_CmdRequestEnter__UInt32__Double__NetworkConnectionToClient(uint playerNetId, double requestTime, NetworkConnectionToClient sender)
+    {
+        Player player = null;
+        if (NetworkServer.spawned.TryGetValue(playerNetId, out NetworkIdentity identity) && identity != null)
+            player = identity.GetComponent<Player>();
+        if (!CanEnter(player))
+            return;
+        _occupant = player;
+        _enteredAt = requestTime;
+        OnEntered(player);
+    }
+
+    public void ServerExit()
+    {
+        Player leaving = _occupant;
+        _occupant = null;
+        if (leaving != null)
+            OnExited(leaving);
+    }
+
+    protected virtual void OnEntered(Player player)
+    {
+    }
+
+    protected virtual void OnExited(Player player)
+    {
+    }
+}

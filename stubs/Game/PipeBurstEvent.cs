@@ -1,0 +1,39 @@
+// Stand-in for the game's PipeBurstEvent (host program, not rebuilt): a pipe bursts and floods the lab
+// until its leaks are patched; stripping eggshell was the story's objective for the repair.
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class PipeBurstEvent : WorldEvent
+{
+    [SerializeField] float floodRate = 0.02f;
+    BurstPipe _pipe;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool ServerCanRun()
+    {
+        return !BurstPipe.AnyLeaking && BurstPipe.All.Any(p => p != null && p.CanBurst);
+    }
+
+    protected override void OnServerBegin()
+    {
+        _pipe = BurstPipe.All.FirstOrDefault(p => p != null && p.CanBurst);
+        if (_pipe != null) _pipe.ServerBurst();
+    }
+
+    public override void ServerTick()
+    {
+        if (!BurstPipe.AnyLeaking) ServerRequestEnd();
+    }
+
+    public void ServerResume()
+    {
+        _pipe = BurstPipe.All.FirstOrDefault(p => p != null && p.IsLeaking);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void ShellStripped()
+    {
+        if (_pipe != null) _pipe.ServerPatchAll();
+    }
+}

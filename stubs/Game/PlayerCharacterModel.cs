@@ -1,0 +1,42 @@
+// Stand-in for the game's PlayerCharacterModel (host program, not rebuilt): the visible body of a
+// player: body mesh, coat renderer tinted for the owner's coat, and the name texture.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class PlayerCharacterModel : MonoBehaviour
+{
+    [SerializeField] SkinnedMeshRenderer bodyMesh;
+    [SerializeField] Renderer coatRenderer;
+    [SerializeField] PlayerController _coatController;
+    bool _bodyVisible = true;
+
+    public SkinnedMeshRenderer BodyMesh => bodyMesh;
+
+    public void SetOwner(PlayerController owner)
+    {
+        _coatController = owner;
+        ApplyCoat();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyCoat()
+    {
+        if (coatRenderer == null) return;
+        coatRenderer.enabled = _bodyVisible;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetBodyVisibility(bool visible)
+    {
+        _bodyVisible = visible;
+        if (bodyMesh != null) bodyMesh.enabled = visible;
+        if (coatRenderer != null) coatRenderer.enabled = visible;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyNameTexture()
+    {
+        if (coatRenderer == null || _coatController == null) return;
+        coatRenderer.name = "Coat (" + _coatController.displayName + ")";
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the game's PlayerController (host program, not rebuilt): the per-connection player
+// record on the player object: its Player, Steam id and crew index.
+using Mirror;
+
+public class PlayerController : NetworkBehaviour
+{
+    public Player player;
+    public ulong steamId;
+    public int index;
+    public string displayName;
+
+    void Awake()
+    {
+        if (player == null) player = GetComponent<Player>();
+    }
+
+    void OnEnable() => GameManager.Register(this);
+    void OnDisable() => GameManager.Unregister(this);
+}

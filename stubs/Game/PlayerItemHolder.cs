@@ -1,0 +1,79 @@
+// Stand-in for the game's PlayerItemHolder (host program, not rebuilt): the player's hands: what is
+// held and pocketed, where the player aims, and what the aim ray would interact with.
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Mirror;
+using UnityEngine;
+
+public class PlayerItemHolder : NetworkBehaviour
+{
+    public enum InteractTarget
+    {
+        None,
+        Item,
+        Interactable,
+        Station
+    }
+
+    [SerializeField] internal NetworkItemSync networkSync;
+    [SerializeField] Vector3 aimOrigin;
+    [SerializeField] Quaternion aimRotation = Quaternion.identity;
+    [SerializeField] LayerMask interactLayers = ~0;
+    [SerializeField] float interactRange = 2.5f;
+
+    public float InteractRange => interactRange;
+    public Player Player => GetComponent<Player>();
+    public HeldItem CurrentItem => Sync != null ? Sync.HeldLocal : null;
+    NetworkItemSync Sync => networkSync != null ? networkSync : networkSync = GetComponent<NetworkItemSync>();
+
+    public HeldItem SlotItem(int slot) => Sync != null ? Sync.PocketItem(slot) : null;
+
+    public void Aim(Vector3 origin, Quaternion rotation)
+    {
+        aimOrigin = origin;
+        aimRotation = rotation;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public InteractTarget FindInteractTarget(out RaycastHit hit, out Component target)
+    {
+        target = null;
+        if (!Physics.Raycast(aimOrigin, aimRotation * Vector3.forward, out hit, interactRange, interactLayers, QueryTriggerInteraction.Collide))
+            return InteractTarget.None;
+        HeldItem item = hit.collider.GetComponentInParent<HeldItem>();
+        if (item != null && item != CurrentItem && item.Holder == null && !item.PickupLocked)
+        {
+            target = item;
+            return InteractTarget.Item;
+        }
+        Interactable interactable = hit.collider.GetComponentInParent<Interactable>();
+        if (interactable != null && interactable.CanInteract(this))
+        {
+            target = interactable;
+            return InteractTarget.Interactable;
+        }
+        InteractionStation station = hit.collider.GetComponentInParent<InteractionStation>();
+        if (station != null)
+        {
+            target = station;
+            return InteractTarget.Station;
+        }
+        return InteractTarget.None;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TryFindItemPastStations(out HeldItem found)
+    {
+        found = null;
+        RaycastHit[] hits = Physics.RaycastAll(aimOrigin, aimRotation * Vector3.forward, interactRange, interactLayers, QueryTriggerInteraction.Collide);
+        foreach (RaycastHit candidate in hits.OrderBy(h => h.distance))
+        {
+            HeldItem item = candidate.collider.GetComponentInParent<HeldItem>();
+            if (item == null || item == CurrentItem || item.Holder != null) continue;
+            if (item.PickupLocked) continue;
+            found = item;
+            return true;
+        }
+        return false;
+    }
+}

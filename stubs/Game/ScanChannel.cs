@@ -1,0 +1,7 @@
+// Stand-in for the game's ScanChannel (host program, not rebuilt): which scan a screen shows.
+public enum ScanChannel
+{
+    Resource,
+    Danger,
+    Survey
+}

@@ -1,0 +1,40 @@
+// Stand-in for the game's ToolStrike (host program, not rebuilt): resolves a hand tool's swing
+// against what it hit, sending a dig to diggable terrain.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public static class ToolStrike
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static SwingOutcome PickWork(RaycastHit hit, TerrainType[] breakable, float strength, float radius)
+    {
+        TerrainDigging.Result result = TerrainDigging.Evaluate(hit, false, out TerrainType refused,
+            out IDiggableTerrain terrain, breakable);
+        switch (result)
+        {
+            case TerrainDigging.Result.Dig:
+            case TerrainDigging.Result.Mine:
+            case TerrainDigging.Result.Terraform:
+                terrain.RequestDig(hit.point, strength, radius, hit.normal, breakable);
+                return SwingOutcome.Work;
+            case TerrainDigging.Result.Refused:
+            case TerrainDigging.Result.TerrainTooHard:
+                return SwingOutcome.Refused;
+            default:
+                return hit.collider != null ? SwingOutcome.Hit : SwingOutcome.Miss;
+        }
+    }
+
+    // The same decision without sending anything (client-side prediction).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static SwingOutcome PredictPickWork(RaycastHit hit, TerrainType[] breakable)
+    {
+        TerrainDigging.Result result = TerrainDigging.Evaluate(hit, true, out TerrainType refused,
+            out IDiggableTerrain terrain, breakable);
+        if (result == TerrainDigging.Result.Dig || result == TerrainDigging.Result.Mine
+            || result == TerrainDigging.Result.Terraform) return SwingOutcome.Work;
+        if (result == TerrainDigging.Result.Refused || result == TerrainDigging.Result.TerrainTooHard)
+            return SwingOutcome.Refused;
+        return hit.collider != null ? SwingOutcome.Hit : SwingOutcome.Miss;
+    }
+}

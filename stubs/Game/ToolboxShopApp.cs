@@ -1,0 +1,21 @@
+// Stand-in for the game's ToolboxShopApp (host program, not rebuilt): the toolbox shop app: a checkout orders toolbox items for delivery.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Mirror;
+
+public class ToolboxShopApp : ComputerApp
+{
+    public readonly List<string> basket = new List<string>();
+    public int basketCents;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient(bool rush, NetworkConnectionToClient sender)
+    {
+        if (basket.Count == 0)
+            return;
+        foreach (string key in basket)
+            ShopDelivery.ServerOrder(new ShopDelivery.Order { kind = ShopDelivery.Kind.Tool, key = key, rush = rush, paidCents = basketCents / basket.Count });
+        basket.Clear();
+        basketCents = 0;
+    }
+}

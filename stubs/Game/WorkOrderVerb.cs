@@ -1,0 +1,9 @@
+// Stand-in for the game's WorkOrderVerb (host program, not rebuilt): what a work-order step counts.
+public enum WorkOrderVerb
+{
+    Mine,
+    Sell,
+    Buy,
+    Solve,
+    Deliver
+}

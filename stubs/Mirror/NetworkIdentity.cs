@@ -1,0 +1,113 @@
+// Stand-in for Mirror's NetworkIdentity (networking library, replaced by a small working one): the
+// netId and server/client/owner state of a networked object, and the spawn callbacks of its behaviours.
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace Mirror
+{
+    public sealed class NetworkIdentity : MonoBehaviour
+    {
+        private static uint nextNetworkId = 1;
+
+        public ulong sceneId;
+
+        public bool serverOnly;
+
+        public uint netId { get; internal set; }
+
+        public uint assetId { get; set; }
+
+        public bool isServer { get; internal set; }
+
+        public bool isClient { get; internal set; }
+
+        public bool isOwned { get; internal set; }
+
+        public bool isLocalPlayer => ReferenceEquals(NetworkClient.localPlayer, this);
+
+        public bool isServerOnly => isServer && !isClient;
+
+        public bool isClientOnly => isClient && !isServer;
+
+        public NetworkConnectionToClient connectionToClient { get; internal set; }
+
+        public NetworkConnection connectionToServer => isClient ? NetworkClient.connection : null;
+
+        public NetworkBehaviour[] NetworkBehaviours
+        {
+            get { return GetComponentsInChildren<NetworkBehaviour>(true).Where(behaviour => behaviour.netIdentity == this).ToArray(); }
+        }
+
+        internal static uint GetNextNetworkId() => nextNetworkId++;
+
+        public static void ResetNextNetworkId() => nextNetworkId = 1;
+
+        public bool AssignClientAuthority(NetworkConnectionToClient conn)
+        {
+            if (!isServer || conn == null || connectionToClient != null) return false;
+            connectionToClient = conn;
+            conn.owned.Add(this);
+            if (conn is LocalConnectionToClient)
+            {
+                isOwned = true;
+                OnStartAuthority();
+            }
+            return true;
+        }
+
+        public void RemoveClientAuthority()
+        {
+            if (!isServer || connectionToClient == null || connectionToClient.identity == this) return;
+            connectionToClient.owned.Remove(this);
+            connectionToClient = null;
+            if (isOwned)
+            {
+                OnStopAuthority();
+                isOwned = false;
+            }
+        }
+
+        internal void ResetState()
+        {
+            netId = 0u;
+            isServer = false;
+            isClient = false;
+            isOwned = false;
+            connectionToClient = null;
+        }
+
+        private void Each(Action<NetworkBehaviour> callback)
+        {
+            foreach (NetworkBehaviour behaviour in NetworkBehaviours)
+            {
+                try
+                {
+                    callback(behaviour);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+        }
+
+        internal void OnStartServer() => Each(behaviour => behaviour.OnStartServer());
+
+        internal void OnStopServer() => Each(behaviour => behaviour.OnStopServer());
+
+        internal void OnStartClient() => Each(behaviour => behaviour.OnStartClient());
+
+        internal void OnStopClient() => Each(behaviour => behaviour.OnStopClient());
+
+        internal void OnStartAuthority() => Each(behaviour => behaviour.OnStartAuthority());
+
+        internal void OnStopAuthority() => Each(behaviour => behaviour.OnStopAuthority());
+
+        internal void OnStartLocalPlayer() => Each(behaviour => behaviour.OnStartLocalPlayer());
+
+        internal void OnStopLocalPlayer() => Each(behaviour => behaviour.OnStopLocalPlayer());
+
+        public override string ToString() => $"{name} (netId={netId})";
+    }
+}

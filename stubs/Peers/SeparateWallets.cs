@@ -1,0 +1,114 @@
+// Stands in for the optional Separate Wallets plug-in (a peer plug-in, not rebuilt): the static
+// members Endless Containment binds by name (Compatibility.PersonalWallets, ToolFundingAvailable,
+// RunToolPurchase and Wire.HostSupportsWallets) over a small wallet per player. A purchase the buyer's
+// wallet covers is paid and checked out at once; otherwise a funding request opens, and once other
+// players' contributions cover the price the purchase is replayed.
+using System;
+using System.Collections.Generic;
+
+namespace SeparateWallets
+{
+    public static class Wire
+    {
+        // The host announces whether it runs personal wallets.
+        public static bool HostSupportsWallets { get; set; }
+    }
+
+    public static class Compatibility
+    {
+        public static bool PersonalWallets => Wire.HostSupportsWallets;
+
+        public static bool ToolFundingAvailable => PersonalWallets && Wallets.FundingEnabled;
+
+        // Returns true when a funding request was opened instead of buying now.
+        public static bool RunToolPurchase(string key, string itemName, Action<Action> replay, Action checkout)
+        {
+            long price = Wallets.PriceOf != null ? Wallets.PriceOf(key) : 0L;
+            if (Wallets.Pay(Wallets.Buyer, price))
+            {
+                checkout();
+                return false;
+            }
+            if (!ToolFundingAvailable)
+            {
+                return false;
+            }
+            Wallets.Requests.Add(new Wallets.Request
+            {
+                Key = key, ItemName = itemName, Buyer = Wallets.Buyer, Price = price,
+                Funded = Wallets.Take(Wallets.Buyer, price), Replay = replay, Checkout = checkout
+            });
+            return true;
+        }
+    }
+
+    public static class Wallets
+    {
+        public sealed class Request
+        {
+            public string Key;
+            public string ItemName;
+            public ulong Buyer;
+            public long Price;
+            public long Funded;
+            public Action<Action> Replay;
+            public Action Checkout;
+        }
+
+        private static readonly Dictionary<ulong, long> balances = new Dictionary<ulong, long>();
+
+        public static readonly List<Request> Requests = new List<Request>();
+
+        public static bool FundingEnabled = true;
+
+        // The player whose purchase is being handled, and the price of an item key, as the host sets them.
+        public static ulong Buyer;
+
+        public static Func<string, long> PriceOf;
+
+        public static long Balance(ulong player) => balances.TryGetValue(player, out long cents) ? cents : 0L;
+
+        public static void Deposit(ulong player, long cents)
+        {
+            balances[player] = Balance(player) + cents;
+        }
+
+        public static bool Pay(ulong player, long cents)
+        {
+            if (cents < 0L || Balance(player) < cents) return false;
+            balances[player] = Balance(player) - cents;
+            return true;
+        }
+
+        // Takes what the wallet holds, up to cents.
+        internal static long Take(ulong player, long cents)
+        {
+            long taken = Math.Min(Math.Max(Balance(player), 0L), Math.Max(cents, 0L));
+            balances[player] = Balance(player) - taken;
+            return taken;
+        }
+
+        // Pays into an open request; the request that becomes fully funded is replayed and closed.
+        public static bool Contribute(Request request, ulong player, long cents)
+        {
+            if (!Requests.Contains(request) || !Pay(player, Math.Min(cents, request.Price - request.Funded))) return false;
+            request.Funded += Math.Min(cents, request.Price - request.Funded);
+            if (request.Funded >= request.Price)
+            {
+                Requests.Remove(request);
+                request.Replay(request.Checkout);
+            }
+            return true;
+        }
+
+        public static void Reset()
+        {
+            balances.Clear();
+            Requests.Clear();
+            FundingEnabled = true;
+            Buyer = 0ul;
+            PriceOf = null;
+            Wire.HostSupportsWallets = false;
+        }
+    }
+}

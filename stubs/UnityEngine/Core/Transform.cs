@@ -1,0 +1,398 @@
+// Stand-in for UnityEngine's Transform (host engine, not rebuilt): real local/world position, rotation and
+// scale through the parent chain, child order, and moving roots between scenes when parents change.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform m_Parent;
+        internal readonly List<Transform> m_Children = new List<Transform>();
+        internal Vector3 m_LocalPosition;
+        internal Quaternion m_LocalRotation = Quaternion.identity;
+        internal Vector3 m_LocalScale = Vector3.one;
+
+        protected Transform()
+        {
+        }
+
+        internal Transform(bool unused)
+        {
+        }
+
+        public bool hasChanged { get; set; } = true;
+
+        public Transform parent
+        {
+            get => m_Parent;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.m_Parent != null) t = t.m_Parent;
+                return t;
+            }
+        }
+
+        public int childCount => m_Children.Count;
+
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set { m_LocalPosition = value; hasChanged = true; }
+        }
+
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; }
+        }
+
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set { m_LocalScale = value; hasChanged = true; }
+        }
+
+        public Vector3 position
+        {
+            get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
+            set => localPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
+            set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
+        }
+
+        public Vector3 eulerAngles
+        {
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get => m_LocalRotation.eulerAngles;
+            set => localRotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
+
+        public Vector3 forward
+        {
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value);
+        }
+
+        public Vector3 right
+        {
+            get => rotation * Vector3.right;
+            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
+        }
+
+        public Vector3 up
+        {
+            get => rotation * Vector3.up;
+            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
+        }
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        private static Vector3 Divide(Vector3 v, Vector3 s)
+        {
+            return new Vector3(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
+        }
+
+        public Vector3 TransformPoint(Vector3 position)
+        {
+            for (Transform t = this; t != null; t = t.m_Parent)
+                position = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, position) + t.m_LocalPosition;
+            return position;
+        }
+
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            if (m_Parent != null) position = m_Parent.InverseTransformPoint(position);
+            return Divide(Quaternion.Inverse(m_LocalRotation) * (position - m_LocalPosition), m_LocalScale);
+        }
+
+        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
+
+        public Vector3 TransformVector(Vector3 vector)
+        {
+            for (Transform t = this; t != null; t = t.m_Parent)
+                vector = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, vector);
+            return vector;
+        }
+
+        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            if (m_Parent != null) vector = m_Parent.InverseTransformVector(vector);
+            return Divide(Quaternion.Inverse(m_LocalRotation) * vector, m_LocalScale);
+        }
+
+        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
+        {
+            this.localPosition = localPosition;
+            this.localRotation = localRotation;
+        }
+
+        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
+        {
+            position = this.position;
+            rotation = this.rotation;
+        }
+
+        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
+        {
+            localPosition = m_LocalPosition;
+            localRotation = m_LocalRotation;
+        }
+
+        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
+
+        public void Translate(Vector3 translation, Space relativeTo)
+        {
+            position += relativeTo == Space.World ? translation : TransformDirection(translation);
+        }
+
+        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
+        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
+        public void Translate(Vector3 translation, Transform relativeTo) => position += relativeTo ? relativeTo.TransformDirection(translation) : translation;
+
+        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
+
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            Quaternion q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
+            else rotation = q * rotation;
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            Vector3 d = worldPosition - position;
+            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
+        }
+
+        public Transform GetChild(int index)
+        {
+            if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
+            return m_Children[index];
+        }
+
+        public Transform Find(string n)
+        {
+            if (n == null) return null;
+            Transform t = this;
+            foreach (string part in n.Split('/'))
+            {
+                if (part.Length == 0) continue;
+                Transform next = null;
+                if (part == "..") next = t.m_Parent;
+                else
+                {
+                    foreach (Transform c in t.m_Children)
+                        if (c.name == part)
+                        {
+                            next = c;
+                            break;
+                        }
+                }
+                if (next == null) return null;
+                t = next;
+            }
+            return t;
+        }
+
+        public Transform FindChild(string n) => Find(n);
+
+        public bool IsChildOf(Transform parent)
+        {
+            if (parent == null) return false;
+            for (Transform t = this; t != null; t = t.m_Parent)
+                if (ReferenceEquals(t, parent)) return true;
+            return false;
+        }
+
+        public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
+
+        public int GetSiblingIndex()
+        {
+            if (m_Parent != null) return m_Parent.m_Children.IndexOf(this);
+            return m_GameObject.m_Scene.roots.IndexOf(m_GameObject);
+        }
+
+        public void SetSiblingIndex(int index)
+        {
+            if (m_Parent != null)
+            {
+                var list = m_Parent.m_Children;
+                list.Remove(this);
+                list.Insert(Mathf.Clamp(index, 0, list.Count), this);
+            }
+            else
+            {
+                var list = m_GameObject.m_Scene.roots;
+                list.Remove(m_GameObject);
+                list.Insert(Mathf.Clamp(index, 0, list.Count), m_GameObject);
+            }
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void DetachChildren()
+        {
+            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (ReferenceEquals(parent, m_Parent) || m_Destroyed) return;
+            if (parent != null && parent.IsChildOf(this))
+            {
+                Debug.LogError("Cannot set the parent of " + name + " to one of its own children");
+                return;
+            }
+            Vector3 pos = position, scale = lossyScale;
+            Quaternion rot = rotation;
+            bool wasActive = m_GameObject.activeInHierarchy;
+            SceneData scene = root.m_GameObject.m_Scene;
+            if (m_Parent != null) m_Parent.m_Children.Remove(this);
+            else m_GameObject.m_Scene?.roots.Remove(m_GameObject);
+            m_Parent = parent;
+            if (parent != null)
+            {
+                parent.m_Children.Add(this);
+                m_GameObject.m_Scene = null;
+            }
+            else
+            {
+                m_GameObject.m_Scene = scene ?? SceneManager.ActiveData;
+                m_GameObject.m_Scene.roots.Add(m_GameObject);
+            }
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                Vector3 parentScale = parent != null ? parent.lossyScale : Vector3.one;
+                localScale = Divide(scale, parentScale);
+            }
+            hasChanged = true;
+            bool nowActive = m_GameObject.activeInHierarchy;
+            if (wasActive != nowActive) Host.ActiveChanged(m_GameObject, nowActive);
+        }
+
+        internal IEnumerable<GameObject> Walk()
+        {
+            var stack = new Stack<Transform>();
+            stack.Push(this);
+            while (stack.Count > 0)
+            {
+                Transform t = stack.Pop();
+                if (t.m_Destroyed) continue;
+                yield return t.m_GameObject;
+                for (int i = t.m_Children.Count - 1; i >= 0; i--) stack.Push(t.m_Children[i]);
+            }
+        }
+
+        internal Transform ReplaceWith(Transform other)
+        {
+            GameObject go = m_GameObject;
+            other.m_GameObject = go;
+            other.m_LocalPosition = m_LocalPosition;
+            other.m_LocalRotation = m_LocalRotation;
+            other.m_LocalScale = m_LocalScale;
+            other.m_Parent = m_Parent;
+            if (m_Parent != null) m_Parent.m_Children[m_Parent.m_Children.IndexOf(this)] = other;
+            other.m_Children.AddRange(m_Children);
+            foreach (Transform c in m_Children) c.m_Parent = other;
+            m_Children.Clear();
+            go.m_Components[go.m_Components.IndexOf(this)] = other;
+            go.m_Transform = other;
+            m_Destroyed = true;
+            Host.Added(other);
+            return other;
+        }
+    }
+
+    public enum Space
+    {
+        World = 0,
+        Self = 1
+    }
+
+    public class UnityException : Exception
+    {
+        public UnityException()
+        {
+        }
+
+        public UnityException(string message) : base(message)
+        {
+        }
+
+        public UnityException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,84 @@
+// Stand-in for UnityEngine's GPU buffers and readback (host engine, not rebuilt): a GraphicsBuffer holds
+// bytes; a readback request hands them back at once; SystemInfo reports readback support.
+using System;
+using Unity.Collections;
+
+namespace UnityEngine
+{
+    public class GraphicsBuffer : IDisposable
+    {
+        [Flags]
+        public enum Target
+        {
+            Vertex = 1,
+            Index = 2,
+            Structured = 16,
+            Raw = 32
+        }
+
+        internal byte[] data;
+
+        public GraphicsBuffer(Target target, int count, int stride)
+        {
+            this.target = target;
+            this.count = count;
+            this.stride = stride;
+            data = new byte[Math.Max(0, count * stride)];
+        }
+
+        public Target target { get; }
+        public int count { get; }
+        public int stride { get; }
+
+        public void SetData<T>(T[] data) where T : struct
+        {
+            byte[] bytes = new NativeArray<T>(data).ToBytes(0, data.Length);
+            Array.Copy(bytes, this.data, Math.Min(bytes.Length, this.data.Length));
+        }
+
+        public void GetData<T>(T[] data) where T : struct
+        {
+            T[] values = NativeArray<T>.FromBytes(this.data).m_Array;
+            Array.Copy(values, data, Math.Min(values.Length, data.Length));
+        }
+
+        public void Release() => data = null;
+
+        public void Dispose() => Release();
+    }
+
+    public static class SystemInfo
+    {
+        public static bool supportsAsyncGPUReadback => true;
+        public static bool supportsComputeShaders => true;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public struct AsyncGPUReadbackRequest
+    {
+        internal byte[] bytes;
+
+        public bool done => true;
+        public bool hasError => bytes == null;
+        public int layerDataSize => bytes?.Length ?? 0;
+
+        public void WaitForCompletion()
+        {
+        }
+
+        public void Update()
+        {
+        }
+
+        public NativeArray<T> GetData<T>(int layer = 0) where T : struct => NativeArray<T>.FromBytes(bytes ?? Array.Empty<byte>());
+    }
+
+    public static class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src) => new AsyncGPUReadbackRequest { bytes = src?.data == null ? null : (byte[])src.data.Clone() };
+
+        public static AsyncGPUReadbackRequest Request(ComputeBuffer src) => new AsyncGPUReadbackRequest { bytes = src?.data == null ? null : (byte[])src.data.Clone() };
+    }
+}

@@ -1,0 +1,63 @@
+// Stand-in for UnityEngine's Light (host engine, not rebuilt): settings are stored; nothing is lit.
+namespace UnityEngine
+{
+    public enum LightType
+    {
+        Spot = 0,
+        Directional = 1,
+        Point = 2,
+        Rectangle = 3,
+        Disc = 4
+    }
+
+    public enum LightShadows
+    {
+        None = 0,
+        Hard = 1,
+        Soft = 2
+    }
+
+    public enum LightRenderMode
+    {
+        Auto = 0,
+        ForcePixel = 1,
+        ForceVertex = 2
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float bounceIntensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
+        public LightShadows shadows { get; set; } = LightShadows.None;
+        public float shadowStrength { get; set; } = 1f;
+        public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
+        public int renderingLayerMask { get; set; } = 1;
+        public int cullingMask { get; set; } = -1;
+    }
+
+    // Unity 6 rendering layer mask; converts to the uint and int masks renderers and lights use.
+    public struct RenderingLayerMask
+    {
+        private uint m_Bits;
+
+        public static RenderingLayerMask defaultRenderingLayerMask => new RenderingLayerMask { m_Bits = 1u };
+        public static RenderingLayerMask everything => new RenderingLayerMask { m_Bits = uint.MaxValue };
+        public static RenderingLayerMask nothing => new RenderingLayerMask { m_Bits = 0u };
+
+        public uint value
+        {
+            get => m_Bits;
+            set => m_Bits = value;
+        }
+
+        public static implicit operator uint(RenderingLayerMask mask) => mask.m_Bits;
+        public static implicit operator int(RenderingLayerMask mask) => unchecked((int)mask.m_Bits);
+        public static implicit operator RenderingLayerMask(uint bits) => new RenderingLayerMask { m_Bits = bits };
+        public static implicit operator RenderingLayerMask(int bits) => new RenderingLayerMask { m_Bits = unchecked((uint)bits) };
+    }
+}
