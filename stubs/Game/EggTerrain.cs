@@ -88,7 +88,49 @@ public class EggTerrain : MonoBehaviour
                 }
         ComputeDensity();
         IsInitialized = true;
+        BuildChunkMeshes();
         RebuildBatch();
+    }
+
+    // Each chunk's mesh is the part of the egg's surface whose triangles centre in that chunk.
+    public void BuildChunkMeshes()
+    {
+        if (eggMesh == null || _chunks.Count == 0) return;
+        Mesh surface = eggMesh.Generate();
+        Vector3[] vertices = surface.vertices;
+        int[] triangles = surface.triangles;
+        var perChunk = new List<int>[_chunks.Count];
+        for (int t = 0; t + 2 < triangles.Length; t += 3)
+        {
+            Vector3 centroid = (vertices[triangles[t]] + vertices[triangles[t + 1]] + vertices[triangles[t + 2]]) / 3f;
+            for (int c = 0; c < _chunks.Count; c++)
+            {
+                if (!new Bounds(_chunks[c].centre, _chunks[c].size).Contains(centroid)) continue;
+                (perChunk[c] ?? (perChunk[c] = new List<int>())).Add(t);
+                break;
+            }
+        }
+        MeshesSettling = true;
+        for (int c = 0; c < _chunks.Count; c++)
+        {
+            var chunkVertices = new List<Vector3>();
+            var chunkTriangles = new List<int>();
+            if (perChunk[c] != null)
+                foreach (int t in perChunk[c])
+                    for (int k = 0; k < 3; k++)
+                    {
+                        chunkTriangles.Add(chunkVertices.Count);
+                        chunkVertices.Add(vertices[triangles[t + k]]);
+                    }
+            var mesh = new Mesh { name = "Chunk " + c };
+            mesh.SetVertices(chunkVertices);
+            mesh.SetTriangles(chunkTriangles, 0);
+            mesh.RecalculateNormals();
+            if (_chunks[c].Transform != null && _chunks[c].Transform.TryGetComponent(out MeshFilter filter))
+                filter.sharedMesh = mesh;
+            _chunks[c].SetMesh(mesh);
+        }
+        MeshesSettling = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
