@@ -21,6 +21,7 @@ public class AgitationManager : NetworkBehaviour
     public float MaxAgitation => maxAgitation;
     public float Agitation => _agitation;
     public bool IsFull => _agitation >= maxAgitation;
+    public Vector3 LastHotSpot => _lastHotSpot;
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
@@ -29,7 +30,7 @@ public class AgitationManager : NetworkBehaviour
     void Update()
     {
         if (!NetworkServer.active) return;
-        _gridReady = true;
+        if (!_gridReady) { _gridReady = true; return; }
         if (!IsFull) _agitation = Mathf.Max(0f, _agitation - coolPerSecond * Time.deltaTime);
     }
 

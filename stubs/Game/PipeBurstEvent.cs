@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class PipeBurstEvent : WorldEvent
 {
-    [SerializeField] float floodRate = 0.02f;
     BurstPipe _pipe;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

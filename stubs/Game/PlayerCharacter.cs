@@ -51,6 +51,8 @@ public class PlayerCharacter : MonoBehaviour
         if (motor != null) motor.SetPositionAndRotation(position, rotation);
     }
 
+    public Vector3 LastImpulse => _impulse;
+
     internal void ApplyRagdollImpulse(Vector3 impulse, Vector3 point) => _impulse = impulse;
 }
 
