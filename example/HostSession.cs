@@ -1,0 +1,92 @@
+// The host's part of a session, as the game does it: BepInEx loads the plug-ins, then the game hosts an
+// endless run on a save slot with its lab scene. Used by the start (Program.cs) and by the tests.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Mirror;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class HostSession
+{
+    public const float Frame = 1f / 30f;
+    public static MyNetworkManager Manager;
+    public static EventDirector Director;
+    public static Player Player;
+
+    /// <summary>BepInEx: every plug-in type of the plug-in folder's assemblies, loaded onto the manager object.</summary>
+    public static void LoadPlugins(string data)
+    {
+        Paths.ConfigPath = Path.Combine(data, "config");
+        Application.persistentDataPath = Path.Combine(data, "persistent");
+        SaveSlots.Folder = Path.Combine(data, "saves");
+        foreach (string name in new[] { "Peers.dll", "EndlessContainment.dll" })
+        {
+            Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, name));
+            foreach (Type type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null))
+            {
+                Chainloader.Load(type);
+            }
+        }
+    }
+
+    /// <summary>The game: the endless mode chosen on a save slot, a host with a local player, the lab set up.</summary>
+    public static Scene Start(int slot, bool newGame)
+    {
+        GameMode.Set(GameModeKind.Incremental);
+        SaveSlots.SelectedSlot = slot;
+        IncrementalEgg.ResolveForHost(slot, newGame, 0);
+        Scene scene = SceneManager.GetActiveScene();
+        GameObject lab = new GameObject("IncrementalLab");
+        GameObject mat = new GameObject("DeliveryMat");
+        mat.transform.SetParent(lab.transform, false);
+        lab.AddComponent<IncrementalLab>().Mat = mat.transform;
+        GameObject net = new GameObject("NetworkManager");
+        VersionAuthenticator authenticator = net.AddComponent<VersionAuthenticator>();
+        Manager = net.AddComponent<MyNetworkManager>();
+        Manager.authenticator = authenticator;
+        Manager.autoCreatePlayer = false;
+        Manager.StartHost();
+        GameObject director = new GameObject("EventDirector");
+        director.AddComponent<NetworkIdentity>();
+        Director = director.AddComponent<EventDirector>();
+        typeof(EventDirector).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(Director, new WorldEvent[] { director.AddComponent<PowerCutEvent>() });
+        new GameObject("PowerCutController").AddComponent<PowerCutController>();
+        NetworkServer.Spawn(director);
+        Player = AddPlayer(NetworkServer.localConnection, Vector3.zero);
+        ModeSetup.Apply(scene);
+        IncrementalScene.Apply(scene);
+        Host.Step(Frame);
+        return scene;
+    }
+
+    public static Player AddPlayer(NetworkConnectionToClient conn, Vector3 at)
+    {
+        GameObject body = new GameObject("Player");
+        body.AddComponent<NetworkIdentity>();
+        body.AddComponent<PlayerController>();
+        body.AddComponent<NetworkItemSync>();
+        body.AddComponent<PlayerItemHolder>();
+        GameObject character = new GameObject("Character");
+        character.transform.SetParent(body.transform, false);
+        Player player = body.AddComponent<Player>();
+        player.SetCharacter(character.AddComponent<PlayerCharacter>());
+        NetworkServer.AddPlayerForConnection(conn, body);
+        player.ServerTeleport(at, Quaternion.identity);
+        return player;
+    }
+
+    /// <summary>Leaves the session: the host stops and the scene's objects go, the plug-ins stay loaded.</summary>
+    public static void Stop()
+    {
+        if (Manager != null) Manager.StopHost();
+        foreach (Scene scene in Enumerable.Range(0, SceneManager.sceneCount).Select(SceneManager.GetSceneAt))
+            foreach (GameObject root in scene.GetRootGameObjects())
+                if (root != Chainloader.ManagerObject) UnityEngine.Object.DestroyImmediate(root);
+        Host.Step(Frame);
+    }
+}

@@ -1,0 +1,33 @@
+// The tests' share of the host's part: the plug-ins are loaded once per process (Harmony's patches and the
+// stand-ins' state are process-wide, so the tests run one at a time), and each test hosts its own session.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EndlessContainment.Tests;
+
+public abstract class SessionTest : IDisposable
+{
+    private static readonly string Data = Path.Combine(Path.GetTempPath(), "endless-containment-tests-" + Environment.ProcessId);
+    private static bool loaded;
+
+    protected SessionTest()
+    {
+        if (!loaded)
+        {
+            loaded = true;
+            HostSession.LoadPlugins(Data);
+        }
+    }
+
+    /// <summary>The plug-in's log lines from this point on.</summary>
+    protected static string[] LogSince(int start) => BepInEx.Logging.Logger.Lines.Skip(start).Select(line => line.Text).ToArray();
+
+    protected static int LogMark => BepInEx.Logging.Logger.Lines.Count;
+
+    public virtual void Dispose() => HostSession.Stop();
+}
