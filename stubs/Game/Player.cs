@@ -54,6 +54,7 @@ public class Player : NetworkBehaviour
     void Awake()
     {
         if (playerController == null) playerController = GetComponent<PlayerController>();
+        if (playerController != null && playerController.player == null) playerController.player = this;
         if (character == null) character = GetComponentInChildren<PlayerCharacter>();
     }
 

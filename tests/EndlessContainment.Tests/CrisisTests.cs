@@ -1,0 +1,162 @@
+// Jobs 20-24: hitchhiker, tissue tendril, unmanifested parcel, lantern refuge, specimen breach, each started
+// from the host's debug tab on a hosted run, with the scene content each needs built here.
+using System.Linq;
+using System.Reflection;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace EndlessContainment.Tests;
+
+public class CrisisTests : SessionTest
+{
+    private const float Frame = HostSession.Frame;
+
+    /// <summary>The host opens the F7 menu, unlocks its Debug tab, presses a button, reads the reply, closes.</summary>
+    private static string DebugPress(string button)
+    {
+        Keyboard.current.Tap(Key.F7);
+        Host.Step(Frame);
+        Keyboard.current.TypeText("debugsloth");
+        Host.Step(Frame);
+        Host.Step(Frame);
+        GUIHost.Press("Debug");
+        Host.Step(Frame);
+        Host.Step(Frame);
+        GUIHost.Press(button);
+        Host.Step(Frame);
+        Host.Step(Frame);
+        string reply = GUIHost.Texts().LastOrDefault(text => text != "Back to game");
+        Keyboard.current.Tap(Key.F7);
+        Host.Step(Frame);
+        return reply;
+    }
+
+    private static T Spawn<T>(string name, Vector3 at) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        T part = go.AddComponent<T>();
+        NetworkServer.Spawn(go);
+        return part;
+    }
+
+    /// <summary>The player aims at a point and presses Interact on what the aim finds.</summary>
+    private static Component Interact(Player player, Vector3 at)
+    {
+        PlayerItemHolder holder = player.ItemHolder;
+        Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
+        holder.Aim(eye, Quaternion.LookRotation(at - eye));
+        holder.FindInteractTarget(out _, out Component target);
+        if (target is Interactable thing) thing.Interact(holder);
+        Host.Step(Frame);
+        return target;
+    }
+
+    private static bool Shows(string text) => GUIHost.Texts().Contains(text);
+
+    [Fact]
+    public void HitchhikerGrowthsHoldMachinesUntilFourFifthsArePeeled()
+    {
+        HostSession.Start(20, true);
+        EggTerrainSync terrain = Spawn<EggTerrainSync>("Egg terrain", new Vector3(0f, 0f, 6f));
+        MiningRig rig = Spawn<MiningRig>("Autominer", new Vector3(1.2f, 0f, 0f));
+        rig.ServerPlant(terrain);
+        IncrementalCollector collector = Spawn<IncrementalCollector>("Collector", new Vector3(-1.2f, 0f, 0f));
+        CollectorDriver driver = collector.gameObject.AddComponent<CollectorDriver>();
+        DeliveryDrone drone = Spawn<DeliveryDrone>("Drone", new Vector3(0f, 0f, 1.2f));
+        drone.IsPurchased = true;
+        drone.ServerLand();
+
+        Assert.Equal("The Hitchhiker started.", DebugPress("The Hitchhiker"));
+        Host.Run(1f, 0.1f);
+        HitchGrowth[] growths = Object.FindObjectsByType<HitchGrowth>(FindObjectsSortMode.None);
+        Assert.Equal(9, growths.Length);
+        Assert.Equal(3, growths.Count(growth => growth.transform.parent == rig.transform));
+        int digs = rig.DigCount;
+        driver.DriveTo(new Vector3(-5f, 0f, 0f));
+        Host.Run(6f, 0.25f);
+        Assert.Equal(digs, rig.DigCount);
+        Assert.False(rig.LoopsPlaying);
+        Assert.True(driver.Frozen);
+        Assert.True(drone.Landed);
+
+        Assert.IsType<HitchGrowth>(Interact(HostSession.Player, growths[0].transform.position));
+        Host.Step(Frame);
+        Assert.True(Shows("Growths removed  1 / 8"), string.Join(" | ", GUIHost.Texts()));
+        for (int i = 1; i < 8; i++) Interact(HostSession.Player, growths[i].transform.position);
+        Host.Run(1f, 0.25f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.True(Shows("The remaining growths have withered. The machinery is clear."));
+        Assert.Empty(Object.FindObjectsByType<HitchGrowth>(FindObjectsSortMode.None));
+        Host.Run(1f, 0.25f);
+        Assert.True(rig.DigCount > digs);
+    }
+
+    private static ShopDelivery Hatch()
+    {
+        ShopDelivery hatch = Spawn<ShopDelivery>("Delivery hatch", new Vector3(0f, 3f, 0f));
+        hatch.MatPoint = IncrementalLab.Instance.Mat;
+        FieldInfo open = typeof(ShopDelivery).GetField("openSound", BindingFlags.NonPublic | BindingFlags.Instance);
+        open.SetValue(hatch, ScriptableObject.CreateInstance<SoundDefinition>());
+        return hatch;
+    }
+
+    [Fact]
+    public void UnmanifestedParcelLandsQuietlyAndVentsFogForAMinuteOnceOpened()
+    {
+        HostSession.Start(22, true);
+        ShopDelivery hatch = Hatch();
+        Assert.Equal("Unmanifested Parcel started.", DebugPress("Unmanifested Parcel"));
+        Host.Run(1.5f, 0.1f);
+        Assert.True(hatch.DoorsOpen);
+        Assert.Null(hatch.LastDoorSound);
+        Host.Run(8f, 0.25f);
+        DeliveryBox crate = Assert.Single(ShopDelivery.Boxes);
+        Assert.Equal(UnmanifestedParcelEvent.ParcelKey, crate.Order.key);
+        Assert.Equal(0, crate.LandedCount);
+        Assert.Empty(ShopDelivery.Queue);
+
+        crate.CmdOpen();
+        Host.Step(Frame);
+        Assert.NotNull(Object.FindFirstObjectByType<ParcelFog>());
+        Host.Run(59f, 0.5f);
+        Assert.Equal(1, HostSession.Director.RunningCount);
+        Host.Run(2f, 0.5f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.Null(Object.FindFirstObjectByType<ParcelFog>());
+    }
+
+    [Fact]
+    public void UnopenedParcelIsRemovedAfterSeventySecondsAndASavedOneResumes()
+    {
+        HostSession.Start(23, true);
+        Hatch();
+        DebugPress("Unmanifested Parcel");
+        Host.Run(69f, 0.5f);
+        Assert.Single(ShopDelivery.Boxes);
+        Host.Run(2f, 0.5f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.Empty(ShopDelivery.Boxes);
+
+        DebugPress("Unmanifested Parcel");
+        Host.Run(4f, 0.25f);
+        ShopDelivery.Boxes[0].CmdOpen();
+        Host.Run(20f, 0.5f);
+        SaveManager.Save(23);
+        HostSession.Stop();
+        HostSession.Start(23, false);
+        SaveManager.Load(23);
+        Hatch();
+        Host.Run(1f, 0.25f);
+        Assert.Equal(1, HostSession.Director.RunningCount);
+        Assert.NotNull(Object.FindFirstObjectByType<ParcelFog>());
+        Assert.Empty(ShopDelivery.Boxes);
+        Host.Run(38f, 0.5f);
+        Assert.Equal(1, HostSession.Director.RunningCount);
+        Host.Run(3f, 0.5f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+    }
+}
