@@ -159,4 +159,93 @@ public class CrisisTests : SessionTest
         Host.Run(3f, 0.5f);
         Assert.Equal(0, HostSession.Director.RunningCount);
     }
+
+    /// <summary>The egg on its stand: mesh, voxel terrain with its network sync, and the progress readout.</summary>
+    private static EggTerrainSync Egg(Vector3 at)
+    {
+        GameObject root = new GameObject("Egg");
+        root.transform.position = at;
+        root.AddComponent<NetworkIdentity>();
+        EggMeshGenerator mesh = root.AddComponent<EggMeshGenerator>();
+        EggTerrain terrain = root.AddComponent<EggTerrain>();
+        terrain.EggMesh = mesh;
+        terrain.SetGrid(new Vector3Int(2, 2, 2), 8);
+        terrain.Initialize();
+        EggTerrainSync sync = root.AddComponent<EggTerrainSync>();
+        sync.Terrain = terrain;
+        EggProgress progress = root.AddComponent<EggProgress>();
+        progress.Terrain = terrain;
+        progress.Restart();
+        NetworkServer.Spawn(root);
+        return sync;
+    }
+
+    private static void HostDig(EggTerrainSync egg) =>
+        egg.RequestDig(egg.transform.position + Vector3.up, 1f, 0.3f, Vector3.up, null);
+
+    private static TerrainDepositType yolk;
+
+    /// <summary>The game's yolk specimen deposit, found under Resources, and the chicken prefab it hatches.</summary>
+    private static void SpecimenAssets()
+    {
+        if (yolk != null) return;
+        GameObject hen = new GameObject("Chicken");
+        hen.AddComponent<NetworkIdentity>().assetId = 24001;
+        Chicken chicken = hen.AddComponent<Chicken>();
+        Host.MakeAsset(hen);
+        GameObject deposit = new GameObject("Yolk specimen");
+        deposit.AddComponent<NetworkIdentity>().assetId = 24002;
+        YolkSpecimen specimen = deposit.AddComponent<YolkSpecimen>();
+        specimen.ChickenPrefab = chicken;
+        Host.MakeAsset(deposit);
+        yolk = ScriptableObject.CreateInstance<TerrainDepositType>();
+        yolk.freedDepositPrefab = specimen;
+        Host.AddResource("Incremental/Deposits/YolkSpecimen", yolk);
+    }
+
+    private static ToolRecycler Recycler(Vector3 at)
+    {
+        ToolRecycler recycler = Spawn<ToolRecycler>("Recycler", at);
+        Transform start = new GameObject("Enter start").transform, end = new GameObject("Enter end").transform;
+        start.SetParent(recycler.transform, false);
+        start.localPosition = new Vector3(0f, 1f, 0f);
+        end.SetParent(recycler.transform, false);
+        end.localPosition = new Vector3(0.5f, 0.5f, 0f);
+        recycler.EnterStart = start;
+        recycler.EnterEnd = end;
+        return recycler;
+    }
+
+    [Fact]
+    public void SpecimenBreachHardensTheEggUntilThreeSpecimensAreShredded()
+    {
+        SpecimenAssets();
+        HostSession.Start(24, true);
+        EggTerrainSync egg = Egg(new Vector3(0f, 0f, 6f));
+        Recycler(new Vector3(4f, 0f, 0f));
+        Player host = HostSession.Player;
+        Assert.Equal("Specimen Breach started.", DebugPress("Specimen Breach"));
+        Host.Run(2f, 0.1f);
+        Assert.True(Shows("The egg has hardened. Catch the three specimens and use Interact at the marked recycler."));
+        Chicken[] specimens = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None);
+        Assert.Equal(3, specimens.Length);
+        int digs = egg.Digs;
+        HostDig(egg);
+        Assert.Equal(digs, egg.Digs);
+
+        Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
+        for (int i = 0; i < 3; i++)
+        {
+            host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(specimens[i].netId);
+            host.ServerTeleport(new Vector3(2.6f, 0f, 0f), Quaternion.identity);
+            Assert.IsType<SpecimenIntake>(Interact(host, intake));
+            Host.Run(2.5f, 0.1f);
+            Assert.True(specimens[i] == null);
+            if (i < 2) Assert.True(Shows("Specimens processed  " + (i + 1) + " / 3"), string.Join(" | ", GUIHost.Texts()));
+        }
+        Assert.True(Shows("All three specimens processed. The egg is softening."));
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        HostDig(egg);
+        Assert.Equal(digs + 1, egg.Digs);
+    }
 }

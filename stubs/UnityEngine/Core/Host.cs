@@ -95,6 +95,15 @@ namespace UnityEngine
             Guard(Resetting);
         }
 
+        // Makes a root object a project asset (a prefab): it leaves every scene, so its scene is not valid and
+        // scene searches miss it, and its scripts get no more messages; Instantiate clones it into the active scene.
+        public static void MakeAsset(GameObject root)
+        {
+            foreach (var g in root.transform.Walk().ToArray())
+                foreach (var c in g.m_Components.ToArray()) Deactivate(c, true);
+            SceneManager.MoveRoot(root, SceneManager.Assets);
+        }
+
         // Resources.Load finds what the host's part registers here under a path (no extension).
         public static void AddResource(string path, Object asset)
         {

@@ -125,6 +125,9 @@ namespace UnityEngine.SceneManagement
             return data;
         }
 
+        // Project assets (prefabs) belong to no scene; this one is never listed, so their scene is not valid.
+        internal static readonly SceneData Assets = new SceneData(0, "Assets") { loaded = false };
+
         internal static SceneData ActiveData => active;
 
         internal static SceneData DontDestroyScene
