@@ -248,4 +248,70 @@ public class CrisisTests : SessionTest
         HostDig(egg);
         Assert.Equal(digs + 1, egg.Digs);
     }
+
+    /// <summary>The room's power cut holds its lantern item when the tools shop is created for the scene.</summary>
+    private static Flashlight LanternPrefab(UnityEngine.SceneManagement.Scene scene)
+    {
+        GameObject lantern = new GameObject("Lantern");
+        lantern.AddComponent<NetworkIdentity>().assetId = 23001;
+        GameObject lamp = new GameObject("Lamp");
+        lamp.transform.SetParent(lantern.transform, false);
+        lamp.AddComponent<Light>().range = 5f;
+        lamp.AddComponent<ToggleableLight>();
+        Flashlight prefab = lantern.AddComponent<Flashlight>();
+        Host.MakeAsset(lantern);
+        ShopItemData item = ScriptableObject.CreateInstance<ShopItemData>();
+        item.spawnPrefab = lantern;
+        typeof(PowerCutEvent).GetField("lanternItem", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(HostSession.Director.Events[0], item);
+        IncrementalTools.Create(scene);
+        return prefab;
+    }
+
+    [Fact]
+    public void LanternRefugeForcesLanternsOnAndOnlyLitTissueCanBeMinedInFull()
+    {
+        var scene = HostSession.Start(25, true);
+        Hatch();
+        EggTerrainSync egg = Egg(new Vector3(0f, 0f, 10f));
+        EggTerrain terrain = egg.Terrain;
+        Flashlight lantern = Object.Instantiate(LanternPrefab(scene), new Vector3(-8f, 0f, 0f), Quaternion.identity);
+        NetworkServer.Spawn(lantern.gameObject);
+        Light beam = lantern.GetComponentInChildren<Light>();
+        Host.Step(Frame);
+        long Dig()
+        {
+            long solid = terrain.SolidVoxels;
+            HostDig(egg);
+            return solid - terrain.SolidVoxels;
+        }
+        long full = Dig();
+        Assert.True(full > 0);
+
+        Assert.Equal("Lantern Refuge started.", DebugPress("Lantern Refuge"));
+        Host.Run(0.3f, 0.1f);
+        Assert.True(lantern.NetworkisOn);
+        Assert.Equal(5f * 1.44f, beam.range, 3);
+        Host.Run(2f, 0.1f);
+        long weak = Dig();
+        Assert.InRange(weak, 1, full - 1);
+        DeliveryBox crate = Assert.Single(ShopDelivery.Boxes);
+        Assert.Equal(EmergencyLanterns.DeliveryKey, crate.Order.key);
+        crate.CmdOpen();
+        Host.Run(3f, 0.25f);
+        Flashlight delivered = Object.FindObjectsByType<Flashlight>(FindObjectsSortMode.None).Single(light => light != lantern);
+        Assert.True(delivered.NetworkisOn);
+        int digs = egg.Digs;
+        Assert.Equal(0, Dig());
+        Assert.Equal(digs, egg.Digs);
+        lantern.transform.position = egg.transform.position + Vector3.up;
+        Host.Step(Frame);
+        Assert.Equal(full, Dig());
+
+        Host.Run(210f, 1f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.False(lantern.NetworkisOn);
+        Assert.False(delivered.NetworkisOn);
+        Assert.Equal(5f, beam.range, 3);
+    }
 }
