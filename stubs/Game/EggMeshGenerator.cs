@@ -46,7 +46,7 @@ public class EggMeshGenerator : MonoBehaviour
         return d.sqrMagnitude > 0f ? d.normalized : Vector3.up;
     }
 
-    // A UV sphere stretched to the egg's radius and height.
+    // A UV sphere stretched to the egg's radius and height, its faces turned outward.
     public Mesh Generate()
     {
         if (_mesh == null) _mesh = new Mesh { name = "Egg" };
@@ -68,8 +68,8 @@ public class EggMeshGenerator : MonoBehaviour
             for (int s = 0; s < segments; s++)
             {
                 int a = r * (segments + 1) + s, b = a + segments + 1;
-                triangles[t++] = a; triangles[t++] = b; triangles[t++] = a + 1;
-                triangles[t++] = a + 1; triangles[t++] = b; triangles[t++] = b + 1;
+                triangles[t++] = a; triangles[t++] = a + 1; triangles[t++] = b;
+                triangles[t++] = a + 1; triangles[t++] = b + 1; triangles[t++] = b;
             }
         _mesh.Clear();
         _mesh.vertices = vertices;

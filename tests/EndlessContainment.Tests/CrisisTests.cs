@@ -161,7 +161,7 @@ public class CrisisTests : SessionTest
     }
 
     /// <summary>The egg on its stand: mesh, voxel terrain with its network sync, and the progress readout.</summary>
-    private static EggTerrainSync Egg(Vector3 at)
+    private static EggTerrainSync Egg(Vector3 at, TerrainType tissue = null)
     {
         GameObject root = new GameObject("Egg");
         root.transform.position = at;
@@ -170,7 +170,16 @@ public class CrisisTests : SessionTest
         EggTerrain terrain = root.AddComponent<EggTerrain>();
         terrain.EggMesh = mesh;
         terrain.SetGrid(new Vector3Int(2, 2, 2), 8);
+        if (tissue != null)
+        {
+            TerrainTypeRegistry registry = root.AddComponent<TerrainTypeRegistry>();
+            registry.SetTypes(new[] { tissue });
+            terrain.TypeRegistry = registry;
+        }
         terrain.Initialize();
+        // The chunks are solid to tools and bodies.
+        foreach (EggTerrainChunk chunk in terrain.Chunks)
+            chunk.Transform.gameObject.AddComponent<MeshCollider>().sharedMesh = chunk.Transform.GetComponent<MeshFilter>().sharedMesh;
         EggTerrainSync sync = root.AddComponent<EggTerrainSync>();
         sync.Terrain = terrain;
         EggProgress progress = root.AddComponent<EggProgress>();
@@ -313,5 +322,81 @@ public class CrisisTests : SessionTest
         Assert.False(lantern.NetworkisOn);
         Assert.False(delivered.NetworkisOn);
         Assert.Equal(5f, beam.range, 3);
+    }
+
+    /// <summary>What the tendril job needs beside the lab: the game manager, the crew's tank, a tissue egg and
+    /// the host's body (a capsule, a Steam id) standing 2 m in front of the egg.</summary>
+    private static EggTerrainSync TissueEgg(Player host)
+    {
+        new GameObject("GameManager").AddComponent<GameManager>();
+        new GameObject("Tank").AddComponent<IncrementalTank>();
+        TerrainType tissue = ScriptableObject.CreateInstance<TerrainType>();
+        tissue.resourceType = ResourceType.Tissue;
+        EggTerrainSync egg = Egg(new Vector3(0f, 0f, 6f), tissue);
+        host.GetComponent<PlayerController>().steamId = 76561190000000021ul;
+        CapsuleCollider body = host.GetCharacter().gameObject.AddComponent<CapsuleCollider>();
+        body.center = Vector3.up * 0.9f;
+        body.height = 1.8f;
+        body.radius = 0.35f;
+        host.ServerTeleport(new Vector3(0f, 0f, 2.2f), Quaternion.identity);
+        Host.Step(Frame);
+        return egg;
+    }
+
+    /// <summary>The player's tool strike: what the aim hits is judged by TerrainDigging, and a dig is requested.</summary>
+    private static void Strike(Player player, Vector3 at)
+    {
+        Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
+        RaycastHit hit = Physics.RaycastAll(eye, (at - eye).normalized, 4f).OrderBy(candidate => candidate.distance)
+            .FirstOrDefault(candidate => candidate.collider.GetComponentInParent<Player>() != player);
+        if (TerrainDigging.Evaluate(hit, false, out _, out IDiggableTerrain terrain) == TerrainDigging.Result.Dig)
+            terrain.RequestDig(hit.point, 1f, 0.3f, hit.normal, null);
+        Host.Run(0.3f, 0.1f);
+    }
+
+    [Fact]
+    public void TissueTendrilKnocksDownANearPlayerCountsAsFleshIsSavedAndMinedForCredit()
+    {
+        HostSession.Start(21, true);
+        EggTerrainSync egg = TissueEgg(HostSession.Player);
+        for (int i = 0; i < 3; i++)
+            egg.RequestDig(egg.transform.position + Vector3.up, 1f, 0.6f, Vector3.up, egg.Terrain.TypeRegistry.Types);
+        float flesh = EggProgress.Instance.Flesh01;
+        Assert.True(flesh > 0f);
+        Assert.Equal("Tissue Tendril started.", DebugPress("Tissue Tendril"));
+        Assert.True(Shows("Exposed tissue is reaching out. Step clear of the egg."));
+        bool down = false;
+        for (int i = 0; i < 80 && !down; i++)
+        {
+            Host.Step(0.05f);
+            down = HostSession.Player.IsRagdolled;
+        }
+        Assert.True(down, "pieces " + Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None).Length);
+        Host.Run(1.5f, 0.1f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        int grown = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None).Length;
+        Assert.True(grown > 1);
+        Assert.True(EggProgress.Instance.Flesh01 < flesh);
+
+        SaveManager.Save(21);
+        HostSession.Stop();
+        HostSession.Start(21, false);
+        Player host = HostSession.Player;
+        TissueEgg(host);
+        SaveManager.Load(21);
+        Host.Step(Frame);
+        TendrilPiece[] pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
+        Assert.Equal(grown, pieces.Length);
+
+        Pickaxe pickaxe = Spawn<Pickaxe>("Pickaxe", Vector3.zero);
+        host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(pickaxe.netId);
+        Vector3 reach = host.WorldPosition + Vector3.up * 1.34f;
+        for (int i = 0; i < 12 && pieces.Length == grown; i++)
+        {
+            Strike(host, pieces.Select(piece => piece.Closest(reach)).OrderBy(point => Vector3.Distance(point, reach)).First());
+            pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
+        }
+        Assert.Equal(grown - 1, pieces.Length);
+        Assert.True(IncrementalTank.Instance.Peek(76561190000000021ul).total > 0f);
     }
 }
