@@ -363,15 +363,17 @@ public class CrisisTests : SessionTest
             egg.RequestDig(egg.transform.position + Vector3.up, 1f, 0.6f, Vector3.up, egg.Terrain.TypeRegistry.Types);
         float flesh = EggProgress.Instance.Flesh01;
         Assert.True(flesh > 0f);
-        Assert.Equal("Tissue Tendril started.", DebugPress("Tissue Tendril"));
-        Assert.True(Shows("Exposed tissue is reaching out. Step clear of the egg."));
+        // The hazard loop: a full gauge picks the tendril whenever it can run.
+        AgitationManager gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
+        gauge.SetAgitation(gauge.MaxAgitation);
         bool down = false;
-        for (int i = 0; i < 80 && !down; i++)
+        for (int i = 0; i < 100 && !down; i++)
         {
             Host.Step(0.05f);
             down = HostSession.Player.IsRagdolled;
         }
-        Assert.True(down, "pieces " + Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None).Length);
+        Assert.True(down);
+        Assert.True(Shows("Exposed tissue is reaching out. Step clear of the egg."));
         Host.Run(1.5f, 0.1f);
         Assert.Equal(0, HostSession.Director.RunningCount);
         int grown = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None).Length;
