@@ -130,8 +130,16 @@ public class CrisisTests : SessionTest
     }
 
     [Fact]
-    public void UnopenedParcelIsRemovedAfterSeventySecondsAndASavedOneResumes()
+    public void UnopenedParcelIsRemovedAfterSeventySecondsAndASavedOneResumesItsStage()
     {
+        static void Reload()
+        {
+            SaveManager.Save(23);
+            HostSession.Stop();
+            HostSession.Start(23, false);
+            SaveManager.Load(23);
+            Hatch();
+        }
         HostSession.Start(23, true);
         Hatch();
         DebugPress("Unmanifested Parcel");
@@ -141,15 +149,25 @@ public class CrisisTests : SessionTest
         Assert.Equal(0, HostSession.Director.RunningCount);
         Assert.Empty(ShopDelivery.Boxes);
 
+        // Saved while its crate waits: the rest of the 70 s with one crate ordered again.
+        DebugPress("Unmanifested Parcel");
+        Host.Run(10f, 0.5f);
+        Reload();
+        Host.Run(5f, 0.5f);
+        Assert.Equal(1, HostSession.Director.RunningCount);
+        Assert.Single(ShopDelivery.Boxes);
+        Host.Run(52f, 0.5f);
+        Assert.Equal(1, HostSession.Director.RunningCount);
+        Host.Run(5f, 0.5f);
+        Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.Empty(ShopDelivery.Boxes);
+
+        // Saved while venting: the fog for the rest of the minute.
         DebugPress("Unmanifested Parcel");
         Host.Run(4f, 0.25f);
         ShopDelivery.Boxes[0].CmdOpen();
         Host.Run(20f, 0.5f);
-        SaveManager.Save(23);
-        HostSession.Stop();
-        HostSession.Start(23, false);
-        SaveManager.Load(23);
-        Hatch();
+        Reload();
         Host.Run(1f, 0.25f);
         Assert.Equal(1, HostSession.Director.RunningCount);
         Assert.NotNull(Object.FindFirstObjectByType<ParcelFog>());
