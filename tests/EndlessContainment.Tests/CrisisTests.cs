@@ -1,5 +1,6 @@
 // Jobs 20-24: hitchhiker, tissue tendril, unmanifested parcel, lantern refuge, specimen breach, each started
-// from the host's debug tab on a hosted run, with the scene content each needs built here.
+// on a hosted run from the host's debug tab (the tendril from the hazard loop), with the scene content each
+// needs built here.
 using System.Linq;
 using System.Reflection;
 using Mirror;
@@ -85,7 +86,7 @@ public class CrisisTests : SessionTest
 
         Assert.IsType<HitchGrowth>(Interact(HostSession.Player, growths[0].transform.position));
         Host.Step(Frame);
-        Assert.True(Shows("Growths removed  1 / 8"), string.Join(" | ", GUIHost.Texts()));
+        Assert.True(Shows("Growths removed  1 / 8"));
         for (int i = 1; i < 8; i++) Interact(HostSession.Player, growths[i].transform.position);
         Host.Run(1f, 0.25f);
         Assert.Equal(0, HostSession.Director.RunningCount);
@@ -210,24 +211,19 @@ public class CrisisTests : SessionTest
     private static void HostDig(EggTerrainSync egg) =>
         egg.RequestDig(egg.transform.position + Vector3.up, 1f, 0.3f, Vector3.up, null);
 
-    private static TerrainDepositType yolk;
+    private static GameObject hen;
 
-    /// <summary>The game's yolk specimen deposit, found under Resources, and the chicken prefab it hatches.</summary>
-    private static void SpecimenAssets()
+    /// <summary>The chicken prefab among the network manager's spawnable prefabs.</summary>
+    private static void ChickenPrefab()
     {
-        if (yolk != null) return;
-        GameObject hen = new GameObject("Chicken");
-        hen.AddComponent<NetworkIdentity>().assetId = 24001;
-        Chicken chicken = hen.AddComponent<Chicken>();
-        Host.MakeAsset(hen);
-        GameObject deposit = new GameObject("Yolk specimen");
-        deposit.AddComponent<NetworkIdentity>().assetId = 24002;
-        YolkSpecimen specimen = deposit.AddComponent<YolkSpecimen>();
-        specimen.ChickenPrefab = chicken;
-        Host.MakeAsset(deposit);
-        yolk = ScriptableObject.CreateInstance<TerrainDepositType>();
-        yolk.freedDepositPrefab = specimen;
-        Host.AddResource("Incremental/Deposits/YolkSpecimen", yolk);
+        if (hen == null)
+        {
+            hen = new GameObject("Chicken");
+            hen.AddComponent<NetworkIdentity>().assetId = 24001;
+            hen.AddComponent<Chicken>();
+            Host.MakeAsset(hen);
+        }
+        NetworkClient.RegisterPrefab(hen);
     }
 
     private static ToolRecycler Recycler(Vector3 at)
@@ -246,8 +242,8 @@ public class CrisisTests : SessionTest
     [Fact]
     public void SpecimenBreachHardensTheEggUntilThreeSpecimensAreShredded()
     {
-        SpecimenAssets();
         HostSession.Start(24, true);
+        ChickenPrefab();
         EggTerrainSync egg = Egg(new Vector3(0f, 0f, 6f));
         Recycler(new Vector3(4f, 0f, 0f));
         Player host = HostSession.Player;
@@ -268,7 +264,7 @@ public class CrisisTests : SessionTest
             Assert.IsType<SpecimenIntake>(Interact(host, intake));
             Host.Run(2.5f, 0.1f);
             Assert.True(specimens[i] == null);
-            if (i < 2) Assert.True(Shows("Specimens processed  " + (i + 1) + " / 3"), string.Join(" | ", GUIHost.Texts()));
+            if (i < 2) Assert.True(Shows("Specimens processed  " + (i + 1) + " / 3"));
         }
         Assert.True(Shows("All three specimens processed. The egg is softening."));
         Assert.Equal(0, HostSession.Director.RunningCount);
@@ -298,7 +294,7 @@ public class CrisisTests : SessionTest
     [Fact]
     public void LanternRefugeForcesLanternsOnAndOnlyLitTissueCanBeMinedInFull()
     {
-        var scene = HostSession.Start(25, true);
+        var scene = HostSession.Start(26, true);
         Hatch();
         EggTerrainSync egg = Egg(new Vector3(0f, 0f, 10f));
         EggTerrain terrain = egg.Terrain;
