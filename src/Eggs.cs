@@ -332,6 +332,14 @@ namespace EndlessContainment
         }
     }
 
+    [HarmonyPatch(typeof(IncrementalEgg), "ProposeGrid")]
+    static class KeepSavedGrid
+    {
+        // The saved egg keeps the grid its terrain snapshot was taken on.
+        static void Postfix(EggTerrain terrain, ref Vector3Int __result) =>
+            __result = Run.RecipeGrid(IncrementalEgg.Number, terrain.PointsPerChunk, __result);
+    }
+
     [HarmonyPatch(typeof(IncrementalEgg), nameof(IncrementalEgg.RecipeFor))]
     static class RecipeLookup
     {

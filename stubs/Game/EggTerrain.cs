@@ -14,6 +14,7 @@ public class EggTerrain : MonoBehaviour
     [SerializeField] private EggMeshGenerator eggMesh;
     [SerializeField] private Vector3Int numChunks = new Vector3Int(4, 4, 4);
     [SerializeField] private int pointsPerChunk = 16;
+    private Vector3Int authoredChunks = new Vector3Int(4, 4, 4);
     private ComputeBuffer removedCountBuffer;
     private CarvePrimitive[] _carveShape;
     private float _thickness;
@@ -48,6 +49,7 @@ public class EggTerrain : MonoBehaviour
     public float Thickness => _thickness;
     public CarvePrimitive[] CarveShape => _carveShape;
     public Vector3Int NumChunks => numChunks;
+    public Vector3Int AuthoredChunks => authoredChunks;
     public int PointsPerChunk => pointsPerChunk;
     public Vector3Int TextureSize => numChunks * pointsPerChunk;
     public long SolidVoxels => _solidVoxels;
@@ -57,10 +59,16 @@ public class EggTerrain : MonoBehaviour
     public float VoxelSize => 2f * Extent / Mathf.Max(1, TextureSize.x);
     public float VoxelVolume => VoxelSize * VoxelSize * VoxelSize;
 
+    // The authored grid; an egg's recipe may make it finer (ApplyRecipeGrid).
     public void SetGrid(Vector3Int chunks, int points)
     {
-        numChunks = chunks;
+        numChunks = authoredChunks = chunks;
         pointsPerChunk = points;
+    }
+
+    public void ApplyRecipeGrid(Vector3Int chunks)
+    {
+        numChunks = chunks;
     }
 
     // Builds the chunks and runs the density pass once.

@@ -1,6 +1,6 @@
 // Stand-in for the game's IncrementalEgg (host program, not rebuilt): which egg of the endless mode
 // is in play, the recipe for egg N (authored sequence, then overtime), and applying that recipe to
-// the lab scene's egg: shape, terrain layers, density pass, membrane, deposits and progress.
+// the lab scene's egg: shape, terrain grid and layers, density pass, membrane, deposits and progress.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -109,13 +109,21 @@ public static class IncrementalEgg
             mesh.Resolution, recipe.sharpness);
         s_r0 = mesh.Radius;
         s_points = terrain.PointsPerChunk;
-        s_c0 = terrain.NumChunks;
+        s_c0 = terrain.AuthoredChunks;
         Fineness = FinerFor(recipe);
+        terrain.ApplyRecipeGrid(ProposeGrid(terrain));
         terrain.EggMesh = mesh;
         terrain.ApplyRecipeThickness(recipe.fleshDepth);
     }
 
     public static float Fineness { get; private set; } = 1f;
+
+    // The terrain grid the recipe needs: the authored chunk counts made finer by Fineness.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static Vector3Int ProposeGrid(EggTerrain terrain)
+    {
+        return Vector3Int.CeilToInt((Vector3)terrain.AuthoredChunks * Fineness);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void ApplyLayers(EggTerrain terrain, EggRecipe recipe)
