@@ -54,6 +54,8 @@ public class Player : NetworkBehaviour
     void Awake()
     {
         if (playerController == null) playerController = GetComponent<PlayerController>();
+        // The prefab links both ways; a controller added before its Player finds it here.
+        if (playerController != null && playerController.player == null) playerController.player = this;
         if (character == null) character = GetComponentInChildren<PlayerCharacter>();
     }
 
