@@ -87,6 +87,8 @@ public class MenuTests : SessionTest
         StockTools();
         var gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
         new GameObject("Egg").AddComponent<EggProgress>();
+        NetworkConnectionToClient viewer = Join(7);
+        NetworkServer.Receive(viewer, Read("hostsloth"));
         Player player = HostSession.Player;
         player.IsDetached = true;
         Tap(Key.F7);
@@ -105,6 +107,7 @@ public class MenuTests : SessionTest
         GUIHost.Type("Agitation multiplier", "250");
         Press("Apply");
         Assert.Equal(250, FacilityMenu.AgitationPercent);
+        Assert.Equal(250, viewer.SentOf<FacilityWire.HostSettings>().Last().agitation);
         Assert.Equal(0f, FacilityMenu.ShakeIntensity);
         foreach (string line in new[] { "TremorScreenShake = false", "TremorShakeIntensity = 0.5", "StalkerFootstepVolumePercent = 40",
                      "AgitationMultiplierPercent = 250", "TossHeldItems = false", "SedationMilestoneChancePercent = 25" })
@@ -191,9 +194,10 @@ public class MenuTests : SessionTest
         Tap(Key.F7);
         Type("hostsloth");
         Assert.True(Shown("Waiting for the host's session settings."));
-        NetworkClient.Receive(new FacilityWire.HostSettings { agitation = 100, sedation = 60, toss = true, toolMultipliers = new int[0] });
+        NetworkClient.Receive(new FacilityWire.HostSettings { agitation = 120, sedation = 60, toss = true, toolMultipliers = new int[0] });
         Frames();
         Assert.True(Shown("Changes apply to this session."));
+        Assert.True(Shown("Agitation multiplier  120%"));
         GUIHost.Slide("Agitation multiplier", 300f);
         Press("Apply");
         Type("true");
