@@ -2,7 +2,8 @@
 // and stops the one-process host, server or client and calls the virtual callbacks in Mirror's order:
 // OnStartServer, OnStartHost, OnStartClient, then (after authentication) OnServerConnect and
 // OnClientConnect, whose base readies the client (OnServerReady) and asks for its player
-// (OnServerAddPlayer). Stopping calls OnStopHost, OnStopClient, OnStopServer.
+// (OnServerAddPlayer). Starting the server spawns the loaded scenes' networked objects. Stopping calls
+// OnStopHost, OnStopClient, OnStopServer.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -82,6 +83,7 @@ namespace Mirror
             }
             mode = NetworkManagerMode.ServerOnly;
             SetupServer();
+            NetworkServer.SpawnObjects();
         }
 
         public void StartClient()
@@ -110,6 +112,7 @@ namespace Mirror
             SetupServer();
             OnStartHost();
             NetworkClient.ConnectHost();
+            NetworkServer.SpawnObjects();
             SetupClient();
             OnStartClient();
             NetworkServer.OnConnected(NetworkServer.localConnection);

@@ -324,6 +324,15 @@ namespace Mirror
             }
         }
 
+        // The loaded scenes' own networked objects (sceneId set) are spawned when the server starts.
+        public static bool SpawnObjects()
+        {
+            if (!active) return false;
+            foreach (NetworkIdentity identity in Object.FindObjectsOfType<NetworkIdentity>(true))
+                if (identity.sceneId != 0ul && identity.netId == 0u) Spawn(identity.gameObject);
+            return true;
+        }
+
         public static void Destroy(GameObject obj)
         {
             if (obj == null) return;

@@ -1,0 +1,86 @@
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+namespace EndlessContainment.Tests;
+
+public class LabTests : SessionTest
+{
+    [Fact]
+    public void LabSetupKeepsRunObjectsAndTakesStoryContentOutOfService()
+    {
+        int mark = LogMark;
+        Wardrobe wardrobe = null;
+        GameObject poster = null, scannerDesk = null, eggStand = null;
+        ShopApp shop = null;
+        LabScene lab = LabScene.Start(9, true, furnish: () =>
+        {
+            // Quarters branch marked story-only with a kept wardrobe in it, and a story-only poster.
+            GameObject quarters = new GameObject("Quarters", typeof(StoryOnly));
+            wardrobe = new GameObject("Wardrobe").AddComponent<Wardrobe>();
+            wardrobe.transform.SetParent(quarters.transform, false);
+            poster = new GameObject("Poster", typeof(StoryOnly));
+            // A scanner desk with the resource scanner's computer on it, an egg stand, a shop terminal.
+            scannerDesk = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            scannerDesk.name = "Scanner desk";
+            scannerDesk.transform.position = new Vector3(-5f, 0.4f, -5f);
+            scannerDesk.transform.localScale = new Vector3(1.5f, 0.8f, 0.8f);
+            GameObject scanner = new GameObject("Scanner computer", typeof(ComputerStation), typeof(ResourceScannerApp));
+            scanner.transform.SetParent(scannerDesk.transform, false);
+            scanner.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+            eggStand = new GameObject("Egg stand", typeof(EggStand));
+            eggStand.transform.position = new Vector3(5f, 0f, -5f);
+            GameObject pedestal = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            pedestal.transform.SetParent(eggStand.transform, false);
+            shop = new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>();
+            shop.transform.position = new Vector3(5f, 0f, 5f);
+        });
+
+        string[] log = LogSince(mark);
+        Assert.Contains("Workbot entrances kept closed: workbot_garage.", log);
+        Assert.Contains("Removed 1 Story scanner assemblies and 1 Story egg base assemblies.", log);
+        Assert.True(wardrobe != null && wardrobe.transform.parent != null);
+        Assert.True(poster == null && scannerDesk == null && eggStand == null);
+        Assert.NotNull(lab.DangerBoard.transform.Find("Agitation/Heat readout"));
+        Assert.NotNull(lab.DangerBoard.transform.Find("Survey").GetComponentInChildren<SurveyApp>());
+        Assert.True(lab.OutageCard.gameObject.activeSelf);
+
+        shop.basket.Add("pickaxe1");
+        shop.UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient(false, NetworkServer.localConnection);
+        Host.Step(HostSession.Frame);
+        Assert.Contains("This shop is out of service.", GUIHost.Texts());
+        Assert.Single(shop.basket);
+        Assert.False(shop.GetComponent<ComputerStation>().CanEnter(HostSession.Player));
+        lab.Workbot.ServerClose();
+        lab.Workbot.ServerOpen();
+        Assert.False(lab.Workbot.IsOpen);
+    }
+
+    [Fact]
+    public void FacilityOpensFlooredPassagesAndSendsTheConsoleLayoutToJoiners()
+    {
+        int mark = LogMark;
+        LabScene lab = LabScene.Start(10, true);
+        Assert.Equal("Endless Containment Facility", Facility.Instance.name);
+        Facility facility = LabScene.Survey();
+
+        string[] log = LogSince(mark);
+        Assert.Contains("Kept Lab west closed because its doorway has no continuous floor.", log);
+        Assert.Contains("Placed 2 maintenance consoles at doorways adjoining the main room.", log);
+        Assert.True(lab.East.IsOpen && lab.South.IsOpen && lab.Board.IsCleared);
+        Assert.False(lab.West.IsOpen || lab.Workbot.IsOpen);
+        Assert.Equal(new[] { "Lab east", "Lab south" }, facility.Consoles.Select(c => c.Anchor.room));
+
+        var peer = new NetworkConnectionToClient(7);
+        NetworkServer.OnConnected(peer);
+        NetworkServer.Receive(peer, new Protocol.Ready { version = Protocol.PeerVersion });
+        NetworkServer.ClientReady(peer);
+        HostSession.AddPlayer(peer, new Vector3(2f, 0f, 2f));
+        NetworkServer.Receive(peer, new FacilityWire.Request { kind = FacilityWire.Action.Join });
+        FacilityWire.Layout layout = peer.SentOf<FacilityWire.Layout>().Single();
+        Assert.True(layout.acknowledged);
+        Assert.Equal(facility.Consoles.Select(c => (c.Anchor.position, c.Anchor.yaw, c.Anchor.room)),
+            layout.consoles.Select(c => (c.position, c.yaw, c.room)));
+    }
+}
