@@ -10,8 +10,16 @@ public class ConsoleTests : SessionTest
     [Fact]
     public void ConveyorJamHoldsBoxesUntilOneOperatorSolvesTheMarkedConsole()
     {
-        LabScene lab = LabScene.Start(14, true, boxes: 4);
+        LabScene lab = LabScene.Start(14, true, boxes: 4, furnish: () => new GameObject("Tank").AddComponent<IncrementalTank>());
         Facility facility = LabScene.Survey();
+        PlayerItemHolder hands = HostSession.Player.ItemHolder;
+        HostSession.Player.playerController.steamId = 7656;
+        IncrementalTank.ServerCreditBlastDig(7656, Vector3.zero, 1f, 0, 1f);
+        foreach (CashInMachine box in lab.Boxes)
+        {
+            box.SecondsPerSale = 600f;
+            box.Interact(hands);
+        }
         Assert.Equal("Conveyor jam started.", LabDebug.Start(HostSession.Director, facility.Jam));
         Host.Step(HostSession.Frame);
 
@@ -21,8 +29,8 @@ public class ConsoleTests : SessionTest
         Assert.InRange(jammed.Length, 2, 3);
         Assert.Contains(jammed.Length + " deposit boxes are out of service. Repair them from the marked console in "
             + console.Anchor.room + ".", GUIHost.Texts());
-        PlayerItemHolder hands = HostSession.Player.ItemHolder;
         Assert.All(lab.Boxes, b => Assert.Equal(!jammed.Contains(b), b.CanInteract(hands)));
+        Assert.All(lab.Boxes, b => Assert.Equal(jammed.Contains(b) ? 0 : 1, b.Sellers.Count));
 
         NetworkConnectionToClient peer = Join(8, console);
         StandAt(HostSession.Player, console);

@@ -36,7 +36,7 @@ internal sealed class LabScene
     public static Facility Survey()
     {
         for (int i = 0; i < 100 && (Facility.Instance == null || !Facility.Instance.Surveyed); i++) Host.Step(0.1f);
-        Assert(Facility.Instance != null && Facility.Instance.Surveyed, "the facility was not surveyed");
+        Xunit.Assert.True(Facility.Instance != null && Facility.Instance.Surveyed, "The facility was not surveyed.");
         return Facility.Instance;
     }
 
@@ -125,10 +125,5 @@ internal sealed class LabScene
         section.Cover = new GameObject("Cover");
         section.Cover.transform.SetParent(go.transform, false);
         section.Cover.SetActive(false);
-    }
-
-    private static void Assert(bool condition, string what)
-    {
-        if (!condition) throw new Xunit.Sdk.XunitException(what);
     }
 }

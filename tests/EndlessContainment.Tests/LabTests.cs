@@ -12,7 +12,7 @@ public class LabTests : SessionTest
     {
         int mark = LogMark;
         Wardrobe wardrobe = null;
-        GameObject poster = null, scannerDesk = null, eggStand = null;
+        GameObject poster = null, scannerComputer = null, desk = null, eggStand = null;
         ShopApp shop = null;
         LabScene lab = LabScene.Start(9, true, furnish: () =>
         {
@@ -21,27 +21,28 @@ public class LabTests : SessionTest
             wardrobe = new GameObject("Wardrobe").AddComponent<Wardrobe>();
             wardrobe.transform.SetParent(quarters.transform, false);
             poster = new GameObject("Poster", typeof(StoryOnly));
-            // A scanner desk with the resource scanner's computer on it, an egg stand, a shop terminal.
-            scannerDesk = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            scannerDesk.name = "Scanner desk";
-            scannerDesk.transform.position = new Vector3(-5f, 0.4f, -5f);
-            scannerDesk.transform.localScale = new Vector3(1.5f, 0.8f, 0.8f);
-            GameObject scanner = new GameObject("Scanner computer", typeof(ComputerStation), typeof(ResourceScannerApp));
-            scanner.transform.SetParent(scannerDesk.transform, false);
-            scanner.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+            // The resource scanner's computer with its keyboard on a desk, an egg stand, a shop terminal.
+            ComputerStation scanner = new GameObject("Scanner computer", typeof(ResourceScannerApp)).AddComponent<ComputerStation>();
+            scanner.transform.position = new Vector3(-5f, 0.9f, -5f);
+            scanner.KeyboardPoint = new GameObject("Keyboard").transform;
+            scanner.KeyboardPoint.SetParent(scanner.transform, false);
+            desk = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            desk.name = "Desk";
+            desk.transform.position = new Vector3(-5f, 0.4f, -5f);
+            desk.transform.localScale = new Vector3(1.5f, 0.8f, 0.8f);
+            scannerComputer = scanner.gameObject;
             eggStand = new GameObject("Egg stand", typeof(EggStand));
             eggStand.transform.position = new Vector3(5f, 0f, -5f);
-            GameObject pedestal = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-            pedestal.transform.SetParent(eggStand.transform, false);
+            GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform.SetParent(eggStand.transform, false);
             shop = new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>();
             shop.transform.position = new Vector3(5f, 0f, 5f);
         });
 
         string[] log = LogSince(mark);
         Assert.Contains("Workbot entrances kept closed: workbot_garage.", log);
-        Assert.Contains("Removed 1 Story scanner assemblies and 1 Story egg base assemblies.", log);
+        Assert.Contains("Removed 2 Story scanner assemblies and 1 Story egg base assemblies.", log);
         Assert.True(wardrobe != null && wardrobe.transform.parent != null);
-        Assert.True(poster == null && scannerDesk == null && eggStand == null);
+        Assert.True(poster == null && scannerComputer == null && desk == null && eggStand == null);
         Assert.NotNull(lab.DangerBoard.transform.Find("Agitation/Heat readout"));
         Assert.NotNull(lab.DangerBoard.transform.Find("Survey").GetComponentInChildren<SurveyApp>());
         Assert.True(lab.OutageCard.gameObject.activeSelf);
