@@ -73,17 +73,17 @@ public class ConsoleTests : SessionTest
     [Fact]
     public void UnsolvedJamComesBackAfterLoad()
     {
-        LabScene.Start(16, true, boxes: 4);
+        LabScene.Start(14, true, boxes: 4);
         Facility facility = LabScene.Survey();
         LabDebug.Start(HostSession.Director, facility.Jam);
         Host.Step(HostSession.Frame);
         FacilityWire.Jam saved = facility.Jam.State;
         string room = facility.Consoles[saved.console].Anchor.room;
-        SaveManager.Save(16);
+        SaveManager.Save(14);
         HostSession.Stop();
 
-        LabScene.Start(16, false, boxes: 4);
-        SaveManager.Load(16);
+        LabScene.Start(14, false, boxes: 4);
+        SaveManager.Load(14);
         facility = LabScene.Survey();
         Host.Step(HostSession.Frame);
         FacilityWire.Jam state = facility.Jam.State;
