@@ -16,7 +16,10 @@ namespace Mirror
 
         public uint netId { get; internal set; }
 
-        public uint assetId { get; set; }
+        // Kept with the prefab, so copies made by Instantiate carry it (Mirror serializes it).
+        [SerializeField] private uint _assetId;
+
+        public uint assetId { get => _assetId; set => _assetId = value; }
 
         public bool isServer { get; internal set; }
 

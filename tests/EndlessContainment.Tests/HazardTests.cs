@@ -1,0 +1,207 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+namespace EndlessContainment.Tests;
+
+public class HazardTests : SessionTest
+{
+    private static ConfigFile Config => ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config;
+
+    private static ConfigEntry<T> Entry<T>(string section, string key) =>
+        Config.TryGetEntry(section, key, out ConfigEntry<T> entry) ? entry : throw new InvalidOperationException(key);
+
+    /// <summary>Scene content the game serializes into private fields.</summary>
+    private static void Set(object target, string field, object value)
+    {
+        for (Type type = target.GetType(); type != null; type = type.BaseType)
+        {
+            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+            if (info != null) { info.SetValue(target, value); return; }
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+
+    private static T Spawned<T>(string name, Vector3 at) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        T component = go.AddComponent<T>();
+        NetworkServer.Spawn(go);
+        return component;
+    }
+
+    private static Player Join(int id, Vector3 at)
+    {
+        NetworkConnectionToClient conn = new NetworkConnectionToClient(id);
+        NetworkServer.OnConnected(conn);
+        NetworkServer.Receive(conn, new Protocol.Ready { version = Protocol.PeerVersion });
+        NetworkServer.ClientReady(conn);
+        return HostSession.AddPlayer(conn, at);
+    }
+
+    [Fact]
+    public void FullGaugeStartsOneEligibleEventThatIsNotTheLastTypeNorSwitchedOffAndTheSwapEndsIt()
+    {
+        UnityEngine.Random.InitState(11);
+        HostSession.Start(11, true);
+        EventDirector director = HostSession.Director;
+        // The game's own events beside the power cut: eyes that count as a shake consequence and a
+        // magnetic field that does not.
+        EyeballEvent eyes = director.gameObject.AddComponent<EyeballEvent>();
+        eyes.ShakeConsequence = true;
+        MagneticFieldEvent field = director.gameObject.AddComponent<MagneticFieldEvent>();
+        Set(director, "events", director.Events.Take(1).Append(eyes).Append(field).Concat(director.Events.Skip(1)).ToArray());
+        Assert.Equal(14, director.Events.Count);
+        AgitationManager gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
+        new GameObject("Egg progress").AddComponent<EggProgress>();
+        ConfigEntry<bool> floorClaim = AgitationPool.Setting(Facility.Instance.FloorClaim);
+        try
+        {
+            gauge.AddActivity(Vector3.zero, 10f);
+            Assert.Equal(2f, gauge.Agitation, 3);
+            floorClaim.Value = false;
+            Type last = null;
+            for (int round = 0; round < 6; round++)
+            {
+                gauge.SetAgitation(gauge.MaxAgitation);
+                bool within = false;
+                WorldEvent running = null;
+                for (int frame = 1; frame <= 20 && running == null; frame++)
+                {
+                    Host.Step(0.25f);
+                    within |= frame <= 4 && (director.ServerAnnouncing || director.RunningCount > 0);
+                    running = director.Events.FirstOrDefault(e => e.IsRunning);
+                }
+                Assert.True(within, "nothing started within a second in round " + round);
+                Assert.NotNull(running);
+                Assert.Equal(1, director.RunningCount);
+                Assert.True(Hazards.EligibleType(running), running.GetType().Name);
+                Assert.NotEqual(last, running.GetType());
+                Assert.IsNotType<FloorClaimEvent>(running);
+                last = running.GetType();
+                director.ServerEnd(running);
+                Host.Run(3f, 0.5f);
+                Assert.Equal(0, director.RunningCount);
+            }
+
+            director.ServerForceRun(eyes, true);
+            Host.Run(3.5f, 0.5f);
+            Assert.True(eyes.IsRunning);
+            IncrementalEggSwap swap = new GameObject("Egg swap").AddComponent<IncrementalEggSwap>();
+            typeof(IncrementalEggSwap).GetMethod("ServerCarryOutThenSwap", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(swap, null);
+            Assert.False(eyes.IsRunning);
+        }
+        finally { floorClaim.Value = true; }
+    }
+
+    [Fact]
+    public void SedationMilestonesAreRaisedWithTheHostChance()
+    {
+        HostSession.Start(26, true);
+        new GameObject("Egg progress").AddComponent<EggProgress>();
+        CreatureWarningDirector warning = new GameObject("Creature warning").AddComponent<CreatureWarningDirector>();
+        ConfigEntry<int> chance = Entry<int>("Host", "SedationMilestoneChancePercent");
+        try
+        {
+            foreach (int percent in new[] { 0, 100 })
+            {
+                chance.Value = percent;
+                warning.ServerResetCycle();
+                int raised = 0;
+                for (int solve = 0; solve < 10; solve++)
+                {
+                    warning.ServerReportSolve();
+                    if (warning.WarningActive) raised++;
+                    warning.ServerCancelWarning();
+                }
+                // Milestones come from the third solve of a cycle on.
+                Assert.Equal(percent == 0 ? 0 : 8, raised);
+            }
+        }
+        finally { chance.Value = 60; }
+    }
+
+    [Fact]
+    public void PowerCutLastsItsDeadlineHoldsMachinesOrdersLanternsAndResumesAfterLoad()
+    {
+        UnityEngine.SceneManagement.Scene scene = HostSession.Start(12, true);
+        EventDirector director = HostSession.Director;
+        PowerCutEvent cut = (PowerCutEvent)director.Events[0];
+        Join(1, new Vector3(3f, 0f, 0f));
+        // The lab: a bake light with its lamp, a planted rig, a collector on its way to the depot,
+        // the delivery hatch over the mat, and the power cut's lantern.
+        GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
+        Light lamp = new GameObject("Lamp").AddComponent<Light>();
+        lamp.transform.SetParent(bake.transform, false);
+        MiningRig rig = Spawned<MiningRig>("Rig", new Vector3(1f, 0f, 1f));
+        rig.ServerPlant(new GameObject("Terrain sync").AddComponent<EggTerrainSync>());
+        CollectorDepot depot = Spawned<CollectorDepot>("Depot", new Vector3(0f, 0f, -400f));
+        GameObject bot = new GameObject("Collector");
+        bot.AddComponent<NetworkIdentity>();
+        Set(bot.AddComponent<IncrementalCollector>(), "_driver", bot.AddComponent<CollectorDriver>());
+        Set(bot.GetComponent<IncrementalCollector>(), "depot", depot);
+        NetworkServer.Spawn(bot);
+        ShopDelivery hatch = Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 4f);
+        hatch.MatPoint = IncrementalLab.Instance.Mat;
+        GameObject shelf = new GameObject("Prefabs");
+        shelf.SetActive(false);
+        GameObject lantern = new GameObject("Lantern");
+        lantern.transform.SetParent(shelf.transform, false);
+        lantern.AddComponent<NetworkIdentity>().assetId = 0x1A27u;
+        lantern.AddComponent<Flashlight>();
+        ShopItemData item = ScriptableObject.CreateInstance<ShopItemData>();
+        item.spawnPrefab = lantern;
+        Set(cut, "lanternItem", item);
+        // The game's scene holds the lantern on its power cut when the tools shop is created.
+        IncrementalTools.Create(scene);
+        Host.Run(1f, 0.5f);
+
+        Assert.True(director.ServerForceRun(cut, true));
+        Host.Step(0.5f);
+        Assert.True(cut.IsRunning && Hazards.PowerOut);
+        Assert.False(lamp.enabled);
+        int digs = rig.DigCount, sales = depot.Sales;
+        Vector3 parked = bot.transform.position;
+        Host.Run(4f, 0.5f);
+        Assert.Empty(ShopDelivery.Queue);
+        Host.Run(1.5f, 0.5f);
+        Assert.Equal(2, ShopDelivery.Queue.Count + ShopDelivery.Boxes.Count);
+        Assert.All(ShopDelivery.Queue, order => Assert.True(order.kind == ShopDelivery.Kind.Tool && order.rush && order.paidCents == 0));
+        Host.Run(8f, 0.5f);
+        Assert.Equal(2, ShopDelivery.Boxes.Count);
+        foreach (DeliveryBox box in ShopDelivery.Boxes.ToArray()) box.CmdOpen();
+        Assert.Equal(2, ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == 0x1A27u));
+
+        Host.Run(45f, 0.5f);
+        SaveManager.Save(12);
+        float left = Hazards.Remaining;
+        Assert.InRange(left, 119f, 122f);
+        Host.Run(left - 1f, 0.5f);
+        Assert.True(cut.IsRunning);
+        Assert.Equal(digs, rig.DigCount);
+        Assert.Equal(sales, depot.Sales);
+        Assert.Equal(parked, bot.transform.position);
+        Assert.False(lamp.enabled);
+        Host.Run(1.5f, 0.5f);
+        Assert.False(cut.IsRunning || Hazards.PowerOut);
+        Assert.True(lamp.enabled);
+        Host.Run(6f, 0.5f);
+        Assert.True(rig.DigCount > digs && depot.Sales > sales && bot.transform.position != parked);
+
+        HostSession.Stop();
+        HostSession.Start(12, false);
+        SaveManager.Load(12);
+        Host.Step(0.5f);
+        PowerCutEvent resumed = (PowerCutEvent)HostSession.Director.Events[0];
+        Assert.True(resumed.IsRunning);
+        Assert.InRange(HostSession.Director.PowerRestoreSecondsLeft, left - 1f, left + 0.5f);
+        Assert.True(EmergencyLanterns.Issued);
+    }
+}

@@ -1,0 +1,128 @@
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using ImpactCFX.Audio;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+namespace EndlessContainment.Tests;
+
+public class StalkerTests : SessionTest
+{
+    private static SwingDoor SideDoor(string name, Vector3 at, float yaw)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
+        BoxCollider doorway = go.AddComponent<BoxCollider>();
+        doorway.center = Vector3.up;
+        doorway.size = new Vector3(1.4f, 2f, 0.2f);
+        doorway.isTrigger = true;
+        SwingDoor door = go.AddComponent<SwingDoor>();
+        door.DoorwayCollider = doorway;
+        door.ServerOpen();
+        return door;
+    }
+
+    private static void Look(Camera eye, Vector3 at) =>
+        eye.transform.rotation = Quaternion.LookRotation(at - eye.transform.position);
+
+    [Fact]
+    public void FigureInASideRoomMovesOnlyUnseenTripsThatPlayerAndLeavesWithThePower()
+    {
+        UnityEngine.Random.InitState(13);
+        // The lab before the session: one floor under the main room and two side rooms behind open
+        // doors, the player prefab with its footstep emitter, and the impact effects.
+        GameObject floor = new GameObject("Floor");
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+        SideDoor("Storage door", new Vector3(10f, 0f, 0f), 90f);
+        SideDoor("Office door", new Vector3(0f, 0f, 10f), 0f);
+        GameObject shelf = new GameObject("Prefabs");
+        shelf.SetActive(false);
+        GameObject prefab = new GameObject("PF_Player");
+        prefab.transform.SetParent(shelf.transform, false);
+        prefab.AddComponent<PlayerCharacter>();
+        prefab.AddComponent<PlayerFootstepEmitter>();
+        Host.AddResource("Prefabs/PF_Player", prefab);
+        new GameObject("Impact effects").AddComponent<ImpactCFX.ImpactCFXGlobal>();
+
+        HostSession.Start(13, true);
+        Player host = HostSession.Player;
+        host.ServerTeleport(new Vector3(5f, 0f, 5f), Quaternion.identity);
+        Camera eye = new GameObject("View").AddComponent<Camera>();
+        eye.transform.SetParent(host.GetCharacter().transform, false);
+        eye.transform.localPosition = Vector3.up * 1.6f;
+        Look(eye, new Vector3(-20f, 1.6f, -20f));
+        GameObject tool = new GameObject("Wrench");
+        tool.AddComponent<NetworkIdentity>();
+        HeldItem held = tool.AddComponent<HeldItem>();
+        NetworkServer.Spawn(tool);
+        Assert.True(host.GetComponent<NetworkItemSync>().ServerPutInHands(held));
+        NetworkConnectionToClient guestConn = new NetworkConnectionToClient(1);
+        NetworkServer.OnConnected(guestConn);
+        NetworkServer.Receive(guestConn, new Protocol.Ready { version = Protocol.PeerVersion });
+        NetworkServer.ClientReady(guestConn);
+        HostSession.AddPlayer(guestConn, new Vector3(-18f, 0f, -18f));
+        ConfigEntry<int> volume = ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config
+            .TryGetEntry("Accessibility", "StalkerFootstepVolumePercent", out ConfigEntry<int> entry) ? entry : null;
+        Assert.Equal(150, volume.Value);
+        Host.Run(1f, 0.1f);
+        Assert.True(Facility.Instance.Surveyed);
+        Assert.Equal(2, Facility.Instance.SideRooms.Count);
+
+        EventDirector director = HostSession.Director;
+        PowerCutEvent cut = (PowerCutEvent)director.Events[0];
+        Assert.True(director.ServerForceRun(cut, true));
+        FacilityWire.StalkerPose Pose() => guestConn.SentOf<FacilityWire.StalkerPose>().Last();
+        for (int frame = 0; frame < 20 && guestConn.SentOf<FacilityWire.StalkerPose>().All(p => p.stage != BlackoutStalker.Visible); frame++)
+            Host.Step(0.1f);
+        FacilityWire.StalkerPose pose = Pose();
+        Assert.Equal(BlackoutStalker.Visible, pose.stage);
+        Assert.True(pose.feet.x > 10.5f || pose.feet.z > 10.5f, "not in a side room: " + pose.feet);
+
+        int steps = 0;
+        ImpactAudioEffectProcessor.Played.Clear();
+        try
+        {
+            for (int cycle = 0; cycle < 12 && !host.IsRagdolled; cycle++)
+            {
+                // Seen: the figure holds still.
+                Look(eye, Pose().feet + Vector3.up);
+                int sent = guestConn.SentOf<FacilityWire.StalkerStep>().Count;
+                float before = (host.WorldPosition - pose.feet).sqrMagnitude;
+                Host.Run(2f, 0.1f);
+                Assert.Equal(sent, guestConn.SentOf<FacilityWire.StalkerStep>().Count);
+                Assert.Equal(pose.feet, Pose().feet);
+                // Unseen: one step toward the player.
+                if (cycle == 1) volume.Value = 0;
+                int played = ImpactAudioEffectProcessor.Played.Count;
+                Look(eye, eye.transform.position - (Pose().feet - eye.transform.position));
+                Host.Run(1.5f, 0.1f);
+                Assert.Equal(sent + 1, guestConn.SentOf<FacilityWire.StalkerStep>().Count);
+                steps++;
+                var footsteps = ImpactAudioEffectProcessor.Played.Skip(played).ToList();
+                if (cycle == 0)
+                {
+                    Assert.Equal(2, footsteps.Count);
+                    Assert.All(footsteps, step => Assert.Equal(1.8f, step.effect.Volume, 3));
+                }
+                else Assert.Empty(footsteps);
+                pose = Pose();
+                if (pose.stage == BlackoutStalker.Visible)
+                    Assert.True((host.WorldPosition - pose.feet).sqrMagnitude < before);
+            }
+        }
+        finally { volume.Value = 150; }
+
+        Assert.True(steps >= 2);
+        Assert.True(host.IsRagdolled);
+        Assert.Same(held, host.HeldItem);
+        Assert.Equal(BlackoutStalker.Respawning, Pose().stage);
+        Assert.Empty(guestConn.SentOf<FacilityWire.StalkerTrip>());
+
+        director.ServerEnd(cut);
+        Host.Step(0.1f);
+        Assert.Equal(0, Pose().stage);
+    }
+}
