@@ -60,12 +60,16 @@ public class HazardTests : SessionTest
         Set(director, "events", director.Events.Take(1).Append(eyes).Append(field).Concat(director.Events.Skip(1)).ToArray());
         Assert.Equal(14, director.Events.Count);
         AgitationManager gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
-        new GameObject("Egg progress").AddComponent<EggProgress>();
+        EggProgress progress = new GameObject("Egg progress").AddComponent<EggProgress>();
         ConfigEntry<bool> floorClaim = AgitationPool.Setting(Facility.Instance.FloorClaim);
+        ConfigEntry<int> rate = Entry<int>("Host", "AgitationMultiplierPercent");
         try
         {
             gauge.AddActivity(Vector3.zero, 10f);
             Assert.Equal(2f, gauge.Agitation, 3);
+            rate.Value = 250;
+            gauge.AddActivity(Vector3.zero, 10f);
+            Assert.Equal(7f, gauge.Agitation, 3);
             floorClaim.Value = false;
             Type last = null;
             for (int round = 0; round < 6; round++)
@@ -94,11 +98,18 @@ public class HazardTests : SessionTest
             director.ServerForceRun(eyes, true);
             Host.Run(3.5f, 0.5f);
             Assert.True(eyes.IsRunning);
-            IncrementalEggSwap swap = new GameObject("Egg swap").AddComponent<IncrementalEggSwap>();
-            typeof(IncrementalEggSwap).GetMethod("ServerCarryOutThenSwap", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(swap, null);
+            // The egg is mined out: the swap carries it away.
+            Set(progress, "_startSolid", 1);
+            new GameObject("Egg swap").AddComponent<IncrementalEggSwap>();
+            Host.Step(0.5f);
+            Assert.True(IncrementalEggSwap.ServerSwapping);
             Assert.False(eyes.IsRunning);
         }
-        finally { floorClaim.Value = true; }
+        finally
+        {
+            floorClaim.Value = true;
+            rate.Value = 100;
+        }
     }
 
     [Fact]
