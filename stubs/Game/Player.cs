@@ -54,6 +54,8 @@ public class Player : NetworkBehaviour
     void Awake()
     {
         if (playerController == null) playerController = GetComponent<PlayerController>();
+        // The player object carries both components, each referring to the other.
+        if (playerController != null && playerController.player == null) playerController.player = this;
         if (character == null) character = GetComponentInChildren<PlayerCharacter>();
     }
 

@@ -28,6 +28,9 @@ public class PlayerItemHolder : NetworkBehaviour
 
     public HeldItem SlotItem(int slot) => Sync != null ? Sync.PocketItem(slot) : null;
 
+    // The player object's item sync is wired in when the holder wakes.
+    void Awake() => networkSync = Sync;
+
     public void Aim(Vector3 origin, Quaternion rotation)
     {
         aimOrigin = origin;

@@ -1,0 +1,345 @@
+// Jobs 16-19: containment tremor, floor claim, the egg is listening and backbeat, each started the way
+// the plug-in starts it (the hazard loop when the gauge is full, or the F7 menu's debug tab) on a
+// hosted run, with the scene content the event needs built here.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using EZCameraShake;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace EndlessContainment.Tests;
+
+public class EventTests : SessionTest
+{
+    private const int Slot = 16;
+    private const float Dt = 0.1f;
+    private readonly List<(ConfigEntry<bool> entry, bool value)> restore = new List<(ConfigEntry<bool>, bool)>();
+
+    private readonly List<string> errors = new List<string>();
+
+    public EventTests() => Application.logMessageReceived += Collect;
+
+    private void Collect(string text, string trace, LogType type)
+    {
+        if (type == LogType.Exception || type == LogType.Error) errors.Add(text);
+    }
+
+    public override void Dispose()
+    {
+        Application.logMessageReceived -= Collect;
+        foreach ((ConfigEntry<bool> entry, bool value) in restore) entry.Value = value;
+        base.Dispose();
+    }
+
+    [Fact]
+    public void TremorFromTheHazardLoopThrowsLooseItemsShakesClientsAndPutsStraysBack()
+    {
+        HostSession.Start(Slot, true);
+        Floor();
+        new GameObject("Egg").AddComponent<EggProgress>();
+        CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
+        NetworkConnectionToClient guest = Guest(1, new Vector3(4f, 0f, 0f));
+        CartCargoBed bed = Spawn<CartCargoBed>("Rack", new Vector3(3f, 1f, 3f));
+        bed.Slots = new[] { bed.transform };
+        bed.gameObject.AddComponent<ToolRackSpot>();
+        HeldItem racked = Item("Crate", bed.transform.position);
+        Assert.True(bed.ServerStow(racked));
+        HeldItem held = Item("Lamp", Vector3.zero);
+        HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
+        Host.Run(2.5f, Dt);
+        Assert.True(Facility.Instance.Surveyed);
+
+        OnlyInPool<ContainmentTremorEvent>();
+        Gauge().SetAgitation(1000f);
+        Host.Run(0.5f, Dt);
+        ContainmentTremorEvent tremor = HostSession.Director.Events.OfType<ContainmentTremorEvent>().Single();
+        Assert.True(tremor.IsRunning);
+        Assert.Empty(shaker.Shakes);
+        Assert.Empty(guest.SentOf<FacilityWire.Shake>());
+
+        Host.Run(1.2f, Dt);
+        Assert.Equal(0u, bed.SlotItems[0]);
+        Assert.Null(held.Holder);
+        Assert.True(Tremor.InFlight(racked) && Tremor.InFlight(held));
+        Assert.Single(shaker.Shakes);
+        Assert.Single(guest.SentOf<FacilityWire.Shake>());
+
+        racked.GetComponent<Rigidbody>().position = new Vector3(60f, 1f, 0f);
+        Host.Step(Dt);
+        Assert.True(Facility.Instance.MainContains(racked.transform.position, 0f));
+        Assert.False(Tremor.InFlight(racked));
+        Host.Run(1.5f, Dt);
+        Assert.False(tremor.IsRunning);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TremorShakeFollowsTheAccessibilitySettingAndHeldItemsStayWithTossOff()
+    {
+        HostSession.Start(Slot, true);
+        Floor();
+        new GameObject("Egg").AddComponent<EggProgress>();
+        CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
+        HeldItem held = Item("Lamp", Vector3.zero);
+        HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
+        Host.Run(2.5f, Dt);
+        Setting<bool>("Accessibility", "TremorScreenShake", false);
+        Setting<bool>("Host", "TossHeldItems", false);
+        Assert.Equal("Containment tremor started.", StartFromDebugTab("Containment tremor"));
+        Host.Run(2.5f, Dt);
+        Assert.Empty(shaker.Shakes);
+        Assert.NotNull(held.Holder);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void FloorClaimSendsAStillPlayerHomeButNotAMovingOneAndViewersGetThePrints()
+    {
+        HostSession.Start(Slot, true);
+        Floor();
+        new GameObject("Egg").AddComponent<EggProgress>();
+        Transform home = Quarters(0, new Vector3(-15f, 0f, -15f));
+        Quarters(1, new Vector3(15f, 0f, -15f));
+        HostSession.Player.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
+        NetworkConnectionToClient guest = Guest(1, new Vector3(-3f, 0f, 0f));
+        Player mover = guest.identity.GetComponent<Player>();
+        mover.playerController.index = 1;
+        Host.Step(Dt);
+
+        Assert.Equal("Floor Claim started.", StartFromDebugTab("Floor Claim"));
+        FloorClaimEvent claim = HostSession.Director.Events.OfType<FloorClaimEvent>().Single();
+        int index = HostSession.Director.IndexOf(claim);
+        for (float t = 0f; t < 11f; t += Dt)
+        {
+            Vector3 at = mover.WorldPosition;
+            mover.ServerTeleport(at + new Vector3(0f, 0f, t % 4f < 2f ? 0.15f : -0.15f), Quaternion.identity);
+            Host.Step(Dt);
+        }
+        Assert.Equal(home.position, HostSession.Player.WorldPosition);
+        Assert.NotEqual(Quarters(1, default).position, mover.WorldPosition);
+        List<uint> printed = guest.SentOf<WorldEventMessage>().Where(m => m.index == index && m.kind == WorldEventMessage.Message)
+            .SelectMany(m => Prints(m.payload)).Distinct().ToList();
+        Assert.Contains(HostSession.Player.netId, printed);
+        Assert.True(claim.IsRunning);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ListeningFromTheHazardLoopWeakensRepeatedHitsThenLocksTheSiteForEightSeconds()
+    {
+        HostSession.Start(Slot, true);
+        EggTerrainSync egg = Egg();
+        NetworkConnectionToClient guest = Guest(1, new Vector3(4f, 0f, 0f));
+        OnlyInPool<ListeningEvent>();
+        Gauge().SetAgitation(1000f);
+        Host.Run(1f, Dt);
+        ListeningEvent listening = HostSession.Director.Events.OfType<ListeningEvent>().Single();
+        Assert.True(listening.IsRunning);
+
+        Vector3 site = egg.transform.position + new Vector3(1.9f, 0f, 0f);
+        var removed = new List<long>();
+        for (int hit = 0; hit < 11; hit++)
+        {
+            removed.Add(Dig(egg, site));
+            if (removed[^1] == 0) break;
+        }
+        Assert.InRange(removed.Count, 7, 11);
+        Assert.Equal(0, removed[^1]);
+        for (int i = 1; i < removed.Count - 1; i++) Assert.True(removed[i] < removed[i - 1], string.Join(",", removed));
+        Assert.Equal(removed[0], Dig(egg, egg.transform.position - new Vector3(1.9f, 0f, 0f)));
+        Host.Run(0.5f, Dt);
+        int index = HostSession.Director.IndexOf(listening);
+        WorldEventMessage last = guest.SentOf<WorldEventMessage>().Last(m => m.index == index && m.kind == WorldEventMessage.Message);
+        Assert.Equal(2, last.payload[0]);
+
+        Host.Run(7f, Dt);
+        Assert.Equal(0, Dig(egg, site));
+        Host.Run(1f, Dt);
+        Assert.Equal(removed[0], Dig(egg, site));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void BackbeatCutsPowerToolsInPulsesEndsWhenSolvedAndResumesAfterALoad()
+    {
+        HostSession.Start(Slot, true);
+        ComputerStation station = Sedation();
+        Jackhammer drill = Spawn<Jackhammer>("Jackhammer", Vector3.zero);
+        drill.OnUseStart();
+        Assert.True(drill.IsRunning);
+        Assert.Equal("Backbeat started.", StartFromDebugTab("Backbeat"));
+        BackbeatEvent backbeat = Facility.Instance.Backbeat;
+        Host.Step(Dt);
+        Assert.True(backbeat.IsRunning);
+        Assert.False(drill.IsRunning);
+        drill.OnUseStart();
+        Assert.False(drill.IsRunning);
+        Assert.Single(station.Apps);
+
+        Host.Run(2f, Dt);
+        SaveManager.Save(Slot);
+        station.Apps[0].Solve();
+        Assert.False(backbeat.IsRunning);
+        Assert.Null(backbeat.Save());
+
+        HostSession.Stop();
+        HostSession.Start(Slot, false);
+        Sedation();
+        SaveManager.Load(Slot);
+        Host.Run(0.5f, Dt);
+        backbeat = Facility.Instance.Backbeat;
+        Assert.True(backbeat.IsRunning);
+        Assert.True(BackbeatEvent.ToolsOff);
+        Assert.InRange(backbeat.Save().seconds, 170f, 178f);
+        Assert.Empty(errors);
+    }
+
+    private static IEnumerable<uint> Prints(byte[] payload)
+    {
+        var reader = new NetworkReader(payload);
+        reader.ReadDouble();
+        reader.ReadDouble();
+        int count = reader.ReadByte();
+        for (int i = 0; i < count; i++)
+        {
+            yield return reader.ReadUInt();
+            ClaimSurface.Read(reader);
+            reader.ReadFloat(); reader.ReadFloat(); reader.ReadByte(); reader.ReadBool();
+        }
+    }
+
+    private static long Dig(EggTerrainSync egg, Vector3 at)
+    {
+        long before = egg.Terrain.SolidVoxels;
+        egg.RequestDig(at, 1f, 0.3f, Vector3.right, null);
+        return before - egg.Terrain.SolidVoxels;
+    }
+
+    /// <summary>Presses the F7 menu open, types the debug code and presses the event's button.</summary>
+    private static string StartFromDebugTab(string name)
+    {
+        Keyboard.current.Tap(Key.F7);
+        Host.Step(Dt);
+        Keyboard.current.TypeText("debugsloth");
+        Host.Step(Dt);
+        GUIHost.Press(name);
+        Host.Step(Dt);
+        Host.Step(Dt);
+        List<string> texts = GUIHost.Texts();
+        string status = texts.SkipWhile(text => text != "Stop current event").Skip(1).FirstOrDefault();
+        GUIHost.Press("Back to game");
+        Host.Step(Dt);
+        return status;
+    }
+
+    private void OnlyInPool<T>() where T : WorldEvent
+    {
+        foreach (WorldEvent e in HostSession.Director.Events.Where(Hazards.EligibleType))
+        {
+            ConfigEntry<bool> entry = AgitationPool.Setting(e);
+            restore.Add((entry, entry.Value));
+            entry.Value = e is T;
+        }
+    }
+
+    private void Setting<T>(string section, string key, T value)
+    {
+        var plugin = (Plugin)BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.Id].Instance;
+        ConfigEntry<T> entry = plugin.Config.Bind(section, key, value);
+        if (entry is ConfigEntry<bool> flag) restore.Add((flag, flag.Value));
+        entry.Value = value;
+    }
+
+    private static AgitationManager Gauge() => new GameObject("Agitation").AddComponent<AgitationManager>();
+
+    private static void Floor()
+    {
+        GameObject floor = new GameObject("Floor");
+        floor.transform.position = new Vector3(0f, -0.1f, 0f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(40f, 0.2f, 40f);
+    }
+
+    private static Transform Quarters(int index, Vector3 at)
+    {
+        QuartersRoom existing = QuartersRoom.Get(index);
+        if (existing != null) return existing.SpawnPoint;
+        QuartersRoom room = new GameObject("Quarters " + index).AddComponent<QuartersRoom>();
+        room.transform.position = at;
+        room.Index = index;
+        room.SpawnPoint = new GameObject("Spawn").transform;
+        room.SpawnPoint.SetParent(room.transform, false);
+        return room.SpawnPoint;
+    }
+
+    private static T Spawn<T>(string name, Vector3 at) where T : NetworkBehaviour
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        T behaviour = go.AddComponent<T>();
+        NetworkServer.Spawn(go);
+        return behaviour;
+    }
+
+    private static HeldItem Item(string name, Vector3 at)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        go.AddComponent<Rigidbody>().isKinematic = true;
+        HeldItem item = go.AddComponent<HeldItem>();
+        NetworkServer.Spawn(go);
+        return item;
+    }
+
+    /// <summary>A remote crew member with the mod: connects, says Ready, becomes ready and gets a player.</summary>
+    private static NetworkConnectionToClient Guest(int id, Vector3 at)
+    {
+        var conn = new NetworkConnectionToClient(id);
+        NetworkServer.OnConnected(conn);
+        NetworkServer.Receive(conn, new Protocol.Ready { version = 25 });
+        NetworkServer.ClientReady(conn);
+        HostSession.AddPlayer(conn, at);
+        return conn;
+    }
+
+    private static EggTerrainSync Egg()
+    {
+        GameObject go = new GameObject("Egg");
+        go.transform.position = new Vector3(0f, 3f, 0f);
+        go.AddComponent<NetworkIdentity>();
+        EggMeshGenerator mesh = go.AddComponent<EggMeshGenerator>();
+        EggTerrain terrain = go.AddComponent<EggTerrain>();
+        terrain.EggMesh = mesh;
+        terrain.Initialize();
+        EggTerrainSync sync = go.AddComponent<EggTerrainSync>();
+        sync.Terrain = terrain;
+        NetworkServer.Spawn(go);
+        EggProgress progress = new GameObject("Progress").AddComponent<EggProgress>();
+        progress.Terrain = terrain;
+        progress.Restart();
+        return sync;
+    }
+
+    /// <summary>The sedation computer: a spawned station and one puzzle app prefab on the warning director.</summary>
+    private static ComputerStation Sedation()
+    {
+        new GameObject("Egg").AddComponent<EggProgress>();
+        ComputerStation station = Spawn<ComputerStation>("Sedation computer", new Vector3(5f, 0f, 5f));
+        GameObject puzzle = new GameObject("Puzzle app");
+        puzzle.AddComponent<ComputerApp>();
+        puzzle.SetActive(false);
+        CreatureWarningDirector director = Spawn<CreatureWarningDirector>("Creature warning", Vector3.zero);
+        var terminal = (CreatureWarningDirector.Terminal)typeof(CreatureWarningDirector)
+            .GetField("calmingStation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(director);
+        terminal.station = station;
+        typeof(CreatureWarningDirector).GetField("puzzlePrefabs", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(director, new[] { puzzle });
+        return station;
+    }
+}
