@@ -1,7 +1,6 @@
 // Jobs 16-19: containment tremor, floor claim, the egg is listening and backbeat, each started the way
 // the plug-in starts it (the hazard loop when the gauge is full, or the F7 menu's debug tab) on a
 // hosted run, with the scene content the event needs built here.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -16,10 +15,9 @@ namespace EndlessContainment.Tests;
 
 public class EventTests : SessionTest
 {
-    private const int Slot = 16;
+    private const int Slot = 19;
     private const float Dt = 0.1f;
     private readonly List<(ConfigEntry<bool> entry, bool value)> restore = new List<(ConfigEntry<bool>, bool)>();
-
     private readonly List<string> errors = new List<string>();
 
     public EventTests() => Application.logMessageReceived += Collect;
@@ -88,8 +86,8 @@ public class EventTests : SessionTest
         HeldItem held = Item("Lamp", Vector3.zero);
         HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
         Host.Run(2.5f, Dt);
-        Setting<bool>("Accessibility", "TremorScreenShake", false);
-        Setting<bool>("Host", "TossHeldItems", false);
+        Setting("Accessibility", "TremorScreenShake", false);
+        Setting("Host", "TossHeldItems", false);
         Assert.Equal("Containment tremor started.", StartFromDebugTab("Containment tremor"));
         Host.Run(2.5f, Dt);
         Assert.Empty(shaker.Shakes);
@@ -104,7 +102,7 @@ public class EventTests : SessionTest
         Floor();
         new GameObject("Egg").AddComponent<EggProgress>();
         Transform home = Quarters(0, new Vector3(-15f, 0f, -15f));
-        Quarters(1, new Vector3(15f, 0f, -15f));
+        Transform away = Quarters(1, new Vector3(15f, 0f, -15f));
         HostSession.Player.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
         NetworkConnectionToClient guest = Guest(1, new Vector3(-3f, 0f, 0f));
         Player mover = guest.identity.GetComponent<Player>();
@@ -121,7 +119,7 @@ public class EventTests : SessionTest
             Host.Step(Dt);
         }
         Assert.Equal(home.position, HostSession.Player.WorldPosition);
-        Assert.NotEqual(Quarters(1, default).position, mover.WorldPosition);
+        Assert.NotEqual(away.position, mover.WorldPosition);
         List<uint> printed = guest.SentOf<WorldEventMessage>().Where(m => m.index == index && m.kind == WorldEventMessage.Message)
             .SelectMany(m => Prints(m.payload)).Distinct().ToList();
         Assert.Contains(HostSession.Player.netId, printed);
@@ -183,6 +181,9 @@ public class EventTests : SessionTest
 
         Host.Run(2f, Dt);
         SaveManager.Save(Slot);
+        Host.Run(3f, Dt);
+        drill.OnUseStart();
+        Assert.True(drill.IsRunning);
         station.Apps[0].Solve();
         Assert.False(backbeat.IsRunning);
         Assert.Null(backbeat.Save());
@@ -247,11 +248,11 @@ public class EventTests : SessionTest
         }
     }
 
-    private void Setting<T>(string section, string key, T value)
+    private void Setting(string section, string key, bool value)
     {
         var plugin = (Plugin)BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.Id].Instance;
-        ConfigEntry<T> entry = plugin.Config.Bind(section, key, value);
-        if (entry is ConfigEntry<bool> flag) restore.Add((flag, flag.Value));
+        ConfigEntry<bool> entry = plugin.Config.Bind(section, key, value);
+        restore.Add((entry, entry.Value));
         entry.Value = value;
     }
 
@@ -266,8 +267,6 @@ public class EventTests : SessionTest
 
     private static Transform Quarters(int index, Vector3 at)
     {
-        QuartersRoom existing = QuartersRoom.Get(index);
-        if (existing != null) return existing.SpawnPoint;
         QuartersRoom room = new GameObject("Quarters " + index).AddComponent<QuartersRoom>();
         room.transform.position = at;
         room.Index = index;
