@@ -54,7 +54,7 @@ public class Player : NetworkBehaviour
     void Awake()
     {
         if (playerController == null) playerController = GetComponent<PlayerController>();
-        // The player object carries both components, each referring to the other.
+        // The prefab links both ways; a controller added before its Player finds it here.
         if (playerController != null && playerController.player == null) playerController.player = this;
         if (character == null) character = GetComponentInChildren<PlayerCharacter>();
     }
