@@ -143,22 +143,22 @@ public class EventTests : SessionTest
         var removed = new List<long>();
         for (int hit = 0; hit < 11; hit++)
         {
-            removed.Add(Dig(egg, site));
+            removed.Add(Dig(egg, site, hit % 2 == 1 ? guest : null));
             if (removed[^1] == 0) break;
         }
         Assert.InRange(removed.Count, 7, 11);
         Assert.Equal(0, removed[^1]);
         for (int i = 1; i < removed.Count - 1; i++) Assert.True(removed[i] < removed[i - 1], string.Join(",", removed));
-        Assert.Equal(removed[0], Dig(egg, egg.transform.position - new Vector3(1.9f, 0f, 0f)));
+        Assert.Equal(removed[0], Dig(egg, egg.transform.position - new Vector3(1.9f, 0f, 0f), null));
         Host.Run(0.5f, Dt);
         int index = HostSession.Director.IndexOf(listening);
         WorldEventMessage last = guest.SentOf<WorldEventMessage>().Last(m => m.index == index && m.kind == WorldEventMessage.Message);
         Assert.Equal(2, last.payload[0]);
 
         Host.Run(7f, Dt);
-        Assert.Equal(0, Dig(egg, site));
+        Assert.Equal(0, Dig(egg, site, guest));
         Host.Run(1f, Dt);
-        Assert.Equal(removed[0], Dig(egg, site));
+        Assert.Equal(removed[0], Dig(egg, site, guest));
         Assert.Empty(errors);
     }
 
@@ -214,10 +214,13 @@ public class EventTests : SessionTest
         }
     }
 
-    private static long Dig(EggTerrainSync egg, Vector3 at)
+    /// <summary>A hit by the host (the local dig), or by a guest (its dig command run on the server).</summary>
+    private static long Dig(EggTerrainSync egg, Vector3 at, NetworkConnectionToClient guest)
     {
         long before = egg.Terrain.SolidVoxels;
-        egg.RequestDig(at, 1f, 0.3f, Vector3.right, null);
+        if (guest == null) egg.RequestDig(at, 1f, 0.3f, Vector3.right, null);
+        else egg.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
+            egg.Terrain.transform.InverseTransformPoint(at), 1f, 0.3f, at, Vector3.right, 0, guest);
         return before - egg.Terrain.SolidVoxels;
     }
 
