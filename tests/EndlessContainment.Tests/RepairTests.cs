@@ -1,0 +1,109 @@
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using EndlessContainment;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+namespace EndlessContainment.Tests;
+
+public class RepairTests : SessionTest
+{
+    private const ulong Me = 76561198000000025UL;
+    private const float Coarse = 0.25f;
+
+    private static string Notice => (string)typeof(FacilityMenu).GetField("notice", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+    private static string[] Chat => ((TextChat.TextChatPlugin)Chainloader.PluginInfos["crack.textchat"].Instance).Chat.Lines.Select(l => l.Text).ToArray();
+
+    private static float Shell(IncrementalTank tank) =>
+        tank.Peek(Me)?.units.Where(u => TankKey.TypeOf(u.Key) == ResourceType.Eggshell).Sum(u => u.Value) ?? 0f;
+
+    private static T Spawned<T>(string name, Vector3 at) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        T component = go.AddComponent<T>();
+        NetworkServer.Spawn(go);
+        return component;
+    }
+
+    /// <summary>The lab's part: a tank, the flood, the delivery hatch over the mat, a pipe with two leaks and its burst event.</summary>
+    private static (IncrementalTank tank, BurstPipe pipe, PipeBurstEvent burst) Lab()
+    {
+        HostSession.Player.GetComponent<PlayerController>().steamId = Me;
+        var tank = new GameObject("Tank").AddComponent<IncrementalTank>();
+        new GameObject("Flood").AddComponent<LabFlood>();
+        Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
+        var pipeObject = new GameObject("Pipe");
+        pipeObject.transform.position = new Vector3(4, 1, 0);
+        pipeObject.AddComponent<NetworkIdentity>();
+        var pipe = pipeObject.AddComponent<BurstPipe>();
+        pipe.SaveId = "pipe-east";
+        pipe.Leaks = new[] { -0.5f, 0.5f }.Select(z =>
+        {
+            var leak = new GameObject("Leak").AddComponent<PipeLeak>();
+            leak.transform.SetParent(pipeObject.transform, false);
+            leak.transform.localPosition = new Vector3(0, 0, z);
+            leak.Pipe = pipe;
+            return leak;
+        }).ToArray();
+        NetworkServer.Spawn(pipeObject);
+        var burst = HostSession.Director.gameObject.AddComponent<PipeBurstEvent>();
+        var events = typeof(EventDirector).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance);
+        events.SetValue(HostSession.Director, ((WorldEvent[])events.GetValue(HostSession.Director)).Append(burst).ToArray());
+        return (tank, pipe, burst);
+    }
+
+    [Fact]
+    public void ABurstPipeBringsAShellParcelWhoseEggshellPatchesTheLeaks()
+    {
+        HostSession.Start(25, true);
+        var (tank, pipe, burst) = Lab();
+        var holder = HostSession.Player.ItemHolder;
+        Assert.True(burst.ServerCanRun());
+        Assert.True(HostSession.Director.ServerForceRun(burst, true));
+        Host.Run(3.6f, Coarse);
+        Assert.True(pipe.IsLeaking);
+        Assert.Contains("Pipe leak. Bring eggshell from your tank to the marked pipes.", Chat);
+        var order = Assert.Single(ShopDelivery.Queue);
+        Assert.Equal((PipeRepairs.ParcelKey, true, 0), (order.key, order.rush, order.paidCents));
+
+        Host.Run(3f, Coarse);
+        Assert.Empty(ShopDelivery.Queue);
+        Assert.Single(ShopDelivery.Boxes).CmdOpen();
+        var egg = Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None).Single();
+        Assert.True(Vector3.Distance(egg.transform.position, IncrementalLab.Instance.Mat.position) < 1f);
+
+        HostSession.Player.ServerTeleport(IncrementalLab.Instance.Mat.position + Vector3.back, Quaternion.identity);
+        for (int i = 0; i < 3; i++)
+        {
+            if (i == 2)
+            {
+                // Saved and loaded mid-repair: the egg and the ledger of chipped eggshell come back.
+                SaveManager.Save(25);
+                SaveManager.Load(25);
+                Host.Run(0.6f, Coarse);
+                egg = Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None).Single();
+            }
+            egg.Interact(holder);
+            Host.Run(0.5f, Coarse);
+        }
+        Assert.Equal(3f, Shell(tank), 3);
+        Assert.Equal("Added 1 repair eggshell to your tank.", Notice);
+        Assert.False(tank.ServerHasToSell(Me));
+
+        HostSession.Player.ServerTeleport(pipe.transform.position + Vector3.left, Quaternion.identity);
+        pipe.Leaks[0].Interact(holder);
+        Assert.True(pipe.IsLeaking);
+        Assert.Equal(2f, Shell(tank), 3);
+        pipe.Leaks[1].Interact(holder);
+        Assert.False(pipe.IsLeaking);
+        Assert.Contains("All pipes repaired. Eggshell sales are available again.", Chat);
+        Assert.Equal(0f, Shell(tank), 3);
+        Host.Step(HostSession.Frame);
+        Assert.Empty(Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None));
+    }
+}
