@@ -1,5 +1,5 @@
 // Stand-in for the game's Beetle (host program, not rebuilt): a creature that hunts, eats dropped
-// resource chunks and wanders, steering a NavMeshAgent.
+// resource chunks and wanders, steering a NavMeshAgent that carries it toward its destination.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -47,6 +47,8 @@ public class Beetle : NetworkBehaviour
         if (!isServer) return;
         hunger = Mathf.Clamp01(hunger + hungerPerSecond * Time.deltaTime);
         if (_pauseTimeRemaining > 0f) _pauseTimeRemaining -= Time.deltaTime;
+        else if (agent != null && agent.isActiveAndEnabled && agent.hasPath)
+            transform.position = Vector3.MoveTowards(transform.position, agent.destination, agent.speed * Time.deltaTime);
         UpdateFeeding();
     }
 

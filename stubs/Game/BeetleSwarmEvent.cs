@@ -1,8 +1,10 @@
 // Stand-in for the game's BeetleSwarmEvent (host program, not rebuilt): beetles crawl out of the egg,
-// one spawn attempt at a time, until the swarm is complete.
+// one spawn attempt at a time, until the swarm is complete; an attempt fails where the egg's foot has no
+// walkable floor for the beetle to climb out onto.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
+using UnityEngine.AI;
 
 public class BeetleSwarmEvent : WorldEvent
 {
@@ -38,7 +40,8 @@ public class BeetleSwarmEvent : WorldEvent
     {
         if (!NetworkServer.active || beetlePrefab == null || egg == null) return false;
         Vector3 at = egg.transform.position + Random.insideUnitSphere * 0.5f;
-        Beetle beetle = Instantiate(beetlePrefab, at, Quaternion.identity);
+        if (!NavMesh.SamplePosition(at, out NavMeshHit floor, 1f, NavMesh.AllAreas)) return false;
+        Beetle beetle = Instantiate(beetlePrefab, floor.position, Quaternion.identity);
         NetworkServer.Spawn(beetle.gameObject);
         return true;
     }
