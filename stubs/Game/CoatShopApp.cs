@@ -56,9 +56,10 @@ public class CoatShopApp : ComputerApp
         return (price, tax, price + tax);
     }
 
+    // On the host the command arrives from the local connection.
     public void CmdBuy()
     {
-        UserCode_CmdBuy__NetworkConnectionToClient(null);
+        UserCode_CmdBuy__NetworkConnectionToClient(NetworkServer.localConnection);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

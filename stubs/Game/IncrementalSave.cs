@@ -1,5 +1,5 @@
 // Stand-in for the game's IncrementalSave (host program, not rebuilt): fills an incremental world save
-// from the running lab (egg number, terrain grid, loose items) and applies one back to it (server).
+// from the running lab (egg number, terrain grid, loose items, coats) and applies one back to it (server).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;
@@ -28,6 +28,7 @@ public static class IncrementalSave
                 foreach (KeyValuePair<string, string> pair in table) { saved.keys.Add(pair.Key); saved.values.Add(pair.Value); }
             data.items.Add(saved);
         }
+        if (CoatWardrobeManager.instance != null) data.coats = CoatWardrobeManager.instance.GetSaveData();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -35,6 +36,7 @@ public static class IncrementalSave
     {
         if (data == null) return;
         if (!NetworkServer.active) return;
+        if (CoatWardrobeManager.instance != null) CoatWardrobeManager.instance.LoadSaveData(data.coats);
         foreach (SavedItem saved in data.items)
         {
             if (saved == null || !NetworkClient.prefabs.TryGetValue(saved.assetId, out GameObject prefab) || prefab == null) continue;

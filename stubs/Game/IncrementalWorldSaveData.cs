@@ -1,6 +1,6 @@
 // Stand-in for the game's IncrementalWorldSaveData (host program, not rebuilt): the world save of the
 // incremental (endless) mode: the egg reached, with its terrain header, plus the items lying in the
-// lab with their own save tables.
+// lab with their own save tables, and the players' coats.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -10,6 +10,7 @@ public class IncrementalWorldSaveData : WorldSaveData
 {
     public IncrementalEggSaveData egg = new IncrementalEggSaveData();
     public List<SavedItem> items = new List<SavedItem>();
+    public CoatSaveData coats = new CoatSaveData();
 }
 
 [Serializable]

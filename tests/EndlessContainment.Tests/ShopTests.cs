@@ -21,6 +21,93 @@ public class ShopTests : SessionTest
         return component;
     }
 
+    private const ulong HostId = 76561198000000035UL, GuestId = 76561198000000036UL;
+
+    /// <summary>Scene objects are built inactive, filled like a prefab, then woken.</summary>
+    private static T Built<T>(string name, System.Action<T> fill) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<NetworkIdentity>();
+        T component = go.AddComponent<T>();
+        fill(component);
+        go.SetActive(true);
+        NetworkServer.Spawn(go);
+        return component;
+    }
+
+    private static NetworkConnectionToClient Join(int id, ulong steamId)
+    {
+        var conn = new NetworkConnectionToClient(id);
+        NetworkServer.OnConnected(conn);
+        NetworkServer.Receive(conn, new Protocol.Ready { version = Protocol.PeerVersion });
+        NetworkServer.ClientReady(conn);
+        HostSession.AddPlayer(conn, new Vector3(2f, 0f, 0f)).GetComponent<PlayerController>().steamId = steamId;
+        return conn;
+    }
+
+    private static void SetField(object target, string name, object value) =>
+        target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
+    [Fact]
+    public void ExtraUniformsAreBoughtWithYourOwnBadgeOwnedSavedAndWornWithTheirBands()
+    {
+        int mark = LogMark;
+        HostSession.Start(35, true);
+        HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
+        var guest = Join(1, GuestId);
+        var catalog = ScriptableObject.CreateInstance<CoatCatalog>();
+        catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
+            new CoatCatalogEntry { id = id, nameKey = id, priceCents = 1000 * (i + 1), ownedByDefault = i == 0 }).ToArray();
+        var wardrobe = Built<CoatWardrobeManager>("Wardrobe", w => w.Catalog = catalog);
+        Assert.Contains("Added 193 outfits to 3 original uniforms.", LogSince(mark));
+        var station = new GameObject("Uniform computer").AddComponent<ComputerStation>();
+        station.BadgeReader = station.gameObject.AddComponent<BadgeReader>();
+        var list = new GameObject("Coat list", typeof(RectTransform)).GetComponent<RectTransform>();
+        var shop = Built<CoatShopApp>("Uniform shop", app => { app.Catalog = catalog; app.OwnerStation = station; app.CoatListContainer = list; });
+        shop.BuildCoatList();
+        Assert.Equal(3 + 193, shop.ListedCount);
+
+        int gradient = 3 + 128;
+        IncrementalTools.CrewMoney = 100_000_000;
+        station.BadgeReader.SignIn(HostSession.Player);
+        shop.SelectedCoat = gradient;
+        shop.UserCode_CmdBuy__NetworkConnectionToClient(guest);
+        Assert.Contains("Use your own badge to buy a uniform.", guest.SentOf<FacilityWire.Notice>().Select(n => n.text));
+        Assert.False(wardrobe.IsOwned(GuestId, gradient));
+        long money = IncrementalTools.CrewMoney;
+        int total = shop.ComputeBreakdown().total;
+        shop.CmdBuy();
+        Assert.Equal(money - total, IncrementalTools.CrewMoney);
+        Assert.True(wardrobe.IsOwned(HostId, gradient));
+        Assert.False(wardrobe.IsOwned(GuestId, gradient));
+        Assert.True(wardrobe.ServerEquip(HostId, gradient));
+
+        SaveManager.Save(35);
+        SaveManager.Load(35);
+        Assert.True(wardrobe.IsOwned(HostId, gradient));
+        Assert.False(wardrobe.IsOwned(GuestId, gradient));
+        Assert.Equal(gradient, wardrobe.GetEquipped(HostId));
+
+        // The host's body wears the coat: the gradient is drawn as bands of its two tones.
+        var shader = Shader.Find("Game/Coat");
+        shader.AddProperty("_CoatColor", UnityEngine.Rendering.ShaderPropertyType.Color);
+        var coat = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        coat.GetComponent<Renderer>().sharedMaterial = new Material(shader);
+        var model = new GameObject("Body").AddComponent<PlayerCharacterModel>();
+        SetField(model, "coatRenderer", coat.GetComponent<Renderer>());
+        model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
+        var renderer = coat.GetComponent<Renderer>();
+        var bands = Enumerable.Range(0, renderer.sharedMaterials.Length).Select(i =>
+        {
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block, i);
+            return block.GetColor("_CoatColor");
+        }).ToArray();
+        Assert.True(bands.Length > 2);
+        Assert.NotEqual(bands.First(), bands.Last());
+    }
+
     [Fact]
     public void ALanternDroppedIntoTheRecyclerIsTakenForAThousandCents()
     {
