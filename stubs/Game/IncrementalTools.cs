@@ -19,6 +19,7 @@ public class IncrementalTools : MonoBehaviour
 
     public const string RefusedMoney = "Upgrade_Refused_Money";
     public const string RefusedStock = "Upgrade_Refused_Stock";
+    public const string RefusedPrice = "Upgrade_Refused_Price";
 
     public static IncrementalTools Instance { get; private set; }
     public static long CrewMoney;
@@ -169,14 +170,19 @@ public class IncrementalTools : MonoBehaviour
         return true;
     }
 
-    // A purchase: the tier must be on sale, in stock and affordable; the crew pays and the tool is
-    // ordered through the delivery hatch.
+    // A purchase: the tier must be on sale at the price the buyer saw, in stock and affordable; the
+    // crew pays and the tool is ordered through the delivery hatch.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnBuy(NetworkConnectionToClient conn, BuyMessage msg)
     {
         ToolTierList.Tier tier = TierAt(msg.tier);
         if (tier == null || !OnSale(msg.tier)) return;
         int price = PriceOf(msg.tier);
+        if (msg.cents != price)
+        {
+            ServerRefuse(conn, RefusedPrice);
+            return;
+        }
         if (CrewMoney < price)
         {
             ServerRefuse(conn, RefusedMoney);

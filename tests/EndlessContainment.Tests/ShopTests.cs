@@ -2,6 +2,7 @@ using System.Linq;
 using System.Reflection;
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace EndlessContainment.Tests;
@@ -106,6 +107,112 @@ public class ShopTests : SessionTest
         }).ToArray();
         Assert.True(bands.Length > 2);
         Assert.NotEqual(bands.First(), bands.Last());
+    }
+
+    /// <summary>The shop's catalogue: the starter pickaxe and an MK2 pickaxe whose head and handle are separate parts.</summary>
+    private static Pickaxe StockPickaxes()
+    {
+        var holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        var list = ScriptableObject.CreateInstance<ToolTierList>();
+        list.tiers = new[] { "pickaxe1", "pickaxe2" }.Select((key, i) =>
+        {
+            var prefab = new GameObject(key);
+            prefab.transform.SetParent(holder.transform, false);
+            prefab.AddComponent<NetworkIdentity>();
+            foreach (var part in new[] { "Handle", "Head" })
+            {
+                var mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                mesh.name = part;
+                mesh.transform.SetParent(prefab.transform, false);
+                mesh.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = part == "Head" ? "Steel" : "Wood" };
+            }
+            return new ToolTierList.Tier { key = key, displayName = "MK" + (i + 1) + " pickaxe", priceCents = 5000 * (i + 1), prefab = prefab.AddComponent<Pickaxe>() };
+        }).ToArray();
+        IncrementalTools.Instance.SetList(list);
+        return (Pickaxe)list.tiers[1].prefab;
+    }
+
+    private static void Frames(int count = 2)
+    {
+        for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
+    }
+
+    [Fact]
+    public void AToolFinishBoughtInTheShopTabArrivesPaintedSavedAndSentToEveryClient()
+    {
+        HostSession.Start(33, true);
+        StockPickaxes();
+        Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
+        var guest = Join(1, GuestId);
+        IncrementalTools.CrewMoney = 20000;
+
+        Keyboard.current.Press(Key.F7);
+        Frames();
+        Keyboard.current.Release(Key.F7);
+        GUIHost.Press("Shop");
+        Frames();
+        GUIHost.Press("MK2 pickaxe");
+        Frames();
+        // The third finish, Cobalt Blue, at the MK2 price.
+        GUIHost.Press("Buy  $100.00", 2);
+        Frames();
+        Assert.Contains("Order placed. Collect your tool at the delivery platform.", GUIHost.Texts());
+        Assert.Equal(10000, IncrementalTools.CrewMoney);
+        Assert.Equal("endless-containment:paint:3:pickaxe2", Assert.Single(ShopDelivery.Queue).key);
+
+        Host.Run(25f, 0.5f);
+        Assert.Single(ShopDelivery.Boxes).CmdOpen();
+        var tool = Object.FindObjectsByType<Pickaxe>(FindObjectsSortMode.None).Single();
+        Assert.Equal(1, IncrementalTools.TierIndexOf(tool));
+        var block = new MaterialPropertyBlock();
+        tool.transform.Find("Head").GetComponent<Renderer>().GetPropertyBlock(block, 0);
+        Assert.Equal((Color)UniformPalette.FromRgb(0x365FC4), block.GetColor("_BaseColor"));
+        tool.transform.Find("Handle").GetComponent<Renderer>().GetPropertyBlock(block, 0);
+        Assert.False(block.HasColor("_BaseColor"));
+        Assert.Contains(guest.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
+        var late = Join(2, 76561198000000037UL);
+        NetworkServer.Receive(late, new FacilityWire.Request { kind = FacilityWire.Action.Join });
+        Assert.Contains(late.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
+        Assert.Contains("\"endlessContainment.paint\"", SaveManager.Save(33));
+
+        // A guest whose shop still shows the old price is refused.
+        NetworkServer.Receive(guest, new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 1, revision = 1, subject = 7500 });
+        Assert.Equal("The price or availability changed. Check the shop and try again.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
+        Assert.Equal(10000, IncrementalTools.CrewMoney);
+    }
+
+    [Fact]
+    public void WithSeparateWalletsTheBuyersWalletPaysOrAFundingRequestOrdersOnceFunded()
+    {
+        HostSession.Start(33, true);
+        StockPickaxes();
+        Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
+        var guest = Join(1, GuestId);
+        IncrementalTools.CrewMoney = 100000;
+        var buy = new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 1, revision = 9, subject = 10000 };
+        try
+        {
+            SeparateWallets.Wire.HostSupportsWallets = true;
+            SeparateWallets.Wallets.PriceOf = key => key == ToolPaintStore.Tagged("pickaxe2", 9) ? 10000 : -1;
+            SeparateWallets.Wallets.Buyer = GuestId;
+            SeparateWallets.Wallets.Deposit(GuestId, 10000);
+            NetworkServer.Receive(guest, buy);
+            Assert.Equal("Order placed. Collect your tool at the delivery platform.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
+            Assert.Equal(0, SeparateWallets.Wallets.Balance(GuestId));
+
+            NetworkServer.Receive(guest, buy);
+            Assert.Equal("Funding request opened in Wallet.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
+            Assert.Single(ShopDelivery.Queue);
+            SeparateWallets.Wallets.Deposit(HostId, 10000);
+            Assert.True(SeparateWallets.Wallets.Contribute(SeparateWallets.Wallets.Requests.Single(), HostId, 10000));
+            Assert.Equal("Order placed. Collect your tool at the delivery platform.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
+            Assert.Equal(new[] { "endless-containment:paint:9:pickaxe2", "endless-containment:paint:9:pickaxe2" }, ShopDelivery.Queue.Select(o => o.key));
+        }
+        finally
+        {
+            SeparateWallets.Wallets.Reset();
+        }
     }
 
     [Fact]
