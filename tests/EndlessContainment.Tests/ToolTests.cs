@@ -1,8 +1,11 @@
 using System.Linq;
 using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace EndlessContainment.Tests;
@@ -39,6 +42,120 @@ public class ToolTests : SessionTest
     }
 
     private static int Beetles => Object.FindObjectsByType<Beetle>(FindObjectsSortMode.None).Length;
+
+    private static ConfigFile Config => ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config;
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        foreach (ConfigDefinition key in Config.Keys.Where(k => k.Section == "Tool Agitation").ToList())
+            Config[key].BoxedValue = Config[key].DefaultValue;
+    }
+
+    private static void Frames(int count = 2)
+    {
+        for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
+    }
+
+    /// <summary>The shop's catalogue: starter and MK2 shovel and pickaxe, a mining rig and dynamite.</summary>
+    private static ToolTierList.Tier[] StockTools()
+    {
+        var list = ScriptableObject.CreateInstance<ToolTierList>();
+        (string key, string name, System.Type type)[] tools =
+        {
+            ("shovel1", "MK1 shovel", typeof(Shovel)), ("shovel2", "MK2 shovel", typeof(Shovel)),
+            ("pickaxe1", "MK1 pickaxe", typeof(Pickaxe)), ("pickaxe2", "MK2 pickaxe", typeof(Pickaxe)),
+            ("rig1", "Mining rig", typeof(MiningRig)), ("dynamite1", "Dynamite", typeof(Dynamite)),
+        };
+        list.tiers = tools.Select(tool => new ToolTierList.Tier
+        {
+            key = tool.key, displayName = tool.name, prefab = (HeldItem)typeof(ToolTests).GetMethod(nameof(Prefab), BindingFlags.NonPublic | BindingFlags.Static)
+                .MakeGenericMethod(tool.type).Invoke(null, new object[] { tool.key, new System.Type[0] })
+        }).ToArray();
+        IncrementalTools.Instance.SetList(list);
+        return list.tiers;
+    }
+
+    [Fact]
+    public void DigsBlastsAndShellHitsAddActivityByToolAndItsToolAgitationSetting()
+    {
+        HostSession.Start(27, true);
+        var tiers = StockTools();
+        var gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
+        var egg = new GameObject("Egg");
+        egg.AddComponent<NetworkIdentity>();
+        var terrain = egg.AddComponent<EggTerrain>();
+        terrain.EggMesh = egg.AddComponent<EggMeshGenerator>();
+        terrain.SetGrid(new Vector3Int(2, 2, 2), 23);
+        terrain.Initialize();
+        var sync = egg.AddComponent<EggTerrainSync>();
+        var shell = new GameObject("Shell");
+        shell.AddComponent<NetworkIdentity>();
+        var plates = shell.AddComponent<EggShellManager>();
+        var shellSync = shell.AddComponent<EggShellSync>();
+        NetworkServer.Spawn(egg);
+        NetworkServer.Spawn(shell);
+        var items = HostSession.Player.GetComponent<NetworkItemSync>();
+
+        // The host sets the tools' agitation on the F7 tool agitation page.
+        Keyboard.current.Press(Key.F7);
+        Frames();
+        Keyboard.current.Release(Key.F7);
+        GUIHost.Press("Tool agitation");
+        Frames();
+        foreach (var (tool, value) in new[] { ("MK2 shovel", "2"), ("MK2 pickaxe", "2"), ("Mining rig", "0"), ("Dynamite", "0.5") })
+        {
+            GUIHost.Type(tool, value);
+            Frames();
+            GUIHost.Press("Apply");
+            Frames();
+        }
+        Assert.Contains("shovel2 = 2", System.IO.File.ReadAllText(Config.ConfigFilePath));
+
+        // Activity added by one action, with the volume it removed from the egg; the gauge is scaled by
+        // the host's agitation rate (100 % gives 0.2).
+        (float activity, float volume) Measure(System.Action action)
+        {
+            float before = gauge.Agitation;
+            long solid = terrain.SolidVoxels;
+            action();
+            return ((gauge.Agitation - before) / 0.2f, (solid - terrain.SolidVoxels) * terrain.VoxelVolume);
+        }
+        HeldItem Hold(int tier)
+        {
+            var tool = Spawn(tiers[tier].prefab, Vector3.zero);
+            items.ServerPutInHands(tool);
+            return tool;
+        }
+        float scoop = 2f / 3f * Mathf.PI * 0.3f * 0.3f * 0.3f * 0.7f;
+        Vector3 inside = egg.transform.position;
+
+        Hold(0);
+        var starter = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, null));
+        Assert.True(starter.volume > 0f);
+        Assert.Equal(0.5f * starter.volume, starter.activity, 4);
+        Hold(1);
+        var doubled = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, null));
+        Assert.Equal(0.5f * doubled.volume / scoop * 2f, doubled.activity, 3);
+
+        var rig = (MiningRig)Spawn(tiers[4].prefab, inside);
+        rig.ServerPlant(sync);
+        var rigDig = Measure(() => rig.ServerDig());
+        Assert.True(rigDig.volume > 0f);
+        Assert.Equal(0f, rigDig.activity);
+
+        var charge = (Dynamite)Spawn(tiers[5].prefab, inside);
+        var blast = Measure(() => charge.Explode());
+        Assert.True(blast.volume > 0f);
+        Assert.Equal(0.5f * blast.volume / scoop * 0.5f, blast.activity, 3);
+
+        // Three MK2 pickaxe hits loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
+        Hold(3);
+        plates.AddChunk(1, Vector3.zero, 0.17f);
+        var hits = Measure(() => { for (int i = 0; i < 3; i++) shellSync.ServerProcessHit(shell.transform.position, NetworkServer.localConnection); });
+        Assert.Equal(1, shellSync.LooseChunks);
+        Assert.Equal(1f * 0.17f / 0.34f * 2f, hits.activity, 3);
+    }
 
     [Fact]
     public void HungryBeetlesEachWalkToTheNearestFreeDepositAndEatIt()
