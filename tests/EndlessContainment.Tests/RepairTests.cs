@@ -106,4 +106,34 @@ public class RepairTests : SessionTest
         Host.Step(HostSession.Frame);
         Assert.Empty(Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None));
     }
+
+    [Fact]
+    public void OnlyReachablePipesBurstAndTankEggshellPatchesBeforeTheParcelWhichIsCancelled()
+    {
+        HostSession.Start(26, true);
+        var (tank, pipe, burst) = Lab();
+        var holder = HostSession.Player.ItemHolder;
+        var door = new GameObject("Pump room door").AddComponent<SwingDoor>();
+        pipe.Door = door;
+        door.ServerClose();
+        Assert.False(burst.ServerCanRun());
+        door.ServerOpen();
+        Assert.True(burst.ServerCanRun());
+        Assert.True(HostSession.Director.ServerForceRun(burst, true));
+        Host.Run(3.6f, Coarse);
+        Assert.Single(ShopDelivery.Queue);
+
+        HostSession.Player.ServerTeleport(pipe.transform.position + Vector3.left, Quaternion.identity);
+        pipe.Leaks[0].Interact(holder);
+        Assert.Equal("This leak needs 1 eggshell in your tank.", Notice);
+        // Eggshell dug from an egg earlier is in the tank: it patches both leaks before the parcel lands.
+        var pack = (IncrementalTank.Pack)typeof(IncrementalTank).GetMethod("PackOf", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tank, new object[] { Me });
+        pack.units[TankKey.Of(ResourceType.Eggshell, 3)] = pack.total = pack.cents = 2f;
+        pipe.Leaks[0].Interact(holder);
+        pipe.Leaks[1].Interact(holder);
+        Assert.False(pipe.IsLeaking);
+        Assert.Contains("All pipes repaired. Eggshell sales are available again.", Chat);
+        Assert.Equal(0f, Shell(tank), 3);
+        Assert.Empty(ShopDelivery.Queue);
+    }
 }

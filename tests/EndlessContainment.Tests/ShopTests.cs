@@ -142,7 +142,9 @@ public class ShopTests : SessionTest
     public void AToolFinishBoughtInTheShopTabArrivesPaintedSavedAndSentToEveryClient()
     {
         HostSession.Start(33, true);
-        StockPickaxes();
+        var pickaxe = StockPickaxes();
+        pickaxe.GetComponent<NetworkIdentity>().assetId = 33;
+        NetworkClient.RegisterPrefab(pickaxe.gameObject);
         Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
         var guest = Join(1, GuestId);
         IncrementalTools.CrewMoney = 20000;
@@ -174,7 +176,13 @@ public class ShopTests : SessionTest
         var late = Join(2, 76561198000000037UL);
         NetworkServer.Receive(late, new FacilityWire.Request { kind = FacilityWire.Action.Join });
         Assert.Contains(late.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
-        Assert.Contains("\"endlessContainment.paint\"", SaveManager.Save(33));
+        // Saved with the item: the tool loaded back from the save is painted again.
+        SaveManager.Save(33);
+        NetworkServer.Destroy(tool.gameObject);
+        SaveManager.Load(33);
+        var loaded = Object.FindObjectsByType<Pickaxe>(FindObjectsSortMode.None).Single();
+        loaded.transform.Find("Head").GetComponent<Renderer>().GetPropertyBlock(block, 0);
+        Assert.Equal((Color)UniformPalette.FromRgb(0x365FC4), block.GetColor("_BaseColor"));
 
         // A guest whose shop still shows the old price is refused.
         NetworkServer.Receive(guest, new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 1, revision = 1, subject = 7500 });
