@@ -50,6 +50,42 @@ public class ShopTests : SessionTest
     private static void SetField(object target, string name, object value) =>
         target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
+    /// <summary>The lab's uniform shop: a wardrobe with three original coats, a computer with a badge reader running the shop.</summary>
+    private static (CoatWardrobeManager, CoatShopApp, BadgeReader) UniformShop()
+    {
+        var catalog = ScriptableObject.CreateInstance<CoatCatalog>();
+        catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
+            new CoatCatalogEntry { id = id, nameKey = id, priceCents = 1000 * (i + 1), ownedByDefault = i == 0 }).ToArray();
+        var wardrobe = Built<CoatWardrobeManager>("Wardrobe", w => w.Catalog = catalog);
+        var station = new GameObject("Uniform computer").AddComponent<ComputerStation>();
+        station.BadgeReader = station.gameObject.AddComponent<BadgeReader>();
+        var list = new GameObject("Coat list", typeof(RectTransform)).GetComponent<RectTransform>();
+        var shop = Built<CoatShopApp>("Uniform shop", app => { app.Catalog = catalog; app.OwnerStation = station; app.CoatListContainer = list; });
+        return (wardrobe, shop, station.BadgeReader);
+    }
+
+    /// <summary>The host's body puts on its coat; returns the coat's property block of each material slot.</summary>
+    private static MaterialPropertyBlock[] Wear()
+    {
+        var shader = Shader.Find("Game/Coat");
+        if (shader.FindPropertyIndex("_CoatColor") < 0)
+        {
+            shader.AddProperty("_CoatColor", UnityEngine.Rendering.ShaderPropertyType.Color);
+            shader.AddProperty("_Metallic", UnityEngine.Rendering.ShaderPropertyType.Range);
+        }
+        var coat = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<Renderer>();
+        coat.sharedMaterial = new Material(shader);
+        var model = new GameObject("Body").AddComponent<PlayerCharacterModel>();
+        SetField(model, "coatRenderer", coat);
+        model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
+        return Enumerable.Range(0, coat.sharedMaterials.Length).Select(i =>
+        {
+            var block = new MaterialPropertyBlock();
+            coat.GetPropertyBlock(block, i);
+            return block;
+        }).ToArray();
+    }
+
     [Fact]
     public void ExtraUniformsAreBoughtWithYourOwnBadgeOwnedSavedAndWornWithTheirBands()
     {
@@ -57,21 +93,14 @@ public class ShopTests : SessionTest
         HostSession.Start(35, true);
         HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
         var guest = Join(1, GuestId);
-        var catalog = ScriptableObject.CreateInstance<CoatCatalog>();
-        catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
-            new CoatCatalogEntry { id = id, nameKey = id, priceCents = 1000 * (i + 1), ownedByDefault = i == 0 }).ToArray();
-        var wardrobe = Built<CoatWardrobeManager>("Wardrobe", w => w.Catalog = catalog);
+        var (wardrobe, shop, badge) = UniformShop();
         Assert.Contains("Added 193 outfits to 3 original uniforms.", LogSince(mark));
-        var station = new GameObject("Uniform computer").AddComponent<ComputerStation>();
-        station.BadgeReader = station.gameObject.AddComponent<BadgeReader>();
-        var list = new GameObject("Coat list", typeof(RectTransform)).GetComponent<RectTransform>();
-        var shop = Built<CoatShopApp>("Uniform shop", app => { app.Catalog = catalog; app.OwnerStation = station; app.CoatListContainer = list; });
         shop.BuildCoatList();
         Assert.Equal(3 + 193, shop.ListedCount);
 
         int gradient = 3 + 128;
         IncrementalTools.CrewMoney = 100_000_000;
-        station.BadgeReader.SignIn(HostSession.Player);
+        badge.SignIn(HostSession.Player);
         shop.SelectedCoat = gradient;
         shop.UserCode_CmdBuy__NetworkConnectionToClient(guest);
         Assert.Contains("Use your own badge to buy a uniform.", guest.SentOf<FacilityWire.Notice>().Select(n => n.text));
@@ -90,23 +119,29 @@ public class ShopTests : SessionTest
         Assert.False(wardrobe.IsOwned(GuestId, gradient));
         Assert.Equal(gradient, wardrobe.GetEquipped(HostId));
 
-        // The host's body wears the coat: the gradient is drawn as bands of its two tones.
-        var shader = Shader.Find("Game/Coat");
-        shader.AddProperty("_CoatColor", UnityEngine.Rendering.ShaderPropertyType.Color);
-        var coat = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        coat.GetComponent<Renderer>().sharedMaterial = new Material(shader);
-        var model = new GameObject("Body").AddComponent<PlayerCharacterModel>();
-        SetField(model, "coatRenderer", coat.GetComponent<Renderer>());
-        model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
-        var renderer = coat.GetComponent<Renderer>();
-        var bands = Enumerable.Range(0, renderer.sharedMaterials.Length).Select(i =>
-        {
-            var block = new MaterialPropertyBlock();
-            renderer.GetPropertyBlock(block, i);
-            return block.GetColor("_CoatColor");
-        }).ToArray();
+        // The gradient is drawn on the coat as bands running from one tone to the other.
+        var bands = Wear().Select(block => block.GetColor("_CoatColor")).ToArray();
         Assert.True(bands.Length > 2);
         Assert.NotEqual(bands.First(), bands.Last());
+    }
+
+    [Fact]
+    public void TheGoldOutfitCostsAFlatPriceWithoutTaxAndIsWornAsMetal()
+    {
+        HostSession.Start(135, true);
+        HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
+        var (wardrobe, shop, badge) = UniformShop();
+        int gold = 3 + 192;
+        shop.SelectedCoat = 3 + 128;
+        Assert.True(shop.ComputeBreakdown().tax > 0);
+        shop.SelectedCoat = gold;
+        Assert.Equal((5_000_000, 0, 5_000_000), shop.ComputeBreakdown());
+        IncrementalTools.CrewMoney = 5_000_000;
+        badge.SignIn(HostSession.Player);
+        shop.CmdBuy();
+        Assert.Equal(0, IncrementalTools.CrewMoney);
+        Assert.True(wardrobe.ServerEquip(HostId, gold));
+        Assert.All(Wear(), block => Assert.Equal(0.92f, block.GetFloat("_Metallic")));
     }
 
     /// <summary>The shop's catalogue: the starter pickaxe and an MK2 pickaxe whose head and handle are separate parts.</summary>
