@@ -276,5 +276,12 @@ public class ShopTests : SessionTest
         Assert.Equal(("lantern", "Lantern", 1000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
         Assert.Equal(money + 1000, IncrementalTools.CrewMoney);
         Assert.True(lantern == null);
+
+        // Tools keep their own payout: half the MK2 pickaxe's price.
+        var pickaxe = Object.Instantiate(StockPickaxes(), hopper.transform.position, Quaternion.identity);
+        NetworkServer.Spawn(pickaxe.gameObject);
+        recycler.DetectionTrigger.Forward(pickaxe.GetComponentInChildren<Collider>());
+        Host.Run(2.5f, Coarse);
+        Assert.Equal(("pickaxe2", "MK2 pickaxe", 5000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
     }
 }
