@@ -66,6 +66,7 @@ public class ToolTests : SessionTest
             ("shovel1", "MK1 shovel", typeof(Shovel)), ("shovel2", "MK2 shovel", typeof(Shovel)),
             ("pickaxe1", "MK1 pickaxe", typeof(Pickaxe)), ("pickaxe2", "MK2 pickaxe", typeof(Pickaxe)),
             ("rig1", "Mining rig", typeof(MiningRig)), ("dynamite1", "Dynamite", typeof(Dynamite)),
+            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher)),
         };
         list.tiers = tools.Select(tool => new ToolTierList.Tier
         {
@@ -103,7 +104,7 @@ public class ToolTests : SessionTest
         Keyboard.current.Release(Key.F7);
         GUIHost.Press("Tool agitation");
         Frames();
-        foreach (var (tool, value) in new[] { ("MK2 shovel", "2"), ("MK2 pickaxe", "2"), ("Mining rig", "0"), ("Dynamite", "0.5") })
+        foreach (var (tool, value) in new[] { ("MK2 shovel", "2"), ("MK2 pickaxe", "2"), ("Mining rig", "0"), ("Dynamite", "0.5"), ("Dynamite launcher", "2") })
         {
             GUIHost.Type(tool, value);
             Frames();
@@ -136,7 +137,16 @@ public class ToolTests : SessionTest
         Assert.Equal(0.5f * starter.volume, starter.activity, 4);
         Hold(1);
         var doubled = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, null));
+        Assert.True(doubled.volume > 0f);
         Assert.Equal(0.5f * doubled.volume / scoop * 2f, doubled.activity, 3);
+        // A guest's dig arrives as a command from their connection, with the MK2 shovel in their hands.
+        var guest = new NetworkConnectionToClient(1);
+        NetworkServer.OnConnected(guest);
+        HostSession.AddPlayer(guest, Vector3.zero).GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(tiers[1].prefab, Vector3.zero));
+        var guestDig = Measure(() => sync.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
+            Vector3.zero, 0.5f, 0.3f, inside, Vector3.up, 0, guest));
+        Assert.True(guestDig.volume > 0f);
+        Assert.Equal(0.5f * guestDig.volume / scoop * 2f, guestDig.activity, 3);
 
         var rig = (MiningRig)Spawn(tiers[4].prefab, inside);
         rig.ServerPlant(sync);
@@ -148,6 +158,15 @@ public class ToolTests : SessionTest
         var blast = Measure(() => charge.Explode());
         Assert.True(blast.volume > 0f);
         Assert.Equal(0.5f * blast.volume / scoop * 0.5f, blast.activity, 3);
+        // A charge fired from the launcher counts both settings.
+        var launcher = (DynamiteLauncher)Spawn(tiers[6].prefab, Vector3.zero);
+        var launched = (Dynamite)Spawn(tiers[5].prefab, Vector3.zero);
+        launcher.UserCode_CmdLaunch__NetworkIdentity__Vector3__Quaternion__Vector3__NetworkConnectionToClient(
+            launched.netIdentity, inside, Quaternion.identity, Vector3.zero, NetworkServer.localConnection);
+        var launchedBlast = Measure(() => launched.Explode());
+        Assert.True(launched.Lit);
+        Assert.True(launchedBlast.volume > 0f);
+        Assert.Equal(0.5f * launchedBlast.volume / scoop * 0.5f * 2f, launchedBlast.activity, 3);
 
         // Three MK2 pickaxe hits loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
         Hold(3);
