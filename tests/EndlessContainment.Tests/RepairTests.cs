@@ -1,7 +1,8 @@
+// Job 25: pipe repairs. A burst pipe brings a repair-shell parcel, the shell's eggshell patches the leaks,
+// eggshell is held back from sale meanwhile, and the repair survives a save and load.
 using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
-using EndlessContainment;
 using Mirror;
 using UnityEngine;
 using Xunit;
@@ -15,7 +16,14 @@ public class RepairTests : SessionTest
 
     private static string Notice => (string)typeof(FacilityMenu).GetField("notice", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-    private static string[] Chat => ((TextChat.TextChatPlugin)Chainloader.PluginInfos["crack.textchat"].Instance).Chat.Lines.Select(l => l.Text).ToArray();
+    private static string[] ChatLines => ((TextChat.TextChatPlugin)Chainloader.PluginInfos["crack.textchat"].Instance).Chat.Lines.Select(l => l.Text).ToArray();
+
+    /// <summary>The chat lines of this test (the chat window lives as long as the process).</summary>
+    private readonly int chatMark;
+
+    public RepairTests() => chatMark = ChatLines.Length;
+
+    private string[] Chat => ChatLines.Skip(chatMark).ToArray();
 
     private static float Shell(IncrementalTank tank) =>
         tank.Peek(Me)?.units.Where(u => TankKey.TypeOf(u.Key) == ResourceType.Eggshell).Sum(u => u.Value) ?? 0f;

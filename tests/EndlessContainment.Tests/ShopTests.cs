@@ -1,3 +1,5 @@
+// Jobs 33-35: the tool finish shop (game purchase or Separate Wallets), lantern recycling and the extra
+// uniforms bought with your own badge.
 using System.Linq;
 using System.Reflection;
 using Mirror;

@@ -1,3 +1,5 @@
+// Jobs 27-28: per-tool agitation (digs, rig digs, blasts, launched charges and shell hits scaled by the
+// "Tool Agitation" settings) and beetles that eat loose deposits, with the swarm's cap and floor spawn.
 using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
