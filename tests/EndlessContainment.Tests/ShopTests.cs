@@ -149,13 +149,10 @@ public class ShopTests : SessionTest
     /// <summary>The shop's catalogue: the starter pickaxe and an MK2 pickaxe whose head and handle are separate parts.</summary>
     private static Pickaxe StockPickaxes()
     {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
         var list = ScriptableObject.CreateInstance<ToolTierList>();
         list.tiers = new[] { "pickaxe1", "pickaxe2" }.Select((key, i) =>
         {
             var prefab = new GameObject(key);
-            prefab.transform.SetParent(holder.transform, false);
             prefab.AddComponent<NetworkIdentity>();
             foreach (var part in new[] { "Handle", "Head" })
             {
@@ -164,7 +161,9 @@ public class ShopTests : SessionTest
                 mesh.transform.SetParent(prefab.transform, false);
                 mesh.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = part == "Head" ? "Steel" : "Wood" };
             }
-            return new ToolTierList.Tier { key = key, displayName = "MK" + (i + 1) + " pickaxe", priceCents = 5000 * (i + 1), prefab = prefab.AddComponent<Pickaxe>() };
+            var tier = new ToolTierList.Tier { key = key, displayName = "MK" + (i + 1) + " pickaxe", priceCents = 5000 * (i + 1), prefab = prefab.AddComponent<Pickaxe>() };
+            Host.MakeAsset(prefab);
+            return tier;
         }).ToArray();
         IncrementalTools.Instance.SetList(list);
         return (Pickaxe)list.tiers[1].prefab;
@@ -173,6 +172,12 @@ public class ShopTests : SessionTest
     private static void Frames(int count = 2)
     {
         for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
+    }
+
+    public override void Dispose()
+    {
+        Menu.Close();
+        base.Dispose();
     }
 
     [Fact]
@@ -186,9 +191,7 @@ public class ShopTests : SessionTest
         var guest = Join(1, GuestId);
         IncrementalTools.CrewMoney = 20000;
 
-        Keyboard.current.Press(Key.F7);
-        Frames();
-        Keyboard.current.Release(Key.F7);
+        Menu.Open();
         GUIHost.Press("Shop");
         Frames();
         GUIHost.Press("MK2 pickaxe");
@@ -216,6 +219,7 @@ public class ShopTests : SessionTest
         // Saved with the item: the tool loaded back from the save is painted again.
         SaveManager.Save(33);
         NetworkServer.Destroy(tool.gameObject);
+        Frames();
         SaveManager.Load(33);
         var loaded = Object.FindObjectsByType<Pickaxe>(FindObjectsSortMode.None).Single();
         loaded.transform.Find("Head").GetComponent<Renderer>().GetPropertyBlock(block, 0);
@@ -285,5 +289,31 @@ public class ShopTests : SessionTest
         recycler.DetectionTrigger.Forward(pickaxe.GetComponentInChildren<Collider>());
         Host.Run(2.5f, Coarse);
         Assert.Equal(("pickaxe2", "MK2 pickaxe", 5000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
+    }
+}
+
+/// <summary>The F7 menu as a player opens and leaves it: it outlives sessions, so it may already be open.</summary>
+internal static class Menu
+{
+    private static bool Shown => GUIHost.Texts().Contains("Endless Containment");
+
+    private static void Tap(Key key)
+    {
+        Keyboard.current.Press(key);
+        Host.Step(HostSession.Frame);
+        Host.Step(HostSession.Frame);
+        Keyboard.current.Release(key);
+        Host.Step(HostSession.Frame);
+    }
+
+    internal static void Open()
+    {
+        Host.Step(HostSession.Frame);
+        if (!Shown) Tap(Key.F7);
+    }
+
+    internal static void Close()
+    {
+        if (Shown) Tap(Key.Escape);
     }
 }

@@ -7,7 +7,6 @@ using BepInEx.Configuration;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace EndlessContainment.Tests;
@@ -24,16 +23,15 @@ public class ToolTests : SessionTest
         floor.AddComponent<BoxCollider>().size = new Vector3(40f, 0.2f, 40f);
     }
 
-    /// <summary>Prefabs are kept under an inactive holder, so they are not in the lab themselves.</summary>
+    /// <summary>A prefab: a project asset, not in the lab itself.</summary>
     private static T Prefab<T>(string name, params System.Type[] with) where T : Component
     {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
         var prefab = new GameObject(name);
-        prefab.transform.SetParent(holder.transform, false);
         prefab.AddComponent<NetworkIdentity>();
         foreach (var type in with) prefab.AddComponent(type);
-        return prefab.AddComponent<T>();
+        T component = prefab.AddComponent<T>();
+        Host.MakeAsset(prefab);
+        return component;
     }
 
     private static T Spawn<T>(T prefab, Vector3 at) where T : Component
@@ -49,6 +47,7 @@ public class ToolTests : SessionTest
 
     public override void Dispose()
     {
+        Menu.Close();
         base.Dispose();
         foreach (ConfigDefinition key in Config.Keys.Where(k => k.Section == "Tool Agitation").ToList())
             Config[key].BoxedValue = Config[key].DefaultValue;
@@ -101,9 +100,9 @@ public class ToolTests : SessionTest
         var items = HostSession.Player.GetComponent<NetworkItemSync>();
 
         // The host sets the tools' agitation on the F7 tool agitation page.
-        Keyboard.current.Press(Key.F7);
+        Menu.Open();
+        GUIHost.Press("Settings");
         Frames();
-        Keyboard.current.Release(Key.F7);
         GUIHost.Press("Tool agitation");
         Frames();
         foreach (var (tool, value) in new[] { ("MK2 shovel", "2"), ("MK2 pickaxe", "2"), ("Mining rig", "0"), ("Dynamite", "0.5"), ("Dynamite launcher", "2") })
