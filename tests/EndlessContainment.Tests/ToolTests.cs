@@ -24,15 +24,17 @@ public class ToolTests : SessionTest
     }
 
     /// <summary>A prefab: a project asset, not in the lab itself.</summary>
-    private static T Prefab<T>(string name, params System.Type[] with) where T : Component
+    private static Component Prefab(string name, System.Type type, params System.Type[] with)
     {
         var prefab = new GameObject(name);
         prefab.AddComponent<NetworkIdentity>();
-        foreach (var type in with) prefab.AddComponent(type);
-        T component = prefab.AddComponent<T>();
+        foreach (var other in with) prefab.AddComponent(other);
+        Component component = prefab.AddComponent(type);
         Host.MakeAsset(prefab);
         return component;
     }
+
+    private static T Prefab<T>(string name, params System.Type[] with) where T : Component => (T)Prefab(name, typeof(T), with);
 
     private static T Spawn<T>(T prefab, Vector3 at) where T : Component
     {
@@ -58,7 +60,7 @@ public class ToolTests : SessionTest
         for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
     }
 
-    /// <summary>The shop's catalogue: starter and MK2 shovel and pickaxe, a mining rig and dynamite.</summary>
+    /// <summary>The shop's catalogue: starter and MK2 shovel and pickaxe, a mining rig, dynamite and its launcher.</summary>
     private static ToolTierList.Tier[] StockTools()
     {
         var list = ScriptableObject.CreateInstance<ToolTierList>();
@@ -70,10 +72,7 @@ public class ToolTests : SessionTest
             ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher)),
         };
         list.tiers = tools.Select(tool => new ToolTierList.Tier
-        {
-            key = tool.key, displayName = tool.name, prefab = (HeldItem)typeof(ToolTests).GetMethod(nameof(Prefab), BindingFlags.NonPublic | BindingFlags.Static)
-                .MakeGenericMethod(tool.type).Invoke(null, new object[] { tool.key, new System.Type[0] })
-        }).ToArray();
+            { key = tool.key, displayName = tool.name, prefab = (HeldItem)Prefab(tool.key, tool.type) }).ToArray();
         IncrementalTools.Instance.SetList(list);
         return list.tiers;
     }
