@@ -96,11 +96,8 @@ public class ConsoleTests : SessionTest
     /// <summary>A second crew member joins (verified, ready, with a player) and stands at the console.</summary>
     private static NetworkConnectionToClient Join(int id, MaintenanceConsole console)
     {
-        var peer = new NetworkConnectionToClient(id);
-        NetworkServer.OnConnected(peer);
-        NetworkServer.Receive(peer, new Protocol.Ready { version = Protocol.PeerVersion });
-        NetworkServer.ClientReady(peer);
-        StandAt(HostSession.AddPlayer(peer, Vector3.zero), console);
+        var peer = Join(id, Vector3.zero);
+        StandAt(peer.identity.GetComponent<Player>(), console);
         return peer;
     }
 

@@ -41,7 +41,7 @@ public class EventTests : SessionTest
         Floor();
         new GameObject("Egg").AddComponent<EggProgress>();
         CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
-        NetworkConnectionToClient guest = Guest(1, new Vector3(4f, 0f, 0f));
+        NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
         CartCargoBed bed = Spawn<CartCargoBed>("Rack", new Vector3(3f, 1f, 3f));
         bed.Slots = new[] { bed.transform };
         bed.gameObject.AddComponent<ToolRackSpot>();
@@ -104,7 +104,7 @@ public class EventTests : SessionTest
         Transform home = Quarters(0, new Vector3(-15f, 0f, -15f));
         Transform away = Quarters(1, new Vector3(15f, 0f, -15f));
         HostSession.Player.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
-        NetworkConnectionToClient guest = Guest(1, new Vector3(-3f, 0f, 0f));
+        NetworkConnectionToClient guest = Join(1, new Vector3(-3f, 0f, 0f));
         Player mover = guest.identity.GetComponent<Player>();
         mover.playerController.index = 1;
         Host.Step(Dt);
@@ -132,7 +132,7 @@ public class EventTests : SessionTest
     {
         HostSession.Start(Slot, true);
         EggTerrainSync egg = Egg();
-        NetworkConnectionToClient guest = Guest(1, new Vector3(4f, 0f, 0f));
+        NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
         OnlyInPool<ListeningEvent>();
         Gauge().SetAgitation(1000f);
         Host.Run(1f, Dt);
@@ -297,17 +297,6 @@ public class EventTests : SessionTest
         HeldItem item = go.AddComponent<HeldItem>();
         NetworkServer.Spawn(go);
         return item;
-    }
-
-    /// <summary>A remote crew member with the mod: connects, says Ready, becomes ready and gets a player.</summary>
-    private static NetworkConnectionToClient Guest(int id, Vector3 at)
-    {
-        var conn = new NetworkConnectionToClient(id);
-        NetworkServer.OnConnected(conn);
-        NetworkServer.Receive(conn, new Protocol.Ready { version = 25 });
-        NetworkServer.ClientReady(conn);
-        HostSession.AddPlayer(conn, at);
-        return conn;
     }
 
     private static EggTerrainSync Egg()

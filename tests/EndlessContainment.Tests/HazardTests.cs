@@ -37,15 +37,6 @@ public class HazardTests : SessionTest
         return component;
     }
 
-    private static Player Join(int id, Vector3 at)
-    {
-        NetworkConnectionToClient conn = new NetworkConnectionToClient(id);
-        NetworkServer.OnConnected(conn);
-        NetworkServer.Receive(conn, new Protocol.Ready { version = Protocol.PeerVersion });
-        NetworkServer.ClientReady(conn);
-        return HostSession.AddPlayer(conn, at);
-    }
-
     [Fact]
     public void FullGaugeStartsOneEligibleEventThatIsNotTheLastTypeNorSwitchedOffAndTheSwapEndsIt()
     {

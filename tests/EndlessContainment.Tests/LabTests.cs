@@ -73,11 +73,7 @@ public class LabTests : SessionTest
         Assert.False(lab.West.IsOpen || lab.Workbot.IsOpen);
         Assert.Equal(new[] { "Lab east", "Lab south" }, facility.Consoles.Select(c => c.Anchor.room));
 
-        var peer = new NetworkConnectionToClient(7);
-        NetworkServer.OnConnected(peer);
-        NetworkServer.Receive(peer, new Protocol.Ready { version = Protocol.PeerVersion });
-        NetworkServer.ClientReady(peer);
-        HostSession.AddPlayer(peer, new Vector3(2f, 0f, 2f));
+        var peer = Join(7, new Vector3(2f, 0f, 2f));
         NetworkServer.Receive(peer, new FacilityWire.Request { kind = FacilityWire.Action.Join });
         FacilityWire.Layout layout = peer.SentOf<FacilityWire.Layout>().Single();
         Assert.True(layout.acknowledged);

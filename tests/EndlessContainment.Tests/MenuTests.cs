@@ -57,16 +57,6 @@ public class MenuTests : SessionTest
         IncrementalTools.Instance.SetList(list);
     }
 
-    static NetworkConnectionToClient Join(int id)
-    {
-        var conn = new NetworkConnectionToClient(id);
-        NetworkServer.OnConnected(conn);
-        NetworkServer.Receive(conn, new Protocol.Ready { version = Protocol.PeerVersion });
-        NetworkServer.ClientReady(conn);
-        HostSession.AddPlayer(conn, new Vector3(2f, 0f, 0f));
-        return conn;
-    }
-
     static FacilityWire.Request Edit(Field field, int value) =>
         new FacilityWire.Request { kind = FacilityWire.Action.EditHostSettings, index = (int)field, revision = value };
 
@@ -87,7 +77,7 @@ public class MenuTests : SessionTest
         StockTools();
         var gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
         new GameObject("Egg").AddComponent<EggProgress>();
-        NetworkConnectionToClient viewer = Join(7);
+        NetworkConnectionToClient viewer = Join(7, new Vector3(2f, 0f, 0f));
         NetworkServer.Receive(viewer, Read("hostsloth"));
         Player player = HostSession.Player;
         player.IsDetached = true;
@@ -175,7 +165,7 @@ public class MenuTests : SessionTest
     {
         // The host's server tells a joining guest the mode and run.
         HostSession.Start(31, true);
-        byte[] mode = Join(7).Sent.First(sent => sent.type == typeof(VersionAuthenticator.ModeMessage)).payload;
+        byte[] mode = Join(7, new Vector3(2f, 0f, 0f)).Sent.First(sent => sent.type == typeof(VersionAuthenticator.ModeMessage)).payload;
         HostSession.Stop();
 
         // The guest's game: a pure client with its local player.
@@ -210,7 +200,7 @@ public class MenuTests : SessionTest
 
         // The host takes the guest's requests.
         HostSession.Start(31, true);
-        NetworkConnectionToClient guest = Join(7);
+        NetworkConnectionToClient guest = Join(7, new Vector3(2f, 0f, 0f));
         NetworkServer.Receive(guest, requests[0]);
         Assert.Equal(100, guest.SentOf<FacilityWire.HostSettings>().Single().agitation);
         NetworkServer.Receive(guest, requests[1]);
@@ -227,7 +217,7 @@ public class MenuTests : SessionTest
     public void HostRefusesAWrongCodeAnOutOfRangeValueAndARequestTooSoon()
     {
         HostSession.Start(31, true);
-        NetworkConnectionToClient guest = Join(7);
+        NetworkConnectionToClient guest = Join(7, new Vector3(2f, 0f, 0f));
         NetworkServer.Receive(guest, Read("HOSTSLOTH"));
         NetworkServer.Receive(guest, Edit(Field.Agitation, 200));
         Assert.Empty(guest.SentOf<FacilityWire.HostSettings>());

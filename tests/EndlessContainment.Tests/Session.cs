@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using Xunit;
 
@@ -28,6 +29,17 @@ public abstract class SessionTest : IDisposable
     protected static string[] LogSince(int start) => BepInEx.Logging.Logger.Lines.Skip(start).Select(line => line.Text).ToArray();
 
     protected static int LogMark => BepInEx.Logging.Logger.Lines.Count;
+
+    /// <summary>A crew member with the mod joins: connects, says Ready, becomes ready and gets a player.</summary>
+    protected static NetworkConnectionToClient Join(int id, Vector3 at)
+    {
+        var conn = new NetworkConnectionToClient(id);
+        NetworkServer.OnConnected(conn);
+        NetworkServer.Receive(conn, new Protocol.Ready { version = Protocol.PeerVersion });
+        NetworkServer.ClientReady(conn);
+        HostSession.AddPlayer(conn, at);
+        return conn;
+    }
 
     public virtual void Dispose() => HostSession.Stop();
 }

@@ -41,11 +41,8 @@ public class ShopTests : SessionTest
 
     private static NetworkConnectionToClient Join(int id, ulong steamId)
     {
-        var conn = new NetworkConnectionToClient(id);
-        NetworkServer.OnConnected(conn);
-        NetworkServer.Receive(conn, new Protocol.Ready { version = Protocol.PeerVersion });
-        NetworkServer.ClientReady(conn);
-        HostSession.AddPlayer(conn, new Vector3(2f, 0f, 0f)).GetComponent<PlayerController>().steamId = steamId;
+        var conn = Join(id, new Vector3(2f, 0f, 0f));
+        conn.identity.GetComponent<PlayerController>().steamId = steamId;
         return conn;
     }
 

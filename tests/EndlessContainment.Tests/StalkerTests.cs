@@ -59,11 +59,7 @@ public class StalkerTests : SessionTest
         HeldItem held = tool.AddComponent<HeldItem>();
         NetworkServer.Spawn(tool);
         Assert.True(host.GetComponent<NetworkItemSync>().ServerPutInHands(held));
-        NetworkConnectionToClient guestConn = new NetworkConnectionToClient(1);
-        NetworkServer.OnConnected(guestConn);
-        NetworkServer.Receive(guestConn, new Protocol.Ready { version = Protocol.PeerVersion });
-        NetworkServer.ClientReady(guestConn);
-        HostSession.AddPlayer(guestConn, new Vector3(-18f, 0f, -18f));
+        NetworkConnectionToClient guestConn = Join(1, new Vector3(-18f, 0f, -18f));
         ConfigEntry<int> volume = ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config
             .TryGetEntry("Accessibility", "StalkerFootstepVolumePercent", out ConfigEntry<int> entry) ? entry : null;
         Assert.Equal(150, volume.Value);
