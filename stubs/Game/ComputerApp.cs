@@ -39,6 +39,17 @@ public class ComputerApp : NetworkBehaviour
         return null;
     }
 
+    // A shop app's checkout: the basket goes to the delivery queue as orders of the given kind.
+    protected static void Checkout(System.Collections.Generic.List<string> basket, ref int basketCents, bool rush, ShopDelivery.Kind kind)
+    {
+        if (basket.Count == 0)
+            return;
+        foreach (string key in basket)
+            ShopDelivery.ServerOrder(new ShopDelivery.Order { kind = kind, key = key, rush = rush, paidCents = basketCents / basket.Count });
+        basket.Clear();
+        basketCents = 0;
+    }
+
     internal void Open(ComputerStation station, GameObject source, int difficulty, Action onSolved, Action onCancelled)
     {
         ownerStation = station;

@@ -11,11 +11,6 @@ public class ShopApp : ComputerApp
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient(bool rush, NetworkConnectionToClient sender)
     {
-        if (basket.Count == 0)
-            return;
-        foreach (string key in basket)
-            ShopDelivery.ServerOrder(new ShopDelivery.Order { kind = ShopDelivery.Kind.Item, key = key, rush = rush, paidCents = basketCents / basket.Count });
-        basket.Clear();
-        basketCents = 0;
+        Checkout(basket, ref basketCents, rush, ShopDelivery.Kind.Item);
     }
 }
