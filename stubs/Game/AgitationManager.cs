@@ -21,7 +21,6 @@ public class AgitationManager : NetworkBehaviour
     public float MaxAgitation => maxAgitation;
     public float Agitation => _agitation;
     public bool IsFull => _agitation >= maxAgitation;
-    public Vector3 LastHotSpot => _lastHotSpot;
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }

@@ -12,9 +12,4 @@ public class BadgeReader : MonoBehaviour
     {
         _signedIn = player;
     }
-
-    public void SignOut()
-    {
-        _signedIn = null;
-    }
 }

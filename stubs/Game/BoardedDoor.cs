@@ -11,8 +11,6 @@ public class BoardedDoor : NetworkBehaviour
     private readonly SyncList<byte> _nailHits = new SyncList<byte>();
 
     public SwingDoor SwingDoor { get => door; set => door = value; }
-    public int HitsPerNail => hitsPerNail;
-    public SyncList<byte> NailHits => _nailHits;
 
     public bool IsCleared
     {
@@ -37,11 +35,5 @@ public class BoardedDoor : NetworkBehaviour
     {
         if (door != null)
             door.Locked = !IsCleared;
-    }
-
-    public void ServerHitNail(int nail)
-    {
-        if (nail >= 0 && nail < _nailHits.Count && _nailHits[nail] < hitsPerNail)
-            _nailHits[nail] = (byte)(_nailHits[nail] + 1);
     }
 }

@@ -15,8 +15,6 @@ public class BotFleetManager : MonoBehaviour
     [SerializeField] private Pad[] pads = Array.Empty<Pad>();
     [SerializeField] private int padPriceCents = 50000;
 
-    public Pad[] Pads { get => pads; set => pads = value ?? Array.Empty<Pad>(); }
-
     public int PriceOf(GarageTerminal terminal)
     {
         return Array.Exists(pads, pad => pad != null && pad.terminal == terminal) ? padPriceCents : 0;

@@ -5,6 +5,4 @@ using UnityEngine;
 public class BreakManager : MonoBehaviour
 {
     [SerializeField] private GarageDoor _quartersLobbyDoor;
-
-    public GarageDoor QuartersLobbyDoor { get => _quartersLobbyDoor; set => _quartersLobbyDoor = value; }
 }

@@ -13,7 +13,6 @@ public class CartTerminal : NetworkBehaviour
     private GameObject _cart;
 
     public int Level => _level;
-    public GameObject Cart => _cart;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ServerUpgrade()

@@ -22,9 +22,7 @@ public class Chicken : HeldItem
 
     public float LastDropTime { get; private set; } = -1f;
     public Color[] ShredColors => shredColors;
-    public Vector3 WanderTarget => _wanderTarget;
     public bool Wandering { get; private set; }
-    public bool Holding => _holding;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void EnterWander(Vector3 target)

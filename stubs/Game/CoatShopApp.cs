@@ -17,7 +17,6 @@ public class CoatShopApp : ComputerApp
     public CoatCatalog Catalog { get => catalog; set => catalog = value; }
     public RectTransform CoatListContainer { get => coatListContainer; set => coatListContainer = value; }
     public int SelectedCoat { get => selectedCoat; set => selectedCoat = value; }
-    public float TaxPercent { get => taxPercent; set => taxPercent = value; }
     public int ListedCount => _listedCount;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

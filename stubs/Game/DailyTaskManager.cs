@@ -12,7 +12,6 @@ public class DailyTaskManager : MonoBehaviour
     private int _step;
     private int _progress;
 
-    public WorkOrderTrack Track { get => trackAsset; set => trackAsset = value; }
     public int Step => _step;
     public int Progress => _progress;
 

@@ -15,7 +15,6 @@ public class Dynamite : HeldItem
 
     public bool Lit => _lit;
     public bool Exploded { get; private set; }
-    public ulong Credit => _credit;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Ignite(ulong credit)

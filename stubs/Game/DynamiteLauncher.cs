@@ -6,12 +6,6 @@ using UnityEngine;
 
 public class DynamiteLauncher : Thumper
 {
-    public void CmdLaunch(NetworkIdentity charge, Vector3 position, Quaternion rotation, Vector3 velocity)
-    {
-        UserCode_CmdLaunch__NetworkIdentity__Vector3__Quaternion__Vector3__NetworkConnectionToClient(charge,
-            position, rotation, velocity, connectionToClient);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UserCode_CmdLaunch__NetworkIdentity__Vector3__Quaternion__Vector3__NetworkConnectionToClient(
         NetworkIdentity charge, Vector3 position, Quaternion rotation, Vector3 velocity,

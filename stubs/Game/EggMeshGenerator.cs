@@ -14,8 +14,6 @@ public class EggMeshGenerator : MonoBehaviour
 
     public float Radius => radius;
     public float Height => height;
-    public float BottomHeight => bottomHeight;
-    public float Sharpness => sharpness;
     public float ShellThickness => shellThickness;
     public int Resolution => resolution;
     public Mesh Mesh => _mesh;

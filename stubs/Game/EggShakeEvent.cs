@@ -13,16 +13,8 @@ public class EggShakeEvent : MonoBehaviour
     [SerializeField] float shakeSeconds = 3f;
     bool _shaking;
 
-    public bool Shaking => _shaking;
-
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
-
-    public void ServerShake()
-    {
-        if (!NetworkServer.active || _shaking) return;
-        StartCoroutine(Shake());
-    }
 
     IEnumerator Shake()
     {

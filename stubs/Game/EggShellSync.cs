@@ -29,7 +29,6 @@ public class EggShellSync : NetworkBehaviour
         set { _shell = value; }
     }
 
-    public int PendingBreaks => _pending.Count;
     public int PeelHits { get; private set; }
     public int LooseChunks { get; private set; }
 

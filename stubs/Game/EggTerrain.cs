@@ -44,10 +44,8 @@ public class EggTerrain : MonoBehaviour
     public MeshRenderer BatchedRenderer { get; private set; }
     public bool IsInitialized { get; private set; }
     public bool MeshesSettling { get; private set; }
-    public bool Healing => _healing > 0;
     public int BatchVersion { get; private set; }
     public float Thickness => _thickness;
-    public CarvePrimitive[] CarveShape => _carveShape;
     public Vector3Int NumChunks => numChunks;
     public Vector3Int AuthoredChunks => authoredChunks;
     public int PointsPerChunk => pointsPerChunk;

@@ -35,7 +35,6 @@ public class EventDirector : NetworkBehaviour
     public IReadOnlyList<WorldEvent> Events => events;
     public uint Network_activeMask { get => _activeMask; set => _activeMask = value; }
     public double Network_powerRestoreAtNetTime { get => _powerRestoreAtNetTime; set => _powerRestoreAtNetTime = value; }
-    public bool HazardActive => _hazardActive;
     public bool ServerAnnouncing => _leadIn != null;
     public int RunningCount => events.Count(e => e != null && e.IsRunning);
     public float PowerRestoreSecondsLeft => _powerRestoreAtNetTime > 0

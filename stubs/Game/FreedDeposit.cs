@@ -5,18 +5,11 @@ using UnityEngine;
 public class FreedDeposit : HeldItem
 {
     [SerializeField] private ResourceType resource;
-    [SerializeField] private TerrainDepositType depositType;
     public float units = 1f;
 
     public ResourceType Resource
     {
         get { return resource; }
         set { resource = value; }
-    }
-
-    public TerrainDepositType DepositType
-    {
-        get { return depositType; }
-        set { depositType = value; }
     }
 }

@@ -24,8 +24,6 @@ public class GarageTerminal : NetworkBehaviour
 
     public string TerminalId { get => terminalId; set => terminalId = value; }
     public List<Door> Doors => _doors;
-    public MonoBehaviour PriceProvider { get => _priceProvider; set => _priceProvider = value; }
-    public bool Unlocked => _unlocked;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStartServer()

@@ -2,5 +2,4 @@
 // names its owner.
 public class IdBadge : HeldItem
 {
-    public ulong ownerSteamId;
 }

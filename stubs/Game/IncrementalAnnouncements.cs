@@ -16,11 +16,4 @@ public class IncrementalAnnouncements : MonoBehaviour
     {
         return !string.IsNullOrEmpty(id) && allowed.Contains(id);
     }
-
-    public bool Say(string id)
-    {
-        if (!Speaks(id)) return false;
-        _spoken.Add(id);
-        return true;
-    }
 }

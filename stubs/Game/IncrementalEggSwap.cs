@@ -15,18 +15,6 @@ public class IncrementalEggSwap : NetworkBehaviour
     [SerializeField] private float carrySeconds = 2f;
     [SerializeField] private float arriveSeconds = 2f;
 
-    public EggTerrainSync TerrainSync
-    {
-        get { return _terrainSync; }
-        set { _terrainSync = value; }
-    }
-
-    public EggShellSync ShellSync
-    {
-        get { return shellSync; }
-        set { shellSync = value; }
-    }
-
     public int Swaps { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

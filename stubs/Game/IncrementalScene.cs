@@ -36,12 +36,6 @@ public static class IncrementalScene
         WorkStarted = true;
     }
 
-    public static void EndWork()
-    {
-        WorkStarted = false;
-        WorkHudShown = false;
-    }
-
     // The story's danger readouts make way for the survey screens.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SwapDangerBoards(Scene scene)

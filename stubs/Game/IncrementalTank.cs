@@ -99,13 +99,6 @@ public class IncrementalTank : MonoBehaviour
         return item != null && item.Resource != ResourceType.None;
     }
 
-    public bool ServerClaim(FreedDeposit deposit, ulong steamId)
-    {
-        if (!GoesInTank(deposit) || _claims.ContainsKey(deposit)) return false;
-        _claims[deposit] = steamId;
-        return true;
-    }
-
     public static bool ServerHasDeposit(ulong steamId)
     {
         return Instance != null && Instance._claims.Any(c => c.Key != null && c.Value == steamId);

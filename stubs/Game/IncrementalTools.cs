@@ -37,7 +37,6 @@ public class IncrementalTools : MonoBehaviour
 
     public ToolTierList List => list;
     public RoleUpgradeList Upgrades => upgrades;
-    public bool Dirty => _dirty;
     public string LastRefusal { get; private set; }
     public NetworkConnectionToClient LastRefused { get; private set; }
 

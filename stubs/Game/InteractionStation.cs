@@ -6,22 +6,13 @@ using UnityEngine;
 
 public class InteractionStation : NetworkBehaviour
 {
-    [SerializeField] protected Transform seatPoint;
     protected Player _occupant;
     protected double _enteredAt;
-
-    public Player Occupant => _occupant;
-    public Transform SeatPoint { get => seatPoint; set => seatPoint = value; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanEnter(Player player)
     {
         return isActiveAndEnabled && player != null && (_occupant == null || _occupant == player);
-    }
-
-    public void CmdRequestEnter(uint playerNetId, double requestTime)
-    {
-        UserCode_CmdRequestEnter__UInt32__Double__NetworkConnectionToClient(playerNetId, requestTime, null);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -37,19 +28,7 @@ public class InteractionStation : NetworkBehaviour
         OnEntered(player);
     }
 
-    public void ServerExit()
-    {
-        Player leaving = _occupant;
-        _occupant = null;
-        if (leaving != null)
-            OnExited(leaving);
-    }
-
     protected virtual void OnEntered(Player player)
-    {
-    }
-
-    protected virtual void OnExited(Player player)
     {
     }
 }

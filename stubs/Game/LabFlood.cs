@@ -15,7 +15,6 @@ public class LabFlood : NetworkBehaviour
     bool _rising;
 
     public float ServerDepth => _depth;
-    public bool Rising => _rising;
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }

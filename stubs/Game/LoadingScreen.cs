@@ -13,5 +13,4 @@ public class LoadingScreen : MonoBehaviour
     void OnDestroy() { if (Instance == this) Instance = null; }
 
     public void Show() => _covering = true;
-    public void Hide() => _covering = false;
 }

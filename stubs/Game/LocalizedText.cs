@@ -10,13 +10,6 @@ public class LocalizedText : MonoBehaviour
 
     public string Id => id;
 
-    public void SetId(string value, string shown = null)
-    {
-        id = value ?? "";
-        text = shown;
-        Apply();
-    }
-
     void OnEnable() => Apply();
 
     void Apply()

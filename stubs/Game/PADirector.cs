@@ -9,8 +9,6 @@ public class PADirector : MonoBehaviour
     public static PADirector instance;
     readonly List<string> _announced = new List<string>();
 
-    public IReadOnlyList<string> Announced => _announced;
-
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 

@@ -71,8 +71,6 @@ public class Player : NetworkBehaviour
 
     public void SetCharacter(PlayerCharacter value) => character = value;
 
-    public void SetInputReady(bool ready) => _inputReady = ready;
-
     public void RestoreGameplayInput() => GameplayInput.Enable();
 
     public void ServerTeleport(Vector3 position, Quaternion rotation)
@@ -122,6 +120,4 @@ public class Player : NetworkBehaviour
         _asleep = true;
         ServerTeleport(bedPosition, transform.rotation);
     }
-
-    public void ServerWake() => _asleep = false;
 }

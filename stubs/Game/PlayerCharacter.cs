@@ -24,7 +24,6 @@ public class PlayerCharacter : MonoBehaviour
 
     public PlayerCharacterModel GetModel() => model;
     public CharacterState GetState() => _state;
-    public void SetStance(Stance stance) => _state.stance = stance;
 
     public bool TryGetGroundedCollider(out Collider collider)
     {
@@ -50,8 +49,6 @@ public class PlayerCharacter : MonoBehaviour
     {
         if (motor != null) motor.SetPositionAndRotation(position, rotation);
     }
-
-    public Vector3 LastImpulse => _impulse;
 
     internal void ApplyRagdollImpulse(Vector3 impulse, Vector3 point) => _impulse = impulse;
 }

@@ -20,13 +20,6 @@ public class PowerTool : HeldItem
         CmdSetRunning(true);
     }
 
-    public void OnUseEnd()
-    {
-        _clickLatched = false;
-        predictedRunning = false;
-        CmdSetRunning(false);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Update()
     {

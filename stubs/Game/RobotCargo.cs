@@ -7,11 +7,4 @@ public static class RobotCargo
     private static readonly HashSet<HeldItem> carried = new HashSet<HeldItem>();
 
     public static bool IsCarried(HeldItem item) => item != null && carried.Contains(item);
-
-    public static void SetCarried(HeldItem item, bool value)
-    {
-        if (item == null) return;
-        if (value) carried.Add(item);
-        else carried.Remove(item);
-    }
 }

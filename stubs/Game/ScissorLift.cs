@@ -7,17 +7,7 @@ public class ScissorLift : NetworkBehaviour
 {
     [SerializeField] private Transform _platform;
     [SerializeField] private Collider _deckBox;
-    [SerializeField] private float maxHeight = 4f;
     private float _height;
 
-    public Transform Platform { get => _platform; set => _platform = value; }
-    public Collider DeckBox { get => _deckBox; set => _deckBox = value; }
     public float Height => _height;
-
-    public void ServerSetHeight(float height)
-    {
-        _height = Mathf.Clamp(height, 0f, maxHeight);
-        if (_platform != null)
-            _platform.localPosition = new Vector3(_platform.localPosition.x, _height, _platform.localPosition.z);
-    }
 }

@@ -65,12 +65,7 @@ public class ShopDelivery : NetworkBehaviour
     private float _stateAt;
 
     public Transform MatPoint { get => matPoint; set => matPoint = value; }
-    public DeliveryBox BoxPrefab { get => boxPrefab; set => boxPrefab = value; }
-    public float DeliverySeconds { get => deliverySeconds; set => deliverySeconds = value; }
-    public float RushSeconds { get => rushSeconds; set => rushSeconds = value; }
-    public float HatchSeconds { get => hatchSeconds; set => hatchSeconds = value; }
     public byte State => _state;
-    public byte ClientState => _clientState;
     public bool DoorsOpen { get; private set; }
     public SoundDefinition LastDoorSound { get; private set; }
     public static IReadOnlyList<Order> Queue => s_queue;

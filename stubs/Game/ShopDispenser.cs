@@ -11,9 +11,6 @@ public class ShopDispenser : NetworkBehaviour
     [SerializeField] private Renderer _bulbRenderer;
     [SerializeField] private Transform outlet;
 
-    public Transform LeftDoor { get => _leftDoor; set => _leftDoor = value; }
-    public Transform RightDoor { get => _rightDoor; set => _rightDoor = value; }
-    public Renderer BulbRenderer { get => _bulbRenderer; set => _bulbRenderer = value; }
     public Transform Outlet { get => outlet; set => outlet = value; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

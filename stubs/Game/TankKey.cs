@@ -11,9 +11,4 @@ public static class TankKey
     {
         return (ResourceType)(key >> 8);
     }
-
-    public static int LayerOf(int key)
-    {
-        return key & 0xFF;
-    }
 }

@@ -120,6 +120,4 @@ public class TerrainDepositManager : MonoBehaviour, IDepositHost
         foreach (Deposit deposit in Deposits)
             if (deposit.depth < 0.02f) _onSack = true;
     }
-
-    public bool OnSack => _onSack;
 }

@@ -70,12 +70,6 @@ public class Thumper : HeldItem
         return Charge01 >= 1f ? SwingOutcome.Work : SwingOutcome.Hit;
     }
 
-    public void CmdSmashGeode(NetworkIdentity geode, Vector3 point, float force)
-    {
-        UserCode_CmdSmashGeode__NetworkIdentity__Vector3__Single__NetworkConnectionToClient(geode, point, force,
-            connectionToClient);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UserCode_CmdSmashGeode__NetworkIdentity__Vector3__Single__NetworkConnectionToClient(
         NetworkIdentity geode, Vector3 point, float force, NetworkConnectionToClient sender)

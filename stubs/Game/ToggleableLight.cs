@@ -12,8 +12,6 @@ public class ToggleableLight : MonoBehaviour
     float _dyingFrom, _dyingSeconds;
     float[] _intensities;
 
-    public bool IsOn => _on;
-
     void Awake()
     {
         if (lights == null || lights.Length == 0) lights = GetComponentsInChildren<Light>(true);

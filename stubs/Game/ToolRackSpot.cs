@@ -9,7 +9,6 @@ public class ToolRackSpot : MonoBehaviour
 
     [SerializeField] private CartCargoBed bed;
 
-    public static IReadOnlyList<CartCargoBed> Racks => s_racks;
     public CartCargoBed Bed { get => bed; set => bed = value; }
 
     private void OnEnable()

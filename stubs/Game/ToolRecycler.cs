@@ -28,7 +28,6 @@ public class ToolRecycler : NetworkBehaviour
     public Transform EnterStart { get => enterStart; set => enterStart = value; }
     public Transform EnterEnd { get => enterEnd; set => enterEnd = value; }
     public CollisionEventForwarder DetectionTrigger { get => detectionTrigger; set => Hook(value); }
-    public HeldItem Taking => _taking;
     public string LastRecycledKey { get; private set; }
     public string LastRecycledName { get; private set; }
     public int LastPaidCents { get; private set; }

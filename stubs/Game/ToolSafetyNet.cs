@@ -8,8 +8,6 @@ public class ToolSafetyNet : MonoBehaviour
     [SerializeField] private float killHeight = -30f;
     [SerializeField] private Transform returnPoint;
 
-    public Transform ReturnPoint { get => returnPoint; set => returnPoint = value; }
-
     private void Update()
     {
         if (!NetworkServer.active || returnPoint == null)

@@ -29,18 +29,6 @@ public class UpgradePanel : MonoBehaviour
 
     public void Close() => _open = false;
 
-    public void Focus(UpgradeRow row)
-    {
-        _focused = row;
-        RefreshDetail();
-    }
-
-    public void ShowRefusal(string message, float seconds)
-    {
-        if (detailNote != null) detailNote.text = message;
-        _refusedUntil = Time.unscaledTime + seconds;
-    }
-
     public void Refresh()
     {
         IncrementalTools tools = IncrementalTools.Instance;

@@ -9,14 +9,7 @@ public class Wardrobe : MonoBehaviour
     [SerializeField] private int _previewCoatIndex;
 
     public Renderer OutfitRenderer { get => outfitRenderer; set => outfitRenderer = value; }
-    public int PreviewCoatIndex => _previewCoatIndex;
     public Color PreviewColor { get; private set; } = Color.white;
-
-    public void Preview(int coatIndex)
-    {
-        _previewCoatIndex = coatIndex;
-        ApplyPreviewVisual();
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyPreviewVisual()
@@ -30,11 +23,5 @@ public class Wardrobe : MonoBehaviour
         outfitRenderer.GetPropertyBlock(block);
         block.SetColor("_CoatColor", PreviewColor);
         outfitRenderer.SetPropertyBlock(block);
-    }
-
-    public bool Equip(ulong steamId)
-    {
-        CoatWardrobeManager manager = CoatWardrobeManager.instance;
-        return manager != null && manager.ServerEquip(steamId, _previewCoatIndex);
     }
 }

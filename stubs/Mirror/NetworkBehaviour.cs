@@ -11,8 +11,6 @@ namespace Mirror
         [NonSerialized]
         private NetworkIdentity identity;
 
-        public float syncInterval = 0.1f;
-
         public NetworkIdentity netIdentity
         {
             get
@@ -45,18 +43,6 @@ namespace Mirror
 
         public NetworkConnection connectionToServer => netIdentity != null ? netIdentity.connectionToServer : null;
 
-        public ulong syncVarDirtyBits { get; protected set; }
-
-        public void SetSyncVarDirtyBit(ulong dirtyBit)
-        {
-            syncVarDirtyBits |= dirtyBit;
-        }
-
-        public void ClearAllDirtyBits()
-        {
-            syncVarDirtyBits = 0ul;
-        }
-
         public virtual void OnStartServer()
         {
         }
@@ -86,14 +72,6 @@ namespace Mirror
         }
 
         public virtual void OnStopAuthority()
-        {
-        }
-
-        public virtual void OnSerialize(NetworkWriter writer, bool initialState)
-        {
-        }
-
-        public virtual void OnDeserialize(NetworkReader reader, bool initialState)
         {
         }
     }

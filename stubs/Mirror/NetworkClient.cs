@@ -114,12 +114,6 @@ namespace Mirror
             prefabs[newAssetId] = prefab;
         }
 
-        public static void UnregisterPrefab(GameObject prefab)
-        {
-            NetworkIdentity identity = prefab != null ? prefab.GetComponent<NetworkIdentity>() : null;
-            if (identity != null) prefabs.Remove(identity.assetId);
-        }
-
         // Pure client: the connection keeps what is sent; the host's part calls OnConnected and Receive.
         public static void Connect(string address)
         {

@@ -9,7 +9,6 @@ namespace Mirror
     public static class Channels
     {
         public const int Reliable = 0;
-        public const int Unreliable = 1;
     }
 
     public abstract class NetworkConnection
@@ -19,8 +18,6 @@ namespace Mirror
         public readonly int connectionId;
 
         public bool isAuthenticated;
-
-        public object authenticationData;
 
         public bool isReady;
 

@@ -12,8 +12,6 @@ namespace Mirror
 
         public ulong sceneId;
 
-        public bool serverOnly;
-
         public uint netId { get; internal set; }
 
         // Kept with the prefab, so copies made by Instantiate carry it (Mirror serializes it).
@@ -45,19 +43,6 @@ namespace Mirror
         internal static uint GetNextNetworkId() => nextNetworkId++;
 
         public static void ResetNextNetworkId() => nextNetworkId = 1;
-
-        public bool AssignClientAuthority(NetworkConnectionToClient conn)
-        {
-            if (!isServer || conn == null || connectionToClient != null) return false;
-            connectionToClient = conn;
-            conn.owned.Add(this);
-            if (conn is LocalConnectionToClient)
-            {
-                isOwned = true;
-                OnStartAuthority();
-            }
-            return true;
-        }
 
         public void RemoveClientAuthority()
         {

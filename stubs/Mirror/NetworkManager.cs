@@ -22,8 +22,6 @@ namespace Mirror
     {
         private bool stoppingClient;
 
-        public bool dontDestroyOnLoad = true;
-
         public string networkAddress = "localhost";
 
         public int maxConnections = 100;
@@ -39,10 +37,6 @@ namespace Mirror
         public static NetworkManager singleton { get; internal set; }
 
         public NetworkManagerMode mode { get; private set; }
-
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
-
-        public int numPlayers => NetworkServer.connections.Values.Count(conn => conn.identity != null);
 
         public virtual void Awake()
         {
@@ -72,18 +66,6 @@ namespace Mirror
             NetworkClient.Clear();
             NetworkServer.Clear();
             singleton = null;
-        }
-
-        public void StartServer()
-        {
-            if (NetworkServer.active)
-            {
-                Debug.LogWarning("Server already started.");
-                return;
-            }
-            mode = NetworkManagerMode.ServerOnly;
-            SetupServer();
-            NetworkServer.SpawnObjects();
         }
 
         public void StartClient()

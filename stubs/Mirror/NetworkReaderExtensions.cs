@@ -64,8 +64,6 @@ namespace Mirror
             return reader.ReadBytesSegment((int)(count - 1u));
         }
 
-        public static ArraySegment<byte> ReadArraySegmentAndSize(this NetworkReader reader) => reader.ReadBytesAndSizeSegment();
-
         public static T[] ReadArray<T>(this NetworkReader reader)
         {
             int length = reader.ReadInt();

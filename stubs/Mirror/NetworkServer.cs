@@ -97,21 +97,11 @@ namespace Mirror
             return handlers.ContainsKey(NetworkMessageId<T>.Id);
         }
 
-        public static void ClearHandlers()
-        {
-            handlers.Clear();
-        }
-
         public static bool AddConnection(NetworkConnectionToClient conn)
         {
             if (connections.ContainsKey(conn.connectionId)) return false;
             connections[conn.connectionId] = conn;
             return true;
-        }
-
-        public static bool RemoveConnection(int connectionId)
-        {
-            return connections.Remove(connectionId);
         }
 
         public static void SetLocalConnection(LocalConnectionToClient conn)
@@ -122,16 +112,6 @@ namespace Mirror
                 return;
             }
             localConnection = conn;
-        }
-
-        public static void RemoveLocalConnection()
-        {
-            if (localConnection != null)
-            {
-                localConnection.Disconnect();
-                localConnection = null;
-            }
-            RemoveConnection(NetworkConnection.LocalConnectionId);
         }
 
         // A client's transport connected: the connection is added and the manager's connect
@@ -237,16 +217,6 @@ namespace Mirror
             conn.isReady = true;
         }
 
-        public static void SetClientNotReady(NetworkConnectionToClient conn)
-        {
-            conn.isReady = false;
-        }
-
-        public static void SetAllClientsNotReady()
-        {
-            foreach (NetworkConnectionToClient conn in connections.Values) conn.isReady = false;
-        }
-
         public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
             NetworkIdentity identity = player != null ? player.GetComponent<NetworkIdentity>() : null;
@@ -269,16 +239,6 @@ namespace Mirror
             }
             SetClientReady(conn);
             Spawn(player, conn);
-            return true;
-        }
-
-        public static bool RemovePlayerForConnection(NetworkConnectionToClient conn, bool destroyServerObject = false)
-        {
-            if (conn.identity == null) return false;
-            GameObject player = conn.identity.gameObject;
-            if (destroyServerObject) Destroy(player);
-            else UnSpawn(player);
-            conn.identity = null;
             return true;
         }
 

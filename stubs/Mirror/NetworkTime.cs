@@ -9,7 +9,5 @@ namespace Mirror
         public static double localTime => Time.unscaledTimeAsDouble;
 
         public static double time => localTime;
-
-        public static double rtt => 0d;
     }
 }

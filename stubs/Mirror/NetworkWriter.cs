@@ -34,11 +34,6 @@ namespace Mirror
             return data;
         }
 
-        public ArraySegment<byte> ToArraySegment()
-        {
-            return new ArraySegment<byte>(buffer, 0, Position);
-        }
-
         public void WriteByte(byte value)
         {
             EnsureCapacity(Position + 1);

@@ -72,11 +72,6 @@ namespace Mirror
             writer.WriteBytesAndSize(buffer.Array, buffer.Offset, buffer.Count);
         }
 
-        public static void WriteArraySegmentAndSize(this NetworkWriter writer, ArraySegment<byte> segment)
-        {
-            writer.WriteBytesAndSize(segment.Array, segment.Offset, segment.Count);
-        }
-
         public static void WriteArraySegment<T>(this NetworkWriter writer, ArraySegment<T> segment)
         {
             writer.WriteInt(segment.Count);

@@ -32,11 +32,6 @@ namespace BepInEx.Logging
             return source;
         }
 
-        public static void ClearLines()
-        {
-            lock (lines) lines.Clear();
-        }
-
         internal static void Write(LogLevel level, string source, object data)
         {
             Line line = new Line { Level = level, Source = source, Text = data?.ToString() ?? "" };

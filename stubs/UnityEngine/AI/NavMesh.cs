@@ -39,10 +39,7 @@ namespace UnityEngine.AI
 
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public float speed { get; set; } = 3.5f;
-        public float stoppingDistance { get; set; }
-        public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
-        public bool isOnNavMesh => NavMesh.SamplePosition(transform.position, out _, 0.5f, areaMask);
         public Vector3 destination
         {
             get => m_Destination;
@@ -53,15 +50,6 @@ namespace UnityEngine.AI
         {
             m_Destination = target;
             hasPath = true;
-            return true;
-        }
-
-        public void ResetPath() => hasPath = false;
-
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            hasPath = false;
             return true;
         }
     }

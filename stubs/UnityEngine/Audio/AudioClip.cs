@@ -47,12 +47,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool UnloadAudioData()
-        {
-            loadState = AudioDataLoadState.Unloaded;
-            return true;
-        }
-
         public bool GetData(float[] data, int offsetSamples)
         {
             if (loadState != AudioDataLoadState.Loaded || data == null) return false;

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's AudioSource (host engine, not rebuilt): settings are stored and every play
 // is recorded (per source and in AudioSource.Played) so the host's part can read what sounded.
 using System.Collections.Generic;
-using UnityEngine.Audio;
 
 namespace UnityEngine
 {
@@ -27,13 +26,10 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float time { get; set; }
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying => playing && isActiveAndEnabled;
 
         private void Record(AudioClip sound, float scale, bool oneShot)

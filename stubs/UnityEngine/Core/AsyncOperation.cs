@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public bool isDone => true;
         public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
 
         public event Action<AsyncOperation> completed

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-        public static ILogger unityLogger { get; } = new Logger();
-
         private static string Text(object message, Object context)
         {
             string text = message == null ? "Null" : message.ToString();
@@ -31,13 +28,10 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, Text(message, null));
         public static void Log(object message, Object context) => Write(LogType.Log, Text(message, context));
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, Text(message, null));
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, Text(message, context));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, Text(message, null));
         public static void LogError(object message, Object context) => Write(LogType.Error, Text(message, context));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception == null ? "Null" : exception.ToString());
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, Text(exception, context));
 

@@ -73,14 +73,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrEmpty(json)) return;
-            JsonConvert.PopulateObject(json, objectToOverwrite, Settings);
-            FillDefaults(objectToOverwrite, 0);
-        }
-
         private static int Depth()
         {
             string path = current?.Path ?? string.Empty;

@@ -85,7 +85,6 @@ namespace UnityEngine
         }
 
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Quaternion rotationUniform => rotation;
 
         public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f);
 

@@ -65,11 +65,5 @@ namespace UnityEngine
             }
             return found.Distinct().ToArray();
         }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
-
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 }

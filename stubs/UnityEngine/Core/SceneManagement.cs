@@ -48,8 +48,6 @@ namespace UnityEngine.SceneManagement
         public string path => data?.path;
         public int buildIndex => data?.buildIndex ?? -1;
         public bool isLoaded => data != null && data.loaded;
-        public bool isDirty => false;
-        public int rootCount => data?.roots.Count ?? 0;
         public bool IsValid() => data != null && SceneManager.AllScenes().Contains(data);
 
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.Where(g => !g.m_Destroyed).ToArray();
@@ -72,12 +70,6 @@ namespace UnityEngine.SceneManagement
     {
         Single = 0,
         Additive = 1
-    }
-
-    public enum UnloadSceneOptions
-    {
-        None = 0,
-        UnloadAllEmbeddedSceneObjects = 1
     }
 
     public struct LoadSceneParameters
@@ -154,25 +146,12 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => scenes.Count(s => !ReferenceEquals(s, dontDestroy));
-        public static int loadedSceneCount => sceneCount;
-        public static int sceneCountInBuildSettings => 1;
 
         public static Scene GetActiveScene() => new Scene(active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid() || ReferenceEquals(scene.Data, dontDestroy)) return false;
-            Scene old = new Scene(active);
-            active = scene.Data;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
 
         public static Scene GetSceneAt(int index) => new Scene(scenes.Where(s => !ReferenceEquals(s, dontDestroy)).ElementAt(index));
 
         public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.name == name || s.path == name));
-
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(scenes.FirstOrDefault(s => s.buildIndex == buildIndex));
 
         public static Scene CreateScene(string sceneName) => CreateScene(sceneName, default);
 

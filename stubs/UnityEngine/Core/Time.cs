@@ -6,7 +6,6 @@ namespace UnityEngine
         private static float scale = 1f;
 
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static double unscaledTimeAsDouble => unscaledTime;
@@ -15,20 +14,9 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float fixedUnscaledTime { get; internal set; }
         public static float fixedUnscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
         internal static float levelLoadTime;
-
-        public static float timeScale
-        {
-            get => scale;
-            set => scale = value < 0f ? 0f : value;
-        }
 
         internal static void Advance(float dt)
         {

@@ -8,7 +8,5 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle toggle = new GUIStyle { name = "toggle", padding = new RectOffset(15, 0, 3, 3) };
         public GUIStyle textField = new GUIStyle { name = "textfield" };
-        public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider", fixedHeight = 12f };
-        public GUIStyle scrollView = new GUIStyle { name = "scrollview" };
     }
 }

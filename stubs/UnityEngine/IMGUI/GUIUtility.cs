@@ -4,6 +4,5 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static int keyboardControl { get; set; }
-        public static int hotControl { get; set; }
     }
 }

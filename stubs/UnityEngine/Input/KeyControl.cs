@@ -8,7 +8,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
     }
 
     public class KeyControl : ButtonControl

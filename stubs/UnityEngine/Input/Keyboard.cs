@@ -24,8 +24,6 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] => keys[(int)key];
 
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl spaceKey => this[Key.Space];
 
         // Time.frameCount of the frame that runs after the host's current call.
         static int NextFrame => Time.frameCount + 1;

@@ -8,7 +8,6 @@ namespace KinematicCharacterController
     {
         public bool FoundAnyGround;
         public bool IsStableOnGround;
-        public bool SnappingPrevented;
         public Vector3 GroundNormal;
         public Vector3 InnerGroundNormal;
         public Vector3 OuterGroundNormal;
@@ -27,16 +26,12 @@ namespace KinematicCharacterController
 
         public Vector3 Velocity => BaseVelocity;
         public Vector3 TransientPosition => transform.position;
-        public Quaternion TransientRotation => transform.rotation;
-        public Vector3 CharacterUp => transform.up;
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true)
         {
             transform.position = position;
             ProbeGround();
         }
-
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
         {

@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
@@ -100,9 +99,6 @@ namespace UnityEngine
             Vector3 half = Collider.Abs(halfExtents);
             return Candidates(layerMask, queryTriggerInteraction).Where(collider => BoxOverlaps(collider, center, orientation, half)).ToArray();
         }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
 
         public static void SyncTransforms()
         {

@@ -25,7 +25,6 @@ namespace UnityEngine
             get => m_Distance;
             set => m_Distance = value;
         }
-        public int triangleIndex => m_Triangle;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }

@@ -45,8 +45,6 @@ namespace UnityEngine
             WakeUp();
         }
 
-        public void MovePosition(Vector3 position) => transform.position = position;
-
         public void WakeUp()
         {
             sleeping = false;

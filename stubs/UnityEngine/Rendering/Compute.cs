@@ -17,27 +17,14 @@ namespace UnityEngine
 
         public readonly Dictionary<string, object> uniforms = new Dictionary<string, object>();
         public readonly List<DispatchRecord> dispatches = new List<DispatchRecord>();
-        public readonly List<string> kernels = new List<string>();
         public uint threadGroupX = 8, threadGroupY = 8, threadGroupZ = 8;
-
-        public int FindKernel(string name)
-        {
-            int index = kernels.IndexOf(name);
-            if (index >= 0) return index;
-            kernels.Add(name);
-            return kernels.Count - 1;
-        }
-
-        public bool HasKernel(string name) => kernels.Contains(name);
 
         public void SetFloat(string name, float val) => uniforms[name] = val;
         public void SetFloat(int nameID, float val) => uniforms[Shader.IdToName(nameID) ?? nameID.ToString()] = val;
         public void SetInt(string name, int val) => uniforms[name] = val;
         public void SetInt(int nameID, int val) => uniforms[Shader.IdToName(nameID) ?? nameID.ToString()] = val;
-        public void SetBool(string name, bool val) => uniforms[name] = val;
         public void SetVector(string name, Vector4 val) => uniforms[name] = val;
         public void SetVector(int nameID, Vector4 val) => uniforms[Shader.IdToName(nameID) ?? nameID.ToString()] = val;
-        public void SetMatrix(string name, Matrix4x4 val) => uniforms[name] = val;
         public void SetFloats(string name, params float[] values) => uniforms[name] = (float[])values.Clone();
         public void SetInts(string name, params int[] values) => uniforms[name] = (int[])values.Clone();
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => uniforms[kernelIndex + ":" + name] = buffer;

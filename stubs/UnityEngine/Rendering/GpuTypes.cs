@@ -50,7 +50,6 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static bool supportsAsyncGPUReadback => true;
-        public static bool supportsComputeShaders => true;
     }
 }
 
@@ -62,7 +61,6 @@ namespace UnityEngine.Rendering
 
         public bool done => true;
         public bool hasError => bytes == null;
-        public int layerDataSize => bytes?.Length ?? 0;
 
         public void WaitForCompletion()
         {

@@ -31,10 +31,7 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
         public int renderingLayerMask { get; set; } = 1;
         public int cullingMask { get; set; } = -1;
@@ -45,7 +42,6 @@ namespace UnityEngine
     {
         private uint m_Bits;
 
-        public static RenderingLayerMask defaultRenderingLayerMask => new RenderingLayerMask { m_Bits = 1u };
         public static RenderingLayerMask everything => new RenderingLayerMask { m_Bits = uint.MaxValue };
         public static RenderingLayerMask nothing => new RenderingLayerMask { m_Bits = 0u };
 

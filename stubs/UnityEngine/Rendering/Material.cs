@@ -2,7 +2,6 @@
 // render queue are stored; HasProperty asks the shader. color and mainTexture map to the shader's main
 // colour and main texture properties (_Color / _MainTex when none is flagged).
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -41,16 +40,6 @@ namespace UnityEngine
             set => m_RenderQueue = value;
         }
 
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set
-            {
-                keywords.Clear();
-                foreach (string keyword in value ?? new string[0]) keywords.Add(keyword);
-            }
-        }
-
         private string MainColor => shader != null ? shader.Flagged(Rendering.ShaderPropertyFlags.MainColor, "_Color") : "_Color";
         private string MainTexture => shader != null ? shader.Flagged(Rendering.ShaderPropertyFlags.MainTexture, "_MainTex") : "_MainTex";
 
@@ -82,10 +71,6 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val) => tags[tag] = val;
 

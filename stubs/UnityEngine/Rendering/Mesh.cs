@@ -51,10 +51,6 @@ namespace UnityEngine
         public int vertexBufferCount => 1;
         public int blendShapeCount => m_Shapes.Count;
         public int bindposeCount => m_Bindposes.Length;
-        public int uploadCount { get; private set; }
-
-        // Lets the host's part make a mesh unreadable, as imported meshes can be.
-        public void MarkUnreadable() => isReadable = false;
 
         public Vector3[] vertices
         {
@@ -80,22 +76,10 @@ namespace UnityEngine
             set => m_Colors = value == null ? new Color[0] : (Color[])value.Clone();
         }
 
-        public Color32[] colors32
-        {
-            get => m_Colors.Select(c => (Color32)c).ToArray();
-            set => m_Colors = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray();
-        }
-
         public Vector2[] uv
         {
             get => GetUv2(0);
             set => SetUVs(0, value);
-        }
-
-        public Vector2[] uv2
-        {
-            get => GetUv2(1);
-            set => SetUVs(1, value);
         }
 
         public BoneWeight[] boneWeights
@@ -159,12 +143,6 @@ namespace UnityEngine
 
         public void MarkDynamic() => isDynamic = true;
 
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            uploadCount++;
-            if (markNoLongerReadable) isReadable = false;
-        }
-
         public void SetVertices(Vector3[] inVertices)
         {
             m_Vertices = inVertices == null ? new Vector3[0] : (Vector3[])inVertices.Clone();
@@ -196,12 +174,6 @@ namespace UnityEngine
         public void SetColors(Color[] inColors) => colors = inColors;
 
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-
-        public void GetColors(List<Color> colors)
-        {
-            colors.Clear();
-            colors.AddRange(m_Colors);
-        }
 
         // Storage is replaced, never changed in place, so a copy made by Instantiate stays separate.
         private void StoreUvs(int channel, IEnumerable<Vector4> values, int dimension)
@@ -285,8 +257,6 @@ namespace UnityEngine
 
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indexCount;
 
-        public uint GetIndexStart(int submesh) => (uint)m_SubMeshes[submesh].indexStart;
-
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
 
         public SubMeshDescriptor GetSubMesh(int index) => m_SubMeshes[index];
@@ -326,17 +296,6 @@ namespace UnityEngine
                 sums[c] += face;
             }
             m_Normals = sums.Select(n => n.normalized).ToArray();
-        }
-
-        public void RecalculateTangents()
-        {
-            m_Tangents = m_Vertices.Select(_ => new Vector4(1, 0, 0, 1)).ToArray();
-        }
-
-        public void GetBindposes(List<Matrix4x4> bindposes)
-        {
-            bindposes.Clear();
-            bindposes.AddRange(m_Bindposes);
         }
 
         public NativeArray<byte> GetBonesPerVertex() =>

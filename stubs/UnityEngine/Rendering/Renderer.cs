@@ -40,7 +40,6 @@ namespace UnityEngine
         public uint renderingLayerMask { get; set; } = 1u;
         public int sortingOrder { get; set; }
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material[] sharedMaterials
         {
@@ -101,14 +100,6 @@ namespace UnityEngine
             m.Clear();
             m.AddRange(materials);
         }
-
-        public void GetSharedMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(m_Materials);
-        }
-
-        public bool HasPropertyBlock() => blocks.Values.Any(block => !block.isEmpty);
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
 

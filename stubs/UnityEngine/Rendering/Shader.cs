@@ -188,19 +188,6 @@ namespace UnityEngine.Rendering
         ShadowsOnly = 3
     }
 
-    public enum CompareFunction
-    {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
-    }
-
     public class RenderPipelineAsset : ScriptableObject
     {
         public virtual Material defaultMaterial => null;
@@ -209,10 +196,5 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset currentRenderPipeline { get; set; }
-        public static RenderPipelineAsset defaultRenderPipeline
-        {
-            get => currentRenderPipeline;
-            set => currentRenderPipeline = value;
-        }
     }
 }

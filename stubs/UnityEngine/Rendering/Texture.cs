@@ -37,7 +37,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -73,7 +72,6 @@ namespace UnityEngine
         public int applyCount { get; private set; }
 
         public static Texture2D whiteTexture => white != null ? white : white = Filled("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black != null ? black : black = Filled("UnityBlack", new Color(0, 0, 0, 0));
 
         private static Texture2D Filled(string name, Color colour)
         {
@@ -87,41 +85,11 @@ namespace UnityEngine
             if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable.");
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            if (width == 0 || height == 0) return default;
-            x = wrapMode == TextureWrapMode.Repeat ? ((x % width) + width) % width : Mathf.Clamp(x, 0, width - 1);
-            y = wrapMode == TextureWrapMode.Repeat ? ((y % height) + height) % height : Mathf.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float x = u * width - 0.5f, y = v * height - 0.5f;
-            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
-            float fx = x - x0, fy = y - y0;
-            Color bottom = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), top = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
-            return Color.Lerp(bottom, top, fy);
-        }
-
         public void SetPixels(Color[] colors)
         {
             Readable();
             if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, pixels.Length);
-        }
-
-        public Color[] GetPixels()
-        {
-            Readable();
-            return (Color[])pixels.Clone();
         }
 
         public void SetPixels32(Color32[] colors)
@@ -131,22 +99,11 @@ namespace UnityEngine
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
 
-        public Color32[] GetPixels32()
-        {
-            Readable();
-            Color32[] result = new Color32[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
-            return result;
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             applyCount++;
             if (makeNoLongerReadable) isReadable = false;
         }
-
-        // The host's part reads pixels of an applied, unreadable texture through this (the GPU copy).
-        public Color PixelOnGpu(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
     }
 
     public sealed class Sprite : Object

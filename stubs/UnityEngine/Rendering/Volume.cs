@@ -86,7 +86,6 @@ namespace UnityEngine.Rendering.Universal
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public FloatParameter contrast = new FloatParameter(0f);
         public FloatParameter saturation = new FloatParameter(0f);
     }
 

@@ -32,9 +32,7 @@ namespace TMPro
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping { get; set; } = true;
         public FontStyles fontStyle { get; set; }
-        public TMP_FontAsset font { get; set; }
     }
 
     public class TextMeshPro : TMP_Text

@@ -10,18 +10,15 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic

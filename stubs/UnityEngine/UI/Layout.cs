@@ -13,10 +13,6 @@ namespace UnityEngine.UI
         public float spacing { get; set; }
     }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-    }
-
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
     }
@@ -27,8 +23,6 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour
     {
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
     }
 
     public class ContentSizeFitter : UIBehaviour
@@ -40,7 +34,6 @@ namespace UnityEngine.UI
             PreferredSize
         }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
