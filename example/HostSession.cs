@@ -14,6 +14,7 @@ public static class HostSession
 {
     public const float Frame = 1f / 30f;
     public static MyNetworkManager Manager;
+    public static LabScene Lab;
     public static EventDirector Director;
     public static Player Player;
 
@@ -33,32 +34,26 @@ public static class HostSession
         }
     }
 
-    /// <summary>The game: the endless mode chosen on a save slot, a host with a local player, the lab set up.</summary>
-    public static Scene Start(int slot, bool newGame)
+    /// <summary>The game: the endless mode chosen on a save slot, the lab scene loaded (with boxes deposit boxes,
+    /// and what furnish adds on top), a host with a local player, the lab set up and its egg applied.</summary>
+    public static Scene Start(int slot, bool newGame, int boxes = LabScene.DefaultBoxes, Action furnish = null)
     {
         GameMode.Set(GameModeKind.Incremental);
         SaveSlots.SelectedSlot = slot;
         IncrementalEgg.ResolveForHost(slot, newGame, 0);
         Scene scene = SceneManager.GetActiveScene();
-        GameObject lab = new GameObject("IncrementalLab");
-        GameObject mat = new GameObject("DeliveryMat");
-        mat.transform.SetParent(lab.transform, false);
-        lab.AddComponent<IncrementalLab>().Mat = mat.transform;
+        Lab = LabScene.Load(boxes);
+        Director = Lab.Director;
+        furnish?.Invoke();
         GameObject net = new GameObject("NetworkManager");
         VersionAuthenticator authenticator = net.AddComponent<VersionAuthenticator>();
         Manager = net.AddComponent<MyNetworkManager>();
         Manager.authenticator = authenticator;
         Manager.autoCreatePlayer = false;
         Manager.StartHost();
-        GameObject director = new GameObject("EventDirector");
-        director.AddComponent<NetworkIdentity>();
-        Director = director.AddComponent<EventDirector>();
-        typeof(EventDirector).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance)
-            .SetValue(Director, new WorldEvent[] { director.AddComponent<PowerCutEvent>() });
-        new GameObject("PowerCutController").AddComponent<PowerCutController>();
-        NetworkServer.Spawn(director);
         Player = AddPlayer(NetworkServer.localConnection, Vector3.zero);
         ModeSetup.Apply(scene);
+        IncrementalEgg.Apply(scene);
         IncrementalScene.Apply(scene);
         Host.Step(Frame);
         return scene;

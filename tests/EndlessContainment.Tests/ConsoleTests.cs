@@ -10,8 +10,9 @@ public class ConsoleTests : SessionTest
     [Fact]
     public void ConveyorJamHoldsBoxesUntilOneOperatorSolvesTheMarkedConsole()
     {
-        LabScene lab = LabScene.Start(14, true, boxes: 4, furnish: () => new GameObject("Tank").AddComponent<IncrementalTank>());
-        Facility facility = LabScene.Survey();
+        HostSession.Start(14, true, 4, () => new GameObject("Tank").AddComponent<IncrementalTank>());
+        LabScene lab = HostSession.Lab;
+        Facility facility = Survey();
         PlayerItemHolder hands = HostSession.Player.ItemHolder;
         HostSession.Player.playerController.steamId = 7656;
         IncrementalTank.ServerCreditBlastDig(7656, Vector3.zero, 1f, 0, 1f);
@@ -49,8 +50,9 @@ public class ConsoleTests : SessionTest
     [Fact]
     public void SurveyEchoShowsFleshUntilTheMarkedConsoleIsSolved()
     {
-        LabScene lab = LabScene.Start(15, true, boxes: 2);
-        Facility facility = LabScene.Survey();
+        HostSession.Start(15, true, 2);
+        LabScene lab = HostSession.Lab;
+        Facility facility = Survey();
         SurveyFlesh[] screens = lab.DangerBoard.GetComponentsInChildren<SurveyFlesh>(true);
         Assert.Equal("Survey Echo started.", LabDebug.Start(HostSession.Director, facility.Echo));
         Host.Step(HostSession.Frame);
@@ -73,8 +75,8 @@ public class ConsoleTests : SessionTest
     [Fact]
     public void UnsolvedJamComesBackAfterLoad()
     {
-        LabScene.Start(14, true, boxes: 4);
-        Facility facility = LabScene.Survey();
+        HostSession.Start(14, true, 4);
+        Facility facility = Survey();
         LabDebug.Start(HostSession.Director, facility.Jam);
         Host.Step(HostSession.Frame);
         FacilityWire.Jam saved = facility.Jam.State;
@@ -82,9 +84,9 @@ public class ConsoleTests : SessionTest
         SaveManager.Save(14);
         HostSession.Stop();
 
-        LabScene.Start(14, false, boxes: 4);
+        HostSession.Start(14, false, 4);
         SaveManager.Load(14);
-        facility = LabScene.Survey();
+        facility = Survey();
         Host.Step(HostSession.Frame);
         FacilityWire.Jam state = facility.Jam.State;
         Assert.True(facility.Jam.IsRunning);

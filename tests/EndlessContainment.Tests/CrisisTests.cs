@@ -338,10 +338,11 @@ public class CrisisTests : SessionTest
         Assert.Equal(5f, beam.range, 3);
     }
 
-    /// <summary>What the tendril job needs beside the lab: the game manager, the crew's tank, a tissue egg and
-    /// the host's body (a capsule, a Steam id) standing 2 m in front of the egg.</summary>
+    /// <summary>What the tendril job needs beside the lab: the game manager, the crew's tank, a tissue egg in place
+    /// of the scene's egg and the host's body (a capsule, a Steam id) standing 2 m in front of the egg.</summary>
     private static EggTerrainSync TissueEgg(Player host)
     {
+        Object.DestroyImmediate(HostSession.Lab.Terrain.gameObject);
         new GameObject("GameManager").AddComponent<GameManager>();
         new GameObject("Tank").AddComponent<IncrementalTank>();
         TerrainType tissue = ScriptableObject.CreateInstance<TerrainType>();

@@ -38,8 +38,6 @@ public class EventTests : SessionTest
     public void TremorFromTheHazardLoopThrowsLooseItemsShakesClientsAndPutsStraysBack()
     {
         HostSession.Start(Slot, true);
-        Floor();
-        new GameObject("Egg").AddComponent<EggProgress>();
         CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
         CartCargoBed bed = Spawn<CartCargoBed>("Rack", new Vector3(3f, 1f, 3f));
@@ -49,8 +47,7 @@ public class EventTests : SessionTest
         Assert.True(bed.ServerStow(racked));
         HeldItem held = Item("Lamp", Vector3.zero);
         HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
-        Host.Run(2.5f, Dt);
-        Assert.True(Facility.Instance.Surveyed);
+        Survey();
 
         OnlyInPool<ContainmentTremorEvent>();
         Gauge().SetAgitation(1000f);
@@ -80,12 +77,10 @@ public class EventTests : SessionTest
     public void TremorShakeFollowsTheAccessibilitySettingAndHeldItemsStayWithTossOff()
     {
         HostSession.Start(Slot, true);
-        Floor();
-        new GameObject("Egg").AddComponent<EggProgress>();
         CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
         HeldItem held = Item("Lamp", Vector3.zero);
         HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
-        Host.Run(2.5f, Dt);
+        Survey();
         Setting("Accessibility", "TremorScreenShake", false);
         Setting("Host", "TossHeldItems", false);
         Assert.Equal("Containment tremor started.", StartFromDebugTab("Containment tremor"));
@@ -99,8 +94,6 @@ public class EventTests : SessionTest
     public void FloorClaimSendsAStillPlayerHomeButNotAMovingOneAndViewersGetThePrints()
     {
         HostSession.Start(Slot, true);
-        Floor();
-        new GameObject("Egg").AddComponent<EggProgress>();
         Transform home = Quarters(0, new Vector3(-15f, 0f, -15f));
         Transform away = Quarters(1, new Vector3(15f, 0f, -15f));
         HostSession.Player.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
@@ -261,13 +254,6 @@ public class EventTests : SessionTest
 
     private static AgitationManager Gauge() => new GameObject("Agitation").AddComponent<AgitationManager>();
 
-    private static void Floor()
-    {
-        GameObject floor = new GameObject("Floor");
-        floor.transform.position = new Vector3(0f, -0.1f, 0f);
-        floor.AddComponent<BoxCollider>().size = new Vector3(40f, 0.2f, 40f);
-    }
-
     private static Transform Quarters(int index, Vector3 at)
     {
         QuartersRoom room = new GameObject("Quarters " + index).AddComponent<QuartersRoom>();
@@ -320,7 +306,6 @@ public class EventTests : SessionTest
     /// <summary>The sedation computer: a spawned station and one puzzle app prefab on the warning director.</summary>
     private static ComputerStation Sedation()
     {
-        new GameObject("Egg").AddComponent<EggProgress>();
         ComputerStation station = Spawn<ComputerStation>("Sedation computer", new Vector3(5f, 0f, 5f));
         GameObject puzzle = new GameObject("Puzzle app");
         puzzle.AddComponent<ComputerApp>();

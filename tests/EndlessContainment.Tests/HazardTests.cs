@@ -43,15 +43,11 @@ public class HazardTests : SessionTest
         UnityEngine.Random.InitState(11);
         HostSession.Start(11, true);
         EventDirector director = HostSession.Director;
-        // The game's own events beside the power cut: eyes that count as a shake consequence and a
-        // magnetic field that does not.
-        EyeballEvent eyes = director.gameObject.AddComponent<EyeballEvent>();
+        // The game's six events (the eyes counting as a shake consequence) and the plug-in's eleven.
+        EyeballEvent eyes = director.Events.OfType<EyeballEvent>().Single();
         eyes.ShakeConsequence = true;
-        MagneticFieldEvent field = director.gameObject.AddComponent<MagneticFieldEvent>();
-        Set(director, "events", director.Events.Take(1).Append(eyes).Append(field).Concat(director.Events.Skip(1)).ToArray());
-        Assert.Equal(14, director.Events.Count);
+        Assert.Equal(17, director.Events.Count);
         AgitationManager gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
-        EggProgress progress = new GameObject("Egg progress").AddComponent<EggProgress>();
         ConfigEntry<bool> floorClaim = AgitationPool.Setting(Facility.Instance.FloorClaim);
         ConfigEntry<int> rate = Entry<int>("Host", "AgitationMultiplierPercent");
         try
@@ -90,11 +86,15 @@ public class HazardTests : SessionTest
             Host.Run(3.5f, 0.5f);
             Assert.True(eyes.IsRunning);
             // The egg is mined out: the swap carries it away.
-            Set(progress, "_startSolid", 1);
-            new GameObject("Egg swap").AddComponent<IncrementalEggSwap>();
+            HostSession.Lab.Terrain.ApplyTerraform(Vector3.zero, 1f, 100f, 255, null, null);
             Host.Step(0.5f);
             Assert.True(IncrementalEggSwap.ServerSwapping);
             Assert.False(eyes.IsRunning);
+            // The next egg comes in and the gauge starts it empty.
+            gauge.SetAgitation(50f);
+            Host.Run(2f, 0.5f);
+            Assert.Equal("Containment Egg 2", IncrementalEgg.Applied.name);
+            Assert.Equal(0f, gauge.Agitation);
         }
         finally
         {

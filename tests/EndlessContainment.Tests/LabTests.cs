@@ -14,7 +14,7 @@ public class LabTests : SessionTest
         Wardrobe wardrobe = null;
         GameObject poster = null, scannerComputer = null, desk = null, eggStand = null;
         ShopApp shop = null;
-        LabScene lab = LabScene.Start(9, true, furnish: () =>
+        HostSession.Start(9, true, furnish: () =>
         {
             // Quarters branch marked story-only with a kept wardrobe in it, and a story-only poster.
             GameObject quarters = new GameObject("Quarters", typeof(StoryOnly));
@@ -37,6 +37,7 @@ public class LabTests : SessionTest
             shop = new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>();
             shop.transform.position = new Vector3(5f, 0f, 5f);
         });
+        LabScene lab = HostSession.Lab;
 
         string[] log = LogSince(mark);
         Assert.Contains("Workbot entrances kept closed: workbot_garage.", log);
@@ -62,9 +63,10 @@ public class LabTests : SessionTest
     public void FacilityOpensFlooredPassagesAndSendsTheConsoleLayoutToJoiners()
     {
         int mark = LogMark;
-        LabScene lab = LabScene.Start(10, true);
+        HostSession.Start(10, true);
+        LabScene lab = HostSession.Lab;
         Assert.Equal("Endless Containment Facility", Facility.Instance.name);
-        Facility facility = LabScene.Survey();
+        Facility facility = Survey();
 
         string[] log = LogSince(mark);
         Assert.Contains("Kept Lab west closed because its doorway has no continuous floor.", log);

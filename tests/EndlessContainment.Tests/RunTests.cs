@@ -16,7 +16,6 @@ public class RunTests : SessionTest
     {
         if (client != null) client.StopClient();
         base.Dispose();
-        EggScene.Forget();
     }
 
     private static string Saved(int egg, string fields) => "{\"mode\":1,\"egg\":{\"number\":" + egg + "}" + fields + "}";
@@ -114,9 +113,7 @@ public class RunTests : SessionTest
     [Fact]
     public void ASaveCarriesTheRunAndALoadPutsItBackWithTheSavedEggsGrid()
     {
-        Scene scene = HostSession.Start(45, true);
-        EggScene.Build(new Vector3Int(2, 2, 2));
-        IncrementalEgg.Apply(scene);
+        HostSession.Start(45, true);
         HostSession.Director.ServerForceRun(HostSession.Director.Events.OfType<PowerCutEvent>().Single(), false);
         Host.Run(5f, 1f);
         int seed = Run.Seed;
@@ -131,14 +128,13 @@ public class RunTests : SessionTest
         JsonNode slot = JsonNode.Parse(json);
         slot["egg"]["terrain"]["snapshot"]["numChunks"] = new JsonObject { ["x"] = 3, ["y"] = 3, ["z"] = 3 };
         SaveSlots.Write(45, slot.ToJsonString());
-        scene = HostSession.Start(45, false);
-        EggScene egg = EggScene.Build(new Vector3Int(2, 2, 2));
-        IncrementalEgg.Apply(scene);
+        HostSession.Start(45, false);
+        EggTerrain terrain = HostSession.Lab.Terrain;
         SaveManager.Load(45);
         Assert.Equal((seed, 0), (Run.Seed, Run.FirstEgg));
         Assert.Equal(saved.containmentPowerSeconds, Hazards.Remaining);
-        Assert.Equal(new Vector3Int(3, 3, 3), egg.Terrain.NumChunks);
+        Assert.Equal(new Vector3Int(3, 3, 3), terrain.NumChunks);
         IncrementalEgg.ApplyForSwap();
-        Assert.Equal(new Vector3Int(2, 2, 2), egg.Terrain.NumChunks);
+        Assert.Equal(new Vector3Int(2, 2, 2), terrain.NumChunks);
     }
 }

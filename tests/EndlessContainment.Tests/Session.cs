@@ -41,5 +41,13 @@ public abstract class SessionTest : IDisposable
         return conn;
     }
 
+    /// <summary>Runs frames until the facility's survey has placed the consoles.</summary>
+    private protected static Facility Survey()
+    {
+        for (int i = 0; i < 100 && (Facility.Instance == null || !Facility.Instance.Surveyed); i++) Host.Step(0.1f);
+        Assert.True(Facility.Instance != null && Facility.Instance.Surveyed, "The facility was not surveyed.");
+        return Facility.Instance;
+    }
+
     public virtual void Dispose() => HostSession.Stop();
 }

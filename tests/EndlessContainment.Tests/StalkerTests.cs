@@ -10,20 +10,6 @@ namespace EndlessContainment.Tests;
 
 public class StalkerTests : SessionTest
 {
-    private static SwingDoor SideDoor(string name, Vector3 at, float yaw)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
-        BoxCollider doorway = go.AddComponent<BoxCollider>();
-        doorway.center = Vector3.up;
-        doorway.size = new Vector3(1.4f, 2f, 0.2f);
-        doorway.isTrigger = true;
-        SwingDoor door = go.AddComponent<SwingDoor>();
-        door.DoorwayCollider = doorway;
-        door.ServerOpen();
-        return door;
-    }
-
     private static void Look(Camera eye, Vector3 at) =>
         eye.transform.rotation = Quaternion.LookRotation(at - eye.transform.position);
 
@@ -31,13 +17,7 @@ public class StalkerTests : SessionTest
     public void FigureInASideRoomMovesOnlyUnseenTripsThatPlayerAndLeavesWithThePower()
     {
         UnityEngine.Random.InitState(13);
-        // The lab before the session: one floor under the main room and two side rooms behind open
-        // doors, the player prefab with its footstep emitter, and the impact effects.
-        GameObject floor = new GameObject("Floor");
-        floor.transform.position = new Vector3(0f, -0.5f, 0f);
-        floor.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
-        SideDoor("Storage door", new Vector3(10f, 0f, 0f), 90f);
-        SideDoor("Office door", new Vector3(0f, 0f, 10f), 0f);
+        // The game's player prefab with its footstep emitter, and the impact effects.
         GameObject shelf = new GameObject("Prefabs");
         shelf.SetActive(false);
         GameObject prefab = new GameObject("PF_Player");
@@ -59,13 +39,12 @@ public class StalkerTests : SessionTest
         HeldItem held = tool.AddComponent<HeldItem>();
         NetworkServer.Spawn(tool);
         Assert.True(host.GetComponent<NetworkItemSync>().ServerPutInHands(held));
-        NetworkConnectionToClient guestConn = Join(1, new Vector3(-18f, 0f, -18f));
+        NetworkConnectionToClient guestConn = Join(1, new Vector3(-7f, 0f, -7f));
         ConfigEntry<int> volume = ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config
             .TryGetEntry("Accessibility", "StalkerFootstepVolumePercent", out ConfigEntry<int> entry) ? entry : null;
         Assert.Equal(150, volume.Value);
-        Host.Run(1f, 0.1f);
-        Assert.True(Facility.Instance.Surveyed);
-        Assert.Equal(2, Facility.Instance.SideRooms.Count);
+        Survey();
+        Assert.Equal(3, Facility.Instance.SideRooms.Count);
 
         EventDirector director = HostSession.Director;
         PowerCutEvent cut = (PowerCutEvent)director.Events[0];
@@ -75,7 +54,7 @@ public class StalkerTests : SessionTest
             Host.Step(0.1f);
         FacilityWire.StalkerPose pose = Pose();
         Assert.Equal(BlackoutStalker.Visible, pose.stage);
-        Assert.True(pose.feet.x > 10.5f || pose.feet.z > 10.5f, "not in a side room: " + pose.feet);
+        Assert.True(pose.feet.x > 8.5f || pose.feet.z < -8.5f, "not in a side room: " + pose.feet);
 
         int steps = 0;
         ImpactAudioEffectProcessor.Played.Clear();
