@@ -1,5 +1,6 @@
 // Stand-in for the game's IncrementalFinale (host program, not rebuilt): the end of the authored
-// egg sequence; the server begins it after the last egg when there is no overtime.
+// egg sequence; the server begins it after the last egg (its caller does so only when there is no
+// overtime).
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -11,7 +12,7 @@ public class IncrementalFinale : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ServerBegin()
     {
-        if (Begun || IncrementalEgg.HasOvertime) return false;
+        if (Begun) return false;
         EggSequence sequence = IncrementalEgg.Recipes;
         if (sequence != null && IncrementalEgg.Number < sequence.eggs.Length) return false;
         Begun = true;

@@ -24,6 +24,7 @@ public class EggTests : SessionTest
         Assert.All(recipe.deposits, d => Assert.True(d.count >= 1));
         Assert.Contains(egg.Deposits.Deposits, d => d.type == LabScene.Geode);
         Assert.Equal("Containment Egg 6", IncrementalEgg.RecipeFor(5).name);
+        IncrementalEgg.Number = LabScene.Templates.Length;
         Assert.False(new GameObject("Finale").AddComponent<IncrementalFinale>().ServerBegin());
         Assert.True(IncrementalEgg.HasOvertime);
     }

@@ -81,5 +81,16 @@ public class LabTests : SessionTest
         Assert.True(layout.acknowledged);
         Assert.Equal(facility.Consoles.Select(c => (c.Anchor.position, c.Anchor.yaw, c.Anchor.room)),
             layout.consoles.Select(c => (c.position, c.yaw, c.room)));
+
+        // A joiner's facility, not surveyed yet, builds the consoles from the layout it is sent.
+        HostSession.Stop();
+        HostSession.Start(10, true);
+        Assert.Empty(Facility.Instance.Consoles);
+        var writer = new NetworkWriter();
+        writer.WriteUShort(NetworkMessageId<FacilityWire.Layout>.Id);
+        writer.Write(layout);
+        NetworkClient.OnMessage(writer.ToArray());
+        Assert.Equal(layout.consoles.Select(c => (c.position, c.yaw, c.room)),
+            Facility.Instance.Consoles.Select(c => (c.Anchor.position, c.Anchor.yaw, c.Anchor.room)));
     }
 }

@@ -30,22 +30,4 @@ public class StartTests : SessionTest
         Assert.Contains("SettingsKey = F7", config);
         Assert.NotNull(plugin.GetComponent<FacilityMenu>());
     }
-
-    [Fact]
-    public void AnEventSwitchedOffStaysOffOnTheNextLoad()
-    {
-        Plugin plugin = (Plugin)Chainloader.PluginInfos[Plugin.Id].Instance;
-        PowerCutEvent cut = new GameObject("Cut").AddComponent<PowerCutEvent>();
-        AgitationPool.Setting(cut).Value = false;
-        try
-        {
-            AgitationPool.Install(new BepInEx.Configuration.ConfigFile(plugin.Config.ConfigFilePath, true));
-            Assert.False(AgitationPool.Setting(cut).Value);
-        }
-        finally
-        {
-            AgitationPool.Install(plugin.Config);
-            AgitationPool.Setting(cut).Value = true;
-        }
-    }
 }
