@@ -91,14 +91,14 @@ public class EggShellSync : NetworkBehaviour
         }
     }
 
-    // Sends one hit on the chunk nearest the point to every client (the host runs it at once).
+    // Sends one hit on the chunk nearest the point to every client (the host runs it at once); with no
+    // chunk within reach the hit names none (-1) and damages nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendHit(NetworkConnectionToClient hitter, MiningRig rig, bool blast, Vector3 point)
     {
         if (Shell == null) return;
         EggShellChunk chunk = Shell.Nearest(point, hitReach);
-        if (chunk == null) return;
-        RpcHitChunk(chunk.ChunkId, blast ? 1f : hitDamage);
+        RpcHitChunk(chunk != null ? chunk.ChunkId : -1, blast ? 1f : hitDamage);
     }
 
     public void RpcHitChunk(int chunkId, float damage)

@@ -1,6 +1,8 @@
 // Stand-in for the game's IncrementalSave (host program, not rebuilt): fills an incremental world save
-// from the running lab (egg number, terrain grid, loose items, coats) and applies one back to it (server).
+// from the running lab (egg number, terrain grid, loose items, coats, pipes, delivery orders, tanks) and
+// applies one back to it (server).
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -29,6 +31,15 @@ public static class IncrementalSave
             data.items.Add(saved);
         }
         if (CoatWardrobeManager.instance != null) data.coats = CoatWardrobeManager.instance.GetSaveData();
+        foreach (BurstPipe pipe in BurstPipe.All)
+        {
+            if (pipe == null || string.IsNullOrEmpty(pipe.SaveId)) continue;
+            SavedPipe saved = new SavedPipe { id = pipe.SaveId };
+            foreach (KeyValuePair<string, string> pair in pipe.GetSaveData()) { saved.keys.Add(pair.Key); saved.values.Add(pair.Value); }
+            data.pipes.Add(saved);
+        }
+        data.deliveries = ShopDelivery.Collect();
+        if (IncrementalTank.Instance != null) data.tanks = IncrementalTank.Instance.GetSaveData();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -37,6 +48,16 @@ public static class IncrementalSave
         if (data == null) return;
         if (!NetworkServer.active) return;
         if (CoatWardrobeManager.instance != null) CoatWardrobeManager.instance.LoadSaveData(data.coats);
+        foreach (SavedPipe saved in data.pipes)
+        {
+            BurstPipe pipe = saved == null ? null : BurstPipe.All.FirstOrDefault(p => p != null && p.SaveId == saved.id);
+            if (pipe == null) continue;
+            Dictionary<string, string> table = new Dictionary<string, string>();
+            for (int i = 0; i < saved.keys.Count && i < saved.values.Count; i++) table[saved.keys[i]] = saved.values[i];
+            pipe.ApplySaveData(table);
+        }
+        ShopDelivery.LoadSaveData(data.deliveries);
+        if (IncrementalTank.Instance != null) IncrementalTank.Instance.LoadSaveData(data.tanks);
         foreach (SavedItem saved in data.items)
         {
             if (saved == null || !NetworkClient.prefabs.TryGetValue(saved.assetId, out GameObject prefab) || prefab == null) continue;

@@ -1,7 +1,7 @@
 // Stand-in for the game's IncrementalTank (host program, not rebuilt): each player's material tank
 // in the endless mode. Digs credit their volume (as units under a resource/layer key) to the
 // digger's pack up to the capacity; freed deposits are claimed whole; the cash-in machine sells
-// the pack entry by entry.
+// the pack entry by entry. The packs are saved with the world and loaded back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -139,5 +139,24 @@ public class IncrementalTank : MonoBehaviour
         pack.cents = Mathf.Max(0f, pack.cents - value);
         pack.dirty = true;
         return Mathf.RoundToInt(value);
+    }
+
+    public List<SavedTank> GetSaveData()
+    {
+        return _packs.Select(p => new SavedTank { player = p.Key, keys = p.Value.units.Keys.ToList(), units = p.Value.units.Values.ToList(), total = p.Value.total, cents = p.Value.cents }).ToList();
+    }
+
+    public void LoadSaveData(List<SavedTank> data)
+    {
+        _packs.Clear();
+        foreach (SavedTank saved in data ?? new List<SavedTank>())
+        {
+            if (saved == null || saved.player == 0) continue;
+            Pack pack = PackOf(saved.player);
+            for (int i = 0; i < saved.keys.Count && i < saved.units.Count; i++) pack.units[saved.keys[i]] = saved.units[i];
+            pack.total = saved.total;
+            pack.cents = saved.cents;
+            pack.dirty = true;
+        }
     }
 }

@@ -2,7 +2,8 @@
 // members Endless Containment binds by name (Compatibility.PersonalWallets, ToolFundingAvailable,
 // RunToolPurchase and Wire.HostSupportsWallets) over a small wallet per player. A purchase the buyer's
 // wallet covers is paid and checked out at once; otherwise a funding request opens, and once other
-// players' contributions cover the price the purchase is replayed.
+// players' contributions cover the price the purchase is replayed. The wallets' cents are put into the
+// crew's money for the game's purchase, which takes them there, so the crew's own money is left as it was.
 using System;
 using System.Collections.Generic;
 
@@ -26,7 +27,7 @@ namespace SeparateWallets
             long price = Wallets.PriceOf != null ? Wallets.PriceOf(key) : 0L;
             if (Wallets.Pay(Wallets.Buyer, price))
             {
-                checkout();
+                Wallets.Checkout(price, checkout);
                 return false;
             }
             if (!ToolFundingAvailable)
@@ -96,9 +97,18 @@ namespace SeparateWallets
             if (request.Funded >= request.Price)
             {
                 Requests.Remove(request);
-                request.Replay(request.Checkout);
+                request.Replay(() => Checkout(request.Price, request.Checkout));
             }
             return true;
+        }
+
+        // The paid cents go to the crew's money for the game's purchase, and out again if it did not take them.
+        internal static void Checkout(long price, Action checkout)
+        {
+            IncrementalTools.CrewMoney += price;
+            long funded = IncrementalTools.CrewMoney;
+            checkout();
+            if (IncrementalTools.CrewMoney == funded) IncrementalTools.CrewMoney -= price;
         }
 
         public static void Reset()

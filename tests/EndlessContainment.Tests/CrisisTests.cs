@@ -403,6 +403,8 @@ public class CrisisTests : SessionTest
         Host.Step(Frame);
         TendrilPiece[] pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
         Assert.Equal(grown, pieces.Length);
+        // The tank came back full from the digs before the save: its contents are sold first.
+        while (IncrementalTank.Instance.ServerNextToSell(76561190000000021ul, out int key, out _)) IncrementalTank.Instance.ServerSell(76561190000000021ul, key);
 
         Pickaxe pickaxe = Spawn<Pickaxe>("Pickaxe", Vector3.zero);
         host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(pickaxe.netId);

@@ -90,10 +90,16 @@ public class RepairTests : SessionTest
         {
             if (i == 2)
             {
-                // Saved and loaded mid-repair: the egg and the ledger of chipped eggshell come back.
+                // Saved mid-repair and loaded on a new host: the leaks, the egg, the tank's eggshell and the ledger come back.
                 SaveManager.Save(25);
+                HostSession.Stop();
+                HostSession.Start(25, false);
+                (tank, pipe, _) = Lab();
                 SaveManager.Load(25);
+                holder = HostSession.Player.ItemHolder;
+                HostSession.Player.ServerTeleport(IncrementalLab.Instance.Mat.position + Vector3.back, Quaternion.identity);
                 Host.Run(0.6f, Coarse);
+                Assert.True(pipe.IsLeaking);
                 egg = Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None).Single();
             }
             egg.Interact(holder);

@@ -254,6 +254,8 @@ public class ShopTests : SessionTest
             Assert.True(SeparateWallets.Wallets.Contribute(SeparateWallets.Wallets.Requests.Single(), HostId, 10000));
             Assert.Equal("Order placed. Collect your tool at the delivery platform.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
             Assert.Equal(new[] { "endless-containment:paint:9:pickaxe2", "endless-containment:paint:9:pickaxe2" }, ShopDelivery.Queue.Select(o => o.key));
+            // The wallets paid both: the crew's money is as it was.
+            Assert.Equal(100000, IncrementalTools.CrewMoney);
         }
         finally
         {

@@ -167,6 +167,8 @@ public class ToolTests : SessionTest
         Assert.True(launched.Lit);
         Assert.True(launchedBlast.volume > 0f);
         Assert.Equal(0.5f * launchedBlast.volume / scoop * 0.5f * 2f, launchedBlast.activity, 3);
+        // The blasts' breaks spread over the next frames; no shell plate is there to hit yet.
+        Frames(10);
 
         // Three MK2 pickaxe hits loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
         Hold(3);
