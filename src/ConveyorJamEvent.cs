@@ -240,7 +240,7 @@ namespace EndlessContainment
             // station is written as -1, so a reload relies on the stations array.
             return new ConveyorJamSave { room = anchor.room, position = anchor.position, survey = state.survey, station = -1, stations = state.stations, board = state.board.ToString(CultureInfo.InvariantCulture) };
         }
-        internal void Load(ConveyorJamSave saved) => restore = saved;
+        internal void Load(ConveyorJamSave saved) => restore = saved != null && ulong.TryParse(saved.board, out ulong board) && board != 0 ? saved : null;
         /// <summary>
         /// Resumes only after the facility is surveyed and while no other event is running. A
         /// survey jam is replayed through the facility's Echo event; any other jam is replayed

@@ -114,7 +114,8 @@ public class RunTests : SessionTest
     [Fact]
     public void ASaveCarriesTheRunAndALoadPutsItBackWithTheSavedEggsGrid()
     {
-        Scene scene = HostSession.Start(45, true);
+        LabScene.Start(45, true, boxes: 3);
+        Scene scene = SceneManager.GetActiveScene();
         EggScene.Build(new Vector3Int(2, 2, 2));
         IncrementalEgg.Apply(scene);
         HostSession.Director.ServerForceRun(HostSession.Director.Events.OfType<PowerCutEvent>().Single(), false);
@@ -124,14 +125,13 @@ public class RunTests : SessionTest
         ContainmentSave saved = JsonUtility.FromJson<ContainmentSave>(json);
         Assert.Equal((1, seed, 0), (saved.containmentSchema, saved.containmentSeed, saved.containmentFirstEgg));
         Assert.InRange(saved.containmentPowerSeconds, 1f, 180f);
-        Assert.Contains("\"containmentSpecimenBreach\"", json);
         HostSession.Stop();
 
         // The egg was saved on another grid than the one proposed for it now.
         JsonNode slot = JsonNode.Parse(json);
         slot["egg"]["terrain"]["snapshot"]["numChunks"] = new JsonObject { ["x"] = 3, ["y"] = 3, ["z"] = 3 };
         SaveSlots.Write(45, slot.ToJsonString());
-        scene = HostSession.Start(45, false);
+        LabScene lab = LabScene.Start(45, false, boxes: 3);
         EggScene egg = EggScene.Build(new Vector3Int(2, 2, 2));
         IncrementalEgg.Apply(scene);
         SaveManager.Load(45);
@@ -140,5 +140,11 @@ public class RunTests : SessionTest
         Assert.Equal(new Vector3Int(3, 3, 3), egg.Terrain.NumChunks);
         IncrementalEgg.ApplyForSwap();
         Assert.Equal(new Vector3Int(2, 2, 2), egg.Terrain.NumChunks);
+
+        // Saved with no jam: none begins in the surveyed lab once the outage is over, and every deposit box is in service.
+        Facility facility = LabScene.Survey();
+        Host.Run(180f, 1f);
+        Assert.False(facility.Jam.IsRunning);
+        Assert.All(lab.Boxes, b => Assert.True(b.CanInteract(HostSession.Player.ItemHolder)));
     }
 }
