@@ -38,7 +38,7 @@ public class RepairTests : SessionTest
         return component;
     }
 
-    /// <summary>The lab's part: a tank, the flood, the delivery hatch over the mat, a pipe with two leaks and its burst event.</summary>
+    /// <summary>The lab's part: a tank, the flood, the delivery hatch over the mat, a pipe with two leaks; and the scene's burst event.</summary>
     private static (IncrementalTank tank, BurstPipe pipe, PipeBurstEvent burst) Lab()
     {
         HostSession.Player.GetComponent<PlayerController>().steamId = Me;
@@ -59,10 +59,7 @@ public class RepairTests : SessionTest
             return leak;
         }).ToArray();
         NetworkServer.Spawn(pipeObject);
-        var burst = HostSession.Director.gameObject.AddComponent<PipeBurstEvent>();
-        var events = typeof(EventDirector).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance);
-        events.SetValue(HostSession.Director, ((WorldEvent[])events.GetValue(HostSession.Director)).Append(burst).ToArray());
-        return (tank, pipe, burst);
+        return (tank, pipe, HostSession.Director.Events.OfType<PipeBurstEvent>().Single());
     }
 
     [Fact]
@@ -90,10 +87,16 @@ public class RepairTests : SessionTest
         {
             if (i == 2)
             {
-                // Saved and loaded mid-repair: the egg and the ledger of chipped eggshell come back.
+                // Saved mid-repair and loaded on a new host: the leaks, the egg, the tank's eggshell and the ledger come back.
                 SaveManager.Save(25);
+                HostSession.Stop();
+                HostSession.Start(25, false);
+                (tank, pipe, _) = Lab();
                 SaveManager.Load(25);
+                holder = HostSession.Player.ItemHolder;
+                HostSession.Player.ServerTeleport(IncrementalLab.Instance.Mat.position + Vector3.back, Quaternion.identity);
                 Host.Run(0.6f, Coarse);
+                Assert.True(pipe.IsLeaking);
                 egg = Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None).Single();
             }
             egg.Interact(holder);

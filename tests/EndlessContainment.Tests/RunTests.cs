@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Mirror;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace EndlessContainment.Tests;
@@ -121,7 +120,6 @@ public class RunTests : SessionTest
         ContainmentSave saved = JsonUtility.FromJson<ContainmentSave>(json);
         Assert.Equal((1, seed, 0), (saved.containmentSchema, saved.containmentSeed, saved.containmentFirstEgg));
         Assert.InRange(saved.containmentPowerSeconds, 1f, 180f);
-        Assert.Contains("\"containmentSpecimenBreach\"", json);
         HostSession.Stop();
 
         // The egg was saved on another grid than the one proposed for it now.
@@ -136,5 +134,11 @@ public class RunTests : SessionTest
         Assert.Equal(new Vector3Int(3, 3, 3), terrain.NumChunks);
         IncrementalEgg.ApplyForSwap();
         Assert.Equal(new Vector3Int(2, 2, 2), terrain.NumChunks);
+
+        // Saved with no jam: none begins in the surveyed lab once the outage is over, and every deposit box is in service.
+        Facility facility = Survey();
+        Host.Run(180f, 1f);
+        Assert.False(facility.Jam.IsRunning);
+        Assert.All(HostSession.Lab.Boxes, b => Assert.True(b.CanInteract(HostSession.Player.ItemHolder)));
     }
 }
