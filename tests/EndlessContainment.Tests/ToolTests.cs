@@ -15,14 +15,6 @@ public class ToolTests : SessionTest
 {
     private const float Coarse = 0.1f;
 
-    /// <summary>The lab floor: a walkable slab whose top is at height 0.</summary>
-    private static void Floor()
-    {
-        var floor = new GameObject("Floor");
-        floor.transform.position = new Vector3(0f, -0.1f, 0f);
-        floor.AddComponent<BoxCollider>().size = new Vector3(40f, 0.2f, 40f);
-    }
-
     /// <summary>A prefab: a project asset, not in the lab itself.</summary>
     private static Component Prefab(string name, System.Type type, params System.Type[] with)
     {
@@ -182,8 +174,7 @@ public class ToolTests : SessionTest
     public void HungryBeetlesEachWalkToTheNearestFreeDepositAndEatIt()
     {
         HostSession.Start(28, true);
-        Floor();
-        var beetle = Prefab<Beetle>("Beetle", typeof(NavMeshAgent));
+        Beetle beetle = LabScene.BeetlePrefab;
         var deposit = Prefab<FreedDeposit>("Deposit", typeof(BoxCollider));
         deposit.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
         deposit.Resource = ResourceType.Metal;
@@ -205,13 +196,10 @@ public class ToolTests : SessionTest
     public void ASwarmClimbsOutOnTheFloorWhenTheEggHasNoneAndStopsAtTwelveBeetles()
     {
         HostSession.Start(28, true);
-        Floor();
-        var egg = new GameObject("Egg").AddComponent<EggMeshGenerator>();
+        EggMeshGenerator egg = HostSession.Lab.Terrain.EggMesh;
         egg.transform.position = new Vector3(0f, 3f, 0f);
-        var beetle = Prefab<Beetle>("Beetle", typeof(NavMeshAgent));
-        var swarm = HostSession.Director.gameObject.AddComponent<BeetleSwarmEvent>();
-        typeof(BeetleSwarmEvent).GetField("beetlePrefab", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(swarm, beetle);
-        typeof(BeetleSwarmEvent).GetField("egg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(swarm, egg);
+        Beetle beetle = LabScene.BeetlePrefab;
+        BeetleSwarmEvent swarm = HostSession.Director.Events.OfType<BeetleSwarmEvent>().Single();
 
         // The raised egg's foot has no floor, so the game's own attempt fails; one beetle lands on the floor beside it.
         Assert.True(swarm.TrySpawnOne());
