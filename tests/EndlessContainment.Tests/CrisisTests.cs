@@ -14,36 +14,6 @@ public class CrisisTests : SessionTest
 {
     private const float Frame = HostSession.Frame;
 
-    /// <summary>The host opens the F7 menu, unlocks its Debug tab, presses a button, reads the reply, closes.</summary>
-    private static string DebugPress(string button)
-    {
-        Keyboard.current.Tap(Key.F7);
-        Host.Step(Frame);
-        Keyboard.current.TypeText("debugsloth");
-        Host.Step(Frame);
-        Host.Step(Frame);
-        GUIHost.Press("Debug");
-        Host.Step(Frame);
-        Host.Step(Frame);
-        GUIHost.Press(button);
-        Host.Step(Frame);
-        Host.Step(Frame);
-        string reply = GUIHost.Texts().LastOrDefault(text => text != "Back to game");
-        Keyboard.current.Tap(Key.F7);
-        Host.Step(Frame);
-        return reply;
-    }
-
-    private static T Spawn<T>(string name, Vector3 at) where T : Component
-    {
-        GameObject go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        T part = go.AddComponent<T>();
-        NetworkServer.Spawn(go);
-        return part;
-    }
-
     /// <summary>The player aims at a point and presses Interact on what the aim finds.</summary>
     private static Component Interact(Player player, Vector3 at)
     {

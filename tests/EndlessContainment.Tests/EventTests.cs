@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using EZCameraShake;
 using Mirror;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace EndlessContainment.Tests;
@@ -83,7 +82,7 @@ public class EventTests : SessionTest
         Survey();
         Setting("Accessibility", "TremorScreenShake", false);
         Setting("Host", "TossHeldItems", false);
-        Assert.Equal("Containment tremor started.", StartFromDebugTab("Containment tremor"));
+        Assert.Equal("Containment tremor started.", DebugPress("Containment tremor"));
         Host.Run(2.5f, Dt);
         Assert.Empty(shaker.Shakes);
         Assert.NotNull(held.Holder);
@@ -102,7 +101,7 @@ public class EventTests : SessionTest
         mover.playerController.index = 1;
         Host.Step(Dt);
 
-        Assert.Equal("Floor Claim started.", StartFromDebugTab("Floor Claim"));
+        Assert.Equal("Floor Claim started.", DebugPress("Floor Claim"));
         FloorClaimEvent claim = HostSession.Director.Events.OfType<FloorClaimEvent>().Single();
         int index = HostSession.Director.IndexOf(claim);
         for (float t = 0f; t < 11f; t += Dt)
@@ -163,7 +162,7 @@ public class EventTests : SessionTest
         Jackhammer drill = Spawn<Jackhammer>("Jackhammer", Vector3.zero);
         drill.OnUseStart();
         Assert.True(drill.IsRunning);
-        Assert.Equal("Backbeat started.", StartFromDebugTab("Backbeat"));
+        Assert.Equal("Backbeat started.", DebugPress("Backbeat"));
         BackbeatEvent backbeat = Facility.Instance.Backbeat;
         Host.Step(Dt);
         Assert.True(backbeat.IsRunning);
@@ -217,23 +216,6 @@ public class EventTests : SessionTest
         return before - egg.Terrain.SolidVoxels;
     }
 
-    /// <summary>Presses the F7 menu open, types the debug code and presses the event's button.</summary>
-    private static string StartFromDebugTab(string name)
-    {
-        Keyboard.current.Tap(Key.F7);
-        Host.Step(Dt);
-        Keyboard.current.TypeText("debugsloth");
-        Host.Step(Dt);
-        GUIHost.Press(name);
-        Host.Step(Dt);
-        Host.Step(Dt);
-        List<string> texts = GUIHost.Texts();
-        string status = texts.SkipWhile(text => text != "Stop current event").Skip(1).FirstOrDefault();
-        GUIHost.Press("Back to game");
-        Host.Step(Dt);
-        return status;
-    }
-
     private void OnlyInPool<T>() where T : WorldEvent
     {
         foreach (WorldEvent e in HostSession.Director.Events.Where(Hazards.EligibleType))
@@ -246,8 +228,7 @@ public class EventTests : SessionTest
 
     private void Setting(string section, string key, bool value)
     {
-        var plugin = (Plugin)BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.Id].Instance;
-        ConfigEntry<bool> entry = plugin.Config.Bind(section, key, value);
+        ConfigEntry<bool> entry = Config.Bind(section, key, value);
         restore.Add((entry, entry.Value));
         entry.Value = value;
     }
@@ -262,16 +243,6 @@ public class EventTests : SessionTest
         room.SpawnPoint = new GameObject("Spawn").transform;
         room.SpawnPoint.SetParent(room.transform, false);
         return room.SpawnPoint;
-    }
-
-    private static T Spawn<T>(string name, Vector3 at) where T : NetworkBehaviour
-    {
-        GameObject go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        T behaviour = go.AddComponent<T>();
-        NetworkServer.Spawn(go);
-        return behaviour;
     }
 
     private static HeldItem Item(string name, Vector3 at)

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Mirror;
 using UnityEngine;
@@ -11,8 +10,6 @@ namespace EndlessContainment.Tests;
 
 public class HazardTests : SessionTest
 {
-    private static ConfigFile Config => ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config;
-
     private static ConfigEntry<T> Entry<T>(string section, string key) =>
         Config.TryGetEntry(section, key, out ConfigEntry<T> entry) ? entry : throw new InvalidOperationException(key);
 
@@ -25,16 +22,6 @@ public class HazardTests : SessionTest
             if (info != null) { info.SetValue(target, value); return; }
         }
         throw new MissingFieldException(target.GetType().Name, field);
-    }
-
-    private static T Spawned<T>(string name, Vector3 at) where T : Component
-    {
-        GameObject go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        T component = go.AddComponent<T>();
-        NetworkServer.Spawn(go);
-        return component;
     }
 
     [Fact]
@@ -142,15 +129,15 @@ public class HazardTests : SessionTest
         GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
         Light lamp = new GameObject("Lamp").AddComponent<Light>();
         lamp.transform.SetParent(bake.transform, false);
-        MiningRig rig = Spawned<MiningRig>("Rig", new Vector3(1f, 0f, 1f));
+        MiningRig rig = Spawn<MiningRig>("Rig", new Vector3(1f, 0f, 1f));
         rig.ServerPlant(new GameObject("Terrain sync").AddComponent<EggTerrainSync>());
-        CollectorDepot depot = Spawned<CollectorDepot>("Depot", new Vector3(0f, 0f, -400f));
+        CollectorDepot depot = Spawn<CollectorDepot>("Depot", new Vector3(0f, 0f, -400f));
         GameObject bot = new GameObject("Collector");
         bot.AddComponent<NetworkIdentity>();
         Set(bot.AddComponent<IncrementalCollector>(), "_driver", bot.AddComponent<CollectorDriver>());
         Set(bot.GetComponent<IncrementalCollector>(), "depot", depot);
         NetworkServer.Spawn(bot);
-        ShopDelivery hatch = Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 4f);
+        ShopDelivery hatch = Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 4f);
         hatch.MatPoint = IncrementalLab.Instance.Mat;
         GameObject shelf = new GameObject("Prefabs");
         shelf.SetActive(false);

@@ -14,16 +14,9 @@ namespace EndlessContainment.Tests;
 
 public class MenuTests : SessionTest
 {
-    static ConfigFile Config => ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config;
-
     static string Saved => File.ReadAllText(Config.ConfigFilePath);
 
     static bool Shown(string text) => GUIHost.Texts().Contains(text);
-
-    static void Frames(int count = 2)
-    {
-        for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
-    }
 
     static void Tap(Key key)
     {

@@ -28,23 +28,13 @@ public class RepairTests : SessionTest
     private static float Shell(IncrementalTank tank) =>
         tank.Peek(Me)?.units.Where(u => TankKey.TypeOf(u.Key) == ResourceType.Eggshell).Sum(u => u.Value) ?? 0f;
 
-    private static T Spawned<T>(string name, Vector3 at) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        T component = go.AddComponent<T>();
-        NetworkServer.Spawn(go);
-        return component;
-    }
-
     /// <summary>The lab's part: a tank, the flood, the delivery hatch over the mat, a pipe with two leaks; and the scene's burst event.</summary>
     private static (IncrementalTank tank, BurstPipe pipe, PipeBurstEvent burst) Lab()
     {
         HostSession.Player.GetComponent<PlayerController>().steamId = Me;
         var tank = new GameObject("Tank").AddComponent<IncrementalTank>();
         new GameObject("Flood").AddComponent<LabFlood>();
-        Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
+        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
         var pipeObject = new GameObject("Pipe");
         pipeObject.transform.position = new Vector3(4, 1, 0);
         pipeObject.AddComponent<NetworkIdentity>();

@@ -3,8 +3,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -39,6 +42,42 @@ public abstract class SessionTest : IDisposable
         NetworkServer.ClientReady(conn);
         HostSession.AddPlayer(conn, at);
         return conn;
+    }
+
+    protected static ConfigFile Config => ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config;
+
+    protected static void Frames(int count = 2)
+    {
+        for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
+    }
+
+    /// <summary>A networked object (with the other components first) spawned by the server.</summary>
+    protected static T Spawn<T>(string name, Vector3 at, params Type[] with) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        foreach (Type type in with) go.AddComponent(type);
+        T component = go.AddComponent<T>();
+        NetworkServer.Spawn(go);
+        return component;
+    }
+
+    /// <summary>The host opens the F7 menu, unlocks its Debug tab, presses a button, reads the reply, closes.</summary>
+    protected static string DebugPress(string button)
+    {
+        Keyboard.current.Tap(Key.F7);
+        Frames(1);
+        Keyboard.current.TypeText("debugsloth");
+        Frames();
+        GUIHost.Press("Debug");
+        Frames();
+        GUIHost.Press(button);
+        Frames();
+        string reply = GUIHost.Texts().LastOrDefault(text => text != "Back to game");
+        Keyboard.current.Tap(Key.F7);
+        Frames(1);
+        return reply;
     }
 
     /// <summary>Runs frames until the facility's survey has placed the consoles.</summary>

@@ -13,17 +13,6 @@ public class ShopTests : SessionTest
 {
     private const float Coarse = 0.1f;
 
-    private static T Spawned<T>(string name, Vector3 at, params System.Type[] with) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        foreach (var type in with) go.AddComponent(type);
-        T component = go.AddComponent<T>();
-        NetworkServer.Spawn(go);
-        return component;
-    }
-
     private const ulong HostId = 76561198000000035UL, GuestId = 76561198000000036UL;
 
     /// <summary>Scene objects are built inactive, filled like a prefab, then woken.</summary>
@@ -166,11 +155,6 @@ public class ShopTests : SessionTest
         return (Pickaxe)list.tiers[1].prefab;
     }
 
-    private static void Frames(int count = 2)
-    {
-        for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
-    }
-
     public override void Dispose()
     {
         Menu.Close();
@@ -184,7 +168,7 @@ public class ShopTests : SessionTest
         var pickaxe = StockPickaxes();
         pickaxe.GetComponent<NetworkIdentity>().assetId = 33;
         NetworkClient.RegisterPrefab(pickaxe.gameObject);
-        Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
+        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
         var guest = Join(1, GuestId);
         IncrementalTools.CrewMoney = 20000;
 
@@ -233,7 +217,7 @@ public class ShopTests : SessionTest
     {
         HostSession.Start(33, true);
         StockPickaxes();
-        Spawned<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
+        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
         var guest = Join(1, GuestId);
         IncrementalTools.CrewMoney = 100000;
         var buy = new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 1, revision = 9, subject = 10000 };
@@ -267,12 +251,12 @@ public class ShopTests : SessionTest
     public void ALanternDroppedIntoTheRecyclerIsTakenForAThousandCents()
     {
         HostSession.Start(34, true);
-        var recycler = Spawned<ToolRecycler>("Recycler", new Vector3(5f, 0f, 0f));
+        var recycler = Spawn<ToolRecycler>("Recycler", new Vector3(5f, 0f, 0f));
         var hopper = new GameObject("Hopper");
         hopper.transform.SetParent(recycler.transform, false);
         hopper.AddComponent<BoxCollider>().isTrigger = true;
         recycler.DetectionTrigger = hopper.AddComponent<CollisionEventForwarder>();
-        var lantern = Spawned<Flashlight>("Lantern", hopper.transform.position, typeof(BoxCollider));
+        var lantern = Spawn<Flashlight>("Lantern", hopper.transform.position, typeof(BoxCollider));
         long money = IncrementalTools.CrewMoney;
 
         // The lantern falls into the hopper: the engine reports it to the hopper's trigger.

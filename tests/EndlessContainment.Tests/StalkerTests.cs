@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ImpactCFX.Audio;
 using Mirror;
@@ -40,7 +39,7 @@ public class StalkerTests : SessionTest
         NetworkServer.Spawn(tool);
         Assert.True(host.GetComponent<NetworkItemSync>().ServerPutInHands(held));
         NetworkConnectionToClient guestConn = Join(1, new Vector3(-7f, 0f, -7f));
-        ConfigEntry<int> volume = ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config
+        ConfigEntry<int> volume = Config
             .TryGetEntry("Accessibility", "StalkerFootstepVolumePercent", out ConfigEntry<int> entry) ? entry : null;
         Assert.Equal(150, volume.Value);
         Survey();

@@ -1,8 +1,6 @@
 // Jobs 27-28: per-tool agitation (digs, rig digs, blasts, launched charges and shell hits scaled by the
 // "Tool Agitation" settings) and beetles that eat loose deposits, with the swarm's cap and floor spawn.
 using System.Linq;
-using System.Reflection;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Mirror;
 using UnityEngine;
@@ -37,19 +35,12 @@ public class ToolTests : SessionTest
 
     private static int Beetles => Object.FindObjectsByType<Beetle>(FindObjectsSortMode.None).Length;
 
-    private static ConfigFile Config => ((Plugin)Chainloader.PluginInfos[Plugin.Id].Instance).Config;
-
     public override void Dispose()
     {
         Menu.Close();
         base.Dispose();
         foreach (ConfigDefinition key in Config.Keys.Where(k => k.Section == "Tool Agitation").ToList())
             Config[key].BoxedValue = Config[key].DefaultValue;
-    }
-
-    private static void Frames(int count = 2)
-    {
-        for (int i = 0; i < count; i++) Host.Step(HostSession.Frame);
     }
 
     /// <summary>The shop's catalogue: starter and MK2 shovel and pickaxe, a mining rig, dynamite and its launcher.</summary>
