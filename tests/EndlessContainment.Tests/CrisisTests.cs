@@ -242,33 +242,14 @@ public class CrisisTests : SessionTest
         Assert.Equal(digs + 1, egg.Digs);
     }
 
-    /// <summary>The room's power cut holds its lantern item when the tools shop is created for the scene.</summary>
-    private static Flashlight LanternPrefab(UnityEngine.SceneManagement.Scene scene)
-    {
-        GameObject lantern = new GameObject("Lantern");
-        lantern.AddComponent<NetworkIdentity>().assetId = 23001;
-        GameObject lamp = new GameObject("Lamp");
-        lamp.transform.SetParent(lantern.transform, false);
-        lamp.AddComponent<Light>().range = 5f;
-        lamp.AddComponent<ToggleableLight>();
-        Flashlight prefab = lantern.AddComponent<Flashlight>();
-        Host.MakeAsset(lantern);
-        ShopItemData item = ScriptableObject.CreateInstance<ShopItemData>();
-        item.spawnPrefab = lantern;
-        typeof(PowerCutEvent).GetField("lanternItem", BindingFlags.NonPublic | BindingFlags.Instance)
-            .SetValue(HostSession.Director.Events[0], item);
-        IncrementalTools.Create(scene);
-        return prefab;
-    }
-
     [Fact]
     public void LanternRefugeForcesLanternsOnAndOnlyLitTissueCanBeMinedInFull()
     {
-        var scene = HostSession.Start(26, true);
+        HostSession.Start(26, true);
         Hatch();
         EggTerrainSync egg = Egg(new Vector3(0f, 0f, 10f));
         EggTerrain terrain = egg.Terrain;
-        Flashlight lantern = Object.Instantiate(LanternPrefab(scene), new Vector3(-8f, 0f, 0f), Quaternion.identity);
+        Flashlight lantern = Object.Instantiate(LabScene.Lantern, new Vector3(-8f, 0f, 0f), Quaternion.identity);
         NetworkServer.Spawn(lantern.gameObject);
         Light beam = lantern.GetComponentInChildren<Light>();
         Host.Step(Frame);

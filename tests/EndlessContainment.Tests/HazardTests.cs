@@ -94,7 +94,6 @@ public class HazardTests : SessionTest
     public void SedationMilestonesAreRaisedWithTheHostChance()
     {
         HostSession.Start(26, true);
-        new GameObject("Egg progress").AddComponent<EggProgress>();
         CreatureWarningDirector warning = new GameObject("Creature warning").AddComponent<CreatureWarningDirector>();
         ConfigEntry<int> chance = Entry<int>("Host", "SedationMilestoneChancePercent");
         try
@@ -120,12 +119,12 @@ public class HazardTests : SessionTest
     [Fact]
     public void PowerCutLastsItsDeadlineHoldsMachinesOrdersLanternsAndResumesAfterLoad()
     {
-        UnityEngine.SceneManagement.Scene scene = HostSession.Start(12, true);
+        HostSession.Start(12, true);
         EventDirector director = HostSession.Director;
         PowerCutEvent cut = (PowerCutEvent)director.Events[0];
         Join(1, new Vector3(3f, 0f, 0f));
         // The lab: a bake light with its lamp, a planted rig, a collector on its way to the depot,
-        // the delivery hatch over the mat, and the power cut's lantern.
+        // and the delivery hatch over the mat.
         GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
         Light lamp = new GameObject("Lamp").AddComponent<Light>();
         lamp.transform.SetParent(bake.transform, false);
@@ -139,17 +138,7 @@ public class HazardTests : SessionTest
         NetworkServer.Spawn(bot);
         ShopDelivery hatch = Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 4f);
         hatch.MatPoint = IncrementalLab.Instance.Mat;
-        GameObject shelf = new GameObject("Prefabs");
-        shelf.SetActive(false);
-        GameObject lantern = new GameObject("Lantern");
-        lantern.transform.SetParent(shelf.transform, false);
-        lantern.AddComponent<NetworkIdentity>().assetId = 0x1A27u;
-        lantern.AddComponent<Flashlight>();
-        ShopItemData item = ScriptableObject.CreateInstance<ShopItemData>();
-        item.spawnPrefab = lantern;
-        Set(cut, "lanternItem", item);
-        // The game's scene holds the lantern on its power cut when the tools shop is created.
-        IncrementalTools.Create(scene);
+        uint lantern = LabScene.Lantern.GetComponent<NetworkIdentity>().assetId;
         Host.Run(1f, 0.5f);
 
         Assert.True(director.ServerForceRun(cut, true));
@@ -166,7 +155,7 @@ public class HazardTests : SessionTest
         Host.Run(8f, 0.5f);
         Assert.Equal(2, ShopDelivery.Boxes.Count);
         foreach (DeliveryBox box in ShopDelivery.Boxes.ToArray()) box.CmdOpen();
-        Assert.Equal(2, ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == 0x1A27u));
+        Assert.Equal(2, ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == lantern));
 
         Host.Run(45f, 0.5f);
         SaveManager.Save(12);

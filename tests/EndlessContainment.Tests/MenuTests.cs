@@ -69,7 +69,6 @@ public class MenuTests : SessionTest
         HostSession.Start(29, true);
         StockTools();
         var gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
-        new GameObject("Egg").AddComponent<EggProgress>();
         NetworkConnectionToClient viewer = Join(7, new Vector3(2f, 0f, 0f));
         NetworkServer.Receive(viewer, Read("hostsloth"));
         Player player = HostSession.Player;
@@ -128,7 +127,6 @@ public class MenuTests : SessionTest
         HostSession.Start(30, true);
         StockTools();
         new GameObject("Delivery").AddComponent<ShopDelivery>();
-        new GameObject("Egg").AddComponent<EggProgress>();
         Tap(Key.F7);
         Type("debugslot");
         Assert.False(Shown("Debug"));
