@@ -42,20 +42,9 @@ namespace Mirror
             OnServerAuthenticated?.Invoke(conn);
         }
 
-        protected void ServerReject(NetworkConnectionToClient conn)
-        {
-            conn.Disconnect();
-        }
-
         protected void ClientAccept()
         {
             OnClientAuthenticated?.Invoke();
-        }
-
-        protected void ClientReject()
-        {
-            if (NetworkClient.connection != null) NetworkClient.connection.isAuthenticated = false;
-            NetworkClient.Disconnect();
         }
     }
 }

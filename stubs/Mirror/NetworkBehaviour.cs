@@ -27,21 +27,11 @@ namespace Mirror
 
         public bool isServer => netIdentity != null && netIdentity.isServer;
 
-        public bool isClient => netIdentity != null && netIdentity.isClient;
-
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
-
-        public bool isServerOnly => isServer && !isClient;
-
-        public bool isClientOnly => isClient && !isServer;
 
         public bool isOwned => netIdentity != null && netIdentity.isOwned;
 
-        public bool authority => isOwned;
-
         public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
-
-        public NetworkConnection connectionToServer => netIdentity != null ? netIdentity.connectionToServer : null;
 
         public virtual void OnStartServer()
         {

@@ -38,8 +38,6 @@ namespace Mirror
 
         public static bool activeHost => connection is LocalConnectionToServer;
 
-        public static string serverAddress { get; private set; } = "";
-
         public static Action OnConnectedEvent;
 
         public static Action OnDisconnectedEvent;
@@ -83,16 +81,6 @@ namespace Mirror
             };
         }
 
-        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage
-        {
-            return handlers.Remove(NetworkMessageId<T>.Id);
-        }
-
-        public static bool HasHandler<T>() where T : struct, NetworkMessage
-        {
-            return handlers.ContainsKey(NetworkMessageId<T>.Id);
-        }
-
         public static void RegisterPrefab(GameObject prefab)
         {
             NetworkIdentity identity = prefab != null ? prefab.GetComponent<NetworkIdentity>() : null;
@@ -117,7 +105,6 @@ namespace Mirror
         // Pure client: the connection keeps what is sent; the host's part calls OnConnected and Receive.
         public static void Connect(string address)
         {
-            serverAddress = address;
             connection = new NetworkConnectionToServer();
             active = true;
         }
@@ -125,7 +112,6 @@ namespace Mirror
         // Host's own client: makes the local connection pair.
         public static void ConnectHost()
         {
-            serverAddress = "localhost";
             connection = new LocalConnectionToServer();
             active = true;
             NetworkServer.SetLocalConnection(new LocalConnectionToClient());
@@ -286,7 +272,6 @@ namespace Mirror
                 if (identity.isLocalPlayer) identity.OnStopLocalPlayer();
                 if (identity.isOwned) identity.OnStopAuthority();
                 identity.OnStopClient();
-                identity.isClient = false;
             }
             Clear();
         }

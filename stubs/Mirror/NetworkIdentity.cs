@@ -21,19 +21,11 @@ namespace Mirror
 
         public bool isServer { get; internal set; }
 
-        public bool isClient { get; internal set; }
-
         public bool isOwned { get; internal set; }
 
         public bool isLocalPlayer => ReferenceEquals(NetworkClient.localPlayer, this);
 
-        public bool isServerOnly => isServer && !isClient;
-
-        public bool isClientOnly => isClient && !isServer;
-
         public NetworkConnectionToClient connectionToClient { get; internal set; }
-
-        public NetworkConnection connectionToServer => isClient ? NetworkClient.connection : null;
 
         public NetworkBehaviour[] NetworkBehaviours
         {
@@ -60,7 +52,6 @@ namespace Mirror
         {
             netId = 0u;
             isServer = false;
-            isClient = false;
             isOwned = false;
             connectionToClient = null;
         }

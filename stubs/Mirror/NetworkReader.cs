@@ -1,4 +1,4 @@
-// Stand-in for Mirror's NetworkReader and its pool (networking library, replaced by a small working
+// Stand-in for Mirror's NetworkReader (networking library, replaced by a small working
 // one): reads the little-endian bytes a NetworkWriter produced; T values come through Reader<T>.read.
 using System;
 using System.IO;
@@ -16,26 +16,9 @@ namespace Mirror
             buffer = new ArraySegment<byte>(bytes ?? new byte[0]);
         }
 
-        public NetworkReader(ArraySegment<byte> segment)
-        {
-            buffer = segment;
-        }
-
         public int Remaining => buffer.Count - Position;
 
         public int Capacity => buffer.Count;
-
-        public void SetBuffer(byte[] bytes)
-        {
-            buffer = new ArraySegment<byte>(bytes ?? new byte[0]);
-            Position = 0;
-        }
-
-        public void SetBuffer(ArraySegment<byte> segment)
-        {
-            buffer = segment;
-            Position = 0;
-        }
 
         private void Need(int count)
         {
@@ -93,42 +76,6 @@ namespace Mirror
         public override string ToString()
         {
             return $"[{BitConverter.ToString(buffer.Array, buffer.Offset, buffer.Count)} @ {Position}/{Capacity}]";
-        }
-    }
-
-    public class NetworkReaderPooled : NetworkReader, IDisposable
-    {
-        internal NetworkReaderPooled() : base(new byte[0])
-        {
-        }
-
-        public void Dispose()
-        {
-            NetworkReaderPool.Return(this);
-        }
-    }
-
-    public static class NetworkReaderPool
-    {
-        private static readonly System.Collections.Generic.Stack<NetworkReaderPooled> pool = new System.Collections.Generic.Stack<NetworkReaderPooled>();
-
-        public static NetworkReaderPooled Get(byte[] bytes)
-        {
-            NetworkReaderPooled reader = pool.Count > 0 ? pool.Pop() : new NetworkReaderPooled();
-            reader.SetBuffer(bytes);
-            return reader;
-        }
-
-        public static NetworkReaderPooled Get(ArraySegment<byte> segment)
-        {
-            NetworkReaderPooled reader = pool.Count > 0 ? pool.Pop() : new NetworkReaderPooled();
-            reader.SetBuffer(segment);
-            return reader;
-        }
-
-        public static void Return(NetworkReaderPooled reader)
-        {
-            if (reader != null && !pool.Contains(reader)) pool.Push(reader);
         }
     }
 }

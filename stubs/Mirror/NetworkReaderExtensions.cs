@@ -83,12 +83,6 @@ namespace Mirror
             return items == null ? null : new List<T>(items);
         }
 
-        public static ArraySegment<T> ReadArraySegment<T>(this NetworkReader reader)
-        {
-            T[] items = reader.ReadArray<T>() ?? new T[0];
-            return new ArraySegment<T>(items);
-        }
-
         public static Vector2 ReadVector2(this NetworkReader reader) => new Vector2(reader.ReadFloat(), reader.ReadFloat());
 
         public static Vector3 ReadVector3(this NetworkReader reader) => new Vector3(reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat());

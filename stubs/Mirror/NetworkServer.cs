@@ -87,16 +87,6 @@ namespace Mirror
             };
         }
 
-        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage
-        {
-            return handlers.Remove(NetworkMessageId<T>.Id);
-        }
-
-        public static bool HasHandler<T>() where T : struct, NetworkMessage
-        {
-            return handlers.ContainsKey(NetworkMessageId<T>.Id);
-        }
-
         public static bool AddConnection(NetworkConnectionToClient conn)
         {
             if (connections.ContainsKey(conn.connectionId)) return false;
@@ -194,11 +184,6 @@ namespace Mirror
             }
         }
 
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
-        {
-            SendToAll(message, channelId, true);
-        }
-
         // A client said it is ready (Mirror's ready message): the manager's OnServerReady decides.
         public static void ClientReady(NetworkConnectionToClient conn)
         {
@@ -272,7 +257,6 @@ namespace Mirror
             if (identity.netId == 0u) identity.netId = NetworkIdentity.GetNextNetworkId();
             bool host = NetworkClient.activeHost;
             identity.isServer = true;
-            identity.isClient = host;
             spawned[identity.netId] = identity;
             identity.OnStartServer();
             if (host)

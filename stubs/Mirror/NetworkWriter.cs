@@ -1,4 +1,4 @@
-// Stand-in for Mirror's NetworkWriter and its pool (networking library, replaced by a small working
+// Stand-in for Mirror's NetworkWriter (networking library, replaced by a small working
 // one): a growable little-endian byte buffer; T values go through the Writer<T>.write slot.
 using System;
 
@@ -11,13 +11,6 @@ namespace Mirror
         internal byte[] buffer = new byte[DefaultCapacity];
 
         public int Position;
-
-        public int Capacity => buffer.Length;
-
-        public void Reset()
-        {
-            Position = 0;
-        }
 
         internal void EnsureCapacity(int value)
         {
@@ -69,31 +62,6 @@ namespace Mirror
         public override string ToString()
         {
             return BitConverter.ToString(buffer, 0, Position);
-        }
-    }
-
-    public class NetworkWriterPooled : NetworkWriter, IDisposable
-    {
-        public void Dispose()
-        {
-            NetworkWriterPool.Return(this);
-        }
-    }
-
-    public static class NetworkWriterPool
-    {
-        private static readonly System.Collections.Generic.Stack<NetworkWriterPooled> pool = new System.Collections.Generic.Stack<NetworkWriterPooled>();
-
-        public static NetworkWriterPooled Get()
-        {
-            NetworkWriterPooled writer = pool.Count > 0 ? pool.Pop() : new NetworkWriterPooled();
-            writer.Reset();
-            return writer;
-        }
-
-        public static void Return(NetworkWriterPooled writer)
-        {
-            if (writer != null && !pool.Contains(writer)) pool.Push(writer);
         }
     }
 }

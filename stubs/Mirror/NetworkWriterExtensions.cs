@@ -72,15 +72,6 @@ namespace Mirror
             writer.WriteBytesAndSize(buffer.Array, buffer.Offset, buffer.Count);
         }
 
-        public static void WriteArraySegment<T>(this NetworkWriter writer, ArraySegment<T> segment)
-        {
-            writer.WriteInt(segment.Count);
-            for (int i = 0; i < segment.Count; i++)
-            {
-                writer.Write(segment.Array[segment.Offset + i]);
-            }
-        }
-
         public static void WriteArray<T>(this NetworkWriter writer, T[] array)
         {
             if (array == null)

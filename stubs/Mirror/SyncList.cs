@@ -1,5 +1,5 @@
-// Stand-in for Mirror's SyncList<T> (networking library, replaced by a small working one): a list
-// whose changes raise Callback; there is no wire sync in the one-process host.
+// Stand-in for Mirror's SyncList<T> (networking library, replaced by a small working one): a list;
+// there is no wire sync in the one-process host.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,15 +8,6 @@ namespace Mirror
 {
     public class SyncList<T> : IList<T>, IReadOnlyList<T>
     {
-        public enum Operation : byte
-        {
-            OP_ADD,
-            OP_CLEAR,
-            OP_INSERT,
-            OP_REMOVEAT,
-            OP_SET
-        }
-
         private readonly List<T> objects;
         private readonly IEqualityComparer<T> comparer;
 
@@ -30,14 +21,6 @@ namespace Mirror
             objects = new List<T>();
         }
 
-        public SyncList(IList<T> objects, IEqualityComparer<T> comparer = null)
-        {
-            this.comparer = comparer ?? EqualityComparer<T>.Default;
-            this.objects = new List<T>(objects);
-        }
-
-        public event Action<Operation, int, T, T> Callback;
-
         public int Count => objects.Count;
 
         public bool IsReadOnly => false;
@@ -47,28 +30,18 @@ namespace Mirror
             get { return objects[i]; }
             set
             {
-                if (comparer.Equals(objects[i], value)) return;
-                T oldItem = objects[i];
                 objects[i] = value;
-                Callback?.Invoke(Operation.OP_SET, i, oldItem, value);
             }
         }
 
         public void Add(T item)
         {
             objects.Add(item);
-            Callback?.Invoke(Operation.OP_ADD, objects.Count - 1, default, item);
-        }
-
-        public void AddRange(IEnumerable<T> range)
-        {
-            foreach (T item in range) Add(item);
         }
 
         public void Clear()
         {
             objects.Clear();
-            Callback?.Invoke(Operation.OP_CLEAR, 0, default, default);
         }
 
         public bool Contains(T item) => IndexOf(item) >= 0;
@@ -84,16 +57,11 @@ namespace Mirror
             return -1;
         }
 
-        public int FindIndex(Predicate<T> match) => objects.FindIndex(match);
-
         public T Find(Predicate<T> match) => objects.Find(match);
-
-        public List<T> FindAll(Predicate<T> match) => objects.FindAll(match);
 
         public void Insert(int index, T item)
         {
             objects.Insert(index, item);
-            Callback?.Invoke(Operation.OP_INSERT, index, default, item);
         }
 
         public bool Remove(T item)
@@ -106,21 +74,7 @@ namespace Mirror
 
         public void RemoveAt(int index)
         {
-            T oldItem = objects[index];
             objects.RemoveAt(index);
-            Callback?.Invoke(Operation.OP_REMOVEAT, index, oldItem, default);
-        }
-
-        public int RemoveAll(Predicate<T> match)
-        {
-            int removed = 0;
-            for (int i = objects.Count - 1; i >= 0; i--)
-            {
-                if (!match(objects[i])) continue;
-                RemoveAt(i);
-                removed++;
-            }
-            return removed;
         }
 
         public List<T>.Enumerator GetEnumerator() => objects.GetEnumerator();
