@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's BaseUnityPlugin (host loader, not rebuilt): Info, Logger and Config exist
+// Stand-in for BepInEx's BaseUnityPlugin (host loader, not rebuilt): Logger and Config exist
 // from the constructor on, so a plug-in's Awake can use them.
 using System;
 using System.IO;
@@ -23,12 +23,9 @@ namespace BepInEx
                 info = Chainloader.Describe(GetType(), metadata);
             }
             info.Instance = this;
-            Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
-
-        public PluginInfo Info { get; }
 
         protected ManualLogSource Logger { get; }
 

@@ -9,8 +9,6 @@ namespace BepInEx
 
         public IEnumerable<BepInDependency> Dependencies { get; internal set; } = new BepInDependency[0];
 
-        public string Location { get; internal set; }
-
         public BaseUnityPlugin Instance { get; internal set; }
 
         public override string ToString()

@@ -59,8 +59,7 @@ namespace BepInEx.Bootstrap
             return new PluginInfo
             {
                 Metadata = metadata,
-                Dependencies = Attribute.GetCustomAttributes(pluginType, typeof(BepInDependency)).Cast<BepInDependency>().ToArray(),
-                Location = pluginType.Assembly.Location
+                Dependencies = Attribute.GetCustomAttributes(pluginType, typeof(BepInDependency)).Cast<BepInDependency>().ToArray()
             };
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's ConfigDescription (host loader, not rebuilt): the text, acceptable values and tags of a setting.
+// Stand-in for BepInEx's ConfigDescription (host loader, not rebuilt): the text and acceptable values of a setting.
 using System;
 
 namespace BepInEx.Configuration
@@ -9,14 +9,11 @@ namespace BepInEx.Configuration
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }

@@ -1,5 +1,5 @@
 // Stand-in for BepInEx's config entries (host loader, not rebuilt): a typed setting whose value is
-// clamped by its acceptable values and raises SettingChanged (and saves the file) when it changes.
+// clamped by its acceptable values and saves the file when it changes.
 using System;
 using System.IO;
 using System.Linq;
@@ -96,8 +96,6 @@ namespace BepInEx.Configuration
             typedValue = ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get { return typedValue; }
@@ -106,7 +104,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(typedValue, value)) return;
                 typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
         }

@@ -9,16 +9,6 @@ using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public class ConfigFile
     {
         internal static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
@@ -54,10 +44,6 @@ namespace BepInEx.Configuration
 
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public event EventHandler ConfigReloaded;
-
         public ConfigEntryBase this[ConfigDefinition key]
         {
             get { lock (ioLock) return Entries[key]; }
@@ -65,19 +51,9 @@ namespace BepInEx.Configuration
 
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
-        public int Count
-        {
-            get { lock (ioLock) return Entries.Count; }
-        }
-
         public ICollection<ConfigDefinition> Keys
         {
             get { lock (ioLock) return Entries.Keys.ToList(); }
-        }
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (ioLock) return Entries.ContainsKey(key);
         }
 
         public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
@@ -167,7 +143,6 @@ namespace BepInEx.Configuration
                 }
                 finally { quiet--; }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -203,7 +178,6 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (quiet == 0 && SaveOnConfigSet) Save();
         }
     }

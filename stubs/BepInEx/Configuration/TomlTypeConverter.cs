@@ -34,10 +34,6 @@ namespace BepInEx.Configuration
             return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-
         private static string Escape(string text)
         {
             if (string.IsNullOrEmpty(text)) return "";

@@ -18,8 +18,6 @@ namespace BepInEx.Logging
 
         private static readonly List<Line> lines = new List<Line>();
 
-        public static List<ILogSource> Sources { get; } = new List<ILogSource>();
-
         public static IReadOnlyList<Line> Lines
         {
             get { lock (lines) return lines.ToArray(); }
@@ -27,9 +25,7 @@ namespace BepInEx.Logging
 
         public static ManualLogSource CreateLogSource(string sourceName)
         {
-            ManualLogSource source = new ManualLogSource(sourceName);
-            lock (Sources) Sources.Add(source);
-            return source;
+            return new ManualLogSource(sourceName);
         }
 
         internal static void Write(LogLevel level, string source, object data)

@@ -7,22 +7,13 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Debug = 32
     }
 
-    public interface ILogSource
-    {
-        string SourceName { get; }
-    }
-
-    public class ManualLogSource : ILogSource
+    public class ManualLogSource
     {
         public ManualLogSource(string sourceName)
         {
