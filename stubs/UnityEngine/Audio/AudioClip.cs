@@ -7,16 +7,12 @@ namespace UnityEngine
     public enum AudioClipLoadType
     {
         DecompressOnLoad = 0,
-        CompressedInMemory = 1,
         Streaming = 2
     }
 
     public enum AudioDataLoadState
     {
-        Unloaded = 0,
-        Loading = 1,
-        Loaded = 2,
-        Failed = 3
+        Loaded = 2
     }
 
     public sealed class AudioClip : Object
@@ -32,7 +28,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
         public AudioClipLoadType loadType { get; set; } = AudioClipLoadType.DecompressOnLoad;
         public AudioDataLoadState loadState { get; set; } = AudioDataLoadState.Loaded;
         public int loadRequests { get; private set; }

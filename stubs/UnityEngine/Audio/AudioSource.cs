@@ -18,19 +18,13 @@ namespace UnityEngine
 
         public static readonly List<PlayRecord> Played = new List<PlayRecord>();
         public List<PlayRecord> plays = new List<PlayRecord>();
-        private bool playing;
 
         internal override void AfterClone() => plays = new List<PlayRecord>();
 
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float time { get; set; }
-        public bool isPlaying => playing && isActiveAndEnabled;
 
         private void Record(AudioClip sound, float scale, bool oneShot)
         {
@@ -38,19 +32,6 @@ namespace UnityEngine
             plays.Add(play);
             Played.Add(play);
         }
-
-        public void Play()
-        {
-            if (clip == null) return;
-            playing = true;
-            Record(clip, 1f, false);
-        }
-
-        public void Stop() => playing = false;
-
-        public void Pause() => playing = false;
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -60,6 +41,7 @@ namespace UnityEngine
     }
 }
 
+// AudioMixerGroup: named so the namespace exists (the plug-in names it in a using directive).
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object

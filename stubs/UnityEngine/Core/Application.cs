@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine's Application (host engine, not rebuilt): fixed process facts and the log event.
-using System;
+// Stand-in for UnityEngine's Application (host engine, not rebuilt): the persistent data folder and the log event.
 using System.IO;
 
 namespace UnityEngine
@@ -9,11 +8,7 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event Action quitting;
 
-        public static bool isPlaying => true;
-        public static string version { get; set; } = "1.0";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
         private static string persistent = Path.Combine(Path.GetTempPath(), "unity-standin", "persistent");
 
         public static string persistentDataPath
@@ -32,25 +27,5 @@ namespace UnityEngine
         {
             logMessageReceived?.Invoke(text, string.Empty, type);
         }
-
-        public static void Quit()
-        {
-            quitting?.Invoke();
-        }
-
-        public static void Quit(int exitCode)
-        {
-            quitting?.Invoke();
-        }
-    }
-
-    public enum RuntimePlatform
-    {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
-        LinuxPlayer = 13,
-        LinuxEditor = 16
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool isStatic { get; set; }
 
@@ -46,8 +45,6 @@ namespace UnityEngine
             get => m_Tag;
             set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value;
         }
-
-        public bool CompareTag(string tag) => m_Tag == tag;
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -60,13 +57,6 @@ namespace UnityEngine
                     if (!t.m_GameObject.m_ActiveSelf) return false;
                 return true;
             }
-        }
-
-        [Obsolete("use activeSelf")]
-        public bool active
-        {
-            get => activeSelf;
-            set => SetActive(value);
         }
 
         public Scene scene => new Scene(m_Transform.root.m_GameObject.m_Scene);
@@ -97,8 +87,8 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null && !t.IsAbstract) AddComponent(t);
+                Type t = req.m_Type0;
+                if (t != null && GetComponent(t) == null && !t.IsAbstract) AddComponent(t);
             }
             var c = Create(componentType);
             Attach(c);
@@ -144,32 +134,13 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components)
-                if (c.GetType().Name == type && Usable(c)) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => m_Components.Where(Usable).OfType<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(m_Components.Where(Usable).OfType<T>());
-        }
 
         public Component[] GetComponents(Type type) => m_Components.Where(c => Usable(c) && type.IsInstanceOfType(c)).ToArray();
 
@@ -191,8 +162,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (var go in Below(includeInactive))
@@ -203,34 +172,8 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (var go in Below(includeInactive))
-            {
-                var c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            return Below(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-        }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -242,75 +185,7 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            foreach (var go in Above(includeInactive))
-            {
-                var c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Above(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInParent<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            return Above(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-        }
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = false;
-            foreach (var c in m_Components.OfType<MonoBehaviour>().ToArray())
-                any |= Host.SendMessageTo(c, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var go in Below(true).ToArray()) go.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-        }
-
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            bool path = name.Contains("/");
-            foreach (var scene in SceneManager.AllScenes())
-            {
-                foreach (var root in scene.roots.ToArray())
-                {
-                    if (path)
-                    {
-                        string p = name.TrimStart('/');
-                        int slash = p.IndexOf('/');
-                        string head = slash < 0 ? p : p.Substring(0, slash);
-                        if (root.name != head || !root.activeInHierarchy) continue;
-                        if (slash < 0) return root;
-                        Transform t = root.transform.Find(p.Substring(slash + 1));
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                        continue;
-                    }
-                    foreach (var go in root.transform.Walk())
-                        if (go.name == name && go.activeInHierarchy) return go;
-                }
-            }
-            return null;
-        }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {

@@ -1,5 +1,5 @@
 // host driver of the Unity stand-in, not a Unity API. Step(dt) runs one frame: Time advances, Start for
-// new scripts, FixedUpdate, Update, Invoke calls, coroutines, LateUpdate, the IMGUI pass (GUIHost.Frame
+// new scripts, FixedUpdate, Update, coroutines, LateUpdate, the IMGUI pass (GUIHost.Frame
 // over every OnGUI), end-of-frame coroutines, then objects given to Destroy are destroyed. Messages are
 // found by reflection (private ones too) and cached per type; an exception in one is logged and the frame
 // goes on. Reset() destroys everything in every scene, clears the loop and the registered resources,
@@ -21,30 +21,16 @@ namespace UnityEngine
             internal int Order;
         }
 
-        private sealed class Invocation
-        {
-            internal MonoBehaviour owner;
-            internal string name;
-            internal MethodInfo method;
-            internal float at;
-            internal float repeat;
-        }
-
         private static readonly Dictionary<Type, Messages> cache = new Dictionary<Type, Messages>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        private static readonly List<Invocation> invokes = new List<Invocation>();
         private static readonly List<KeyValuePair<Object, float>> doomed = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<string, Object> resources = new Dictionary<string, Object>();
         internal static int suspend;
         private static int registered;
 
-        // Hooks for other stand-ins of the host (e.g. a network loop) and for the host's part.
-        public static event Action EarlyUpdate;
-        public static event Action PostLateUpdate;
+        // Hook for other stand-ins of the host (the network library clears its state with Reset).
         public static event Action Resetting;
-
-        public static bool InFrame { get; private set; }
 
         public static void Run(float seconds, float dt)
         {
@@ -56,28 +42,15 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Time.Advance(dt);
-            InFrame = true;
-            try
-            {
-                RunStarts();
-                Time.inFixedTimeStep = true;
-                Broadcast(m => m.FixedUpdate);
-                Guard(() => Physics.Simulate(Time.fixedDeltaTime));
-                Time.inFixedTimeStep = false;
-                Guard(EarlyUpdate);
-                Broadcast(m => m.Update);
-                RunInvokes();
-                ResumeCoroutines(false);
-                Broadcast(m => m.LateUpdate);
-                Guard(PostLateUpdate);
-                GUIHost.Frame(() => Broadcast(m => m.OnGUI));
-                ResumeCoroutines(true);
-                DestroyDue();
-            }
-            finally
-            {
-                InFrame = false;
-            }
+            RunStarts();
+            Broadcast(m => m.FixedUpdate);
+            Guard(() => Physics.Simulate(Time.fixedDeltaTime));
+            Broadcast(m => m.Update);
+            ResumeCoroutines(false);
+            Broadcast(m => m.LateUpdate);
+            GUIHost.Frame(() => Broadcast(m => m.OnGUI));
+            ResumeCoroutines(true);
+            DestroyDue();
         }
 
         public static void Reset()
@@ -88,7 +61,6 @@ namespace UnityEngine
             doomed.Clear();
             foreach (var co in coroutines) co.done = true;
             coroutines.Clear();
-            invokes.Clear();
             behaviours.Clear();
             resources.Clear();
             SceneManager.ResetScenes();
@@ -187,27 +159,6 @@ namespace UnityEngine
             {
                 Debug.LogException(e, c);
             }
-        }
-
-        internal static bool SendMessageTo(MonoBehaviour c, string name, object value)
-        {
-            MethodInfo m = FindMethod(c.GetType(), name, 1);
-            if (m != null && (value == null ? !m.GetParameters()[0].ParameterType.IsValueType : m.GetParameters()[0].ParameterType.IsInstanceOfType(value)))
-            {
-                try
-                {
-                    m.Invoke(c, new[] { value });
-                }
-                catch (TargetInvocationException e)
-                {
-                    Debug.LogException(e.InnerException ?? e, c);
-                }
-                return true;
-            }
-            m = FindMethod(c.GetType(), name, 0);
-            if (m == null) return false;
-            Call(c, m);
-            return true;
         }
 
         private static void Broadcast(Func<Messages, MethodInfo> pick)
@@ -386,41 +337,9 @@ namespace UnityEngine
                 if (w is WaitForEndOfFrame || co.lastFrame == Time.frameCount) continue;
                 if (w is WaitForSeconds && Time.time < co.resumeAt) continue;
                 if (w is Coroutine other && !other.done) continue;
-                if (w is AsyncOperation op && !op.isDone) continue;
                 Advance(co);
             }
             coroutines.RemoveAll(c => c.done);
-        }
-
-        internal static void AddInvoke(MonoBehaviour owner, string name, MethodInfo method, float time, float repeat)
-        {
-            invokes.Add(new Invocation { owner = owner, name = name, method = method, at = Time.time + time, repeat = repeat });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour owner, string name)
-        {
-            invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (name == null || i.name == name));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string name)
-        {
-            return invokes.Any(i => ReferenceEquals(i.owner, owner) && (name == null || i.name == name));
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (var inv in invokes.ToArray())
-            {
-                if (inv.owner == null)
-                {
-                    invokes.Remove(inv);
-                    continue;
-                }
-                if (Time.time < inv.at) continue;
-                if (inv.repeat > 0f) inv.at += inv.repeat;
-                else invokes.Remove(inv);
-                Call(inv.owner, inv.method);
-            }
         }
 
         internal static void QueueDestroy(Object obj, float t)
@@ -486,7 +405,6 @@ namespace UnityEngine
             {
                 mb.StopAllCoroutines();
                 behaviours.Remove(mb);
-                invokes.RemoveAll(i => ReferenceEquals(i.owner, mb));
             }
             c.m_GameObject?.m_Components.Remove(c);
             c.m_Destroyed = true;
@@ -506,8 +424,7 @@ namespace UnityEngine
                     {
                         mb.StopAllCoroutines();
                         behaviours.Remove(mb);
-                        invokes.RemoveAll(i => ReferenceEquals(i.owner, mb));
-                    }
+                            }
                 }
             }
             Transform t = go.transform;

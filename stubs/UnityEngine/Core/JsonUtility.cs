@@ -30,8 +30,6 @@ namespace UnityEngine
 
         [ThreadStatic] private static JsonWriter current;
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ToJson(object obj, bool prettyPrint)
         {

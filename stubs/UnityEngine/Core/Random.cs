@@ -26,12 +26,6 @@ namespace UnityEngine
             return st;
         }
 
-        public static State state
-        {
-            get => s;
-            set => s = value;
-        }
-
         public static void InitState(int seed)
         {
             s = Seeded(seed);
@@ -82,15 +76,6 @@ namespace UnityEngine
                 float r = Mathf.Sqrt(value);
                 return new Vector2(r * Mathf.Cos(angle), r * Mathf.Sin(angle));
             }
-        }
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f);
-
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax)
-        {
-            return Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax), true);
         }
     }
 }

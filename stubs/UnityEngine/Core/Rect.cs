@@ -17,69 +17,15 @@ namespace UnityEngine
             m_XMin = x; m_YMin = y; m_Width = width; m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size)
-        {
-            m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y;
-        }
-
-        public Rect(Rect source)
-        {
-            this = source;
-        }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public float x { get => m_XMin; set => m_XMin = value; }
         public float y { get => m_YMin; set => m_YMin = value; }
         public float width { get => m_Width; set => m_Width = value; }
         public float height { get => m_Height; set => m_Height = value; }
 
-        public Vector2 position
-        {
-            get => new Vector2(m_XMin, m_YMin);
-            set { m_XMin = value.x; m_YMin = value.y; }
-        }
-
-        public Vector2 size
-        {
-            get => new Vector2(m_Width, m_Height);
-            set { m_Width = value.x; m_Height = value.y; }
-        }
-
         public Vector2 center
         {
             get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
             set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
-        }
-
-        public Vector2 min
-        {
-            get => new Vector2(xMin, yMin);
-            set { xMin = value.x; yMin = value.y; }
-        }
-
-        public Vector2 max
-        {
-            get => new Vector2(xMax, yMax);
-            set { xMax = value.x; yMax = value.y; }
-        }
-
-        public float xMin
-        {
-            get => m_XMin;
-            set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; }
-        }
-
-        public float yMin
-        {
-            get => m_YMin;
-            set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; }
-        }
-
-        public float xMax
-        {
-            get => m_Width + m_XMin;
-            set => m_Width = value - m_XMin;
         }
 
         public float yMax
@@ -88,25 +34,6 @@ namespace UnityEngine
             set => m_Height = value - m_YMin;
         }
 
-        public void Set(float x, float y, float width, float height)
-        {
-            m_XMin = x; m_YMin = y; m_Width = width; m_Height = height;
-        }
-
-        public bool Contains(Vector2 point)
-        {
-            return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        }
-
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-
-        public bool Overlaps(Rect other)
-        {
-            return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-        }
-
-        public static bool operator ==(Rect lhs, Rect rhs) => lhs.Equals(rhs);
-        public static bool operator !=(Rect lhs, Rect rhs) => !lhs.Equals(rhs);
         public bool Equals(Rect other) => x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
         public override bool Equals(object other) => other is Rect r && Equals(r);
         public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);

@@ -11,12 +11,7 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
-        public static float fixedUnscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
-        internal static float levelLoadTime;
 
         internal static void Advance(float dt)
         {
@@ -25,9 +20,6 @@ namespace UnityEngine
             deltaTime = dt * scale;
             time += deltaTime;
             fixedDeltaTime = dt;
-            fixedTime = time;
-            fixedUnscaledDeltaTime = dt;
-            fixedUnscaledTime = unscaledTime;
             frameCount++;
         }
     }

@@ -4,17 +4,8 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown = 0,
-        MouseUp = 1,
-        MouseMove = 2,
-        MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8,
-        Used = 12,
-        Ignore = 11
+        Layout = 8
     }
 
     public sealed class Event
@@ -22,12 +13,5 @@ namespace UnityEngine
         public static Event current { get; set; } = new Event { type = EventType.Repaint };
 
         public EventType type { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-
-        public void Use()
-        {
-            type = EventType.Used;
-        }
     }
 }

@@ -8,15 +8,12 @@ namespace UnityEngine
 
         public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
 
         public static GUISkin skin
         {
             get => defaultSkin ??= new GUISkin();
             set => defaultSkin = value;
         }
-
-        public static void SetNextControlName(string name) => GUIHost.SetNextName(name);
 
         public static void Box(Rect position, string text) => GUIHost.Box(text, position);
 

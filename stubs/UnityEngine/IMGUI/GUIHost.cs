@@ -1,9 +1,9 @@
 // host driver of the IMGUI stand-in, not a Unity API. The frame loop calls BeginFrame, runs every
 // OnGUI (Layout pass), calls NextPass, runs every OnGUI again (Repaint pass) and calls EndFrame; Frame(...)
-// does all of that. What the last pass drew is kept in Drawn. Press, Type and Slide queue an input for the
-// next frame: it goes to the first matching enabled control drawn in that frame, and is dropped (listed in
-// Missed) if none was drawn. A TextField or slider is named by GUI.SetNextControlName or else by the text
-// of the last Label drawn before it in the same pass; Type and Slide match that name exactly or by prefix.
+// does all of that. What the last pass drew is kept (Texts, All). Press, Type and Slide queue an input
+// for the next frame: it goes to the first matching enabled control drawn in that frame, and is dropped
+// (listed in Missed) if none was drawn. A TextField or slider is named by the text of the last Label drawn
+// before it in the same pass; Type and Slide match that name exactly or by prefix.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,18 +40,15 @@ namespace UnityEngine
         static List<Item> drawn = new List<Item>(), recording = new List<Item>();
         static readonly List<Input> queued = new List<Input>(), pending = new List<Input>();
         static readonly Dictionary<string, int> seen = new Dictionary<string, int>();
-        static string lastLabel, nextName;
+        static string lastLabel;
 
-        public static IReadOnlyList<Item> Drawn => drawn;
         public static readonly List<string> Missed = new List<string>();
-        public static bool InFrame { get; private set; }
         public static int Frames { get; private set; }
 
         public static void BeginFrame()
         {
             pending.AddRange(queued);
             queued.Clear();
-            InFrame = true;
             BeginPass(EventType.Layout);
         }
 
@@ -63,7 +60,6 @@ namespace UnityEngine
             recording = new List<Item>();
             foreach (var input in pending) Missed.Add(input.ToString());
             pending.Clear();
-            InFrame = false;
             Frames++;
             Event.current = new Event { type = EventType.Repaint };
         }
@@ -82,7 +78,7 @@ namespace UnityEngine
             Event.current = new Event { type = type };
             recording = new List<Item>();
             seen.Clear();
-            lastLabel = nextName = null;
+            lastLabel = null;
             GUI.enabled = true;
             GUI.color = new Color(1f, 1f, 1f, 1f);
             GUILayout.Reset();
@@ -91,8 +87,6 @@ namespace UnityEngine
         public static List<string> Texts() => drawn
             .Where(item => item.Kind is "Label" or "Button" or "Box" or "Toggle" or "Toolbar" && !string.IsNullOrEmpty(item.Text))
             .Select(item => item.Text).ToList();
-
-        public static Item Find(string text) => drawn.FirstOrDefault(item => item.Text == text || item.Name == text);
 
         public static IEnumerable<Item> All(string kind) => drawn.Where(item => item.Kind == kind);
 
@@ -106,8 +100,6 @@ namespace UnityEngine
 
         public static void Slide(string sliderName, float value) =>
             queued.Add(new Input { Kind = "Slide", Label = sliderName, Occurrence = -1, Value = value });
-
-        internal static void SetNextName(string name) => nextName = name;
 
         static Item Record(string kind, string text, string name, Rect rect, object value)
         {
@@ -132,9 +124,7 @@ namespace UnityEngine
 
         static string TakeName(bool orLabel = true)
         {
-            var name = nextName ?? (orLabel ? lastLabel : null);
-            nextName = null;
-            return name;
+            return orLabel ? lastLabel : null;
         }
 
         static bool TakeInput(string kind, string name, out object value)

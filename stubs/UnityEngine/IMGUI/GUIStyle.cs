@@ -1,17 +1,12 @@
-// Stand-in for UnityEngine's GUIStyle, GUIStyleState, RectOffset, TextAnchor and FontStyle (host engine,
-// not rebuilt): style values kept for the record, with a simple text measure for the layout.
+// Stand-in for UnityEngine's GUIStyle, GUIStyleState, RectOffset and TextAnchor (host engine, not rebuilt):
+// style values kept for the record, with a simple text measure for the layout.
 using System;
 
 namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight
-    }
-
-    public enum FontStyle
-    {
-        Normal, Bold, Italic, BoldAndItalic
+        UpperCenter = 1, MiddleCenter = 4
     }
 
     public sealed class RectOffset
@@ -39,7 +34,6 @@ namespace UnityEngine
     {
         public string name = "";
         public int fontSize;
-        public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool wordWrap;
         public bool richText = true;
@@ -53,7 +47,7 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            name = other.name; fontSize = other.fontSize; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);

@@ -89,7 +89,6 @@ namespace ImpactCFX.Audio
 {
     public struct AudioEffectResult
     {
-        public AudioClip AudioClip;
         public float Volume;
         public float Pitch;
         public bool IsEffectValid;

@@ -12,11 +12,5 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; }
-
-        public KeyControl(Key key)
-        {
-            keyCode = key;
-        }
     }
 }

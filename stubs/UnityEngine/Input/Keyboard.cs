@@ -18,7 +18,7 @@ namespace UnityEngine.InputSystem
         {
             var values = (Key[])Enum.GetValues(typeof(Key));
             keys = new KeyControl[values.Length];
-            foreach (var key in values) keys[(int)key] = new KeyControl(key);
+            foreach (var key in values) keys[(int)key] = new KeyControl();
         }
 
         public KeyControl this[Key key] => keys[(int)key];

@@ -1,16 +1,13 @@
 // Stand-in for the Kinematic Character Controller package's motor (host library, not rebuilt): a capsule,
-// velocities, position setters and a grounding report probed from the colliders below the capsule.
+// a velocity, position setters and a grounding report probed from the colliders below the capsule.
 using UnityEngine;
 
 namespace KinematicCharacterController
 {
     public struct CharacterGroundingReport
     {
-        public bool FoundAnyGround;
         public bool IsStableOnGround;
         public Vector3 GroundNormal;
-        public Vector3 InnerGroundNormal;
-        public Vector3 OuterGroundNormal;
         public Collider GroundCollider;
         public Vector3 GroundPoint;
     }
@@ -19,13 +16,9 @@ namespace KinematicCharacterController
     {
         public CapsuleCollider Capsule;
         public CharacterGroundingReport GroundingStatus;
-        public CharacterGroundingReport LastGroundingStatus;
         public Vector3 BaseVelocity;
         public float MaxStableSlopeAngle = 60f;
         public float GroundDetectionExtraDistance;
-
-        public Vector3 Velocity => BaseVelocity;
-        public Vector3 TransientPosition => transform.position;
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true)
         {
@@ -42,7 +35,6 @@ namespace KinematicCharacterController
         // Casts the capsule's bottom sphere down a short way, ignoring this character's own colliders.
         public void ProbeGround()
         {
-            LastGroundingStatus = GroundingStatus;
             GroundingStatus = default;
             float radius = 0.3f;
             Vector3 bottom = transform.position + transform.up * radius;
@@ -58,10 +50,9 @@ namespace KinematicCharacterController
                 if (best.collider == null || hit.distance < best.distance) best = hit;
             }
             if (best.collider == null) return;
-            GroundingStatus.FoundAnyGround = true;
             GroundingStatus.GroundCollider = best.collider;
             GroundingStatus.GroundPoint = best.point;
-            GroundingStatus.GroundNormal = GroundingStatus.InnerGroundNormal = GroundingStatus.OuterGroundNormal = best.normal;
+            GroundingStatus.GroundNormal = best.normal;
             GroundingStatus.IsStableOnGround = Vector3.Angle(transform.up, best.normal) <= MaxStableSlopeAngle;
         }
 
@@ -74,10 +65,5 @@ namespace KinematicCharacterController
 
     public class PhysicsMover : MonoBehaviour
     {
-        public Rigidbody Rigidbody;
-        public Vector3 Velocity;
-        public Vector3 TransientPosition => transform.position;
-
-        public void SetPosition(Vector3 position) => transform.position = position;
     }
 }

@@ -25,7 +25,5 @@ namespace UnityEngine
             get => m_Distance;
             set => m_Distance = value;
         }
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 }

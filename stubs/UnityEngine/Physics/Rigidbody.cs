@@ -13,12 +13,6 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
 
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-
         public Vector3 position
         {
             get => transform.position;

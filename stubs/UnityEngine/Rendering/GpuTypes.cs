@@ -11,35 +11,20 @@ namespace UnityEngine
         public enum Target
         {
             Vertex = 1,
-            Index = 2,
-            Structured = 16,
-            Raw = 32
+            Index = 2
         }
 
         internal byte[] data;
 
         public GraphicsBuffer(Target target, int count, int stride)
         {
-            this.target = target;
-            this.count = count;
-            this.stride = stride;
             data = new byte[Math.Max(0, count * stride)];
         }
-
-        public Target target { get; }
-        public int count { get; }
-        public int stride { get; }
 
         public void SetData<T>(T[] data) where T : struct
         {
             byte[] bytes = new NativeArray<T>(data).ToBytes(0, data.Length);
             Array.Copy(bytes, this.data, Math.Min(bytes.Length, this.data.Length));
-        }
-
-        public void GetData<T>(T[] data) where T : struct
-        {
-            T[] values = NativeArray<T>.FromBytes(this.data).m_Array;
-            Array.Copy(values, data, Math.Min(values.Length, data.Length));
         }
 
         public void Release() => data = null;
@@ -59,14 +44,9 @@ namespace UnityEngine.Rendering
     {
         internal byte[] bytes;
 
-        public bool done => true;
         public bool hasError => bytes == null;
 
         public void WaitForCompletion()
-        {
-        }
-
-        public void Update()
         {
         }
 
@@ -76,7 +56,5 @@ namespace UnityEngine.Rendering
     public static class AsyncGPUReadback
     {
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src) => new AsyncGPUReadbackRequest { bytes = src?.data == null ? null : (byte[])src.data.Clone() };
-
-        public static AsyncGPUReadbackRequest Request(ComputeBuffer src) => new AsyncGPUReadbackRequest { bytes = src?.data == null ? null : (byte[])src.data.Clone() };
     }
 }

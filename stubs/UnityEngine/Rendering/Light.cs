@@ -3,25 +3,18 @@ namespace UnityEngine
 {
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Rectangle = 3,
-        Disc = 4
+        Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public enum LightRenderMode
     {
         Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2
+        ForcePixel = 1
     }
 
     public sealed class Light : Behaviour
@@ -34,7 +27,6 @@ namespace UnityEngine
         public LightShadows shadows { get; set; } = LightShadows.None;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
         public int renderingLayerMask { get; set; } = 1;
-        public int cullingMask { get; set; } = -1;
     }
 
     // Unity 6 rendering layer mask; converts to the uint and int masks renderers and lights use.
@@ -43,17 +35,8 @@ namespace UnityEngine
         private uint m_Bits;
 
         public static RenderingLayerMask everything => new RenderingLayerMask { m_Bits = uint.MaxValue };
-        public static RenderingLayerMask nothing => new RenderingLayerMask { m_Bits = 0u };
-
-        public uint value
-        {
-            get => m_Bits;
-            set => m_Bits = value;
-        }
 
         public static implicit operator uint(RenderingLayerMask mask) => mask.m_Bits;
         public static implicit operator int(RenderingLayerMask mask) => unchecked((int)mask.m_Bits);
-        public static implicit operator RenderingLayerMask(uint bits) => new RenderingLayerMask { m_Bits = bits };
-        public static implicit operator RenderingLayerMask(int bits) => new RenderingLayerMask { m_Bits = unchecked((uint)bits) };
     }
 }

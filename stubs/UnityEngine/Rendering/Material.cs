@@ -79,31 +79,16 @@ namespace UnityEngine
         private T Get<T>(int id, T fallback) => values.TryGetValue(id, out object value) && value is T typed ? typed : fallback;
 
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out object value) && value is Vector4 v ? new Color(v.x, v.y, v.z, v.w) : Get(nameID, Color.white);
 
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => values.TryGetValue(nameID, out object value) && value is Color c ? new Vector4(c.r, c.g, c.b, c.a) : Get(nameID, Vector4.zero);
-
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => values.TryGetValue(nameID, out object value) && value is int i ? i : Get(nameID, 0f);
 
-        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
         public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => values[Shader.PropertyToID(name)] = value;
-        public void SetInteger(int nameID, int value) => values[nameID] = value;
-        public int GetInteger(string name) => GetInteger(Shader.PropertyToID(name));
-        public int GetInteger(int nameID) => values.TryGetValue(nameID, out object value) && value is float f ? (int)f : Get(nameID, 0);
 
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
 

@@ -157,8 +157,6 @@ namespace UnityEngine
             vertices.AddRange(m_Vertices);
         }
 
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
 
         public void GetNormals(List<Vector3> normals)
@@ -166,14 +164,6 @@ namespace UnityEngine
             normals.Clear();
             normals.AddRange(m_Normals);
         }
-
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-
-        public void SetColors(Color[] inColors) => colors = inColors;
-
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
 
         // Storage is replaced, never changed in place, so a copy made by Instantiate stays separate.
         private void StoreUvs(int channel, IEnumerable<Vector4> values, int dimension)
@@ -189,23 +179,7 @@ namespace UnityEngine
 
         public void SetUVs(int channel, List<Vector2> uvs) => StoreUvs(channel, uvs?.Select(v => new Vector4(v.x, v.y, 0, 0)), 2);
 
-        public void SetUVs(int channel, List<Vector3> uvs) => StoreUvs(channel, uvs?.Select(v => new Vector4(v.x, v.y, v.z, 0)), 3);
-
         public void SetUVs(int channel, List<Vector4> uvs) => StoreUvs(channel, uvs, 4);
-
-        public void SetUVs(int channel, Vector4[] uvs) => StoreUvs(channel, uvs, 4);
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (m_Uvs[channel] != null) uvs.AddRange(m_Uvs[channel].Select(v => new Vector2(v.x, v.y)));
-        }
-
-        public void GetUVs(int channel, List<Vector3> uvs)
-        {
-            uvs.Clear();
-            if (m_Uvs[channel] != null) uvs.AddRange(m_Uvs[channel].Select(v => new Vector3(v.x, v.y, v.z)));
-        }
 
         public void GetUVs(int channel, List<Vector4> uvs)
         {

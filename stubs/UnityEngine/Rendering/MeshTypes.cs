@@ -6,9 +6,6 @@ namespace UnityEngine.Rendering
     public enum MeshUpdateFlags
     {
         Default = 0,
-        DontValidateIndices = 1,
-        DontResetBoneBounds = 2,
-        DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8
     }
 
@@ -31,25 +28,12 @@ namespace UnityEngine.Rendering
         TexCoord4,
         TexCoord5,
         TexCoord6,
-        TexCoord7,
-        BlendWeight,
-        BlendIndices
+        TexCoord7
     }
 
     public enum VertexAttributeFormat
     {
-        Float32 = 0,
-        Float16 = 1,
-        UNorm8 = 2,
-        SNorm8 = 3,
-        UNorm16 = 4,
-        SNorm16 = 5,
-        UInt8 = 6,
-        SInt8 = 7,
-        UInt16 = 8,
-        SInt16 = 9,
-        UInt32 = 10,
-        SInt32 = 11
+        Float32 = 0
     }
 
     public struct VertexAttributeDescriptor
@@ -91,11 +75,7 @@ namespace UnityEngine
 {
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     public struct BoneWeight

@@ -7,28 +7,9 @@ using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
-    public enum Allocator
-    {
-        Invalid = 0,
-        None = 1,
-        Temp = 2,
-        TempJob = 3,
-        Persistent = 4
-    }
-
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
         internal T[] m_Array;
-
-        public NativeArray(int length, Allocator allocator)
-        {
-            m_Array = new T[length];
-        }
-
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            m_Array = (T[])array.Clone();
-        }
 
         internal NativeArray(T[] array)
         {
@@ -44,8 +25,6 @@ namespace Unity.Collections
             set => m_Array[index] = value;
         }
 
-        public T[] ToArray() => (T[])m_Array.Clone();
-
         public void Dispose() => m_Array = null;
 
         internal static NativeArray<T> FromBytes(byte[] bytes) => new NativeArray<T>(MemoryMarshal.Cast<byte, T>(bytes).ToArray());
@@ -58,10 +37,10 @@ namespace Unity.Collections
     }
 }
 
+// NativeArrayUnsafeUtility: named so the namespace exists (the plug-in names it in a using directive).
 namespace Unity.Collections.LowLevel.Unsafe
 {
     public static class NativeArrayUnsafeUtility
     {
-        public static int GetLength<T>(NativeArray<T> array) where T : struct => array.Length;
     }
 }

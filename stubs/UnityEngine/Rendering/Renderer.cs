@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine's Renderer and MeshRenderer (host engine, not rebuilt): materials (with
-// per-renderer instances made on first .material access), property blocks per material slot, shadow and
-// layer settings are stored; bounds come from the mesh bounds through the transform. Nothing is drawn.
+// Stand-in for UnityEngine's Renderer and MeshRenderer (host engine, not rebuilt): materials, property
+// blocks per material slot, shadow and layer settings are stored; bounds come from the mesh bounds through
+// the transform. Nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Rendering;
@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public enum MotionVectorGenerationMode
     {
-        Camera = 0,
         Object = 1,
         ForceNoMotion = 2
     }
@@ -17,14 +16,12 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_Materials = new Material[0];
-        private bool[] instanced = new bool[0];
         private Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
         private Bounds? m_LocalBounds;
 
         internal override void AfterClone()
         {
             m_Materials = (Material[])m_Materials.Clone();
-            instanced = (bool[])instanced.Clone();
             blocks = blocks.ToDictionary(pair => pair.Key, pair =>
             {
                 MaterialPropertyBlock copy = new MaterialPropertyBlock();
@@ -38,17 +35,12 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1u;
-        public int sortingOrder { get; set; }
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
 
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();
-            set
-            {
-                m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
-                instanced = new bool[m_Materials.Length];
-            }
+            set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
         public Material sharedMaterial
@@ -57,48 +49,8 @@ namespace UnityEngine
             set
             {
                 if (m_Materials.Length == 0) sharedMaterials = new[] { value };
-                else
-                {
-                    m_Materials[0] = value;
-                    instanced[0] = false;
-                }
+                else m_Materials[0] = value;
             }
-        }
-
-        private Material Instance(int index)
-        {
-            Material source = m_Materials[index];
-            if (source == null || instanced[index]) return source;
-            Material copy = new Material(source) { name = source.name + " (Instance)" };
-            m_Materials[index] = copy;
-            instanced[index] = true;
-            return copy;
-        }
-
-        public Material[] materials
-        {
-            get => Enumerable.Range(0, m_Materials.Length).Select(Instance).ToArray();
-            set
-            {
-                sharedMaterials = value;
-                for (int i = 0; i < instanced.Length; i++) instanced[i] = true;
-            }
-        }
-
-        public Material material
-        {
-            get => m_Materials.Length > 0 ? Instance(0) : null;
-            set
-            {
-                sharedMaterial = value;
-                if (instanced.Length > 0) instanced[0] = true;
-            }
-        }
-
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
@@ -121,7 +73,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         internal virtual Mesh BoundsMesh => TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
 
@@ -154,37 +105,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh m_Mesh;
-        private bool owned;
 
         public Mesh sharedMesh
         {
             get => m_Mesh;
-            set
-            {
-                m_Mesh = value;
-                owned = false;
-            }
-        }
-
-        // Like the engine, the first read makes an instance this filter owns.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !owned)
-                {
-                    string original = m_Mesh.name;
-                    m_Mesh = Instantiate(m_Mesh);
-                    m_Mesh.name = original + " Instance";
-                    owned = true;
-                }
-                return m_Mesh;
-            }
-            set
-            {
-                m_Mesh = value;
-                owned = true;
-            }
+            set => m_Mesh = value;
         }
     }
 }

@@ -133,11 +133,9 @@ namespace UnityEngine.Rendering
     public enum ShaderPropertyType
     {
         Color = 0,
-        Vector = 1,
         Float = 2,
         Range = 3,
-        Texture = 4,
-        Int = 5
+        Texture = 4
     }
 
     [System.Flags]
@@ -145,47 +143,25 @@ namespace UnityEngine.Rendering
     {
         None = 0,
         HideInInspector = 1,
-        PerRendererData = 2,
-        NoScaleOffset = 4,
-        Normal = 8,
-        HDR = 16,
-        Gamma = 32,
-        NonModifiableTextureData = 64,
         MainTexture = 128,
         MainColor = 256
     }
 
     public enum BlendMode
     {
-        Zero = 0,
-        One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10
     }
 
     public enum RenderQueue
     {
-        Background = 1000,
-        Geometry = 2000,
-        AlphaTest = 2450,
-        GeometryLast = 2500,
-        Transparent = 3000,
-        Overlay = 4000
+        Transparent = 3000
     }
 
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public class RenderPipelineAsset : ScriptableObject

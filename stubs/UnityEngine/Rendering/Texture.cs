@@ -7,28 +7,18 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5,
-        R8 = 63,
-        RGBAFloat = 20,
-        RGBAHalf = 17
+        RGBA32 = 4
     }
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public class Texture : Object
@@ -41,12 +31,8 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private static Texture2D white, black;
+        private static Texture2D white;
         private Color[] pixels;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
-        {
-        }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false)
         {
@@ -56,18 +42,12 @@ namespace UnityEngine
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
-            isLinear = linear;
             pixels = new Color[Math.Max(0, width * height)];
             name = "";
         }
 
         internal override void AfterClone() => pixels = (Color[])pixels.Clone();
 
-        public TextureFormat format { get; }
-        public int mipmapCount { get; }
-        public bool isLinear { get; }
         public bool isReadable { get; private set; } = true;
         public int applyCount { get; private set; }
 

@@ -33,7 +33,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active { get; set; } = true;
     }
 
     public sealed class VolumeProfile : ScriptableObject
@@ -46,25 +45,13 @@ namespace UnityEngine.Rendering
             components.Add(component);
             return component;
         }
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault();
-            return component != null;
-        }
     }
 
     public class Volume : MonoBehaviour
     {
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
-        public float weight { get; set; } = 1f;
         public VolumeProfile sharedProfile { get; set; }
-        public VolumeProfile profile
-        {
-            get => sharedProfile;
-            set => sharedProfile = value;
-        }
     }
 
     public sealed class VolumeStack
@@ -86,7 +73,6 @@ namespace UnityEngine.Rendering.Universal
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public FloatParameter saturation = new FloatParameter(0f);
     }
 
     public class UniversalAdditionalCameraData : MonoBehaviour

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI's layout parts (host UI package, not rebuilt): layout groups, ContentSizeFitter,
-// LayoutElement, LayoutRebuilder and ScrollRect. They keep their settings; no layout is computed.
+// LayoutRebuilder and ScrollRect. They keep their settings; no layout is computed.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -10,7 +10,6 @@ namespace UnityEngine.UI
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        public float spacing { get; set; }
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
@@ -21,17 +20,11 @@ namespace UnityEngine.UI
     {
     }
 
-    public class LayoutElement : UIBehaviour
-    {
-    }
-
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode
         {
-            Unconstrained,
-            MinSize,
-            PreferredSize
+            PreferredSize = 2
         }
 
         public FitMode verticalFit { get; set; }
@@ -40,7 +33,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
-        public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
     }
 

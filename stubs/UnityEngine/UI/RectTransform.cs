@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's RectTransform (host engine, not rebuilt): a Transform with anchors, pivot and
-// size; offsets and rect follow Unity's documented relations (offsetMin = anchoredPosition - sizeDelta * pivot,
-// rect size = parent size * (anchorMax - anchorMin) + sizeDelta).
+// size; offsets follow Unity's documented relation (offsetMin = anchoredPosition - sizeDelta * pivot).
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
@@ -32,17 +31,6 @@ namespace UnityEngine
                 float dx = value.x - current.x, dy = value.y - current.y;
                 sizeDelta = new Vector2(sizeDelta.x + dx, sizeDelta.y + dy);
                 anchoredPosition = new Vector2(anchoredPosition.x + dx * pivot.x, anchoredPosition.y + dy * pivot.y);
-            }
-        }
-
-        public Rect rect
-        {
-            get
-            {
-                var parentSize = parent is RectTransform owner ? owner.rect.size : Vector2.zero;
-                float width = parentSize.x * (anchorMax.x - anchorMin.x) + sizeDelta.x;
-                float height = parentSize.y * (anchorMax.y - anchorMin.y) + sizeDelta.y;
-                return new Rect(-pivot.x * width, -pivot.y * height, width, height);
             }
         }
     }
