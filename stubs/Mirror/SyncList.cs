@@ -1,6 +1,5 @@
 // Stand-in for Mirror's SyncList<T> (networking library, replaced by a small working one): a list;
 // there is no wire sync in the one-process host.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -56,8 +55,6 @@ namespace Mirror
             }
             return -1;
         }
-
-        public T Find(Predicate<T> match) => objects.Find(match);
 
         public void Insert(int index, T item)
         {

@@ -17,10 +17,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin ownerMetadata;
         private int quiet;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));

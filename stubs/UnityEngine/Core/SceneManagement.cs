@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.SceneManagement (host engine, not rebuilt): scenes as lists of root objects, the
-// active scene and the DontDestroyOnLoad scene.
+// Stand-in for UnityEngine.SceneManagement (host engine, not rebuilt): scenes as lists of root objects and the
+// active scene.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,7 +60,6 @@ namespace UnityEngine.SceneManagement
         private static int nextHandle;
         private static readonly List<SceneData> scenes = new List<SceneData>();
         private static SceneData active;
-        private static SceneData dontDestroy;
 
         static SceneManager()
         {
@@ -70,7 +69,6 @@ namespace UnityEngine.SceneManagement
         internal static void ResetScenes()
         {
             scenes.Clear();
-            dontDestroy = null;
             active = NewScene("SampleScene");
         }
 
@@ -86,19 +84,6 @@ namespace UnityEngine.SceneManagement
 
         internal static SceneData ActiveData => active;
 
-        internal static SceneData DontDestroyScene
-        {
-            get
-            {
-                if (dontDestroy == null)
-                {
-                    dontDestroy = new SceneData(++nextHandle, "DontDestroyOnLoad");
-                    scenes.Add(dontDestroy);
-                }
-                return dontDestroy;
-            }
-        }
-
         internal static IEnumerable<SceneData> AllScenes() => scenes.ToArray();
 
         internal static void MoveRoot(GameObject go, SceneData to)
@@ -109,11 +94,11 @@ namespace UnityEngine.SceneManagement
             to.roots.Add(go);
         }
 
-        public static int sceneCount => scenes.Count(s => !ReferenceEquals(s, dontDestroy));
+        public static int sceneCount => scenes.Count;
 
         public static Scene GetActiveScene() => new Scene(active);
 
-        public static Scene GetSceneAt(int index) => new Scene(scenes.Where(s => !ReferenceEquals(s, dontDestroy)).ElementAt(index));
+        public static Scene GetSceneAt(int index) => new Scene(scenes[index]);
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
