@@ -10,9 +10,7 @@ namespace ImpactCFX
 {
     public enum CollisionType
     {
-        Collision = 0,
-        Slide = 1,
-        Roll = 2
+        Collision = 0
     }
 
     public struct ImpactTagMask
