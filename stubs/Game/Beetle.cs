@@ -32,7 +32,6 @@ public class Beetle : NetworkBehaviour
 
     public bool IsEating => _state == State.Eating;
     public int MealsEaten { get; private set; }
-    public EggStand ArrivalStand { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStartServer()
@@ -105,7 +104,6 @@ public class Beetle : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerArriveFromEgg(EggStand stand)
     {
-        ArrivalStand = stand;
         _state = State.Wandering;
         _pauseTimeRemaining = stand != null ? 1.5f : 0f;
         if (stand != null) TrySetDestination(stand.Axis + Vector3.forward * (stand.Radius + 0.5f));

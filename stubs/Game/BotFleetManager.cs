@@ -1,5 +1,5 @@
 // Stand-in for the game's BotFleetManager (host program, not rebuilt): the workbot fleet's landing pads,
-// each bought through its garage terminal, which this manager prices.
+// each bought through its garage terminal.
 using System;
 using UnityEngine;
 
@@ -9,14 +9,7 @@ public class BotFleetManager : MonoBehaviour
     public class Pad
     {
         public GarageTerminal terminal;
-        public Transform spot;
     }
 
     [SerializeField] private Pad[] pads = Array.Empty<Pad>();
-    [SerializeField] private int padPriceCents = 50000;
-
-    public int PriceOf(GarageTerminal terminal)
-    {
-        return Array.Exists(pads, pad => pad != null && pad.terminal == terminal) ? padPriceCents : 0;
-    }
 }

@@ -11,7 +11,4 @@ public class BotPanel : MonoBehaviour
 
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
-
-    public void Open() => _open = true;
-    public void Close() => _open = false;
 }

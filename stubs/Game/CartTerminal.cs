@@ -12,8 +12,6 @@ public class CartTerminal : NetworkBehaviour
     private int _level;
     private GameObject _cart;
 
-    public int Level => _level;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ServerUpgrade()
     {

@@ -13,7 +13,6 @@ public class CashInMachine : NetworkBehaviour
         public CashInMachine origin;
         public ulong steamId;
         public int key;
-        public float units;
         public float endsAt;
     }
 

@@ -16,7 +16,6 @@ public class CoatWardrobeManager : NetworkBehaviour
     private readonly SyncList<CoatOwnership> _entries = new SyncList<CoatOwnership>();
 
     public CoatCatalog Catalog { get => _catalog; set => _catalog = value; }
-    public SyncList<CoatOwnership> Entries => _entries;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()

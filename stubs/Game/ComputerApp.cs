@@ -1,5 +1,5 @@
 // Stand-in for the game's ComputerApp (host program, not rebuilt): an app on a computer station's
-// screen; puzzle apps report solved or cancelled to whoever opened them.
+// screen; puzzle apps report solved to whoever opened them.
 using System;
 using Mirror;
 using UnityEngine;
@@ -10,14 +10,10 @@ public class ComputerApp : NetworkBehaviour
 
     [SerializeField] private ComputerStation ownerStation;
     private GameObject _source;
-    private int _difficulty;
     private Action _onSolved;
-    private Action _onCancelled;
     private bool _finished;
 
     public ComputerStation OwnerStation { get => ownerStation; set => ownerStation = value; }
-    public int Difficulty => _difficulty;
-    public GameObject Source => _source;
 
     public static int GetCurrentDay()
     {
@@ -54,9 +50,7 @@ public class ComputerApp : NetworkBehaviour
     {
         ownerStation = station;
         _source = source;
-        _difficulty = difficulty;
         _onSolved = onSolved;
-        _onCancelled = onCancelled;
         _finished = false;
     }
 
@@ -67,15 +61,6 @@ public class ComputerApp : NetworkBehaviour
         _finished = true;
         PuzzleHistory.Record(_source, true);
         _onSolved?.Invoke();
-    }
-
-    public void Cancel()
-    {
-        if (_finished)
-            return;
-        _finished = true;
-        PuzzleHistory.Record(_source, false);
-        _onCancelled?.Invoke();
     }
 
     internal void Closed()

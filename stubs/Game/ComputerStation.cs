@@ -14,7 +14,6 @@ public class ComputerStation : InteractionStation
     private readonly List<ComputerApp> _apps = new List<ComputerApp>();
 
     public Transform KeyboardPoint { get => keyboardPoint; set => keyboardPoint = value; }
-    public Transform Screen { get => screen; set => screen = value; }
     public BadgeReader BadgeReader { get => badgeReader; set => badgeReader = value; }
     public IReadOnlyList<ComputerApp> Apps => _apps;
 

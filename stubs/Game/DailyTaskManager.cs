@@ -12,9 +12,6 @@ public class DailyTaskManager : MonoBehaviour
     private int _step;
     private int _progress;
 
-    public int Step => _step;
-    public int Progress => _progress;
-
     private void Awake()
     {
         instance = this;

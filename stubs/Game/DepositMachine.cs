@@ -1,5 +1,5 @@
-// Stand-in for the game's DepositMachine (host program, not rebuilt): the story sales chute; an item
-// falling into its trigger is sold on the server for its scrap value.
+// Stand-in for the game's DepositMachine (host program, not rebuilt): the story sales chute; its trigger
+// handler sells an item that falls in on the server for its scrap value.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -7,11 +7,6 @@ using UnityEngine;
 public class DepositMachine : NetworkBehaviour
 {
     public int SoldCount { get; private set; }
-
-    private void OnTriggerEnter(Collider other)
-    {
-        HandleTriggerEnter(other);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleTriggerEnter(Collider other)

@@ -11,7 +11,6 @@ public class EggMembrane : MonoBehaviour
     public GameObject Membrane => membrane;
     public float GeneratedRadius { get; private set; }
     public float GeneratedHeight { get; private set; }
-    public int GeneratedResolution { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Generate(EggMeshGenerator eggMesh, float surfacePadding, float terrainThickness)
@@ -20,7 +19,6 @@ public class EggMembrane : MonoBehaviour
         float shrink = terrainThickness + _inset + surfacePadding;
         GeneratedRadius = Mathf.Max(0f, eggMesh.Radius - shrink);
         GeneratedHeight = Mathf.Max(0f, eggMesh.Height - shrink);
-        GeneratedResolution = eggMesh.Resolution;
         if (membrane == null)
         {
             membrane = new GameObject("Membrane");

@@ -16,7 +16,6 @@ public class EggMeshGenerator : MonoBehaviour
     public float Height => height;
     public float ShellThickness => shellThickness;
     public int Resolution => resolution;
-    public Mesh Mesh => _mesh;
 
     // Works on an inactive, never-awoken generator: it only stores the shape and rebuilds the mesh.
     public void ApplyRecipeShape(float radius, float height, float bottomHeight, int resolution, float sharpness)

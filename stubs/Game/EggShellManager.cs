@@ -63,8 +63,6 @@ public class EggShellManager : MonoBehaviour
         return true;
     }
 
-    public IReadOnlyList<(GameObject go, List<int> ids)> PendingRelease => _pendingRelease;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RebuildRenderMesh()
     {

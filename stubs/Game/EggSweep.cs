@@ -8,12 +8,6 @@ public class EggSweep : MonoBehaviour
     [SerializeField] private EggProgress _progress;
     [SerializeField] private float sweepBelow = 0.02f;
 
-    public EggProgress Progress
-    {
-        get { return _progress; }
-        set { _progress = value; }
-    }
-
     public int Sweeps { get; private set; }
 
     private void Update()

@@ -2,7 +2,6 @@
 // egg terrain. Every dig path ends in one EggTerrain.ApplyTerraform call whose callback credits the
 // removed volume to the digger's tank.
 using System;
-using System.Collections;
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -18,7 +17,6 @@ public class EggTerrainSync : NetworkBehaviour, IDiggableTerrain
         set { terrain = value; }
     }
 
-    public float VoxelSize => Terrain != null ? Terrain.VoxelSize : 0.05f;
     public bool ServerHealBusy => _healBusy;
     public int Digs { get; private set; }
 
@@ -121,12 +119,6 @@ public class EggTerrainSync : NetworkBehaviour, IDiggableTerrain
             });
     }
 
-    public void ServerExplode(Vector3 worldCentre, float strength, float radius, float maxVolumePerPickup,
-        TerrainType[] breakable, ulong creditSteamId)
-    {
-        RequestExplosionDig(worldCentre, strength, radius, creditSteamId);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RequestTerraform(Vector3 worldPoint, float weight, float radius)
     {
@@ -156,18 +148,5 @@ public class EggTerrainSync : NetworkBehaviour, IDiggableTerrain
     {
         if (Terrain == null) return 0f;
         return Terrain.ApplyTerraform(localPoint, weight, radius, byte.MaxValue, shape, null);
-    }
-
-    public void ServerHeal(CarvePrimitive[] pockets)
-    {
-        if (Terrain == null) return;
-        StartCoroutine(Heal(pockets));
-    }
-
-    private IEnumerator Heal(CarvePrimitive[] pockets)
-    {
-        _healBusy = true;
-        yield return Terrain.HealRoutine(pockets);
-        _healBusy = false;
     }
 }

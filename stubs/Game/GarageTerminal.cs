@@ -11,7 +11,6 @@ public class GarageTerminal : NetworkBehaviour
     [Serializable]
     public class SaveData
     {
-        public string terminalId;
         public bool unlocked;
     }
 
@@ -23,7 +22,6 @@ public class GarageTerminal : NetworkBehaviour
     private float _holdUntil = -1f;
 
     public string TerminalId { get => terminalId; set => terminalId = value; }
-    public List<Door> Doors => _doors;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnStartServer()
@@ -56,11 +54,6 @@ public class GarageTerminal : NetworkBehaviour
         _unlocked = data.unlocked;
         if (_unlocked)
             OpenDoors();
-    }
-
-    public SaveData GetSaveData()
-    {
-        return new SaveData { terminalId = terminalId, unlocked = _unlocked };
     }
 
     private void Update()

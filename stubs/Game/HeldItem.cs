@@ -38,9 +38,9 @@ public class HeldItem : NetworkBehaviour
         }
     }
 
-    public bool SyncsTransform { get; private set; }
-
-    public void ServerEnsureNetworkTransform() => SyncsTransform = true;
+    public void ServerEnsureNetworkTransform()
+    {
+    }
 
     internal void ServerSetHolder(PlayerItemHolder holder, bool pocketed)
     {

@@ -16,8 +16,6 @@ public class HudWaypoints : MonoBehaviour
     public static HudWaypoints instance;
     static readonly Dictionary<string, Waypoint> shown = new Dictionary<string, Waypoint>();
 
-    public static IReadOnlyDictionary<string, Waypoint> Shown => shown;
-
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 

@@ -4,9 +4,6 @@ using UnityEngine;
 
 public interface IDiggableTerrain
 {
-    float VoxelSize { get; }
     TerrainType TypeAt(Vector3 worldPoint);
     void RequestDig(Vector3 worldPoint, float strength, float radius, Vector3 hitNormal, TerrainType[] breakable);
-    void ServerExplode(Vector3 worldCentre, float strength, float radius, float maxVolumePerPickup,
-        TerrainType[] breakable, ulong creditSteamId);
 }

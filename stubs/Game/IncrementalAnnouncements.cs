@@ -7,9 +7,6 @@ using UnityEngine;
 public class IncrementalAnnouncements : MonoBehaviour
 {
     [SerializeField] private List<string> allowed = new List<string> { "EggArrived", "EggFinished", "PowerOut" };
-    private readonly List<string> _spoken = new List<string>();
-
-    public IReadOnlyList<string> Spoken => _spoken;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Speaks(string id)

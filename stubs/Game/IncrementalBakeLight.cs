@@ -4,7 +4,4 @@ using UnityEngine;
 
 public class IncrementalBakeLight : MonoBehaviour
 {
-    [SerializeField] Color tint = Color.white;
-
-    public Color Tint => tint;
 }

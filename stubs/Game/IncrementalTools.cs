@@ -37,8 +37,6 @@ public class IncrementalTools : MonoBehaviour
 
     public ToolTierList List => list;
     public RoleUpgradeList Upgrades => upgrades;
-    public string LastRefusal { get; private set; }
-    public NetworkConnectionToClient LastRefused { get; private set; }
 
     public int MostInStock
     {
@@ -204,8 +202,6 @@ public class IncrementalTools : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ServerRefuse(NetworkConnectionToClient conn, string reasonKey)
     {
-        LastRefused = conn;
-        LastRefusal = reasonKey;
     }
 
     // Save form of the stock counts.

@@ -11,6 +11,4 @@ public class LoadingScreen : MonoBehaviour
 
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
-
-    public void Show() => _covering = true;
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's MaterialPriceList (host program, not rebuilt): prices of terrain
-// materials and deposits, loaded from Resources.
+// materials and the deposit types it prices, loaded from Resources.
 using System;
 using UnityEngine;
 
@@ -9,7 +9,6 @@ public class MaterialPriceList : ScriptableObject
     public class DepositPrice
     {
         public TerrainDepositType type;
-        public int cents;
     }
 
     [Serializable]

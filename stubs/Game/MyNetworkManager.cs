@@ -1,13 +1,9 @@
 // Stand-in for the game's MyNetworkManager (host program, not rebuilt): the game's Mirror network
-// manager. It installs the game's serializers, registers the world event handler on clients, and
-// reports server-ready connections.
-using System;
+// manager. It installs the game's serializers and registers the world event handler on clients.
 using Mirror;
 
 public class MyNetworkManager : NetworkManager
 {
-    public static event Action<NetworkConnectionToClient> ServerReady;
-
     static MyNetworkManager() { GeneratedNetworkCode.Init(); }
 
     public override void OnStartServer()
@@ -29,7 +25,6 @@ public class MyNetworkManager : NetworkManager
     public override void OnServerReady(NetworkConnectionToClient conn)
     {
         base.OnServerReady(conn);
-        ServerReady?.Invoke(conn);
     }
 
     public override void OnServerDisconnect(NetworkConnectionToClient conn)

@@ -55,7 +55,5 @@ public class PlayerCharacter : MonoBehaviour
 
 public enum Stance
 {
-    Normal,
-    Crouched,
-    Prone
+    Normal
 }

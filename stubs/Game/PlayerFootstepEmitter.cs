@@ -14,7 +14,6 @@ public class PlayerFootstepEmitter : MonoBehaviour
     float _travelled;
 
     public int Steps { get; private set; }
-    public ImpactMaterialAuthoring LastMaterial { get; private set; }
 
     void Start() => _last = transform.position;
 
@@ -28,7 +27,6 @@ public class PlayerFootstepEmitter : MonoBehaviour
         if (_travelled < strideLength) return;
         _travelled = 0f;
         if (!Physics.Raycast(now + Vector3.up * 0.2f, Vector3.down, out RaycastHit _, 0.6f, groundLayer)) return;
-        LastMaterial = fallbackMaterial;
         Steps++;
     }
 }

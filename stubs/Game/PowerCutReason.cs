@@ -5,7 +5,5 @@ using System;
 public enum PowerCutReason
 {
     None = 0,
-    Outage = 1,
-    Breaker = 2,
-    Story = 4
+    Outage = 1
 }

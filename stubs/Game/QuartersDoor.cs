@@ -10,8 +10,6 @@ public class QuartersDoor : NetworkBehaviour
     [SerializeField] protected Collider leaf;
     private bool _isOpen;
 
-    public BoxCollider DoorwayCollider { get => _doorwayCollider; set => _doorwayCollider = value; }
-    public Collider Leaf { get => leaf; set => leaf = value; }
     public bool IsOpen => _isOpen;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

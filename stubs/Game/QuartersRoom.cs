@@ -13,7 +13,6 @@ public class QuartersRoom : MonoBehaviour
 
     public int Index { get => index; set => index = value; }
     public Transform SpawnPoint { get => spawnPoint; set => spawnPoint = value; }
-    public Vector3 Size { get => size; set => size = value; }
     public Bounds Area => new Bounds(transform.position + Vector3.up * (size.y * 0.5f), size);
 
     private void OnEnable() { s_rooms.Add(this); }

@@ -8,10 +8,7 @@ public class RoleUpgradeList : ScriptableObject
     public enum Stat
     {
         MoveSpeed,
-        Stamina,
-        CarryWeight,
-        TankCapacity,
-        ToolBudget
+        ToolBudget = 4
     }
 
     [Serializable]
@@ -19,8 +16,6 @@ public class RoleUpgradeList : ScriptableObject
     {
         public string key;
         public Stat stat;
-        public float amount;
-        public int priceCents;
     }
 
     public Upgrade[] upgrades = Array.Empty<Upgrade>();

@@ -1,7 +1,5 @@
 // Stand-in for the game's ScanChannel (host program, not rebuilt): which scan a screen shows.
 public enum ScanChannel
 {
-    Resource,
-    Danger,
-    Survey
+    Resource
 }

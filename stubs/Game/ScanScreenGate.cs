@@ -5,6 +5,4 @@ using UnityEngine;
 public class ScanScreenGate : MonoBehaviour
 {
     [SerializeField] private ScanChannel channel;
-
-    public ScanChannel Channel { get => channel; set => channel = value; }
 }

@@ -7,7 +7,4 @@ public class ScissorLift : NetworkBehaviour
 {
     [SerializeField] private Transform _platform;
     [SerializeField] private Collider _deckBox;
-    private float _height;
-
-    public float Height => _height;
 }

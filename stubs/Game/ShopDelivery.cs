@@ -14,7 +14,6 @@ public class ShopDelivery : NetworkBehaviour
     {
         Tool,
         Item,
-        Gear,
         Mint,
         Morsel
     }
@@ -46,7 +45,6 @@ public class ShopDelivery : NetworkBehaviour
     public const byte Closed = 0, Opening = 1, Dropped = 2;
 
     public static ShopDelivery Instance { get; private set; }
-    public static int PendingCount { get; private set; }
 
     private static List<Order> s_queue = new List<Order>();
     private static List<DeliveryBox> s_boxes = new List<DeliveryBox>();
@@ -65,7 +63,6 @@ public class ShopDelivery : NetworkBehaviour
     private float _stateAt;
 
     public Transform MatPoint { get => matPoint; set => matPoint = value; }
-    public byte State => _state;
     public bool DoorsOpen { get; private set; }
     public SoundDefinition LastDoorSound { get; private set; }
     public static IReadOnlyList<Order> Queue => s_queue;
@@ -83,7 +80,6 @@ public class ShopDelivery : NetworkBehaviour
         Instance = null;
         s_queue.Clear();
         s_boxes.Clear();
-        PendingCount = 0;
     }
 
     public override void OnStartServer()
@@ -110,7 +106,6 @@ public class ShopDelivery : NetworkBehaviour
     public static void Recount()
     {
         s_boxes.RemoveAll(box => box == null);
-        PendingCount = s_queue.Count + s_boxes.Count;
     }
 
     // Orders still queued, then boxes not yet opened, then saved orders not yet restored.

@@ -11,8 +11,6 @@ public class ShopDispenser : NetworkBehaviour
     [SerializeField] private Renderer _bulbRenderer;
     [SerializeField] private Transform outlet;
 
-    public Transform Outlet { get => outlet; set => outlet = value; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject ServerDispense(GameObject prefab)
     {

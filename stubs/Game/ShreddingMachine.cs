@@ -1,5 +1,5 @@
-// Stand-in for the game's ShreddingMachine (host program, not rebuilt): the story shredder; an item
-// falling into its trigger is shredded on the server.
+// Stand-in for the game's ShreddingMachine (host program, not rebuilt): the story shredder; its trigger
+// handler shreds an item that falls in on the server.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -20,11 +20,6 @@ public class ShreddingMachine : NetworkBehaviour
         for (int i = 1; i < renderers.Length; i++)
             bounds.Encapsulate(renderers[i].bounds);
         return bounds.center - target.transform.position;
-    }
-
-    private void OnTriggerEnter(Collider other)
-    {
-        HandleTriggerEnter(other);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

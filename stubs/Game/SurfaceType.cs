@@ -4,10 +4,5 @@ public enum SurfaceType
 {
     Default,
     Terrain,
-    Shell,
-    Metal,
-    Rock,
-    SoftStone,
-    Flesh,
-    Wood
+    SoftStone = 5
 }

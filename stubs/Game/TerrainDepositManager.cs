@@ -12,7 +12,6 @@ public class TerrainDepositManager : MonoBehaviour, IDepositHost
     public class SpecialDeposit
     {
         public TerrainDepositType type;
-        public Vector3 localPosition;
     }
 
     public class Deposit

@@ -9,8 +9,6 @@ public class ToolRackSpot : MonoBehaviour
 
     [SerializeField] private CartCargoBed bed;
 
-    public CartCargoBed Bed { get => bed; set => bed = value; }
-
     private void OnEnable()
     {
         if (bed == null)

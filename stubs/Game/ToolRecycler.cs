@@ -24,7 +24,6 @@ public class ToolRecycler : NetworkBehaviour
     [SerializeField] private float conveyorSeconds = 1.4f;
     private HeldItem _taking;
 
-    public static ToolRecycler Instance => s_instance;
     public Transform EnterStart { get => enterStart; set => enterStart = value; }
     public Transform EnterEnd { get => enterEnd; set => enterEnd = value; }
     public CollisionEventForwarder DetectionTrigger { get => detectionTrigger; set => Hook(value); }
@@ -32,7 +31,6 @@ public class ToolRecycler : NetworkBehaviour
     public string LastRecycledName { get; private set; }
     public int LastPaidCents { get; private set; }
     public int ClientMessages { get; private set; }
-    public static RecycleMessage LastMessage { get; private set; }
 
     private void Awake()
     {
@@ -65,7 +63,6 @@ public class ToolRecycler : NetworkBehaviour
 
     private static void OnRecycle(RecycleMessage message)
     {
-        LastMessage = message;
         if (s_instance != null)
             s_instance.ClientMessages++;
     }

@@ -10,9 +10,7 @@ public class ToolTierList : ScriptableObject
     {
         None,
         Sharp,
-        Soft,
-        Blast,
-        Machine
+        Soft
     }
 
     [Serializable]

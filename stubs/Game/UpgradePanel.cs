@@ -27,8 +27,6 @@ public class UpgradePanel : MonoBehaviour
         Refresh();
     }
 
-    public void Close() => _open = false;
-
     public void Refresh()
     {
         IncrementalTools tools = IncrementalTools.Instance;

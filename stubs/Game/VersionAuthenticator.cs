@@ -11,8 +11,6 @@ public class VersionAuthenticator : NetworkAuthenticator
         public int eggNumber;
     }
 
-    public static int ReceivedEggNumber { get; private set; }
-
     static VersionAuthenticator() { GeneratedNetworkCode.Init(); }
 
     public override void OnStartClient()
@@ -33,7 +31,6 @@ public class VersionAuthenticator : NetworkAuthenticator
     void OnModeMessage(ModeMessage message)
     {
         GameMode.Set(message.mode);
-        ReceivedEggNumber = message.eggNumber;
         ClientAccept();
     }
 }

@@ -5,7 +5,6 @@ using System;
 [Serializable]
 public class WorkOrderStep
 {
-    public string id;
     public WorkOrderVerb verb;
     public int amount = 1;
     public string unlockNameKey;

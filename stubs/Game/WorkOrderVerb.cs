@@ -2,8 +2,5 @@
 public enum WorkOrderVerb
 {
     Mine,
-    Sell,
-    Buy,
-    Solve,
-    Deliver
+    Solve = 3
 }

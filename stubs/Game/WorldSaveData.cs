@@ -1,5 +1,5 @@
 // Stand-in for the game's WorldSaveData (host program, not rebuilt): the root of a world save as
-// JsonUtility writes it: the format version, the mode, the day and the crew's money.
+// JsonUtility writes it: the format version and the mode.
 using System;
 
 [Serializable]
@@ -7,6 +7,4 @@ public class WorldSaveData
 {
     public int version = 1;
     public GameModeKind mode;
-    public int day;
-    public long money;
 }

@@ -6,10 +6,4 @@ public class YolkSpecimen : FreedDeposit
 {
     [SerializeField] private Chicken _chickenPrefab;
     [SerializeField] private string _brokenAnnouncement = "SecureSpecimen";
-
-    public Chicken ChickenPrefab
-    {
-        get { return _chickenPrefab; }
-        set { _chickenPrefab = value; }
-    }
 }

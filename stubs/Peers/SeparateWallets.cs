@@ -36,8 +36,7 @@ namespace SeparateWallets
             }
             Wallets.Requests.Add(new Wallets.Request
             {
-                Key = key, ItemName = itemName, Buyer = Wallets.Buyer, Price = price,
-                Funded = Wallets.Take(Wallets.Buyer, price), Replay = replay, Checkout = checkout
+                Price = price, Funded = Wallets.Take(Wallets.Buyer, price), Replay = replay, Checkout = checkout
             });
             return true;
         }
@@ -47,9 +46,6 @@ namespace SeparateWallets
     {
         public sealed class Request
         {
-            public string Key;
-            public string ItemName;
-            public ulong Buyer;
             public long Price;
             public long Funded;
             public Action<Action> Replay;
