@@ -42,11 +42,6 @@ namespace Mirror
 
         public static Action OnDisconnectedEvent;
 
-        static NetworkClient()
-        {
-            Host.Resetting += NetworkManager.ResetStatics;
-        }
-
         public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
         {
             ushort id = NetworkMessageId<T>.Id;

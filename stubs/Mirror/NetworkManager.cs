@@ -60,14 +60,6 @@ namespace Mirror
             return true;
         }
 
-        // Forgets every session without callbacks; runs when the engine stand-in resets its scenes.
-        public static void ResetStatics()
-        {
-            NetworkClient.Clear();
-            NetworkServer.Clear();
-            singleton = null;
-        }
-
         public void StartClient()
         {
             if (NetworkClient.active)

@@ -40,11 +40,6 @@ namespace Mirror
 
         public static Action<NetworkConnectionToClient> OnAddPlayerEvent;
 
-        static NetworkServer()
-        {
-            Host.Resetting += NetworkManager.ResetStatics;
-        }
-
         public static void Listen(int maxConns)
         {
             maxConnections = maxConns;

@@ -2,8 +2,7 @@
 // new scripts, FixedUpdate, Update, coroutines, LateUpdate, the IMGUI pass (GUIHost.Frame
 // over every OnGUI), end-of-frame coroutines, then objects given to Destroy are destroyed. Messages are
 // found by reflection (private ones too) and cached per type; an exception in one is logged and the frame
-// goes on. Reset() destroys everything in every scene, clears the loop and the registered resources,
-// restores the lone "SampleScene" and raises Resetting; Time keeps running.
+// goes on.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,9 +28,6 @@ namespace UnityEngine
         internal static int suspend;
         private static int registered;
 
-        // Hook for other stand-ins of the host (the network library clears its state with Reset).
-        public static event Action Resetting;
-
         public static void Run(float seconds, float dt)
         {
             if (dt <= 0f) throw new ArgumentException("dt must be positive", nameof(dt));
@@ -51,20 +47,6 @@ namespace UnityEngine
             GUIHost.Frame(() => Broadcast(m => m.OnGUI));
             ResumeCoroutines(true);
             DestroyDue();
-        }
-
-        public static void Reset()
-        {
-            foreach (var scene in SceneManager.AllScenes())
-                foreach (var root in scene.roots.ToArray())
-                    DestroyNow(root);
-            doomed.Clear();
-            foreach (var co in coroutines) co.done = true;
-            coroutines.Clear();
-            behaviours.Clear();
-            resources.Clear();
-            SceneManager.ResetScenes();
-            Guard(Resetting);
         }
 
         // Makes a root object a project asset (a prefab): it leaves every scene, so its scene is not valid and

@@ -63,12 +63,6 @@ namespace UnityEngine.SceneManagement
 
         static SceneManager()
         {
-            ResetScenes();
-        }
-
-        internal static void ResetScenes()
-        {
-            scenes.Clear();
             active = NewScene("SampleScene");
         }
 
