@@ -41,6 +41,7 @@ public sealed class LabScene
     public static Flashlight Lantern;
     public static Beetle BeetlePrefab;
 
+    private static ShopItemData lanternItem;
     private static ulong sceneIds;
 
     /// <summary>Builds the scene's content into the active scene.</summary>
@@ -113,6 +114,8 @@ public sealed class LabScene
         lamp.AddComponent<ToggleableLight>();
         Lantern = lantern.AddComponent<Flashlight>();
         Host.MakeAsset(lantern);
+        lanternItem = Asset<ShopItemData>("Lantern");
+        lanternItem.spawnPrefab = lantern;
         BeetlePrefab = Prefab("Beetle", typeof(NavMeshAgent), typeof(Beetle)).GetComponent<Beetle>();
 
         GameObject survey = new GameObject("PF_App_Survey", typeof(RectTransform), typeof(SurveyApp));
@@ -181,8 +184,6 @@ public sealed class LabScene
     {
         GameObject root = Networked("EventDirector");
         Director = root.AddComponent<EventDirector>();
-        ShopItemData lanternItem = Asset<ShopItemData>("Lantern");
-        lanternItem.spawnPrefab = Lantern.gameObject;
         PowerCutEvent cut = root.AddComponent<PowerCutEvent>();
         Serialize(cut, "lanternItem", lanternItem);
         BeetleSwarmEvent swarm = root.AddComponent<BeetleSwarmEvent>();
