@@ -34,9 +34,10 @@ public static class HostSession
         }
     }
 
-    /// <summary>The game: the endless mode chosen on a save slot, the lab scene loaded (with boxes deposit boxes,
-    /// and what furnish adds on top), a host with a local player, the lab set up and its egg applied.</summary>
-    public static Scene Start(int slot, bool newGame, int boxes = LabScene.DefaultBoxes, Action furnish = null)
+    /// <summary>The game: the endless mode chosen on a save slot, the lab scene loaded (with boxes deposit boxes),
+    /// a host with a local player, the lab set up and its egg applied, and a
+    /// continued slot's world loaded.</summary>
+    public static Scene Start(int slot, bool newGame, int boxes = LabScene.DefaultBoxes)
     {
         GameMode.Set(GameModeKind.Incremental);
         SaveSlots.SelectedSlot = slot;
@@ -44,33 +45,27 @@ public static class HostSession
         Scene scene = SceneManager.GetActiveScene();
         Lab = LabScene.Load(boxes);
         Director = Lab.Director;
-        furnish?.Invoke();
         GameObject net = new GameObject("NetworkManager");
         VersionAuthenticator authenticator = net.AddComponent<VersionAuthenticator>();
         Manager = net.AddComponent<MyNetworkManager>();
         Manager.authenticator = authenticator;
         Manager.autoCreatePlayer = false;
+        Manager.spawnPrefabs.AddRange(LabScene.SpawnPrefabs);
         Manager.StartHost();
         Player = AddPlayer(NetworkServer.localConnection, Vector3.zero);
         ModeSetup.Apply(scene);
         IncrementalEgg.Apply(scene);
         IncrementalScene.Apply(scene);
+        if (!newGame) SaveManager.Load(slot);
         Host.Step(Frame);
         return scene;
     }
 
     public static Player AddPlayer(NetworkConnectionToClient conn, Vector3 at)
     {
-        GameObject body = new GameObject("Player");
-        body.AddComponent<NetworkIdentity>();
-        body.AddComponent<PlayerController>();
-        body.AddComponent<NetworkItemSync>();
-        body.AddComponent<PlayerItemHolder>();
-        GameObject character = new GameObject("Character");
-        character.transform.SetParent(body.transform, false);
-        Player player = body.AddComponent<Player>();
-        player.SetCharacter(character.AddComponent<PlayerCharacter>());
-        NetworkServer.AddPlayerForConnection(conn, body);
+        Player player = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/PF_Player")).GetComponent<Player>();
+        player.name = "Player";
+        NetworkServer.AddPlayerForConnection(conn, player.gameObject);
         player.ServerTeleport(at, Quaternion.identity);
         return player;
     }

@@ -143,7 +143,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
         if (egg == null) egg = Members.InScene<EggMeshGenerator>(gameObject.scene).FirstOrDefault();
         var registry = terrain != null ? terrain.TypeRegistry : null;
         var type = registry != null ? registry.Types?.FirstOrDefault(item => item != null &&
-            item.resourceType == ResourceType.Tissue) : null;
+            item.resourceType == ResourceType.Flesh) : null;
         // Refreshes the material only when the tissue type changed or none was found yet. It
         // prefers the registry material at that type id and otherwise uses the type's own
         // material.
@@ -233,7 +233,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
                 var hitType = terrain.GetTerrainTypeAt(hit.point - hit.normal * Mathf.Max(0.06f,
                     Mathf.Pow(terrain.VoxelVolume, 1f / 3f) * 0.6f));
                 var resource = terrain.TypeRegistry.GetType(hitType)?.resourceType;
-                if (resource != ResourceType.Tissue && resource != ResourceType.Rock) continue;
+                if (resource != ResourceType.Flesh && resource != ResourceType.Rock) continue;
                 chosen = hit;
                 nearestSqr = distanceSqr;
             }

@@ -88,6 +88,7 @@ public class EggTerrain : MonoBehaviour
                     go.transform.SetParent(transform, false);
                     go.AddComponent<MeshFilter>();
                     go.AddComponent<MeshRenderer>();
+                    go.AddComponent<MeshCollider>();
                     Vector3 centre = new Vector3((x + 0.5f) * chunkSize.x, (y + 0.5f) * chunkSize.y,
                         (z + 0.5f) * chunkSize.z) - Vector3.one * Extent;
                     _chunks.Add(new EggTerrainChunk(go.transform, centre, chunkSize));
@@ -134,6 +135,8 @@ public class EggTerrain : MonoBehaviour
             mesh.RecalculateNormals();
             if (_chunks[c].Transform != null && _chunks[c].Transform.TryGetComponent(out MeshFilter filter))
                 filter.sharedMesh = mesh;
+            if (_chunks[c].Transform != null && _chunks[c].Transform.TryGetComponent(out MeshCollider solid))
+                solid.sharedMesh = mesh;
             _chunks[c].SetMesh(mesh);
         }
         MeshesSettling = false;

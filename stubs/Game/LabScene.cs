@@ -8,10 +8,19 @@
 // east (wall section) with a side room floor beyond, a swing door west (wall section) with no floor
 // beyond, a boarded swing door south with a side room floor beyond, and the workbot garage door north.
 // Deposit boxes stand in the main room; a danger board with its readout and the outage card are there
-// too. The egg stands at the lab's centre: mesh, terrain, material registry (a tissue and a plating
-// type), membrane, deposits and progress, with the swap that carries a finished egg out, applied from the authored sequence (three size templates). The
-// event director holds the game's world events: the power cut with its lantern item, the beetle swarm,
-// the pipe burst, the eyeballs, the magnetic field and the tentacle.
+// too. The egg stands at the lab's centre: mesh, terrain with its network sync, material registry (a
+// tissue and a plating type), membrane, deposits and progress, its shell, and the swap that carries a
+// finished egg out, applied from the authored sequence (three size templates). The event director holds
+// the game's world events: the power cut with its lantern item, the beetle swarm, the pipe burst, the
+// eyeballs, the magnetic field and the tentacle; the agitation gauge and the creature warning with its
+// sedation computer drive them. In the main room's corners, clear of the egg: the delivery mat under its
+// hatch, the recycler, the sedation computer, and the tool and uniform shops. A pipe with two leaks runs
+// along the east wall; a lamp hangs over the egg. The crew quarters lie beyond the south wall. The story
+// content that the mode setup removes or puts out of service: story-only pieces, a scanner desk, an egg
+// stand, a story shop, the selling, shredding, cart and exit machines, a cart seat, the bot fleet with
+// its garage terminal and the daily tasks. Project assets: the tool tiers, the role upgrades and the
+// player prefab are in Resources where the game loads them; the chicken, tool, lantern and beetle prefabs
+// are the network manager's spawnable prefabs (SpawnPrefabs).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -24,6 +33,21 @@ public sealed class LabScene
     public const int DefaultBoxes = 3;
 
     public GarageDoor East, Workbot;
+    public AgitationManager Gauge;
+    public EggTerrainSync Egg;
+    public EggShellSync Shell;
+    public ShopDelivery Hatch;
+    public Light Lamp;
+    public ComputerStation Sedation;
+    public CreatureWarningDirector Warning;
+    public QuartersRoom[] Quarters;
+    public BurstPipe Pipe;
+    public IncrementalTank Tank;
+    public ToolRecycler Recycler;
+    public UpgradePanel Upgrades;
+    public CoatWardrobeManager Coats;
+    public CoatShopApp CoatShop;
+    public BadgeReader Badge;
     public SwingDoor West, South;
     public BoardedDoor Board;
     public CashInMachine[] Boxes;
@@ -40,8 +64,13 @@ public sealed class LabScene
     public static TerrainDepositType Ore, Geode, Crystal;
     public static Flashlight Lantern;
     public static Beetle BeetlePrefab;
+    public static ToolTierList Tools;
+    public static readonly System.Collections.Generic.List<GameObject> SpawnPrefabs = new System.Collections.Generic.List<GameObject>();
 
     private static ShopItemData lanternItem;
+    private static GameObject puzzle;
+    private static CoatCatalog catalog;
+    private static SoundDefinition hatchSound;
     private static ulong sceneIds;
 
     /// <summary>Builds the scene's content into the active scene.</summary>
@@ -52,6 +81,8 @@ public sealed class LabScene
         lab.BuildRoom(boxes);
         EggMeshGenerator egg = lab.BuildEgg();
         lab.BuildEvents(egg);
+        lab.BuildMachines();
+        lab.BuildStory();
         return lab;
     }
 
@@ -108,6 +139,7 @@ public sealed class LabScene
 
         GameObject lantern = new GameObject("Lantern");
         lantern.AddComponent<NetworkIdentity>().assetId = 23001;
+        lantern.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.3f, 0.2f);
         GameObject lamp = new GameObject("Lamp");
         lamp.transform.SetParent(lantern.transform, false);
         lamp.AddComponent<Light>().range = 5f;
@@ -117,10 +149,87 @@ public sealed class LabScene
         lanternItem = Asset<ShopItemData>("Lantern");
         lanternItem.spawnPrefab = lantern;
         BeetlePrefab = Prefab("Beetle", typeof(NavMeshAgent), typeof(Beetle)).GetComponent<Beetle>();
+        GameObject hen = Prefab("Chicken", typeof(Chicken));
+        hen.GetComponent<NetworkIdentity>().assetId = 24001;
+        SpawnPrefabs.Add(hen);
+        SpawnPrefabs.Add(lantern);
+        puzzle = new GameObject("Sedation puzzle", typeof(ComputerApp));
+        Host.MakeAsset(puzzle);
+        hatchSound = Asset<SoundDefinition>("Hatch doors");
+        catalog = Asset<CoatCatalog>("Coats");
+        catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
+            new CoatCatalogEntry { id = id, nameKey = id, priceCents = 1000 * (i + 1), ownedByDefault = i == 0 }).ToArray();
+        MakeTools(lit);
+        MakePlayer();
 
         GameObject survey = new GameObject("PF_App_Survey", typeof(RectTransform), typeof(SurveyApp));
         Host.MakeAsset(survey);
         Host.AddResource("Incremental/PF_App_Survey", survey);
+    }
+
+    /// <summary>The tool shop's tiers (each prefab a spawnable project asset) and the role upgrades, in Resources.</summary>
+    private static void MakeTools(Shader lit)
+    {
+        (string key, string name, Type type, int cents)[] tiers =
+        {
+            ("shovel1", "MK1 shovel", typeof(Shovel), 2500), ("shovel2", "MK2 shovel", typeof(Shovel), 7500),
+            ("pickaxe1", "MK1 pickaxe", typeof(Pickaxe), 5000), ("pickaxe2", "MK2 pickaxe", typeof(Pickaxe), 10000),
+            ("rig1", "Mining rig", typeof(MiningRig), 25000), ("dynamite1", "Dynamite", typeof(Dynamite), 1500),
+            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher), 15000),
+        };
+        Tools = Asset<ToolTierList>("ToolTiers");
+        Tools.tiers = tiers.Select((tier, i) =>
+        {
+            GameObject prefab = new GameObject(tier.key);
+            prefab.AddComponent<NetworkIdentity>().assetId = 33001u + (uint)i;
+            // The handle and the head are separate parts, each with its own material.
+            foreach (string part in new[] { "Handle", "Head" })
+            {
+                GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                mesh.name = part;
+                mesh.transform.SetParent(prefab.transform, false);
+                mesh.GetComponent<Renderer>().sharedMaterial = new Material(lit) { name = part == "Head" ? "Steel" : "Wood" };
+            }
+            HeldItem item = (HeldItem)prefab.AddComponent(tier.type);
+            Host.MakeAsset(prefab);
+            SpawnPrefabs.Add(prefab);
+            return new ToolTierList.Tier { key = tier.key, displayName = tier.name, prefab = item, priceCents = tier.cents, stocked = tier.type == typeof(Dynamite) };
+        }).ToArray();
+        Host.AddResource("Incremental/ToolTiers", Tools);
+        RoleUpgradeList roles = Asset<RoleUpgradeList>("RoleUpgrades");
+        roles.upgrades = new[]
+        {
+            new RoleUpgradeList.Upgrade { key = "speed", stat = RoleUpgradeList.Stat.MoveSpeed },
+            new RoleUpgradeList.Upgrade { key = "budget", stat = RoleUpgradeList.Stat.ToolBudget },
+        };
+        Host.AddResource("Incremental/RoleUpgrades", roles);
+    }
+
+    /// <summary>The player prefab (Resources "Prefabs/PF_Player"): the networked player with its character, whose
+    /// capsule, body model and footstep emitter make the body that others see, hit and hear.</summary>
+    private static void MakePlayer()
+    {
+        GameObject player = new GameObject("PF_Player");
+        player.AddComponent<NetworkIdentity>();
+        player.AddComponent<PlayerController>();
+        player.AddComponent<NetworkItemSync>();
+        player.AddComponent<PlayerItemHolder>();
+        GameObject character = new GameObject("Character");
+        character.transform.SetParent(player.transform, false);
+        character.AddComponent<PlayerCharacter>();
+        CapsuleCollider capsule = character.AddComponent<CapsuleCollider>();
+        capsule.center = Vector3.up * 0.9f;
+        capsule.height = 1.8f;
+        capsule.radius = 0.35f;
+        character.AddComponent<PlayerFootstepEmitter>();
+        GameObject body = new GameObject("Body");
+        body.transform.SetParent(character.transform, false);
+        SkinnedMeshRenderer mesh = body.AddComponent<SkinnedMeshRenderer>();
+        mesh.sharedMesh = Primitives.MeshFor(PrimitiveType.Capsule);
+        Serialize(body.AddComponent<PlayerCharacterModel>(), "bodyMesh", mesh);
+        player.AddComponent<Player>();
+        Host.MakeAsset(player);
+        Host.AddResource("Prefabs/PF_Player", player);
     }
 
     private void BuildRoom(int boxes)
@@ -128,6 +237,7 @@ public sealed class LabScene
         GameObject root = new GameObject("IncrementalLab");
         GameObject mat = new GameObject("DeliveryMat");
         mat.transform.SetParent(root.transform, false);
+        mat.transform.localPosition = new Vector3(-7f, 0f, -7f);
         root.AddComponent<IncrementalLab>().Mat = mat.transform;
 
         Floor("Main floor", new Vector3(0f, -0.25f, 0f), new Vector3(17f, 0.5f, 17f));
@@ -136,14 +246,13 @@ public sealed class LabScene
         East = Door<GarageDoor>("lab_east", new Vector3(8f, 0f, 0f), Vector3.right);
         West = Door<SwingDoor>("lab_west", new Vector3(-8f, 0f, 0f), Vector3.left);
         South = Door<SwingDoor>("lab_south", new Vector3(0f, 0f, -8f), Vector3.back);
-        Workbot = Door<GarageDoor>("workbot_garage", new Vector3(0f, 0f, 8f), Vector3.forward);
+        Workbot = Door<GarageDoor>("workbot_garage", new Vector3(0f, 0f, 8f), Vector3.forward, true);
         Section(East);
         Section(West);
         GameObject planks = Networked("Planks");
         planks.transform.position = South.transform.position;
         Board = planks.AddComponent<BoardedDoor>();
         Board.SwingDoor = South;
-        Workbot.ServerOpen();
 
         Boxes = new CashInMachine[boxes];
         for (int i = 0; i < boxes; i++)
@@ -163,7 +272,7 @@ public sealed class LabScene
 
     private EggMeshGenerator BuildEgg()
     {
-        GameObject root = new GameObject("Egg");
+        GameObject root = new GameObject("Egg", typeof(NetworkIdentity));
         EggMeshGenerator mesh = root.AddComponent<EggMeshGenerator>();
         Registry = root.AddComponent<TerrainTypeRegistry>();
         Registry.SetTypes(new[] { Tissue, Plating });
@@ -171,12 +280,20 @@ public sealed class LabScene
         Terrain.EggMesh = mesh;
         Terrain.TypeRegistry = Registry;
         Terrain.SetGrid(new Vector3Int(2, 2, 2), 23);
+        root.GetComponent<NetworkIdentity>().sceneId = ++sceneIds;
+        Egg = root.AddComponent<EggTerrainSync>();
+        Egg.Terrain = Terrain;
         Membrane = root.AddComponent<EggMembrane>();
         Deposits = root.AddComponent<TerrainDepositManager>();
         Deposits.Terrain = Terrain;
         Deposits.DepositTypes = new[] { Geode, Crystal };
         root.AddComponent<EggProgress>().Terrain = Terrain;
-        Networked("Egg swap").AddComponent<IncrementalEggSwap>();
+        GameObject shell = Networked("Egg shell");
+        shell.AddComponent<EggShellManager>();
+        Shell = shell.AddComponent<EggShellSync>();
+        IncrementalEggSwap swap = Networked("Egg swap").AddComponent<IncrementalEggSwap>();
+        Serialize(swap, "_terrainSync", Egg);
+        Serialize(swap, "shellSync", Shell);
         return mesh;
     }
 
@@ -198,6 +315,143 @@ public sealed class LabScene
         {
             cut, swarm, root.AddComponent<PipeBurstEvent>(), root.AddComponent<EyeballEvent>(), field, tentacle,
         });
+    }
+
+    private void BuildMachines()
+    {
+        Gauge = Networked("Agitation").AddComponent<AgitationManager>();
+        new GameObject("GameManager").AddComponent<GameManager>();
+        new GameObject("Impact effects").AddComponent<ImpactCFX.ImpactCFXGlobal>();
+        new GameObject("PA").AddComponent<PADirector>();
+        new GameObject("Intercom").AddComponent<IncrementalAnnouncements>();
+        new GameObject("HUD").AddComponent<HudWaypoints>();
+        Tank = new GameObject("Tank").AddComponent<IncrementalTank>();
+        Networked("Flood").AddComponent<LabFlood>();
+        GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
+        bake.transform.position = new Vector3(0f, 4f, 0f);
+        Lamp = new GameObject("Lamp").AddComponent<Light>();
+        Lamp.transform.SetParent(bake.transform, false);
+
+        Transform mat = IncrementalLab.Instance.Mat;
+        GameObject hatch = Networked("Delivery hatch");
+        hatch.transform.position = mat.position + Vector3.up * 3f;
+        Hatch = hatch.AddComponent<ShopDelivery>();
+        Hatch.MatPoint = mat;
+        Serialize(Hatch, "openSound", hatchSound);
+
+        GameObject pipe = Networked("Pipe east");
+        pipe.transform.position = new Vector3(7.5f, 1f, 3f);
+        Pipe = pipe.AddComponent<BurstPipe>();
+        Pipe.SaveId = "pipe-east";
+        Pipe.Leaks = new[] { -0.5f, 0.5f }.Select(z =>
+        {
+            PipeLeak leak = new GameObject("Leak").AddComponent<PipeLeak>();
+            leak.transform.SetParent(pipe.transform, false);
+            leak.transform.localPosition = new Vector3(0f, 0f, z);
+            leak.Pipe = Pipe;
+            return leak;
+        }).ToArray();
+
+        // The recycler: the hopper's trigger, and the intake from its start to its end.
+        GameObject recycler = Networked("Recycler");
+        recycler.transform.position = new Vector3(7f, 0f, -7f);
+        Recycler = recycler.AddComponent<ToolRecycler>();
+        Recycler.EnterStart = Child(recycler, "Enter start", new Vector3(0f, 1f, 0f));
+        Recycler.EnterEnd = Child(recycler, "Enter end", new Vector3(0.5f, 0.5f, 0f));
+        Transform hopper = Child(recycler, "Hopper", new Vector3(0f, 1f, 0.6f));
+        hopper.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        Recycler.DetectionTrigger = hopper.gameObject.AddComponent<CollisionEventForwarder>();
+
+        // The sedation computer, whose puzzle calms the creature warning, and the warning's alarm.
+        GameObject sedation = Networked("Sedation computer");
+        sedation.transform.position = new Vector3(7f, 0f, 7f);
+        Sedation = sedation.AddComponent<ComputerStation>();
+        Light alarm = Child(sedation, "Alarm light", Vector3.up * 2.5f).gameObject.AddComponent<Light>();
+        alarm.enabled = false;
+        Warning = Networked("Creature warning").AddComponent<CreatureWarningDirector>();
+        Serialize(Warning, "calmingStation", new CreatureWarningDirector.Terminal { station = Sedation, waypoint = Child(sedation, "Waypoint", Vector3.up * 2f), alarm = alarm });
+        Serialize(Warning, "puzzlePrefabs", new[] { puzzle });
+
+        // The tool shop's terminal with its upgrade panel, one row per tier.
+        GameObject terminal = new GameObject("Upgrade terminal", typeof(UpgradeTerminal));
+        terminal.transform.position = new Vector3(-7f, 0f, 5.5f);
+        Upgrades = Child(terminal, "Upgrade panel", Vector3.up).gameObject.AddComponent<UpgradePanel>();
+        Serialize(Upgrades, "rows", Tools.tiers.Select((tier, i) =>
+        {
+            UpgradeRow row = Child(Upgrades.gameObject, tier.displayName + " row", Vector3.zero).gameObject.AddComponent<UpgradeRow>();
+            row.Bind(i, true);
+            row.stateText = row.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            return row;
+        }).ToList());
+
+        // The uniform shop: the wardrobe's coats, a computer with a badge reader running the shop.
+        Coats = Woken<CoatWardrobeManager>(Networked("Coat wardrobe"), wardrobe => wardrobe.Catalog = catalog);
+        ComputerStation station = new GameObject("Uniform computer").AddComponent<ComputerStation>();
+        station.transform.position = new Vector3(-7f, 0f, 7f);
+        Badge = station.BadgeReader = station.gameObject.AddComponent<BadgeReader>();
+        RectTransform list = new GameObject("Coat list", typeof(RectTransform)).GetComponent<RectTransform>();
+        CoatShop = Woken<CoatShopApp>(Networked("Uniform shop"), app => { app.Catalog = catalog; app.OwnerStation = station; app.CoatListContainer = list; });
+    }
+
+    /// <summary>The crew quarters beyond the south wall, and the story content the mode setup acts on.</summary>
+    private void BuildStory()
+    {
+        GameObject wing = new GameObject("Quarters", typeof(StoryOnly));
+        Quarters = new[] { new Vector3(-15f, 0f, -15f), new Vector3(15f, 0f, -15f) }.Select((at, i) =>
+        {
+            QuartersRoom room = Child(wing, "Quarters " + i, at).gameObject.AddComponent<QuartersRoom>();
+            room.Index = i;
+            room.SpawnPoint = Child(room.gameObject, "Spawn", Vector3.zero);
+            GameObject door = Networked("Quarters door " + i);
+            door.transform.position = at + new Vector3(0f, 0f, 2f);
+            door.AddComponent<QuartersDoor>();
+            return room;
+        }).ToArray();
+        Child(Quarters[0].gameObject, "Wardrobe", new Vector3(1.5f, 0f, 0f)).gameObject.AddComponent<Wardrobe>();
+        new GameObject("Poster", typeof(StoryOnly));
+
+        // The resource scanner's computer with its keyboard on a desk, an egg stand, a story shop terminal.
+        ComputerStation scanner = new GameObject("Scanner computer", typeof(ResourceScannerApp)).AddComponent<ComputerStation>();
+        scanner.transform.position = new Vector3(-5f, 0.9f, -5f);
+        scanner.KeyboardPoint = Child(scanner.gameObject, "Keyboard", Vector3.zero);
+        GameObject desk = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        desk.name = "Desk";
+        desk.transform.position = new Vector3(-5f, 0.4f, -5f);
+        desk.transform.localScale = new Vector3(1.5f, 0.8f, 0.8f);
+        GameObject stand = new GameObject("Egg stand", typeof(EggStand));
+        stand.transform.position = new Vector3(5f, 0f, -5f);
+        GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform.SetParent(stand.transform, false);
+        new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>().transform.position = new Vector3(5f, 0f, 5f);
+
+        Networked("Selling machine").AddComponent<DepositMachine>();
+        Networked("Shredder").AddComponent<ShreddingMachine>();
+        Networked("Cart terminal").AddComponent<CartTerminal>();
+        Networked("Exit door").AddComponent<ExitDoor>();
+        new GameObject("Cart seat").AddComponent<GolfCartDriverSeat>();
+        new GameObject("Daily tasks").AddComponent<DailyTaskManager>();
+        BotFleetManager fleet = new GameObject("Bot fleet").AddComponent<BotFleetManager>();
+        GarageTerminal garage = Networked("Workbot garage terminal").AddComponent<GarageTerminal>();
+        Serialize(garage, "_doors", new System.Collections.Generic.List<Door> { Workbot });
+        Serialize(garage, "_priceProvider", fleet);
+        Serialize(fleet, "pads", new[] { new BotFleetManager.Pad { terminal = garage } });
+    }
+
+    /// <summary>A scene object built inactive, filled as the editor serializes it, then woken.</summary>
+    private static T Woken<T>(GameObject go, Action<T> fill) where T : Component
+    {
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        fill(component);
+        go.SetActive(true);
+        return component;
+    }
+
+    private static Transform Child(GameObject parent, string name, Vector3 at)
+    {
+        Transform child = new GameObject(name).transform;
+        child.SetParent(parent.transform, false);
+        child.localPosition = at;
+        return child;
     }
 
     /// <summary>What the editor serializes into a private field of the component.</summary>
@@ -222,9 +476,10 @@ public sealed class LabScene
     }
 
     /// <summary>A door facing out of the main room, with its doorway box and a leaf across the doorway.</summary>
-    private static T Door<T>(string id, Vector3 at, Vector3 outward) where T : Door
+    private static T Door<T>(string id, Vector3 at, Vector3 outward, bool startsOpen = false) where T : Door
     {
         GameObject go = Networked(id);
+        go.SetActive(false);
         go.transform.SetPositionAndRotation(at, Quaternion.LookRotation(outward));
         BoxCollider doorway = go.AddComponent<BoxCollider>();
         doorway.isTrigger = true;
@@ -240,6 +495,8 @@ public sealed class LabScene
         door.Leaf = blocker;
         if (door is GarageDoor garage) garage.DoorwayCollider = doorway;
         if (door is SwingDoor swing) swing.DoorwayCollider = doorway;
+        Serialize(door, "startsOpen", startsOpen);
+        go.SetActive(true);
         return door;
     }
 

@@ -69,8 +69,6 @@ public class Player : NetworkBehaviour
 
     public PlayerCharacter GetCharacter() => character;
 
-    public void SetCharacter(PlayerCharacter value) => character = value;
-
     public void RestoreGameplayInput() => GameplayInput.Enable();
 
     public void ServerTeleport(Vector3 position, Quaternion rotation)

@@ -10,7 +10,7 @@ public class ConsoleTests : SessionTest
     [Fact]
     public void ConveyorJamHoldsBoxesUntilOneOperatorSolvesTheMarkedConsole()
     {
-        HostSession.Start(14, true, 4, () => new GameObject("Tank").AddComponent<IncrementalTank>());
+        HostSession.Start(14, true, 4);
         LabScene lab = HostSession.Lab;
         Facility facility = Survey();
         PlayerItemHolder hands = HostSession.Player.ItemHolder;
@@ -85,7 +85,6 @@ public class ConsoleTests : SessionTest
         HostSession.Stop();
 
         HostSession.Start(14, false, 4);
-        SaveManager.Load(14);
         facility = Survey();
         Host.Step(HostSession.Frame);
         FacilityWire.Jam state = facility.Jam.State;

@@ -1,8 +1,6 @@
 // Jobs 20-24: hitchhiker, tissue tendril, unmanifested parcel, lantern refuge, specimen breach, each started
-// on a hosted run from the host's debug tab (the tendril from the hazard loop), with the scene content each
-// needs built here.
+// on a hosted run of the lab scene from the host's debug tab (the tendril from the hazard loop).
 using System.Linq;
-using System.Reflection;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -32,7 +30,7 @@ public class CrisisTests : SessionTest
     public void HitchhikerGrowthsHoldMachinesUntilFourFifthsArePeeled()
     {
         HostSession.Start(20, true);
-        EggTerrainSync terrain = Spawn<EggTerrainSync>("Egg terrain", new Vector3(0f, 0f, 6f));
+        EggTerrainSync terrain = HostSession.Lab.Egg;
         MiningRig rig = Spawn<MiningRig>("Autominer", new Vector3(1.2f, 0f, 0f));
         rig.ServerPlant(terrain);
         IncrementalCollector collector = Spawn<IncrementalCollector>("Collector", new Vector3(-1.2f, 0f, 0f));
@@ -66,20 +64,11 @@ public class CrisisTests : SessionTest
         Assert.True(rig.DigCount > digs);
     }
 
-    private static ShopDelivery Hatch()
-    {
-        ShopDelivery hatch = Spawn<ShopDelivery>("Delivery hatch", new Vector3(0f, 3f, 0f));
-        hatch.MatPoint = IncrementalLab.Instance.Mat;
-        FieldInfo open = typeof(ShopDelivery).GetField("openSound", BindingFlags.NonPublic | BindingFlags.Instance);
-        open.SetValue(hatch, ScriptableObject.CreateInstance<SoundDefinition>());
-        return hatch;
-    }
-
     [Fact]
     public void UnmanifestedParcelLandsQuietlyAndVentsFogForAMinuteOnceOpened()
     {
         HostSession.Start(22, true);
-        ShopDelivery hatch = Hatch();
+        ShopDelivery hatch = HostSession.Lab.Hatch;
         Assert.Equal("Unmanifested Parcel started.", DebugPress("Unmanifested Parcel"));
         Host.Run(1.5f, 0.1f);
         Assert.True(hatch.DoorsOpen);
@@ -108,11 +97,8 @@ public class CrisisTests : SessionTest
             SaveManager.Save(23);
             HostSession.Stop();
             HostSession.Start(23, false);
-            SaveManager.Load(23);
-            Hatch();
         }
         HostSession.Start(23, true);
-        Hatch();
         DebugPress("Unmanifested Parcel");
         Host.Run(69f, 0.5f);
         Assert.Single(ShopDelivery.Boxes);
@@ -149,73 +135,17 @@ public class CrisisTests : SessionTest
         Assert.Equal(0, HostSession.Director.RunningCount);
     }
 
-    /// <summary>The egg on its stand: mesh, voxel terrain with its network sync, and the progress readout.</summary>
-    private static EggTerrainSync Egg(Vector3 at, TerrainType tissue = null)
-    {
-        GameObject root = new GameObject("Egg");
-        root.transform.position = at;
-        root.AddComponent<NetworkIdentity>();
-        EggMeshGenerator mesh = root.AddComponent<EggMeshGenerator>();
-        EggTerrain terrain = root.AddComponent<EggTerrain>();
-        terrain.EggMesh = mesh;
-        terrain.SetGrid(new Vector3Int(2, 2, 2), 8);
-        if (tissue != null)
-        {
-            TerrainTypeRegistry registry = root.AddComponent<TerrainTypeRegistry>();
-            registry.SetTypes(new[] { tissue });
-            terrain.TypeRegistry = registry;
-        }
-        terrain.Initialize();
-        // The chunks are solid to tools and bodies.
-        foreach (EggTerrainChunk chunk in terrain.Chunks)
-            chunk.Transform.gameObject.AddComponent<MeshCollider>().sharedMesh = chunk.Transform.GetComponent<MeshFilter>().sharedMesh;
-        EggTerrainSync sync = root.AddComponent<EggTerrainSync>();
-        sync.Terrain = terrain;
-        EggProgress progress = root.AddComponent<EggProgress>();
-        progress.Terrain = terrain;
-        progress.Restart();
-        NetworkServer.Spawn(root);
-        return sync;
-    }
-
+    /// <summary>The host's dig into the egg's outer tissue on the side facing +x.</summary>
     private static void HostDig(EggTerrainSync egg) =>
-        egg.RequestDig(egg.transform.position + Vector3.up, 1f, 0.3f, Vector3.up, null);
+        egg.RequestDig(Site(egg), 1f, 1f, Vector3.right, egg.Terrain.TypeRegistry.Types);
 
-    private static GameObject hen;
-
-    /// <summary>The chicken prefab among the network manager's spawnable prefabs.</summary>
-    private static void ChickenPrefab()
-    {
-        if (hen == null)
-        {
-            hen = new GameObject("Chicken");
-            hen.AddComponent<NetworkIdentity>().assetId = 24001;
-            hen.AddComponent<Chicken>();
-            Host.MakeAsset(hen);
-        }
-        NetworkClient.RegisterPrefab(hen);
-    }
-
-    private static ToolRecycler Recycler(Vector3 at)
-    {
-        ToolRecycler recycler = Spawn<ToolRecycler>("Recycler", at);
-        Transform start = new GameObject("Enter start").transform, end = new GameObject("Enter end").transform;
-        start.SetParent(recycler.transform, false);
-        start.localPosition = new Vector3(0f, 1f, 0f);
-        end.SetParent(recycler.transform, false);
-        end.localPosition = new Vector3(0.5f, 0.5f, 0f);
-        recycler.EnterStart = start;
-        recycler.EnterEnd = end;
-        return recycler;
-    }
+    private static Vector3 Site(EggTerrainSync egg) => egg.transform.position + Vector3.right * (egg.Terrain.EggMesh.Radius - 0.2f);
 
     [Fact]
     public void SpecimenBreachHardensTheEggUntilThreeSpecimensAreShredded()
     {
         HostSession.Start(24, true);
-        ChickenPrefab();
-        EggTerrainSync egg = Egg(new Vector3(0f, 0f, 6f));
-        Recycler(new Vector3(4f, 0f, 0f));
+        EggTerrainSync egg = HostSession.Lab.Egg;
         Player host = HostSession.Player;
         Assert.Equal("Specimen Breach started.", DebugPress("Specimen Breach"));
         Host.Run(2f, 0.1f);
@@ -230,7 +160,7 @@ public class CrisisTests : SessionTest
         for (int i = 0; i < 3; i++)
         {
             host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(specimens[i].netId);
-            host.ServerTeleport(new Vector3(2.6f, 0f, 0f), Quaternion.identity);
+            host.ServerTeleport(new Vector3(intake.x - 0.85f, 0f, intake.z), Quaternion.identity);
             Assert.IsType<SpecimenIntake>(Interact(host, intake));
             Host.Run(2.5f, 0.1f);
             Assert.True(specimens[i] == null);
@@ -246,8 +176,7 @@ public class CrisisTests : SessionTest
     public void LanternRefugeForcesLanternsOnAndOnlyLitTissueCanBeMinedInFull()
     {
         HostSession.Start(26, true);
-        Hatch();
-        EggTerrainSync egg = Egg(new Vector3(0f, 0f, 10f));
+        EggTerrainSync egg = HostSession.Lab.Egg;
         EggTerrain terrain = egg.Terrain;
         Flashlight lantern = Object.Instantiate(LabScene.Lantern, new Vector3(-8f, 0f, 0f), Quaternion.identity);
         NetworkServer.Spawn(lantern.gameObject);
@@ -278,7 +207,7 @@ public class CrisisTests : SessionTest
         int digs = egg.Digs;
         Assert.Equal(0, Dig());
         Assert.Equal(digs, egg.Digs);
-        lantern.transform.position = egg.transform.position + Vector3.up;
+        lantern.transform.position = Site(egg);
         Host.Step(Frame);
         Assert.Equal(full, Dig());
 
@@ -289,24 +218,12 @@ public class CrisisTests : SessionTest
         Assert.Equal(5f, beam.range, 3);
     }
 
-    /// <summary>What the tendril job needs beside the lab: the game manager, the crew's tank, a tissue egg in place
-    /// of the scene's egg and the host's body (a capsule, a Steam id) standing 2 m in front of the egg.</summary>
-    private static EggTerrainSync TissueEgg(Player host)
+    /// <summary>The host (with a Steam id) stands 1.8 m clear of the egg's surface, off its +x +z side.</summary>
+    private static void Beside(EggTerrainSync egg, Player host)
     {
-        Object.DestroyImmediate(HostSession.Lab.Terrain.gameObject);
-        new GameObject("GameManager").AddComponent<GameManager>();
-        new GameObject("Tank").AddComponent<IncrementalTank>();
-        TerrainType tissue = ScriptableObject.CreateInstance<TerrainType>();
-        tissue.resourceType = ResourceType.Tissue;
-        EggTerrainSync egg = Egg(new Vector3(0f, 0f, 6f), tissue);
         host.GetComponent<PlayerController>().steamId = 76561190000000021ul;
-        CapsuleCollider body = host.GetCharacter().gameObject.AddComponent<CapsuleCollider>();
-        body.center = Vector3.up * 0.9f;
-        body.height = 1.8f;
-        body.radius = 0.35f;
-        host.ServerTeleport(new Vector3(0f, 0f, 2.2f), Quaternion.identity);
+        host.ServerTeleport(egg.transform.position + new Vector3(1f, 0f, 1f).normalized * (egg.Terrain.EggMesh.Radius + 1.8f), Quaternion.identity);
         Host.Step(Frame);
-        return egg;
     }
 
     /// <summary>The player's tool strike: what the aim hits is judged by TerrainDigging, and a dig is requested.</summary>
@@ -324,13 +241,14 @@ public class CrisisTests : SessionTest
     public void TissueTendrilKnocksDownANearPlayerCountsAsFleshIsSavedAndMinedForCredit()
     {
         HostSession.Start(21, true);
-        EggTerrainSync egg = TissueEgg(HostSession.Player);
+        EggTerrainSync egg = HostSession.Lab.Egg;
+        Beside(egg, HostSession.Player);
         for (int i = 0; i < 3; i++)
             egg.RequestDig(egg.transform.position + Vector3.up, 1f, 0.6f, Vector3.up, egg.Terrain.TypeRegistry.Types);
         float flesh = EggProgress.Instance.Flesh01;
         Assert.True(flesh > 0f);
         // The hazard loop: a full gauge picks the tendril whenever it can run.
-        AgitationManager gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
+        AgitationManager gauge = HostSession.Lab.Gauge;
         gauge.SetAgitation(gauge.MaxAgitation);
         bool down = false;
         for (int i = 0; i < 100 && !down; i++)
@@ -350,9 +268,7 @@ public class CrisisTests : SessionTest
         HostSession.Stop();
         HostSession.Start(21, false);
         Player host = HostSession.Player;
-        TissueEgg(host);
-        SaveManager.Load(21);
-        Host.Step(Frame);
+        Beside(HostSession.Lab.Egg, host);
         TendrilPiece[] pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
         Assert.Equal(grown, pieces.Length);
         // The tank came back full from the digs before the save: its contents are sold first.

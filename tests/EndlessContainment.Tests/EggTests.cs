@@ -59,34 +59,25 @@ public class EggTests : SessionTest
     [Fact]
     public void DynamiteRefillsToThreeOncePerEgg()
     {
-        var stick = new ToolTierList.Tier { key = "dynamite", stocked = true };
-        ToolTierList tiers = ScriptableObject.CreateInstance<ToolTierList>();
-        tiers.tiers = new[] { new ToolTierList.Tier { key = "pickaxe" }, stick };
         HostSession.Start(52, true);
         IncrementalTools tools = IncrementalTools.Instance;
-        tools.SetList(tiers);
+        int stick = LabScene.Tools.IndexOf("dynamite1");
         Host.Step(HostSession.Frame);
-        Assert.Equal(3, tools.Stock(1));
+        Assert.Equal(3, tools.Stock(stick));
 
-        tools.ServerTakeFromStock(1);
-        tools.ServerTakeFromStock(1);
-        tools.ServerTakeFromStock(1);
+        tools.ServerTakeFromStock(stick);
+        tools.ServerTakeFromStock(stick);
+        tools.ServerTakeFromStock(stick);
         Host.Run(300f, 10f);
-        Assert.Equal(0, tools.Stock(1));
+        Assert.Equal(0, tools.Stock(stick));
 
-        GameObject panel = new GameObject("Upgrades");
-        UpgradeRow row = new GameObject("Dynamite row").AddComponent<UpgradeRow>();
-        row.Bind(1, true);
-        row.stateText = row.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-        UpgradePanel upgrades = panel.AddComponent<UpgradePanel>();
-        typeof(UpgradePanel).GetField("rows", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(upgrades, new System.Collections.Generic.List<UpgradeRow> { row });
-        upgrades.Open();
+        UpgradeRow row = HostSession.Lab.Upgrades.GetComponentsInChildren<UpgradeRow>().Single(r => r.Index == stick);
+        HostSession.Lab.Upgrades.Open();
         Assert.Equal("Next egg", row.stateText.text);
 
         IncrementalEgg.Number++;
         Host.Step(HostSession.Frame);
-        Assert.Equal(3, tools.Stock(1));
+        Assert.Equal(3, tools.Stock(stick));
         Assert.Equal(0, tools.Stock(0));
     }
 
@@ -108,14 +99,8 @@ public class EggTests : SessionTest
         HitEffectProfile Hit(int slot) => effects.Resolve(new ImpactSurface(SurfaceType.Terrain, egg.Registry.Types[slot], true));
         Assert.Equal(new[] { tissueHit, platingHit, tissueHit, anyHit }, new[] { Hit(0), Hit(1), Hit(3), Hit(4) });
 
-        RoleUpgradeList roles = ScriptableObject.CreateInstance<RoleUpgradeList>();
-        roles.upgrades = new[]
-        {
-            new RoleUpgradeList.Upgrade { key = "speed", stat = RoleUpgradeList.Stat.MoveSpeed },
-            new RoleUpgradeList.Upgrade { key = "budget", stat = RoleUpgradeList.Stat.ToolBudget },
-        };
-        IncrementalTools.Instance.Init(roles);
+        // The game's role upgrades hold a ToolBudget upgrade; the shop offers the others.
+        Assert.Contains(Resources.Load<RoleUpgradeList>("Incremental/RoleUpgrades").upgrades, u => u.stat == RoleUpgradeList.Stat.ToolBudget);
         Assert.Equal(new[] { "speed" }, IncrementalTools.Instance.Upgrades.upgrades.Select(u => u.key));
-        Assert.Equal(2, roles.upgrades.Length);
     }
 }

@@ -1,9 +1,8 @@
 // Jobs 16-19: containment tremor, floor claim, the egg is listening and backbeat, each started the way
 // the plug-in starts it (the hazard loop when the gauge is full, or the F7 menu's debug tab) on a
-// hosted run, with the scene content the event needs built here.
+// hosted run of the lab scene.
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using EZCameraShake;
 using Mirror;
@@ -39,7 +38,7 @@ public class EventTests : SessionTest
         HostSession.Start(Slot, true);
         CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
-        CartCargoBed bed = Spawn<CartCargoBed>("Rack", new Vector3(3f, 1f, 3f));
+        CartCargoBed bed = Spawn<CartCargoBed>("Rack", IncrementalLab.Instance.Mat.position + new Vector3(2f, 1f, 2f));
         bed.Slots = new[] { bed.transform };
         bed.gameObject.AddComponent<ToolRackSpot>();
         HeldItem racked = Item("Crate", bed.transform.position);
@@ -49,7 +48,7 @@ public class EventTests : SessionTest
         Survey();
 
         OnlyInPool<ContainmentTremorEvent>();
-        Gauge().SetAgitation(1000f);
+        HostSession.Lab.Gauge.SetAgitation(1000f);
         Host.Run(0.5f, Dt);
         ContainmentTremorEvent tremor = HostSession.Director.Events.OfType<ContainmentTremorEvent>().Single();
         Assert.True(tremor.IsRunning);
@@ -93,8 +92,7 @@ public class EventTests : SessionTest
     public void FloorClaimSendsAStillPlayerHomeButNotAMovingOneAndViewersGetThePrints()
     {
         HostSession.Start(Slot, true);
-        Transform home = Quarters(0, new Vector3(-15f, 0f, -15f));
-        Transform away = Quarters(1, new Vector3(15f, 0f, -15f));
+        Transform home = HostSession.Lab.Quarters[0].SpawnPoint, away = HostSession.Lab.Quarters[1].SpawnPoint;
         HostSession.Player.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
         NetworkConnectionToClient guest = Join(1, new Vector3(-3f, 0f, 0f));
         Player mover = guest.identity.GetComponent<Player>();
@@ -123,10 +121,10 @@ public class EventTests : SessionTest
     public void ListeningFromTheHazardLoopWeakensRepeatedHitsThenLocksTheSiteForEightSeconds()
     {
         HostSession.Start(Slot, true);
-        EggTerrainSync egg = Egg();
+        EggTerrainSync egg = HostSession.Lab.Egg;
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
         OnlyInPool<ListeningEvent>();
-        Gauge().SetAgitation(1000f);
+        HostSession.Lab.Gauge.SetAgitation(1000f);
         Host.Run(1f, Dt);
         ListeningEvent listening = HostSession.Director.Events.OfType<ListeningEvent>().Single();
         Assert.True(listening.IsRunning);
@@ -158,7 +156,7 @@ public class EventTests : SessionTest
     public void BackbeatCutsPowerToolsInPulsesEndsWhenSolvedAndResumesAfterALoad()
     {
         HostSession.Start(Slot, true);
-        ComputerStation station = Sedation();
+        ComputerStation station = HostSession.Lab.Sedation;
         Jackhammer drill = Spawn<Jackhammer>("Jackhammer", Vector3.zero);
         drill.OnUseStart();
         Assert.True(drill.IsRunning);
@@ -182,8 +180,6 @@ public class EventTests : SessionTest
 
         HostSession.Stop();
         HostSession.Start(Slot, false);
-        Sedation();
-        SaveManager.Load(Slot);
         Host.Run(0.5f, Dt);
         backbeat = Facility.Instance.Backbeat;
         Assert.True(backbeat.IsRunning);
@@ -210,9 +206,10 @@ public class EventTests : SessionTest
     private static long Dig(EggTerrainSync egg, Vector3 at, NetworkConnectionToClient guest)
     {
         long before = egg.Terrain.SolidVoxels;
-        if (guest == null) egg.RequestDig(at, 1f, 0.3f, Vector3.right, null);
+        TerrainType[] all = egg.Terrain.TypeRegistry.Types;
+        if (guest == null) egg.RequestDig(at, 1f, 1f, Vector3.right, all);
         else egg.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
-            egg.Terrain.transform.InverseTransformPoint(at), 1f, 0.3f, at, Vector3.right, 0, guest);
+            egg.Terrain.transform.InverseTransformPoint(at), 1f, 1f, at, Vector3.right, egg.BuildBreakMask(all), guest);
         return before - egg.Terrain.SolidVoxels;
     }
 
@@ -233,18 +230,6 @@ public class EventTests : SessionTest
         entry.Value = value;
     }
 
-    private static AgitationManager Gauge() => new GameObject("Agitation").AddComponent<AgitationManager>();
-
-    private static Transform Quarters(int index, Vector3 at)
-    {
-        QuartersRoom room = new GameObject("Quarters " + index).AddComponent<QuartersRoom>();
-        room.transform.position = at;
-        room.Index = index;
-        room.SpawnPoint = new GameObject("Spawn").transform;
-        room.SpawnPoint.SetParent(room.transform, false);
-        return room.SpawnPoint;
-    }
-
     private static HeldItem Item(string name, Vector3 at)
     {
         GameObject go = new GameObject(name);
@@ -254,39 +239,5 @@ public class EventTests : SessionTest
         HeldItem item = go.AddComponent<HeldItem>();
         NetworkServer.Spawn(go);
         return item;
-    }
-
-    private static EggTerrainSync Egg()
-    {
-        GameObject go = new GameObject("Egg");
-        go.transform.position = new Vector3(0f, 3f, 0f);
-        go.AddComponent<NetworkIdentity>();
-        EggMeshGenerator mesh = go.AddComponent<EggMeshGenerator>();
-        EggTerrain terrain = go.AddComponent<EggTerrain>();
-        terrain.EggMesh = mesh;
-        terrain.Initialize();
-        EggTerrainSync sync = go.AddComponent<EggTerrainSync>();
-        sync.Terrain = terrain;
-        NetworkServer.Spawn(go);
-        EggProgress progress = new GameObject("Progress").AddComponent<EggProgress>();
-        progress.Terrain = terrain;
-        progress.Restart();
-        return sync;
-    }
-
-    /// <summary>The sedation computer: a spawned station and one puzzle app prefab on the warning director.</summary>
-    private static ComputerStation Sedation()
-    {
-        ComputerStation station = Spawn<ComputerStation>("Sedation computer", new Vector3(5f, 0f, 5f));
-        GameObject puzzle = new GameObject("Puzzle app");
-        puzzle.AddComponent<ComputerApp>();
-        puzzle.SetActive(false);
-        CreatureWarningDirector director = Spawn<CreatureWarningDirector>("Creature warning", Vector3.zero);
-        var terminal = (CreatureWarningDirector.Terminal)typeof(CreatureWarningDirector)
-            .GetField("calmingStation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(director);
-        terminal.station = station;
-        typeof(CreatureWarningDirector).GetField("puzzlePrefabs", BindingFlags.NonPublic | BindingFlags.Instance)
-            .SetValue(director, new[] { puzzle });
-        return station;
     }
 }

@@ -34,7 +34,7 @@ public class HazardTests : SessionTest
         EyeballEvent eyes = director.Events.OfType<EyeballEvent>().Single();
         eyes.ShakeConsequence = true;
         Assert.Equal(17, director.Events.Count);
-        AgitationManager gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
+        AgitationManager gauge = HostSession.Lab.Gauge;
         ConfigEntry<bool> floorClaim = AgitationPool.Setting(Facility.Instance.FloorClaim);
         ConfigEntry<int> rate = Entry<int>("Host", "AgitationMultiplierPercent");
         try
@@ -94,7 +94,7 @@ public class HazardTests : SessionTest
     public void SedationMilestonesAreRaisedWithTheHostChance()
     {
         HostSession.Start(26, true);
-        CreatureWarningDirector warning = new GameObject("Creature warning").AddComponent<CreatureWarningDirector>();
+        CreatureWarningDirector warning = HostSession.Lab.Warning;
         ConfigEntry<int> chance = Entry<int>("Host", "SedationMilestoneChancePercent");
         try
         {
@@ -123,21 +123,16 @@ public class HazardTests : SessionTest
         EventDirector director = HostSession.Director;
         PowerCutEvent cut = (PowerCutEvent)director.Events[0];
         Join(1, new Vector3(3f, 0f, 0f));
-        // The lab: a bake light with its lamp, a planted rig, a collector on its way to the depot,
-        // and the delivery hatch over the mat.
-        GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
-        Light lamp = new GameObject("Lamp").AddComponent<Light>();
-        lamp.transform.SetParent(bake.transform, false);
+        // The crew's machines: a rig planted on the egg, a collector on its way to the depot.
+        Light lamp = HostSession.Lab.Lamp;
         MiningRig rig = Spawn<MiningRig>("Rig", new Vector3(1f, 0f, 1f));
-        rig.ServerPlant(new GameObject("Terrain sync").AddComponent<EggTerrainSync>());
+        rig.ServerPlant(HostSession.Lab.Egg);
         CollectorDepot depot = Spawn<CollectorDepot>("Depot", new Vector3(0f, 0f, -400f));
         GameObject bot = new GameObject("Collector");
         bot.AddComponent<NetworkIdentity>();
         Set(bot.AddComponent<IncrementalCollector>(), "_driver", bot.AddComponent<CollectorDriver>());
         Set(bot.GetComponent<IncrementalCollector>(), "depot", depot);
         NetworkServer.Spawn(bot);
-        ShopDelivery hatch = Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 4f);
-        hatch.MatPoint = IncrementalLab.Instance.Mat;
         uint lantern = LabScene.Lantern.GetComponent<NetworkIdentity>().assetId;
         Host.Run(1f, 0.5f);
 
@@ -175,7 +170,6 @@ public class HazardTests : SessionTest
 
         HostSession.Stop();
         HostSession.Start(12, false);
-        SaveManager.Load(12);
         Host.Step(0.5f);
         PowerCutEvent resumed = (PowerCutEvent)HostSession.Director.Events[0];
         Assert.True(resumed.IsRunning);

@@ -11,43 +11,22 @@ public class LabTests : SessionTest
     public void LabSetupKeepsRunObjectsAndTakesStoryContentOutOfService()
     {
         int mark = LogMark;
-        Wardrobe wardrobe = null;
-        GameObject poster = null, scannerComputer = null, desk = null, eggStand = null;
-        ShopApp shop = null;
-        HostSession.Start(9, true, furnish: () =>
-        {
-            // Quarters branch marked story-only with a kept wardrobe in it, and a story-only poster.
-            GameObject quarters = new GameObject("Quarters", typeof(StoryOnly));
-            wardrobe = new GameObject("Wardrobe").AddComponent<Wardrobe>();
-            wardrobe.transform.SetParent(quarters.transform, false);
-            poster = new GameObject("Poster", typeof(StoryOnly));
-            // The resource scanner's computer with its keyboard on a desk, an egg stand, a shop terminal.
-            ComputerStation scanner = new GameObject("Scanner computer", typeof(ResourceScannerApp)).AddComponent<ComputerStation>();
-            scanner.transform.position = new Vector3(-5f, 0.9f, -5f);
-            scanner.KeyboardPoint = new GameObject("Keyboard").transform;
-            scanner.KeyboardPoint.SetParent(scanner.transform, false);
-            desk = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            desk.name = "Desk";
-            desk.transform.position = new Vector3(-5f, 0.4f, -5f);
-            desk.transform.localScale = new Vector3(1.5f, 0.8f, 0.8f);
-            scannerComputer = scanner.gameObject;
-            eggStand = new GameObject("Egg stand", typeof(EggStand));
-            eggStand.transform.position = new Vector3(5f, 0f, -5f);
-            GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform.SetParent(eggStand.transform, false);
-            shop = new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>();
-            shop.transform.position = new Vector3(5f, 0f, 5f);
-        });
+        HostSession.Start(9, true);
         LabScene lab = HostSession.Lab;
 
         string[] log = LogSince(mark);
         Assert.Contains("Workbot entrances kept closed: workbot_garage.", log);
         Assert.Contains("Removed 2 Story scanner assemblies and 1 Story egg base assemblies.", log);
+        // The story-only quarters stay with the wardrobe in them; the story-only poster, the scanner desk and the egg stand go.
+        Wardrobe wardrobe = Object.FindFirstObjectByType<Wardrobe>();
         Assert.True(wardrobe != null && wardrobe.transform.parent != null);
-        Assert.True(poster == null && scannerComputer == null && desk == null && eggStand == null);
+        string[] left = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.name).ToArray();
+        Assert.Empty(left.Intersect(new[] { "Poster", "Scanner computer", "Desk", "Egg stand" }));
         Assert.NotNull(lab.DangerBoard.transform.Find("Agitation/Heat readout"));
         Assert.NotNull(lab.DangerBoard.transform.Find("Survey").GetComponentInChildren<SurveyApp>());
         Assert.True(lab.OutageCard.gameObject.activeSelf);
 
+        ShopApp shop = Object.FindFirstObjectByType<ShopApp>();
         shop.basket.Add("pickaxe1");
         shop.UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient(false, NetworkServer.localConnection);
         Host.Step(HostSession.Frame);

@@ -37,19 +37,6 @@ public class MenuTests : SessionTest
         Frames();
     }
 
-    // The shop's catalogue: the starter pickaxe and an MK2 pickaxe whose agitation can be set.
-    static void StockTools()
-    {
-        var list = ScriptableObject.CreateInstance<ToolTierList>();
-        list.tiers = new[] { "pickaxe1", "pickaxe2" }.Select(key =>
-        {
-            var prefab = new GameObject(key);
-            prefab.SetActive(false);
-            return new ToolTierList.Tier { key = key, displayName = key == "pickaxe1" ? "MK1 pickaxe" : "MK2 pickaxe", prefab = prefab.AddComponent<Pickaxe>() };
-        }).ToArray();
-        IncrementalTools.Instance.SetList(list);
-    }
-
     static FacilityWire.Request Edit(Field field, int value) =>
         new FacilityWire.Request { kind = FacilityWire.Action.EditHostSettings, index = (int)field, revision = value };
 
@@ -67,8 +54,7 @@ public class MenuTests : SessionTest
     public void F7MenuChangesSettingsHostControlsEventPoolAndToolAgitation()
     {
         HostSession.Start(29, true);
-        StockTools();
-        var gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
+        var gauge = HostSession.Lab.Gauge;
         NetworkConnectionToClient viewer = Join(7, new Vector3(2f, 0f, 0f));
         NetworkServer.Receive(viewer, Read("hostsloth"));
         Player player = HostSession.Player;
@@ -125,8 +111,6 @@ public class MenuTests : SessionTest
     public void DebugTabDeliversAPickaxeStartsAndStopsAnEvent()
     {
         HostSession.Start(30, true);
-        StockTools();
-        new GameObject("Delivery").AddComponent<ShopDelivery>();
         Tap(Key.F7);
         Type("debugslot");
         Assert.False(Shown("Debug"));

@@ -28,28 +28,11 @@ public class RepairTests : SessionTest
     private static float Shell(IncrementalTank tank) =>
         tank.Peek(Me)?.units.Where(u => TankKey.TypeOf(u.Key) == ResourceType.Eggshell).Sum(u => u.Value) ?? 0f;
 
-    /// <summary>The lab's part: a tank, the flood, the delivery hatch over the mat, a pipe with two leaks; and the scene's burst event.</summary>
+    /// <summary>The host's Steam id, and the lab's tank, pipe and burst event.</summary>
     private static (IncrementalTank tank, BurstPipe pipe, PipeBurstEvent burst) Lab()
     {
         HostSession.Player.GetComponent<PlayerController>().steamId = Me;
-        var tank = new GameObject("Tank").AddComponent<IncrementalTank>();
-        new GameObject("Flood").AddComponent<LabFlood>();
-        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
-        var pipeObject = new GameObject("Pipe");
-        pipeObject.transform.position = new Vector3(4, 1, 0);
-        pipeObject.AddComponent<NetworkIdentity>();
-        var pipe = pipeObject.AddComponent<BurstPipe>();
-        pipe.SaveId = "pipe-east";
-        pipe.Leaks = new[] { -0.5f, 0.5f }.Select(z =>
-        {
-            var leak = new GameObject("Leak").AddComponent<PipeLeak>();
-            leak.transform.SetParent(pipeObject.transform, false);
-            leak.transform.localPosition = new Vector3(0, 0, z);
-            leak.Pipe = pipe;
-            return leak;
-        }).ToArray();
-        NetworkServer.Spawn(pipeObject);
-        return (tank, pipe, HostSession.Director.Events.OfType<PipeBurstEvent>().Single());
+        return (HostSession.Lab.Tank, HostSession.Lab.Pipe, HostSession.Director.Events.OfType<PipeBurstEvent>().Single());
     }
 
     [Fact]
@@ -82,7 +65,6 @@ public class RepairTests : SessionTest
                 HostSession.Stop();
                 HostSession.Start(25, false);
                 (tank, pipe, _) = Lab();
-                SaveManager.Load(25);
                 holder = HostSession.Player.ItemHolder;
                 HostSession.Player.ServerTeleport(IncrementalLab.Instance.Mat.position + Vector3.back, Quaternion.identity);
                 Host.Run(0.6f, Coarse);

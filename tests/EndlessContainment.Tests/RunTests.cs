@@ -128,7 +128,6 @@ public class RunTests : SessionTest
         SaveSlots.Write(45, slot.ToJsonString());
         HostSession.Start(45, false);
         EggTerrain terrain = HostSession.Lab.Terrain;
-        SaveManager.Load(45);
         Assert.Equal((seed, 0), (Run.Seed, Run.FirstEgg));
         Assert.Equal(saved.containmentPowerSeconds, Hazards.Remaining);
         Assert.Equal(new Vector3Int(3, 3, 3), terrain.NumChunks);

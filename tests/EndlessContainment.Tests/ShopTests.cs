@@ -15,19 +15,6 @@ public class ShopTests : SessionTest
 
     private const ulong HostId = 76561198000000035UL, GuestId = 76561198000000036UL;
 
-    /// <summary>Scene objects are built inactive, filled like a prefab, then woken.</summary>
-    private static T Built<T>(string name, System.Action<T> fill) where T : Component
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        go.AddComponent<NetworkIdentity>();
-        T component = go.AddComponent<T>();
-        fill(component);
-        go.SetActive(true);
-        NetworkServer.Spawn(go);
-        return component;
-    }
-
     private static NetworkConnectionToClient Join(int id, ulong steamId)
     {
         var conn = Join(id, new Vector3(2f, 0f, 0f));
@@ -37,20 +24,6 @@ public class ShopTests : SessionTest
 
     private static void SetField(object target, string name, object value) =>
         target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-
-    /// <summary>The lab's uniform shop: a wardrobe with three original coats, a computer with a badge reader running the shop.</summary>
-    private static (CoatWardrobeManager, CoatShopApp, BadgeReader) UniformShop()
-    {
-        var catalog = ScriptableObject.CreateInstance<CoatCatalog>();
-        catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
-            new CoatCatalogEntry { id = id, nameKey = id, priceCents = 1000 * (i + 1), ownedByDefault = i == 0 }).ToArray();
-        var wardrobe = Built<CoatWardrobeManager>("Wardrobe", w => w.Catalog = catalog);
-        var station = new GameObject("Uniform computer").AddComponent<ComputerStation>();
-        station.BadgeReader = station.gameObject.AddComponent<BadgeReader>();
-        var list = new GameObject("Coat list", typeof(RectTransform)).GetComponent<RectTransform>();
-        var shop = Built<CoatShopApp>("Uniform shop", app => { app.Catalog = catalog; app.OwnerStation = station; app.CoatListContainer = list; });
-        return (wardrobe, shop, station.BadgeReader);
-    }
 
     /// <summary>The host's body puts on its coat; returns the coat's property block of each material slot.</summary>
     private static MaterialPropertyBlock[] Wear()
@@ -63,7 +36,7 @@ public class ShopTests : SessionTest
         }
         var coat = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<Renderer>();
         coat.sharedMaterial = new Material(shader);
-        var model = new GameObject("Body").AddComponent<PlayerCharacterModel>();
+        var model = HostSession.Player.GetCharacter().GetModel();
         SetField(model, "coatRenderer", coat);
         model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
         return Enumerable.Range(0, coat.sharedMaterials.Length).Select(i =>
@@ -81,7 +54,7 @@ public class ShopTests : SessionTest
         HostSession.Start(35, true);
         HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
         var guest = Join(1, GuestId);
-        var (wardrobe, shop, badge) = UniformShop();
+        var (wardrobe, shop, badge) = (HostSession.Lab.Coats, HostSession.Lab.CoatShop, HostSession.Lab.Badge);
         Assert.Contains("Added 193 outfits to 3 original uniforms.", LogSince(mark));
         shop.BuildCoatList();
         Assert.Equal(3 + 193, shop.ListedCount);
@@ -118,7 +91,7 @@ public class ShopTests : SessionTest
     {
         HostSession.Start(135, true);
         HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
-        var (wardrobe, shop, badge) = UniformShop();
+        var (wardrobe, shop, badge) = (HostSession.Lab.Coats, HostSession.Lab.CoatShop, HostSession.Lab.Badge);
         int gold = 3 + 192;
         shop.SelectedCoat = 3 + 128;
         Assert.True(shop.ComputeBreakdown().tax > 0);
@@ -132,29 +105,6 @@ public class ShopTests : SessionTest
         Assert.All(Wear(), block => Assert.Equal(0.92f, block.GetFloat("_Metallic")));
     }
 
-    /// <summary>The shop's catalogue: the starter pickaxe and an MK2 pickaxe whose head and handle are separate parts.</summary>
-    private static Pickaxe StockPickaxes()
-    {
-        var list = ScriptableObject.CreateInstance<ToolTierList>();
-        list.tiers = new[] { "pickaxe1", "pickaxe2" }.Select((key, i) =>
-        {
-            var prefab = new GameObject(key);
-            prefab.AddComponent<NetworkIdentity>();
-            foreach (var part in new[] { "Handle", "Head" })
-            {
-                var mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                mesh.name = part;
-                mesh.transform.SetParent(prefab.transform, false);
-                mesh.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = part == "Head" ? "Steel" : "Wood" };
-            }
-            var tier = new ToolTierList.Tier { key = key, displayName = "MK" + (i + 1) + " pickaxe", priceCents = 5000 * (i + 1), prefab = prefab.AddComponent<Pickaxe>() };
-            Host.MakeAsset(prefab);
-            return tier;
-        }).ToArray();
-        IncrementalTools.Instance.SetList(list);
-        return (Pickaxe)list.tiers[1].prefab;
-    }
-
     public override void Dispose()
     {
         Menu.Close();
@@ -165,10 +115,6 @@ public class ShopTests : SessionTest
     public void AToolFinishBoughtInTheShopTabArrivesPaintedSavedAndSentToEveryClient()
     {
         HostSession.Start(33, true);
-        var pickaxe = StockPickaxes();
-        pickaxe.GetComponent<NetworkIdentity>().assetId = 33;
-        NetworkClient.RegisterPrefab(pickaxe.gameObject);
-        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
         var guest = Join(1, GuestId);
         IncrementalTools.CrewMoney = 20000;
 
@@ -187,7 +133,7 @@ public class ShopTests : SessionTest
         Host.Run(25f, 0.5f);
         Assert.Single(ShopDelivery.Boxes).CmdOpen();
         var tool = Object.FindObjectsByType<Pickaxe>(FindObjectsSortMode.None).Single();
-        Assert.Equal(1, IncrementalTools.TierIndexOf(tool));
+        Assert.Equal(3, IncrementalTools.TierIndexOf(tool));
         var block = new MaterialPropertyBlock();
         tool.transform.Find("Head").GetComponent<Renderer>().GetPropertyBlock(block, 0);
         Assert.Equal((Color)UniformPalette.FromRgb(0x365FC4), block.GetColor("_BaseColor"));
@@ -207,7 +153,7 @@ public class ShopTests : SessionTest
         Assert.Equal((Color)UniformPalette.FromRgb(0x365FC4), block.GetColor("_BaseColor"));
 
         // A guest whose shop still shows the old price is refused.
-        NetworkServer.Receive(guest, new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 1, revision = 1, subject = 7500 });
+        NetworkServer.Receive(guest, new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 3, revision = 1, subject = 7500 });
         Assert.Equal("The price or availability changed. Check the shop and try again.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
         Assert.Equal(10000, IncrementalTools.CrewMoney);
     }
@@ -216,11 +162,9 @@ public class ShopTests : SessionTest
     public void WithSeparateWalletsTheBuyersWalletPaysOrAFundingRequestOrdersOnceFunded()
     {
         HostSession.Start(33, true);
-        StockPickaxes();
-        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3).MatPoint = IncrementalLab.Instance.Mat;
         var guest = Join(1, GuestId);
         IncrementalTools.CrewMoney = 100000;
-        var buy = new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 1, revision = 9, subject = 10000 };
+        var buy = new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 3, revision = 9, subject = 10000 };
         try
         {
             SeparateWallets.Wire.HostSupportsWallets = true;
@@ -251,12 +195,10 @@ public class ShopTests : SessionTest
     public void ALanternDroppedIntoTheRecyclerIsTakenForAThousandCents()
     {
         HostSession.Start(34, true);
-        var recycler = Spawn<ToolRecycler>("Recycler", new Vector3(5f, 0f, 0f));
-        var hopper = new GameObject("Hopper");
-        hopper.transform.SetParent(recycler.transform, false);
-        hopper.AddComponent<BoxCollider>().isTrigger = true;
-        recycler.DetectionTrigger = hopper.AddComponent<CollisionEventForwarder>();
-        var lantern = Spawn<Flashlight>("Lantern", hopper.transform.position, typeof(BoxCollider));
+        var recycler = HostSession.Lab.Recycler;
+        var hopper = recycler.DetectionTrigger;
+        var lantern = Object.Instantiate(LabScene.Lantern, hopper.transform.position, Quaternion.identity);
+        NetworkServer.Spawn(lantern.gameObject);
         long money = IncrementalTools.CrewMoney;
 
         // The lantern falls into the hopper: the engine reports it to the hopper's trigger.
@@ -267,7 +209,7 @@ public class ShopTests : SessionTest
         Assert.True(lantern == null);
 
         // Tools keep their own payout: half the MK2 pickaxe's price.
-        var pickaxe = Object.Instantiate(StockPickaxes(), hopper.transform.position, Quaternion.identity);
+        var pickaxe = Object.Instantiate(LabScene.Tools.tiers[3].prefab, hopper.transform.position, Quaternion.identity);
         NetworkServer.Spawn(pickaxe.gameObject);
         recycler.DetectionTrigger.Forward(pickaxe.GetComponentInChildren<Collider>());
         Host.Run(2.5f, Coarse);

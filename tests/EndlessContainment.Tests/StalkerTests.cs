@@ -16,16 +16,6 @@ public class StalkerTests : SessionTest
     public void FigureInASideRoomMovesOnlyUnseenTripsThatPlayerAndLeavesWithThePower()
     {
         UnityEngine.Random.InitState(13);
-        // The game's player prefab with its footstep emitter, and the impact effects.
-        GameObject shelf = new GameObject("Prefabs");
-        shelf.SetActive(false);
-        GameObject prefab = new GameObject("PF_Player");
-        prefab.transform.SetParent(shelf.transform, false);
-        prefab.AddComponent<PlayerCharacter>();
-        prefab.AddComponent<PlayerFootstepEmitter>();
-        Host.AddResource("Prefabs/PF_Player", prefab);
-        new GameObject("Impact effects").AddComponent<ImpactCFX.ImpactCFXGlobal>();
-
         HostSession.Start(13, true);
         Player host = HostSession.Player;
         host.ServerTeleport(new Vector3(5f, 0f, 5f), Quaternion.identity);

@@ -14,17 +14,15 @@ public class ToolTests : SessionTest
     private const float Coarse = 0.1f;
 
     /// <summary>A prefab: a project asset, not in the lab itself.</summary>
-    private static Component Prefab(string name, System.Type type, params System.Type[] with)
+    private static T Prefab<T>(string name, params System.Type[] with) where T : Component
     {
         var prefab = new GameObject(name);
         prefab.AddComponent<NetworkIdentity>();
         foreach (var other in with) prefab.AddComponent(other);
-        Component component = prefab.AddComponent(type);
+        T component = prefab.AddComponent<T>();
         Host.MakeAsset(prefab);
         return component;
     }
-
-    private static T Prefab<T>(string name, params System.Type[] with) where T : Component => (T)Prefab(name, typeof(T), with);
 
     private static T Spawn<T>(T prefab, Vector3 at) where T : Component
     {
@@ -43,42 +41,15 @@ public class ToolTests : SessionTest
             Config[key].BoxedValue = Config[key].DefaultValue;
     }
 
-    /// <summary>The shop's catalogue: starter and MK2 shovel and pickaxe, a mining rig, dynamite and its launcher.</summary>
-    private static ToolTierList.Tier[] StockTools()
-    {
-        var list = ScriptableObject.CreateInstance<ToolTierList>();
-        (string key, string name, System.Type type)[] tools =
-        {
-            ("shovel1", "MK1 shovel", typeof(Shovel)), ("shovel2", "MK2 shovel", typeof(Shovel)),
-            ("pickaxe1", "MK1 pickaxe", typeof(Pickaxe)), ("pickaxe2", "MK2 pickaxe", typeof(Pickaxe)),
-            ("rig1", "Mining rig", typeof(MiningRig)), ("dynamite1", "Dynamite", typeof(Dynamite)),
-            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher)),
-        };
-        list.tiers = tools.Select(tool => new ToolTierList.Tier
-            { key = tool.key, displayName = tool.name, prefab = (HeldItem)Prefab(tool.key, tool.type) }).ToArray();
-        IncrementalTools.Instance.SetList(list);
-        return list.tiers;
-    }
-
     [Fact]
     public void DigsBlastsAndShellHitsAddActivityByToolAndItsToolAgitationSetting()
     {
         HostSession.Start(27, true);
-        var tiers = StockTools();
-        var gauge = new GameObject("Agitation").AddComponent<AgitationManager>();
-        var egg = new GameObject("Egg");
-        egg.AddComponent<NetworkIdentity>();
-        var terrain = egg.AddComponent<EggTerrain>();
-        terrain.EggMesh = egg.AddComponent<EggMeshGenerator>();
-        terrain.SetGrid(new Vector3Int(2, 2, 2), 23);
-        terrain.Initialize();
-        var sync = egg.AddComponent<EggTerrainSync>();
-        var shell = new GameObject("Shell");
-        shell.AddComponent<NetworkIdentity>();
-        var plates = shell.AddComponent<EggShellManager>();
-        var shellSync = shell.AddComponent<EggShellSync>();
-        NetworkServer.Spawn(egg);
-        NetworkServer.Spawn(shell);
+        LabScene lab = HostSession.Lab;
+        var tiers = LabScene.Tools.tiers;
+        var (gauge, sync, terrain, shellSync) = (lab.Gauge, lab.Egg, lab.Terrain, lab.Shell);
+        var plates = shellSync.Shell;
+        var all = terrain.TypeRegistry.Types;
         var items = HostSession.Player.GetComponent<NetworkItemSync>();
 
         // The host sets the tools' agitation on the F7 tool agitation page.
@@ -112,14 +83,14 @@ public class ToolTests : SessionTest
             return tool;
         }
         float scoop = 2f / 3f * Mathf.PI * 0.3f * 0.3f * 0.3f * 0.7f;
-        Vector3 inside = egg.transform.position;
+        Vector3 inside = terrain.transform.position;
 
         Hold(0);
-        var starter = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, null));
+        var starter = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, all));
         Assert.True(starter.volume > 0f);
         Assert.Equal(0.5f * starter.volume, starter.activity, 4);
         Hold(1);
-        var doubled = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, null));
+        var doubled = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, all));
         Assert.True(doubled.volume > 0f);
         Assert.Equal(0.5f * doubled.volume / scoop * 2f, doubled.activity, 3);
         // A guest's dig arrives as a command from their connection, with the MK2 shovel in their hands.
@@ -127,7 +98,7 @@ public class ToolTests : SessionTest
         NetworkServer.OnConnected(guest);
         HostSession.AddPlayer(guest, Vector3.zero).GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(tiers[1].prefab, Vector3.zero));
         var guestDig = Measure(() => sync.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
-            Vector3.zero, 0.5f, 0.3f, inside, Vector3.up, 0, guest));
+            Vector3.zero, 0.5f, 0.3f, inside, Vector3.up, sync.BuildBreakMask(all), guest));
         Assert.True(guestDig.volume > 0f);
         Assert.Equal(0.5f * guestDig.volume / scoop * 2f, guestDig.activity, 3);
 
@@ -156,7 +127,7 @@ public class ToolTests : SessionTest
         // Three MK2 pickaxe hits loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
         Hold(3);
         plates.AddChunk(1, Vector3.zero, 0.17f);
-        var hits = Measure(() => { for (int i = 0; i < 3; i++) shellSync.ServerProcessHit(shell.transform.position, NetworkServer.localConnection); });
+        var hits = Measure(() => { for (int i = 0; i < 3; i++) shellSync.ServerProcessHit(plates.transform.position, NetworkServer.localConnection); });
         Assert.Equal(1, shellSync.LooseChunks);
         Assert.Equal(1f * 0.17f / 0.34f * 2f, hits.activity, 3);
     }
