@@ -1,8 +1,9 @@
 // Stand-in for the game's lab scene (host content, not rebuilt as a scene): what the scene holds that the
 // plug-in reads, built in C# into the active scene when the host loads it. Networked scene objects carry
 // the scene ids the editor would give them, so the server spawns them when it starts; what the editor
-// serializes into private fields is set the same way here. The project assets the scene references (the
-// egg sequence, terrain and deposit types, the lantern and beetle prefabs, the survey app) are made once.
+// serializes into private fields is set the same way here. The project assets the scene and the game use
+// (the egg sequence, terrain and deposit types, the prefabs, the survey app, the coat catalog, the sedation
+// puzzle, the tool tiers and role upgrades) are made once.
 //
 // A main room floor around the lab (x and z within 8.5 of it, top at 0), and in its walls: a garage door
 // east (wall section) with a side room floor beyond, a swing door west (wall section) with no floor
@@ -18,9 +19,9 @@
 // along the east wall; a lamp hangs over the egg. The crew quarters lie beyond the south wall. The story
 // content that the mode setup removes or puts out of service: story-only pieces, a scanner desk, an egg
 // stand, a story shop, the selling, shredding, cart and exit machines, a cart seat, the bot fleet with
-// its garage terminal and the daily tasks. Project assets: the tool tiers, the role upgrades and the
-// player prefab are in Resources where the game loads them; the chicken, tool, lantern and beetle prefabs
-// are the network manager's spawnable prefabs (SpawnPrefabs).
+// its garage terminal and the daily tasks. The tool tiers, the role upgrades and the player prefab are in
+// Resources where the game loads them; the chicken, tool and lantern prefabs are the network manager's
+// spawnable prefabs (SpawnPrefabs).
 using System;
 using System.Linq;
 using System.Reflection;
