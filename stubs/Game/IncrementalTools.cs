@@ -1,7 +1,8 @@
 // Stand-in for the game's IncrementalTools (host program, not rebuilt): the endless mode's tool
-// shop. It knows the tier catalogue and role upgrades, sells tiers (charging the crew's money and
-// taking stock), orders them through the delivery hatch, spawns the delivered tool, restocks
-// stocked tiers (dynamite) over time, and tells which tier a held tool is.
+// shop. It knows the tier catalogue and role upgrades, sells tiers to a client's BuyMessage (charging
+// the crew's money and taking stock, or telling the buyer why not), orders them through the delivery
+// hatch, spawns the delivered tool, restocks stocked tiers (dynamite) over time, and tells which tier a
+// held tool is.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -15,6 +16,11 @@ public class IncrementalTools : MonoBehaviour
     {
         public int tier;
         public int cents;
+    }
+
+    public struct RefusedMessage : NetworkMessage
+    {
+        public string reasonKey;
     }
 
     public const string RefusedMoney = "Upgrade_Refused_Money";
@@ -47,6 +53,8 @@ public class IncrementalTools : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+        NetworkServer.ReplaceHandler<BuyMessage>(OnBuy);
+        NetworkClient.ReplaceHandler<RefusedMessage>(OnRefused);
     }
 
     private void OnDestroy()
@@ -202,6 +210,13 @@ public class IncrementalTools : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ServerRefuse(NetworkConnectionToClient conn, string reasonKey)
     {
+        conn.Send(new RefusedMessage { reasonKey = reasonKey });
+    }
+
+    // The buyer's shop panel shows why the purchase was refused.
+    private static void OnRefused(RefusedMessage msg)
+    {
+        if (UpgradePanel.Instance != null) UpgradePanel.Instance.ShowRefusal(msg.reasonKey);
     }
 
     // Save form of the stock counts.

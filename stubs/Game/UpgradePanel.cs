@@ -1,5 +1,5 @@
 // Stand-in for the game's UpgradePanel (host program, not rebuilt): the shop panel listing tool tiers
-// and upgrades, with a detail area for the focused row.
+// and upgrades, with a detail area for the focused row whose note shows a refused purchase for a while.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -25,6 +25,12 @@ public class UpgradePanel : MonoBehaviour
     {
         _open = true;
         Refresh();
+    }
+
+    public void ShowRefusal(string reasonKey)
+    {
+        _refusedUntil = Time.unscaledTime + 3f;
+        if (detailNote != null) detailNote.text = reasonKey;
     }
 
     public void Refresh()

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using Xunit;
 
@@ -68,9 +69,8 @@ public class EggTests : SessionTest
         Host.Step(HostSession.Frame);
         Assert.Equal(3, tools.Stock(1));
 
-        tools.ServerTakeFromStock(1);
-        tools.ServerTakeFromStock(1);
-        tools.ServerTakeFromStock(1);
+        Spawn<ShopDelivery>("Delivery hatch", Vector3.up * 3);
+        for (int i = 0; i < 3; i++) NetworkServer.Receive(NetworkServer.localConnection, new IncrementalTools.BuyMessage { tier = 1 });
         Host.Run(300f, 10f);
         Assert.Equal(0, tools.Stock(1));
 
