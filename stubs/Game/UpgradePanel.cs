@@ -1,5 +1,6 @@
 // Stand-in for the game's UpgradePanel (host program, not rebuilt): the shop panel listing tool tiers
-// and upgrades, with a detail area for the focused row whose note shows a refused purchase for a while.
+// and upgrades, with a detail area for the focused row whose note shows a refused purchase for a while;
+// a player opens and closes it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -26,6 +27,8 @@ public class UpgradePanel : MonoBehaviour
         _open = true;
         Refresh();
     }
+
+    public void Close() => _open = false;
 
     public void ShowRefusal(string reasonKey)
     {

@@ -76,6 +76,12 @@ public class MenuTests : SessionTest
         Tap(Key.F7);
         Assert.False(Shown("Endless Containment"));
         player.IsDetached = false;
+        // The toolbox shop's panel holds the input until it is closed.
+        var shop = new GameObject("Upgrades").AddComponent<UpgradePanel>();
+        shop.Open();
+        Tap(Key.F7);
+        Assert.False(Shown("Endless Containment"));
+        shop.Close();
         Tap(Key.F7);
         Assert.True(Shown("Endless Containment"));
         Assert.False(player.GameplayInput.enabled);
