@@ -1,6 +1,6 @@
 // Stand-in for the game's VersionAuthenticator (host program, not rebuilt): on connect the server
 // tells the client the session's game mode and egg number in a ModeMessage; the client takes the mode
-// and is accepted, so the mode is known before the client connect callback runs.
+// and the egg number and is accepted, so both are known before the client connect callback runs.
 using Mirror;
 
 public class VersionAuthenticator : NetworkAuthenticator
@@ -31,6 +31,7 @@ public class VersionAuthenticator : NetworkAuthenticator
     void OnModeMessage(ModeMessage message)
     {
         GameMode.Set(message.mode);
+        IncrementalEgg.Number = message.eggNumber;
         ClientAccept();
     }
 }

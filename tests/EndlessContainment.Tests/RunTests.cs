@@ -103,7 +103,7 @@ public class RunTests : SessionTest
 
         client.StartClient();
         NetworkClient.OnMessage(Mode(1));
-        Assert.Equal((true, 777, 4), (Run.Active, Run.Seed, Run.FirstEgg));
+        Assert.Equal((true, 777, 4, 2), (Run.Active, Run.Seed, Run.FirstEgg, IncrementalEgg.Number));
         Assert.Equal(Protocol.PeerVersion, NetworkClient.connection.SentOf<Protocol.Ready>().Single().version);
         client.StopClient();
         Assert.False(Run.Configured);
