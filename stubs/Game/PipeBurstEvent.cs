@@ -1,5 +1,6 @@
 // Stand-in for the game's PipeBurstEvent (host program, not rebuilt): a pipe bursts and floods the lab
-// until its leaks are patched; stripping eggshell was the story's objective for the repair.
+// until its leaks are patched (a loaded leak resumes the event); stripping eggshell was the story's
+// objective for the repair.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -25,8 +26,10 @@ public class PipeBurstEvent : WorldEvent
         if (!BurstPipe.AnyLeaking) ServerRequestEnd();
     }
 
+    // A loaded leak: the event runs again (the director's bit is set by the caller) on the leaking pipe.
     public void ServerResume()
     {
+        _running = true;
         _pipe = BurstPipe.All.FirstOrDefault(p => p != null && p.IsLeaking);
     }
 

@@ -12,7 +12,7 @@ public abstract class WorldEvent : MonoBehaviour
     [SerializeField] int minPlayers = 1;
     [SerializeField] bool shakeConsequence;
 
-    bool _running;
+    protected bool _running;
     protected bool startedFromHeat;
     protected bool startedFromShake;
 

@@ -81,7 +81,7 @@ public class RepairTests : SessionTest
                 SaveManager.Save(25);
                 HostSession.Stop();
                 HostSession.Start(25, false);
-                (tank, pipe, _) = Lab();
+                (tank, pipe, burst) = Lab();
                 SaveManager.Load(25);
                 holder = HostSession.Player.ItemHolder;
                 HostSession.Player.ServerTeleport(IncrementalLab.Instance.Mat.position + Vector3.back, Quaternion.identity);
@@ -106,6 +106,8 @@ public class RepairTests : SessionTest
         Assert.Equal(0f, Shell(tank), 3);
         Host.Step(HostSession.Frame);
         Assert.Empty(Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None));
+        // The resumed burst ends with the repair.
+        Assert.Equal((false, 0u), (burst.IsRunning, HostSession.Director.Network_activeMask));
     }
 
     [Fact]
