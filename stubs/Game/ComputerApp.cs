@@ -1,5 +1,5 @@
 // Stand-in for the game's ComputerApp (host program, not rebuilt): an app on a computer station's
-// screen; puzzle apps report solved to whoever opened them.
+// screen; puzzle apps report solved, or cancelled when closed unsolved, to whoever opened them.
 using System;
 using Mirror;
 using UnityEngine;
@@ -11,6 +11,7 @@ public class ComputerApp : NetworkBehaviour
     [SerializeField] private ComputerStation ownerStation;
     private GameObject _source;
     private Action _onSolved;
+    private Action _onCancelled;
     private bool _finished;
 
     public ComputerStation OwnerStation { get => ownerStation; set => ownerStation = value; }
@@ -51,6 +52,7 @@ public class ComputerApp : NetworkBehaviour
         ownerStation = station;
         _source = source;
         _onSolved = onSolved;
+        _onCancelled = onCancelled;
         _finished = false;
     }
 
@@ -65,6 +67,9 @@ public class ComputerApp : NetworkBehaviour
 
     internal void Closed()
     {
+        if (_finished)
+            return;
         _finished = true;
+        _onCancelled?.Invoke();
     }
 }

@@ -176,6 +176,11 @@ public class EventTests : SessionTest
         Host.Run(3f, Dt);
         drill.OnUseStart();
         Assert.True(drill.IsRunning);
+        // Backing out of the puzzle: the event opens a new one on its next tick.
+        ComputerApp left = station.Apps[0];
+        station.CloseApp(left);
+        Host.Step(Dt);
+        Assert.NotSame(left, Assert.Single(station.Apps));
         station.Apps[0].Solve();
         Assert.False(backbeat.IsRunning);
         Assert.Null(backbeat.Save());
