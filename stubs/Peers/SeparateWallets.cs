@@ -2,8 +2,9 @@
 // members Endless Containment binds by name (Compatibility.PersonalWallets, ToolFundingAvailable,
 // RunToolPurchase and Wire.HostSupportsWallets) over a small wallet per player. A purchase the buyer's
 // wallet covers is paid and checked out at once; otherwise a funding request opens, and once other
-// players' contributions cover the price the purchase is replayed. The wallets' cents are put into the
-// crew's money for the game's purchase, which takes them there, so the crew's own money is left as it was.
+// players' contributions cover the price the purchase is replayed. The price is the game's for the key's
+// tier. The wallets' cents are put into the crew's money for the game's purchase, which takes them there,
+// so the crew's own money is left as it was; when the game takes none, the payers get them back.
 using System;
 using System.Collections.Generic;
 
@@ -24,20 +25,21 @@ namespace SeparateWallets
         // Returns true when a funding request was opened instead of buying now.
         public static bool RunToolPurchase(string key, string itemName, Action<Action> replay, Action checkout)
         {
-            long price = Wallets.PriceOf != null ? Wallets.PriceOf(key) : 0L;
+            IncrementalTools tools = IncrementalTools.Instance;
+            int tier = tools != null && tools.List != null ? tools.List.IndexOf(key) : -1;
+            long price = tier >= 0 ? tools.PriceOf(tier) : 0L;
             if (Wallets.Pay(Wallets.Buyer, price))
             {
-                Wallets.Checkout(price, checkout);
+                if (!Wallets.Checkout(price, checkout)) Wallets.Deposit(Wallets.Buyer, price);
                 return false;
             }
             if (!ToolFundingAvailable)
             {
                 return false;
             }
-            Wallets.Requests.Add(new Wallets.Request
-            {
-                Price = price, Funded = Wallets.Take(Wallets.Buyer, price), Replay = replay, Checkout = checkout
-            });
+            Wallets.Request request = new Wallets.Request { Price = price, Replay = replay, Checkout = checkout };
+            request.Fund(Wallets.Buyer, Wallets.Take(Wallets.Buyer, price));
+            Wallets.Requests.Add(request);
             return true;
         }
     }
@@ -50,6 +52,18 @@ namespace SeparateWallets
             public long Funded;
             public Action<Action> Replay;
             public Action Checkout;
+            private readonly List<KeyValuePair<ulong, long>> paid = new List<KeyValuePair<ulong, long>>();
+
+            internal void Fund(ulong player, long cents)
+            {
+                Funded += cents;
+                paid.Add(new KeyValuePair<ulong, long>(player, cents));
+            }
+
+            internal void Refund()
+            {
+                foreach (KeyValuePair<ulong, long> payer in paid) Deposit(payer.Key, payer.Value);
+            }
         }
 
         private static readonly Dictionary<ulong, long> balances = new Dictionary<ulong, long>();
@@ -58,10 +72,8 @@ namespace SeparateWallets
 
         public static bool FundingEnabled = true;
 
-        // The player whose purchase is being handled, and the price of an item key, as the host sets them.
+        // The player whose purchase is being handled, as the host sets it.
         public static ulong Buyer;
-
-        public static Func<string, long> PriceOf;
 
         public static long Balance(ulong player) => balances.TryGetValue(player, out long cents) ? cents : 0L;
 
@@ -88,23 +100,28 @@ namespace SeparateWallets
         // Pays into an open request; the request that becomes fully funded is replayed and closed.
         public static bool Contribute(Request request, ulong player, long cents)
         {
-            if (!Requests.Contains(request) || !Pay(player, Math.Min(cents, request.Price - request.Funded))) return false;
-            request.Funded += Math.Min(cents, request.Price - request.Funded);
+            long part = Math.Min(cents, request.Price - request.Funded);
+            if (!Requests.Contains(request) || !Pay(player, part)) return false;
+            request.Fund(player, part);
             if (request.Funded >= request.Price)
             {
                 Requests.Remove(request);
-                request.Replay(() => Checkout(request.Price, request.Checkout));
+                bool taken = false;
+                request.Replay(() => taken = Checkout(request.Price, request.Checkout));
+                if (!taken) request.Refund();
             }
             return true;
         }
 
         // The paid cents go to the crew's money for the game's purchase, and out again if it did not take them.
-        internal static void Checkout(long price, Action checkout)
+        internal static bool Checkout(long price, Action checkout)
         {
             IncrementalTools.CrewMoney += price;
             long funded = IncrementalTools.CrewMoney;
             checkout();
-            if (IncrementalTools.CrewMoney == funded) IncrementalTools.CrewMoney -= price;
+            if (IncrementalTools.CrewMoney != funded) return true;
+            IncrementalTools.CrewMoney -= price;
+            return false;
         }
 
         public static void Reset()
@@ -113,7 +130,6 @@ namespace SeparateWallets
             Requests.Clear();
             FundingEnabled = true;
             Buyer = 0ul;
-            PriceOf = null;
             Wire.HostSupportsWallets = false;
         }
     }

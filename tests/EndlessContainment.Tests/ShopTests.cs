@@ -224,7 +224,6 @@ public class ShopTests : SessionTest
         try
         {
             SeparateWallets.Wire.HostSupportsWallets = true;
-            SeparateWallets.Wallets.PriceOf = key => key == ToolPaintStore.Tagged("pickaxe2", 9) ? 10000 : -1;
             SeparateWallets.Wallets.Buyer = GuestId;
             SeparateWallets.Wallets.Deposit(GuestId, 10000);
             NetworkServer.Receive(guest, buy);
@@ -238,6 +237,12 @@ public class ShopTests : SessionTest
             Assert.True(SeparateWallets.Wallets.Contribute(SeparateWallets.Wallets.Requests.Single(), HostId, 10000));
             Assert.Equal("Order placed. Collect your tool at the delivery platform.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
             Assert.Equal(new[] { "endless-containment:paint:9:pickaxe2", "endless-containment:paint:9:pickaxe2" }, ShopDelivery.Queue.Select(o => o.key));
+            // A purchase at a stale price is refused and the wallet gets its money back.
+            SeparateWallets.Wallets.Deposit(GuestId, 10000);
+            buy.subject = 7500;
+            NetworkServer.Receive(guest, buy);
+            Assert.Equal("The price or availability changed. Check the shop and try again.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
+            Assert.Equal(10000, SeparateWallets.Wallets.Balance(GuestId));
             // The wallets paid both: the crew's money is as it was.
             Assert.Equal(100000, IncrementalTools.CrewMoney);
         }
