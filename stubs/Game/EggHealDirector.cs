@@ -1,5 +1,5 @@
 // Stand-in for the game's EggHealDirector (host program, not rebuilt): says whether the terrain's heal pass
-// (filling dug tunnels back in) is under way; nothing here starts one.
+// (filling dug tunnels back in) is under way, as the passes tell it.
 using UnityEngine;
 
 public class EggHealDirector : MonoBehaviour
@@ -9,6 +9,8 @@ public class EggHealDirector : MonoBehaviour
     private int _running;
 
     public bool IsHealing => _running > 0;
+
+    internal void Track(int passes) => _running += passes;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }

@@ -1,7 +1,8 @@
 // Stand-in for the game's EggTerrainSync (host program, not rebuilt): the networked front of the
 // egg terrain. Every dig path ends in one EggTerrain.ApplyTerraform call whose callback credits the
-// removed volume to the digger's tank.
+// removed volume to the digger's tank; the server's heal pass is busy, with the heal director, until it ends.
 using System;
+using System.Collections;
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -141,6 +142,25 @@ public class EggTerrainSync : NetworkBehaviour, IDiggableTerrain
     }
 
     public int Terraforms { get; private set; }
+
+    // The terrain heals back, its pockets kept carved.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator ServerHeal(CarvePrimitive[] localPockets)
+    {
+        if (Terrain == null) yield break;
+        EggHealDirector director = EggHealDirector.instance;
+        _healBusy = true;
+        if (director != null) director.Track(1);
+        try
+        {
+            yield return Terrain.HealRoutine(localPockets);
+        }
+        finally
+        {
+            _healBusy = false;
+            if (director != null) director.Track(-1);
+        }
+    }
 
     // Carves the pocket a freed deposit leaves behind.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,6 @@
 // Stand-in for the game's EyeballEvent (host program, not rebuilt): eyes open on the egg; when the
-// event ends the wounds it left are healed one by one from a queue by a heal coroutine.
+// event ends the wounds it left are healed one by one from a queue by a heal coroutine, each through the
+// egg terrain's heal pass.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -25,6 +26,8 @@ public class EyeballEvent : WorldEvent
         while (_healQueue.Count > 0)
         {
             _healQueue.Dequeue();
+            EggTerrainSync egg = FindFirstObjectByType<EggTerrainSync>();
+            if (egg != null) yield return egg.StartCoroutine(egg.ServerHeal(null));
             yield return new WaitForSeconds(healInterval);
         }
         _healPump = null;

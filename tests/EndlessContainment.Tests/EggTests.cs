@@ -42,10 +42,15 @@ public class EggTests : SessionTest
         Assert.Equal(255, (int)carve.uniforms["allowedTypeMask"]);
         Assert.Equal(core, egg.Membrane.GeneratedRadius, 4);
 
-        CarvePrimitive pocket = CarvePrimitive.Sphere(Vector3.one, 0.1f);
-        egg.Terrain.StartCoroutine(egg.Terrain.HealRoutine(new[] { pocket }));
+        // Eyes open on the egg after a shake; once they close, their wound heals back around the hollow core.
+        egg.Terrain.gameObject.AddComponent<EggTerrainSync>();
+        EyeballEvent eyes = HostSession.Director.Events.OfType<EyeballEvent>().Single();
+        eyes.ShakeConsequence = true;
+        Assert.True(HostSession.Director.ServerForceRun(eyes, false));
+        Host.Run(3.5f, 0.5f);
+        HostSession.Director.ServerEnd(eyes);
         Host.Step(HostSession.Frame);
-        Assert.Equal(new[] { CarvePrimitive.Sphere(Vector3.zero, core), pocket }, egg.Terrain.LastHealPockets);
+        Assert.Equal(new[] { CarvePrimitive.Sphere(Vector3.zero, core) }, egg.Terrain.LastHealPockets);
 
         Assert.NotEmpty(egg.Deposits.Deposits);
         Assert.All(egg.Deposits.Deposits, d =>
