@@ -144,7 +144,6 @@ public class EggTerrainSync : NetworkBehaviour, IDiggableTerrain
     public int Terraforms { get; private set; }
 
     // The terrain heals back, its pockets kept carved.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator ServerHeal(CarvePrimitive[] localPockets)
     {
         if (Terrain == null) yield break;
