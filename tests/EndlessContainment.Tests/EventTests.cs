@@ -36,6 +36,7 @@ public class EventTests : SessionTest
     [Fact]
     public void TremorFromTheHazardLoopThrowsLooseItemsShakesClientsAndPutsStraysBack()
     {
+        UnityEngine.Random.InitState(3);
         HostSession.Start(Slot, true);
         CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
@@ -69,6 +70,8 @@ public class EventTests : SessionTest
         Assert.False(Tremor.InFlight(racked));
         Host.Run(1.5f, Dt);
         Assert.False(tremor.IsRunning);
+        // The item thrown from the player's hands landed on the floor: it is not put back.
+        Assert.True(Tremor.InFlight(held));
         Assert.Empty(errors);
     }
 
@@ -256,6 +259,7 @@ public class EventTests : SessionTest
         go.transform.position = at;
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<Rigidbody>().isKinematic = true;
+        go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         HeldItem item = go.AddComponent<HeldItem>();
         NetworkServer.Spawn(go);
         return item;

@@ -212,13 +212,14 @@ namespace UnityEngine
                 }
                 if (own.Length > 0 && move.y < 0f)
                 {
-                    Vector3 foot = new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
+                    // The ray starts at the centre, so a foot that turned into the floor still finds it and comes back up.
+                    float lift = bounds.extents.y;
                     float reach = -move.y;
-                    RaycastHit floor = Sweep(foot + Vector3.up * 0.01f, Vector3.down, 0f, reach + 0.01f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+                    RaycastHit floor = Sweep(bounds.center, Vector3.down, 0f, reach + lift, DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                         .Where(hit => !own.Contains(hit.collider) && hit.collider.attachedRigidbody != body).OrderBy(hit => hit.distance).FirstOrDefault();
                     if (floor.collider != null)
                     {
-                        move.y = -(floor.distance - 0.01f);
+                        move.y = -(floor.distance - lift);
                         velocity = new Vector3(velocity.x * 0.5f, 0f, velocity.z * 0.5f);
                         landed = true;
                     }
