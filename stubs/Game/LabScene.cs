@@ -9,7 +9,7 @@
 // east (wall section) with a side room floor beyond, a swing door west (wall section) with no floor
 // beyond, a boarded swing door south with a side room floor beyond, and the workbot garage door north.
 // Deposit boxes stand in the main room; a danger board with its readout and the outage card are there
-// too. The egg stands at the lab's centre: mesh, terrain with its network sync, material registry (a
+// too. The egg stands at the lab's centre: mesh, terrain with its network sync and heal director, material registry (a
 // tissue and a plating type), membrane, deposits and progress, its shell, and the swap that carries a
 // finished egg out, applied from the authored sequence (three size templates). The event director holds
 // the game's world events: the power cut with its lantern item, the beetle swarm, the pipe burst, the
@@ -284,6 +284,7 @@ public sealed class LabScene
         root.GetComponent<NetworkIdentity>().sceneId = ++sceneIds;
         Egg = root.AddComponent<EggTerrainSync>();
         Egg.Terrain = Terrain;
+        root.AddComponent<EggHealDirector>();
         Membrane = root.AddComponent<EggMembrane>();
         Deposits = root.AddComponent<TerrainDepositManager>();
         Deposits.Terrain = Terrain;

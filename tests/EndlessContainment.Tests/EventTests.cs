@@ -35,6 +35,7 @@ public class EventTests : SessionTest
     [Fact]
     public void TremorFromTheHazardLoopThrowsLooseItemsShakesClientsAndPutsStraysBack()
     {
+        UnityEngine.Random.InitState(3);
         HostSession.Start(Slot, true);
         CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
@@ -68,6 +69,8 @@ public class EventTests : SessionTest
         Assert.False(Tremor.InFlight(racked));
         Host.Run(1.5f, Dt);
         Assert.False(tremor.IsRunning);
+        // The item thrown from the player's hands landed on the floor: it is not put back.
+        Assert.True(Tremor.InFlight(held));
         Assert.Empty(errors);
     }
 
@@ -174,6 +177,11 @@ public class EventTests : SessionTest
         Host.Run(3f, Dt);
         drill.OnUseStart();
         Assert.True(drill.IsRunning);
+        // Backing out of the puzzle: the event opens a new one on its next tick.
+        ComputerApp left = station.Apps[0];
+        station.CloseApp(left);
+        Host.Step(Dt);
+        Assert.NotSame(left, Assert.Single(station.Apps));
         station.Apps[0].Solve();
         Assert.False(backbeat.IsRunning);
         Assert.Null(backbeat.Save());
@@ -236,6 +244,7 @@ public class EventTests : SessionTest
         go.transform.position = at;
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<Rigidbody>().isKinematic = true;
+        go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         HeldItem item = go.AddComponent<HeldItem>();
         NetworkServer.Spawn(go);
         return item;

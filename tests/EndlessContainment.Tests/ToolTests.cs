@@ -159,7 +159,7 @@ public class ToolTests : SessionTest
     {
         HostSession.Start(28, true);
         EggMeshGenerator egg = HostSession.Lab.Terrain.EggMesh;
-        egg.transform.position = new Vector3(0f, 3f, 0f);
+        egg.transform.position = new Vector3(0f, egg.Height + 3f, 0f);
         Beetle beetle = LabScene.BeetlePrefab;
         BeetleSwarmEvent swarm = HostSession.Director.Events.OfType<BeetleSwarmEvent>().Single();
 
