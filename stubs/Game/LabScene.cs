@@ -215,16 +215,14 @@ public sealed class LabScene
         player.AddComponent<PlayerController>();
         player.AddComponent<NetworkItemSync>();
         player.AddComponent<PlayerItemHolder>();
-        GameObject character = new GameObject("Character");
-        character.transform.SetParent(player.transform, false);
+        GameObject character = Child(player, "Character", Vector3.zero).gameObject;
         character.AddComponent<PlayerCharacter>();
         CapsuleCollider capsule = character.AddComponent<CapsuleCollider>();
         capsule.center = Vector3.up * 0.9f;
         capsule.height = 1.8f;
         capsule.radius = 0.35f;
         character.AddComponent<PlayerFootstepEmitter>();
-        GameObject body = new GameObject("Body");
-        body.transform.SetParent(character.transform, false);
+        GameObject body = Child(character, "Body", Vector3.zero).gameObject;
         SkinnedMeshRenderer mesh = body.AddComponent<SkinnedMeshRenderer>();
         mesh.sharedMesh = Primitives.MeshFor(PrimitiveType.Capsule);
         Serialize(body.AddComponent<PlayerCharacterModel>(), "bodyMesh", mesh);
@@ -331,8 +329,7 @@ public sealed class LabScene
         Networked("Flood").AddComponent<LabFlood>();
         GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
         bake.transform.position = new Vector3(0f, 4f, 0f);
-        Lamp = new GameObject("Lamp").AddComponent<Light>();
-        Lamp.transform.SetParent(bake.transform, false);
+        Lamp = Child(bake, "Lamp", Vector3.zero).gameObject.AddComponent<Light>();
 
         Transform mat = IncrementalLab.Instance.Mat;
         GameObject hatch = Networked("Delivery hatch");
@@ -347,9 +344,7 @@ public sealed class LabScene
         Pipe.SaveId = "pipe-east";
         Pipe.Leaks = new[] { -0.5f, 0.5f }.Select(z =>
         {
-            PipeLeak leak = new GameObject("Leak").AddComponent<PipeLeak>();
-            leak.transform.SetParent(pipe.transform, false);
-            leak.transform.localPosition = new Vector3(0f, 0f, z);
+            PipeLeak leak = Child(pipe, "Leak", new Vector3(0f, 0f, z)).gameObject.AddComponent<PipeLeak>();
             leak.Pipe = Pipe;
             return leak;
         }).ToArray();
