@@ -72,6 +72,7 @@ public sealed class LabScene
     private static GameObject puzzle;
     private static CoatCatalog catalog;
     private static SoundDefinition hatchSound;
+    private static Shader coatShader;
     private static ulong sceneIds;
 
     /// <summary>Builds the scene's content into the active scene.</summary>
@@ -160,6 +161,10 @@ public sealed class LabScene
         catalog = Asset<CoatCatalog>("Coats");
         catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
             new CoatCatalogEntry { id = id, nameKey = id, priceCents = 1000 * (i + 1), ownedByDefault = i == 0 }).ToArray();
+        coatShader = Shader.Find("Game/Coat");
+        coatShader.AddProperty("_CoatColor", UnityEngine.Rendering.ShaderPropertyType.Color);
+        coatShader.AddProperty("_Metallic", UnityEngine.Rendering.ShaderPropertyType.Range);
+        coatShader.AddProperty("_Smoothness", UnityEngine.Rendering.ShaderPropertyType.Range);
         MakeTools(lit);
         MakePlayer();
 
@@ -225,10 +230,21 @@ public sealed class LabScene
         GameObject body = Child(character, "Body", Vector3.zero).gameObject;
         SkinnedMeshRenderer mesh = body.AddComponent<SkinnedMeshRenderer>();
         mesh.sharedMesh = Primitives.MeshFor(PrimitiveType.Capsule);
-        Serialize(body.AddComponent<PlayerCharacterModel>(), "bodyMesh", mesh);
+        PlayerCharacterModel model = body.AddComponent<PlayerCharacterModel>();
+        Serialize(model, "bodyMesh", mesh);
+        Serialize(model, "coatRenderer", Outfit(body, "Coat"));
         player.AddComponent<Player>();
         Host.MakeAsset(player);
         Host.AddResource("Prefabs/PF_Player", player);
+    }
+
+    /// <summary>A coat on the game's coat shader, whose colour, metal and gloss the wardrobe sets.</summary>
+    private static Renderer Outfit(GameObject parent, string name)
+    {
+        SkinnedMeshRenderer coat = Child(parent, name, Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
+        coat.sharedMesh = Primitives.MeshFor(PrimitiveType.Capsule);
+        coat.sharedMaterial = new Material(coatShader);
+        return coat;
     }
 
     private void BuildRoom(int boxes)
@@ -404,7 +420,8 @@ public sealed class LabScene
             door.AddComponent<QuartersDoor>();
             return room;
         }).ToArray();
-        Child(Quarters[0].gameObject, "Wardrobe", new Vector3(1.5f, 0f, 0f)).gameObject.AddComponent<Wardrobe>();
+        Wardrobe locker = Child(Quarters[0].gameObject, "Wardrobe", new Vector3(1.5f, 0f, 0f)).gameObject.AddComponent<Wardrobe>();
+        locker.OutfitRenderer = Outfit(locker.gameObject, "Preview outfit");
         new GameObject("Poster", typeof(StoryOnly));
 
         // The resource scanner's computer with its keyboard on a desk, an egg stand, a story shop terminal.

@@ -22,23 +22,12 @@ public class ShopTests : SessionTest
         return conn;
     }
 
-    private static void SetField(object target, string name, object value) =>
-        target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-
     /// <summary>The host's body puts on its coat; returns the coat's property block of each material slot.</summary>
     private static MaterialPropertyBlock[] Wear()
     {
-        var shader = Shader.Find("Game/Coat");
-        if (shader.FindPropertyIndex("_CoatColor") < 0)
-        {
-            shader.AddProperty("_CoatColor", UnityEngine.Rendering.ShaderPropertyType.Color);
-            shader.AddProperty("_Metallic", UnityEngine.Rendering.ShaderPropertyType.Range);
-        }
-        var coat = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<Renderer>();
-        coat.sharedMaterial = new Material(shader);
         var model = HostSession.Player.GetCharacter().GetModel();
-        SetField(model, "coatRenderer", coat);
         model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
+        var coat = (Renderer)model.GetType().GetField("coatRenderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(model);
         return Enumerable.Range(0, coat.sharedMaterials.Length).Select(i =>
         {
             var block = new MaterialPropertyBlock();
