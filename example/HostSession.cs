@@ -52,7 +52,7 @@ public static class HostSession
         Manager.autoCreatePlayer = false;
         Manager.spawnPrefabs.AddRange(LabScene.SpawnPrefabs);
         Manager.StartHost();
-        Player = AddPlayer(NetworkServer.localConnection, Vector3.zero);
+        Player = AddPlayer(NetworkServer.localConnection, Lab.Quarters[0].SpawnPoint.position);
         ModeSetup.Apply(scene);
         IncrementalEgg.Apply(scene);
         IncrementalScene.Apply(scene);

@@ -2,26 +2,29 @@
 // plug-in reads, built in C# into the active scene when the host loads it. Networked scene objects carry
 // the scene ids the editor would give them, so the server spawns them when it starts; what the editor
 // serializes into private fields is set the same way here. The project assets the scene and the game use
-// (the egg sequence, terrain and deposit types, the prefabs, the survey app, the coat catalog, the sedation
-// puzzle, the tool tiers and role upgrades) are made once.
+// (the egg sequence, terrain and deposit types, the prefabs, the survey app, the coat catalog and coat
+// shader, the sedation puzzle, the hit effects, the tool tiers and role upgrades) are made once.
 //
 // A main room floor around the lab (x and z within 8.5 of it, top at 0), and in its walls: a garage door
 // east (wall section) with a side room floor beyond, a swing door west (wall section) with no floor
 // beyond, a boarded swing door south with a side room floor beyond, and the workbot garage door north.
 // Deposit boxes stand in the main room; a danger board with its readout and the outage card are there
-// too. The egg stands at the lab's centre: mesh, terrain with its network sync and heal director, material registry (a
-// tissue and a plating type), membrane, deposits and progress, its shell, and the swap that carries a
-// finished egg out, applied from the authored sequence (three size templates). The event director holds
-// the game's world events: the power cut with its lantern item, the beetle swarm, the pipe burst, the
-// eyeballs, the magnetic field and the tentacle; the agitation gauge and the creature warning with its
+// too. The egg stands at the lab's centre: mesh, terrain with its network sync and heal director,
+// material registry (a tissue and a plating type), membrane, deposits and progress, its shell with six
+// plates, and the swap that carries a finished egg out, applied from the authored sequence (three size
+// templates). The event director holds the game's world events: the power cut with its lantern item, the
+// beetle swarm, the pipe burst, the eyeballs and the magnetic field (both shake consequences) and the
+// tentacle; the agitation gauge and the creature warning with its
 // sedation computer drive them. In the main room's corners, clear of the egg: the delivery mat under its
-// hatch, the recycler, the sedation computer, and the tool and uniform shops. A pipe with two leaks runs
-// along the east wall; a lamp hangs over the egg. The crew quarters lie beyond the south wall. The story
+// hatch, the recycler, the sedation computer, and the tool and uniform shops; a tool rack by the mat, the
+// collector depot, and a collector in the east room. A pipe with two leaks runs along the east wall; a
+// lamp hangs over the egg; the flood's water covers the main floor. The crew quarters, each with its
+// floor, lie beyond the south wall. The story
 // content that the mode setup removes or puts out of service: story-only pieces, a scanner desk, an egg
 // stand, a story shop, the selling, shredding, cart and exit machines, a cart seat, the bot fleet with
 // its garage terminal and the daily tasks. The tool tiers, the role upgrades and the player prefab are in
-// Resources where the game loads them; the chicken, tool and lantern prefabs are the network manager's
-// spawnable prefabs (SpawnPrefabs).
+// Resources where the game loads them (the player with its view camera and screen shaker, body and coat);
+// the chicken, tool, lantern and puzzle prefabs are the network manager's spawnable prefabs (SpawnPrefabs).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -46,6 +49,9 @@ public sealed class LabScene
     public IncrementalTank Tank;
     public ToolRecycler Recycler;
     public UpgradePanel Upgrades;
+    public CartCargoBed Rack;
+    public CollectorDepot Depot;
+    public IncrementalCollector Collector;
     public CoatWardrobeManager Coats;
     public CoatShopApp CoatShop;
     public BadgeReader Badge;
@@ -151,12 +157,14 @@ public sealed class LabScene
         lanternItem = Asset<ShopItemData>("Lantern");
         lanternItem.spawnPrefab = lantern;
         BeetlePrefab = Prefab("Beetle", typeof(NavMeshAgent), typeof(Beetle)).GetComponent<Beetle>();
-        GameObject hen = Prefab("Chicken", typeof(Chicken));
+        GameObject hen = Prefab("Chicken", typeof(BoxCollider), typeof(Chicken));
+        hen.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.5f);
         hen.GetComponent<NetworkIdentity>().assetId = 24001;
         SpawnPrefabs.Add(hen);
         SpawnPrefabs.Add(lantern);
-        puzzle = new GameObject("Sedation puzzle", typeof(ComputerApp));
-        Host.MakeAsset(puzzle);
+        puzzle = Prefab("Sedation puzzle", typeof(ComputerApp));
+        puzzle.GetComponent<NetworkIdentity>().assetId = 25001;
+        SpawnPrefabs.Add(puzzle);
         hatchSound = Asset<SoundDefinition>("Hatch doors");
         catalog = Asset<CoatCatalog>("Coats");
         catalog.Entries = new[] { "standard", "lab", "night" }.Select((id, i) =>
@@ -165,6 +173,21 @@ public sealed class LabScene
         coatShader.AddProperty("_CoatColor", UnityEngine.Rendering.ShaderPropertyType.Color);
         coatShader.AddProperty("_Metallic", UnityEngine.Rendering.ShaderPropertyType.Range);
         coatShader.AddProperty("_Smoothness", UnityEngine.Rendering.ShaderPropertyType.Range);
+        // The hit effects: one for each authored layer and one for any terrain.
+        HitEffectProfile Hit(string name)
+        {
+            HitEffectProfile profile = Asset<HitEffectProfile>(name);
+            profile.sound = Asset<SoundDefinition>(name);
+            return profile;
+        }
+        HitEffectProfileSet effects = Asset<HitEffectProfileSet>("HitEffects");
+        effects.entries = new[]
+        {
+            new HitEffectProfileSet.Entry { surface = SurfaceType.Terrain, layers = new TerrainLayerSet(Tissue), profile = Hit("Tissue hit") },
+            new HitEffectProfileSet.Entry { surface = SurfaceType.Terrain, layers = new TerrainLayerSet(Plating), profile = Hit("Plating hit") },
+            new HitEffectProfileSet.Entry { surface = SurfaceType.Terrain, profile = Hit("Terrain hit") },
+        };
+        Host.AddResource("HitEffects", effects);
         MakeTools(lit);
         MakePlayer();
 
@@ -176,6 +199,7 @@ public sealed class LabScene
     /// <summary>The tool shop's tiers (each prefab a spawnable project asset) and the role upgrades, in Resources.</summary>
     private static void MakeTools(Shader lit)
     {
+        // Shovels are soft tools that break the tissue, pickaxes sharp ones that break the plating too.
         (string key, string name, Type type, int cents)[] tiers =
         {
             ("shovel1", "MK1 shovel", typeof(Shovel), 2500), ("shovel2", "MK2 shovel", typeof(Shovel), 7500),
@@ -189,17 +213,25 @@ public sealed class LabScene
             GameObject prefab = new GameObject(tier.key);
             prefab.AddComponent<NetworkIdentity>().assetId = 33001u + (uint)i;
             // The handle and the head are separate parts, each with its own material.
-            foreach (string part in new[] { "Handle", "Head" })
+            foreach ((string part, Vector3 at, Vector3 size) in new[] { ("Handle", Vector3.zero, new Vector3(0.05f, 0.9f, 0.05f)), ("Head", Vector3.up * 0.45f, new Vector3(0.3f, 0.08f, 0.08f)) })
             {
                 GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 mesh.name = part;
                 mesh.transform.SetParent(prefab.transform, false);
+                mesh.transform.localPosition = at;
+                mesh.transform.localScale = size;
                 mesh.GetComponent<Renderer>().sharedMaterial = new Material(lit) { name = part == "Head" ? "Steel" : "Wood" };
             }
             HeldItem item = (HeldItem)prefab.AddComponent(tier.type);
             Host.MakeAsset(prefab);
             SpawnPrefabs.Add(prefab);
-            return new ToolTierList.Tier { key = tier.key, displayName = tier.name, prefab = item, priceCents = tier.cents, stocked = tier.type == typeof(Dynamite) };
+            bool sharp = tier.type == typeof(Pickaxe), soft = tier.type == typeof(Shovel);
+            return new ToolTierList.Tier
+            {
+                key = tier.key, displayName = tier.name, prefab = item, priceCents = tier.cents, stocked = tier.type == typeof(Dynamite),
+                role = sharp ? ToolTierList.Role.Sharp : soft ? ToolTierList.Role.Soft : ToolTierList.Role.None,
+                breaks = sharp ? new[] { Tissue, Plating } : soft ? new[] { Tissue } : Array.Empty<TerrainType>(),
+            };
         }).ToArray();
         Host.AddResource("Incremental/ToolTiers", Tools);
         RoleUpgradeList roles = Asset<RoleUpgradeList>("RoleUpgrades");
@@ -227,13 +259,18 @@ public sealed class LabScene
         capsule.height = 1.8f;
         capsule.radius = 0.35f;
         character.AddComponent<PlayerFootstepEmitter>();
+        // The view, switched on for the local player only: its camera and the screen's shaker.
+        GameObject view = Child(character, "View", Vector3.up * 1.6f).gameObject;
+        view.SetActive(false);
+        Camera camera = view.AddComponent<Camera>();
+        view.AddComponent<EZCameraShake.CameraShaker>();
         GameObject body = Child(character, "Body", Vector3.zero).gameObject;
         SkinnedMeshRenderer mesh = body.AddComponent<SkinnedMeshRenderer>();
         mesh.sharedMesh = Primitives.MeshFor(PrimitiveType.Capsule);
         PlayerCharacterModel model = body.AddComponent<PlayerCharacterModel>();
         Serialize(model, "bodyMesh", mesh);
         Serialize(model, "coatRenderer", Outfit(body, "Coat"));
-        player.AddComponent<Player>();
+        Serialize(player.AddComponent<Player>(), "viewCamera", camera);
         Host.MakeAsset(player);
         Host.AddResource("Prefabs/PF_Player", player);
     }
@@ -303,10 +340,14 @@ public sealed class LabScene
         Deposits = root.AddComponent<TerrainDepositManager>();
         Deposits.Terrain = Terrain;
         Deposits.DepositTypes = new[] { Geode, Crystal };
-        root.AddComponent<EggProgress>().Terrain = Terrain;
         GameObject shell = Networked("Egg shell");
-        shell.AddComponent<EggShellManager>();
+        EggShellManager plates = shell.AddComponent<EggShellManager>();
+        for (int i = 0; i < 6; i++)
+            plates.AddChunk(i, Quaternion.Euler(0f, 60f * i, 0f) * new Vector3(0f, 1f, IncrementalEgg.BaseRadius * 2f), 0.17f);
         Shell = shell.AddComponent<EggShellSync>();
+        EggProgress progress = root.AddComponent<EggProgress>();
+        progress.Terrain = Terrain;
+        progress.Shell = plates;
         IncrementalEggSwap swap = Networked("Egg swap").AddComponent<IncrementalEggSwap>();
         Serialize(swap, "_terrainSync", Egg);
         Serialize(swap, "shellSync", Shell);
@@ -325,11 +366,14 @@ public sealed class LabScene
         MagneticFieldEvent field = root.AddComponent<MagneticFieldEvent>();
         Serialize(field, "ripple", egg.gameObject.AddComponent<MagneticFieldRipple>());
         Serialize(field, "egg", egg);
+        field.ShakeConsequence = true;
+        EyeballEvent eyes = root.AddComponent<EyeballEvent>();
+        eyes.ShakeConsequence = true;
         TentacleEvent tentacle = root.AddComponent<TentacleEvent>();
         Serialize(tentacle, "egg", egg);
         Serialize(Director, "events", new WorldEvent[]
         {
-            cut, swarm, root.AddComponent<PipeBurstEvent>(), root.AddComponent<EyeballEvent>(), field, tentacle,
+            cut, swarm, root.AddComponent<PipeBurstEvent>(), eyes, field, tentacle,
         });
     }
 
@@ -342,7 +386,12 @@ public sealed class LabScene
         new GameObject("Intercom").AddComponent<IncrementalAnnouncements>();
         new GameObject("HUD").AddComponent<HudWaypoints>();
         Tank = new GameObject("Tank").AddComponent<IncrementalTank>();
-        Networked("Flood").AddComponent<LabFlood>();
+        // The flood's water covers the main room's floor.
+        GameObject flood = Networked("Flood");
+        Transform water = Child(flood, "Water", Vector3.zero);
+        water.localScale = new Vector3(17f, 0.01f, 17f);
+        water.gameObject.AddComponent<MeshFilter>().sharedMesh = Primitives.MeshFor(PrimitiveType.Cube);
+        Serialize(flood.AddComponent<LabFlood>(), "waterRenderer", water.gameObject.AddComponent<MeshRenderer>());
         GameObject bake = new GameObject("Bake light", typeof(IncrementalBakeLight));
         bake.transform.position = new Vector3(0f, 4f, 0f);
         Lamp = Child(bake, "Lamp", Vector3.zero).gameObject.AddComponent<Light>();
@@ -360,7 +409,11 @@ public sealed class LabScene
         Pipe.SaveId = "pipe-east";
         Pipe.Leaks = new[] { -0.5f, 0.5f }.Select(z =>
         {
-            PipeLeak leak = Child(pipe, "Leak", new Vector3(0f, 0f, z)).gameObject.AddComponent<PipeLeak>();
+            GameObject spot = Child(pipe, "Leak", new Vector3(0f, 0f, z)).gameObject;
+            SphereCollider reach = spot.AddComponent<SphereCollider>();
+            reach.radius = 0.15f;
+            reach.isTrigger = true;
+            PipeLeak leak = spot.AddComponent<PipeLeak>();
             leak.Pipe = Pipe;
             return leak;
         }).ToArray();
@@ -374,6 +427,22 @@ public sealed class LabScene
         Transform hopper = Child(recycler, "Hopper", new Vector3(0f, 1f, 0.6f));
         hopper.gameObject.AddComponent<BoxCollider>().isTrigger = true;
         Recycler.DetectionTrigger = hopper.gameObject.AddComponent<CollisionEventForwarder>();
+
+        // A tool rack on the west wall by the mat.
+        GameObject rack = Networked("Tool rack");
+        rack.transform.position = new Vector3(-7.5f, 1f, -4f);
+        Rack = Woken<CartCargoBed>(rack, bed => bed.Slots = new[] { -0.5f, 0f, 0.5f }.Select(z => Child(rack, "Slot", new Vector3(0.2f, 0f, z))).ToArray());
+        rack.AddComponent<ToolRackSpot>();
+
+        // The collector depot, and a collector in the east room driving to it.
+        GameObject depot = Networked("Collector depot");
+        depot.transform.position = new Vector3(-6f, 0f, 2f);
+        Depot = depot.AddComponent<CollectorDepot>();
+        GameObject bot = Networked("Collector");
+        bot.transform.position = new Vector3(12f, 0f, 0f);
+        Collector = bot.AddComponent<IncrementalCollector>();
+        Serialize(Collector, "_driver", bot.AddComponent<CollectorDriver>());
+        Serialize(Collector, "depot", Depot);
 
         // The sedation computer, whose puzzle calms the creature warning, and the warning's alarm.
         GameObject sedation = Networked("Sedation computer");
@@ -396,6 +465,8 @@ public sealed class LabScene
             row.stateText = row.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             return row;
         }).ToList());
+        Serialize(Upgrades, "nowValue", Child(Upgrades.gameObject, "Now value", Vector3.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>());
+        Serialize(Upgrades, "detailNote", Child(Upgrades.gameObject, "Detail note", Vector3.zero).gameObject.AddComponent<TMPro.TextMeshProUGUI>());
 
         // The uniform shop: the wardrobe's coats, a computer with a badge reader running the shop.
         Coats = Woken<CoatWardrobeManager>(Networked("Coat wardrobe"), wardrobe => wardrobe.Catalog = catalog);
@@ -415,6 +486,7 @@ public sealed class LabScene
             QuartersRoom room = Child(wing, "Quarters " + i, at).gameObject.AddComponent<QuartersRoom>();
             room.Index = i;
             room.SpawnPoint = Child(room.gameObject, "Spawn", Vector3.zero);
+            Floor("Quarters " + i + " floor", at + Vector3.down * 0.25f, new Vector3(4f, 0.5f, 4f));
             GameObject door = Networked("Quarters door " + i);
             door.transform.position = at + new Vector3(0f, 0f, 2f);
             door.AddComponent<QuartersDoor>();
@@ -439,7 +511,7 @@ public sealed class LabScene
 
         Networked("Selling machine").AddComponent<DepositMachine>();
         Networked("Shredder").AddComponent<ShreddingMachine>();
-        Networked("Cart terminal").AddComponent<CartTerminal>();
+        Serialize(Networked("Cart terminal").AddComponent<CartTerminal>(), "cartPrefab", Prefab("Golf cart"));
         Networked("Exit door").AddComponent<ExitDoor>();
         new GameObject("Cart seat").AddComponent<GolfCartDriverSeat>();
         new GameObject("Daily tasks").AddComponent<DailyTaskManager>();

@@ -1,7 +1,7 @@
 // Stand-in for the game's Player (host program, not rebuilt): the networked crew member on the
 // player object (next to PlayerController, PlayerItemHolder and NetworkItemSync). Its position is
-// its character's transform; it can be teleported, ragdolled for a while, put to sleep in a bed,
-// and it owns the gameplay input switch.
+// its character's transform, and its view camera is on for the local player; it can be teleported,
+// ragdolled for a while, put to sleep in a bed, and it owns the gameplay input switch.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -57,6 +57,12 @@ public class Player : NetworkBehaviour
         // The prefab links both ways; a controller added before its Player finds it here.
         if (playerController != null && playerController.player == null) playerController.player = this;
         if (character == null) character = GetComponentInChildren<PlayerCharacter>();
+    }
+
+    // The local player's view (its camera and the screen's shaker) is switched on; the others' stay off.
+    public override void OnStartLocalPlayer()
+    {
+        if (viewCamera != null) viewCamera.gameObject.SetActive(true);
     }
 
     void OnEnable() { if (!all.Contains(this)) all.Add(this); }

@@ -14,6 +14,7 @@ public static class SoundFX
     }
 
     static readonly List<Play> played = new List<Play>();
+    public static IReadOnlyList<Play> Played => played;
 
     public static void PlayAt(SoundDefinition sound, Vector3 position, float volume, float pitch, float delay)
     {

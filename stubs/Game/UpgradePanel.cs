@@ -1,6 +1,6 @@
 // Stand-in for the game's UpgradePanel (host program, not rebuilt): the shop panel listing tool tiers
 // and upgrades, with a detail area for the focused row whose note shows a refused purchase for a while;
-// a player opens and closes it.
+// a player opens and closes it and focuses a row.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -29,6 +29,13 @@ public class UpgradePanel : MonoBehaviour
     }
 
     public void Close() => _open = false;
+
+    // A player points at a row: its detail shows.
+    public void Focus(UpgradeRow row)
+    {
+        _focused = row;
+        RefreshDetail();
+    }
 
     public void ShowRefusal(string reasonKey)
     {

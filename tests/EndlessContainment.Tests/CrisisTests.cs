@@ -12,18 +12,6 @@ public class CrisisTests : SessionTest
 {
     private const float Frame = HostSession.Frame;
 
-    /// <summary>The player aims at a point and presses Interact on what the aim finds.</summary>
-    private static Component Interact(Player player, Vector3 at)
-    {
-        PlayerItemHolder holder = player.ItemHolder;
-        Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
-        holder.Aim(eye, Quaternion.LookRotation(at - eye));
-        holder.FindInteractTarget(out _, out Component target);
-        if (target is Interactable thing) thing.Interact(holder);
-        Host.Step(Frame);
-        return target;
-    }
-
     private static bool Shows(string text) => GUIHost.Texts().Contains(text);
 
     [Fact]
@@ -33,8 +21,7 @@ public class CrisisTests : SessionTest
         EggTerrainSync terrain = HostSession.Lab.Egg;
         MiningRig rig = Spawn<MiningRig>("Autominer", new Vector3(1.2f, 0f, 0f));
         rig.ServerPlant(terrain);
-        IncrementalCollector collector = Spawn<IncrementalCollector>("Collector", new Vector3(-1.2f, 0f, 0f));
-        CollectorDriver driver = collector.gameObject.AddComponent<CollectorDriver>();
+        CollectorDriver driver = HostSession.Lab.Collector.GetComponent<CollectorDriver>();
         DeliveryDrone drone = Spawn<DeliveryDrone>("Drone", new Vector3(0f, 0f, 1.2f));
         drone.IsPurchased = true;
         drone.ServerLand();
@@ -45,17 +32,23 @@ public class CrisisTests : SessionTest
         Assert.Equal(9, growths.Length);
         Assert.Equal(3, growths.Count(growth => growth.transform.parent == rig.transform));
         int digs = rig.DigCount;
-        driver.DriveTo(new Vector3(-5f, 0f, 0f));
         Host.Run(6f, 0.25f);
         Assert.Equal(digs, rig.DigCount);
         Assert.False(rig.LoopsPlaying);
         Assert.True(driver.Frozen);
         Assert.True(drone.Landed);
 
-        Assert.IsType<HitchGrowth>(Interact(HostSession.Player, growths[0].transform.position));
+        // The host walks up to each growth and peels it.
+        Component Peel(HitchGrowth growth)
+        {
+            Vector3 at = growth.transform.position;
+            HostSession.Player.ServerTeleport(new Vector3(at.x, 0f, at.z - 1.5f), Quaternion.identity);
+            return Interact(HostSession.Player, at);
+        }
+        Assert.IsType<HitchGrowth>(Peel(growths[0]));
         Host.Step(Frame);
         Assert.True(Shows("Growths removed  1 / 8"));
-        for (int i = 1; i < 8; i++) Interact(HostSession.Player, growths[i].transform.position);
+        for (int i = 1; i < 8; i++) Peel(growths[i]);
         Host.Run(1f, 0.25f);
         Assert.Equal(0, HostSession.Director.RunningCount);
         Assert.True(Shows("The remaining growths have withered. The machinery is clear."));
@@ -159,7 +152,10 @@ public class CrisisTests : SessionTest
         Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
         for (int i = 0; i < 3; i++)
         {
-            host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(specimens[i].netId);
+            // The host catches the specimen: aims at it and picks it up.
+            Vector3 at = specimens[i].transform.position;
+            host.ServerTeleport(new Vector3(at.x, 0f, at.z - 1.2f), Quaternion.identity);
+            host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
             host.ServerTeleport(new Vector3(intake.x - 0.85f, 0f, intake.z), Quaternion.identity);
             Assert.IsType<SpecimenIntake>(Interact(host, intake));
             Host.Run(2.5f, 0.1f);

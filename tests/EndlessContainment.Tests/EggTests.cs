@@ -44,7 +44,6 @@ public class EggTests : SessionTest
 
         // Eyes open on the egg after a shake; once they close, their wound heals back around the hollow core.
         EyeballEvent eyes = HostSession.Director.Events.OfType<EyeballEvent>().Single();
-        eyes.ShakeConsequence = true;
         Assert.True(HostSession.Director.ServerForceRun(eyes, false));
         Host.Run(3.5f, 0.5f);
         HostSession.Director.ServerEnd(eyes);
@@ -75,9 +74,13 @@ public class EggTests : SessionTest
         Host.Run(300f, 10f);
         Assert.Equal(0, tools.Stock(stick));
 
-        UpgradeRow row = HostSession.Lab.Upgrades.GetComponentsInChildren<UpgradeRow>().Single(r => r.Index == stick);
-        HostSession.Lab.Upgrades.Open();
+        UpgradePanel panel = HostSession.Lab.Upgrades;
+        UpgradeRow row = panel.GetComponentsInChildren<UpgradeRow>().Single(r => r.Index == stick);
+        panel.Open();
         Assert.Equal("Next egg", row.stateText.text);
+        panel.Focus(row);
+        Assert.Equal(("Next egg", "Three sticks of each type restock with each egg."),
+            (panel.transform.Find("Now value").GetComponent<TMPro.TMP_Text>().text, panel.transform.Find("Detail note").GetComponent<TMPro.TMP_Text>().text));
 
         IncrementalEgg.Number++;
         Host.Step(HostSession.Frame);
@@ -90,18 +93,17 @@ public class EggTests : SessionTest
     {
         HostSession.Start(53, true);
         LabScene egg = HostSession.Lab;
-        HitEffectProfile tissueHit = ScriptableObject.CreateInstance<HitEffectProfile>();
-        HitEffectProfile platingHit = ScriptableObject.CreateInstance<HitEffectProfile>();
-        HitEffectProfile anyHit = ScriptableObject.CreateInstance<HitEffectProfile>();
-        HitEffectProfileSet effects = ScriptableObject.CreateInstance<HitEffectProfileSet>();
-        effects.entries = new[]
-        {
-            new HitEffectProfileSet.Entry { surface = SurfaceType.Terrain, layers = new TerrainLayerSet(LabScene.Tissue), profile = tissueHit },
-            new HitEffectProfileSet.Entry { surface = SurfaceType.Terrain, layers = new TerrainLayerSet(LabScene.Plating), profile = platingHit },
-            new HitEffectProfileSet.Entry { surface = SurfaceType.Terrain, profile = anyHit },
-        };
+        // The game's hit effects: the tissue's, the plating's, and any terrain's.
+        HitEffectProfileSet effects = Resources.Load<HitEffectProfileSet>("HitEffects");
+        HitEffectProfile tissueHit = effects.entries[0].profile, platingHit = effects.entries[1].profile, anyHit = effects.entries[2].profile;
         HitEffectProfile Hit(int slot) => effects.Resolve(new ImpactSurface(SurfaceType.Terrain, egg.Registry.Types[slot], true));
         Assert.Equal(new[] { tissueHit, platingHit, tissueHit, anyHit }, new[] { Hit(0), Hit(1), Hit(3), Hit(4) });
+        // A shovel swing at the egg's tissue sounds like the authored tissue.
+        Player host = HostSession.Player;
+        host.GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(LabScene.Tools.tiers[0].prefab, Vector3.zero));
+        host.ServerTeleport(egg.Terrain.transform.position + Vector3.right * (egg.Terrain.EggMesh.Radius + 1f), Quaternion.identity);
+        Assert.Equal(SwingOutcome.Work, Swing(host, egg.Terrain.transform.position + Vector3.up));
+        Assert.Same(tissueHit.Sound, SoundFX.Played[^1].sound);
 
         // The game's role upgrades hold a ToolBudget upgrade; the shop offers the others.
         Assert.Contains(Resources.Load<RoleUpgradeList>("Incremental/RoleUpgrades").upgrades, u => u.stat == RoleUpgradeList.Stat.ToolBudget);

@@ -37,11 +37,10 @@ public class EventTests : SessionTest
     {
         UnityEngine.Random.InitState(3);
         HostSession.Start(Slot, true);
-        CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
+        CameraShaker shaker = CameraShaker.Instance;
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
-        CartCargoBed bed = Spawn<CartCargoBed>("Rack", IncrementalLab.Instance.Mat.position + new Vector3(2f, 1f, 2f));
-        bed.Slots = new[] { bed.transform };
-        bed.gameObject.AddComponent<ToolRackSpot>();
+        HostSession.Player.ServerTeleport(new Vector3(-4f, 0f, 0f), Quaternion.identity);
+        CartCargoBed bed = HostSession.Lab.Rack;
         HeldItem racked = Item("Crate", bed.transform.position);
         Assert.True(bed.ServerStow(racked));
         HeldItem held = Item("Lamp", Vector3.zero);
@@ -78,7 +77,8 @@ public class EventTests : SessionTest
     public void TremorShakeFollowsTheAccessibilitySettingAndHeldItemsStayWithTossOff()
     {
         HostSession.Start(Slot, true);
-        CameraShaker shaker = new GameObject("Camera").AddComponent<CameraShaker>();
+        CameraShaker shaker = CameraShaker.Instance;
+        HostSession.Player.ServerTeleport(new Vector3(-4f, 0f, 0f), Quaternion.identity);
         HeldItem held = Item("Lamp", Vector3.zero);
         HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
         Survey();
@@ -170,7 +170,8 @@ public class EventTests : SessionTest
         Assert.False(drill.IsRunning);
         drill.OnUseStart();
         Assert.False(drill.IsRunning);
-        Assert.Single(station.Apps);
+        // The sedation puzzle is spawned to the crew.
+        Assert.True(NetworkServer.spawned.ContainsValue(Assert.Single(station.Apps).netIdentity));
 
         Host.Run(2f, Dt);
         SaveManager.Save(Slot);

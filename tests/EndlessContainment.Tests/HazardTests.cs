@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using Mirror;
 using UnityEngine;
@@ -13,26 +12,15 @@ public class HazardTests : SessionTest
     private static ConfigEntry<T> Entry<T>(string section, string key) =>
         Config.TryGetEntry(section, key, out ConfigEntry<T> entry) ? entry : throw new InvalidOperationException(key);
 
-    /// <summary>Scene content the game serializes into private fields.</summary>
-    private static void Set(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-            if (info != null) { info.SetValue(target, value); return; }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
-    }
-
     [Fact]
     public void FullGaugeStartsOneEligibleEventThatIsNotTheLastTypeNorSwitchedOffAndTheSwapEndsIt()
     {
         UnityEngine.Random.InitState(11);
         HostSession.Start(11, true);
         EventDirector director = HostSession.Director;
-        // The game's six events (the eyes counting as a shake consequence) and the plug-in's eleven.
+        // The game's six events (the eyes and the field counting as shake consequences) and the plug-in's eleven.
         EyeballEvent eyes = director.Events.OfType<EyeballEvent>().Single();
-        eyes.ShakeConsequence = true;
+        Assert.True(Hazards.EligibleType(eyes));
         Assert.Equal(17, director.Events.Count);
         AgitationManager gauge = HostSession.Lab.Gauge;
         ConfigEntry<bool> floorClaim = AgitationPool.Setting(Facility.Instance.FloorClaim);
@@ -65,6 +53,8 @@ public class HazardTests : SessionTest
                 Assert.IsNotType<FloorClaimEvent>(running);
                 last = running.GetType();
                 director.ServerEnd(running);
+                // A burst pipe keeps its event going until it is patched.
+                if (running is PipeBurstEvent) HostSession.Lab.Pipe.ServerPatchAll();
                 Host.Run(3f, 0.5f);
                 Assert.Equal(0, director.RunningCount);
             }
@@ -72,7 +62,9 @@ public class HazardTests : SessionTest
             director.ServerForceRun(eyes, true);
             Host.Run(3.5f, 0.5f);
             Assert.True(eyes.IsRunning);
-            // The egg is mined out: the swap carries it away.
+            // The egg is mined out, its shell plates and its flesh: the swap carries it away.
+            EggShellManager shell = HostSession.Lab.Shell.Shell;
+            foreach (EggShellChunk plate in shell.Chunks) shell.ApplyHit(plate.ChunkId, 1f);
             HostSession.Lab.Terrain.ApplyTerraform(Vector3.zero, 1f, 100f, 255, null, null);
             Host.Step(0.5f);
             Assert.True(IncrementalEggSwap.ServerSwapping);
@@ -127,12 +119,8 @@ public class HazardTests : SessionTest
         Light lamp = HostSession.Lab.Lamp;
         MiningRig rig = Spawn<MiningRig>("Rig", new Vector3(1f, 0f, 1f));
         rig.ServerPlant(HostSession.Lab.Egg);
-        CollectorDepot depot = Spawn<CollectorDepot>("Depot", new Vector3(0f, 0f, -400f));
-        GameObject bot = new GameObject("Collector");
-        bot.AddComponent<NetworkIdentity>();
-        Set(bot.AddComponent<IncrementalCollector>(), "_driver", bot.AddComponent<CollectorDriver>());
-        Set(bot.GetComponent<IncrementalCollector>(), "depot", depot);
-        NetworkServer.Spawn(bot);
+        CollectorDepot depot = HostSession.Lab.Depot;
+        GameObject bot = HostSession.Lab.Collector.gameObject;
         uint lantern = LabScene.Lantern.GetComponent<NetworkIdentity>().assetId;
         Host.Run(1f, 0.5f);
 

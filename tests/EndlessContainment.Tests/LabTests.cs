@@ -33,6 +33,9 @@ public class LabTests : SessionTest
         Assert.Contains("This shop is out of service.", GUIHost.Texts());
         Assert.Single(shop.basket);
         Assert.False(shop.GetComponent<ComputerStation>().CanEnter(HostSession.Player));
+        int spawned = NetworkServer.spawned.Count;
+        Object.FindFirstObjectByType<CartTerminal>().ServerUnlocked();
+        Assert.Equal(spawned, NetworkServer.spawned.Count);
         lab.Workbot.ServerClose();
         lab.Workbot.ServerOpen();
         Assert.False(lab.Workbot.IsOpen);

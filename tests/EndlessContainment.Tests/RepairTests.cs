@@ -79,10 +79,10 @@ public class RepairTests : SessionTest
         Assert.False(tank.ServerHasToSell(Me));
 
         HostSession.Player.ServerTeleport(pipe.transform.position + Vector3.left, Quaternion.identity);
-        pipe.Leaks[0].Interact(holder);
+        Assert.Same(pipe.Leaks[0], Interact(HostSession.Player, pipe.Leaks[0].transform.position));
         Assert.True(pipe.IsLeaking);
         Assert.Equal(2f, Shell(tank), 3);
-        pipe.Leaks[1].Interact(holder);
+        Assert.Same(pipe.Leaks[1], Interact(HostSession.Player, pipe.Leaks[1].transform.position));
         Assert.False(pipe.IsLeaking);
         Assert.Contains("All pipes repaired. Eggshell sales are available again.", Chat);
         Assert.Equal(0f, Shell(tank), 3);
@@ -97,7 +97,6 @@ public class RepairTests : SessionTest
     {
         HostSession.Start(26, true);
         var (tank, pipe, burst) = Lab();
-        var holder = HostSession.Player.ItemHolder;
         var door = new GameObject("Pump room door").AddComponent<SwingDoor>();
         pipe.Door = door;
         door.ServerClose();
@@ -109,13 +108,13 @@ public class RepairTests : SessionTest
         Assert.Single(ShopDelivery.Queue);
 
         HostSession.Player.ServerTeleport(pipe.transform.position + Vector3.left, Quaternion.identity);
-        pipe.Leaks[0].Interact(holder);
+        Assert.Same(pipe.Leaks[0], Interact(HostSession.Player, pipe.Leaks[0].transform.position));
         Assert.Equal("This leak needs 1 eggshell in your tank.", Notice);
         // Eggshell dug from an egg earlier is in the tank: it patches both leaks before the parcel lands.
         var pack = (IncrementalTank.Pack)typeof(IncrementalTank).GetMethod("PackOf", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tank, new object[] { Me });
         pack.units[TankKey.Of(ResourceType.Eggshell, 3)] = pack.total = pack.cents = 2f;
-        pipe.Leaks[0].Interact(holder);
-        pipe.Leaks[1].Interact(holder);
+        Assert.Same(pipe.Leaks[0], Interact(HostSession.Player, pipe.Leaks[0].transform.position));
+        Assert.Same(pipe.Leaks[1], Interact(HostSession.Player, pipe.Leaks[1].transform.position));
         Assert.False(pipe.IsLeaking);
         Assert.Contains("All pipes repaired. Eggshell sales are available again.", Chat);
         Assert.Equal(0f, Shell(tank), 3);

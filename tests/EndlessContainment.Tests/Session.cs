@@ -63,6 +63,14 @@ public abstract class SessionTest : IDisposable
         return component;
     }
 
+    /// <summary>A copy of a prefab spawned by the server.</summary>
+    protected static T Spawn<T>(T prefab, Vector3 at) where T : Component
+    {
+        T spawned = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+        NetworkServer.Spawn(spawned.gameObject);
+        return spawned;
+    }
+
     /// <summary>The host opens the F7 menu, unlocks its Debug tab, presses a button, reads the reply, closes.</summary>
     protected static string DebugPress(string button)
     {
@@ -78,6 +86,28 @@ public abstract class SessionTest : IDisposable
         Keyboard.current.Tap(Key.F7);
         Frames(1);
         return reply;
+    }
+
+    /// <summary>The player aims at a point and presses Interact on what the aim finds.</summary>
+    protected static Component Interact(Player player, Vector3 at)
+    {
+        PlayerItemHolder holder = player.ItemHolder;
+        Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
+        holder.Aim(eye, Quaternion.LookRotation(at - eye));
+        holder.FindInteractTarget(out _, out Component target);
+        if (target is Interactable thing) thing.Interact(holder);
+        Host.Step(HostSession.Frame);
+        return target;
+    }
+
+    /// <summary>The player swings the tool in their hands at a point: the game's strike on the first thing the aim ray hits
+    /// that is not their own body.</summary>
+    protected static SwingOutcome Swing(Player player, Vector3 at)
+    {
+        Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
+        RaycastHit hit = Physics.RaycastAll(eye, (at - eye).normalized, 4f).OrderBy(candidate => candidate.distance)
+            .FirstOrDefault(candidate => candidate.collider.GetComponentInParent<Player>() != player);
+        return ToolStrike.PickWork(hit, IncrementalTools.LayersFor(player.HeldItem), 0.5f, 0.3f);
     }
 
     /// <summary>Runs frames until the facility's survey has placed the consoles.</summary>

@@ -19,9 +19,7 @@ public class StalkerTests : SessionTest
         HostSession.Start(13, true);
         Player host = HostSession.Player;
         host.ServerTeleport(new Vector3(5f, 0f, 5f), Quaternion.identity);
-        Camera eye = new GameObject("View").AddComponent<Camera>();
-        eye.transform.SetParent(host.GetCharacter().transform, false);
-        eye.transform.localPosition = Vector3.up * 1.6f;
+        Camera eye = host.ViewCamera;
         Look(eye, new Vector3(-20f, 1.6f, -20f));
         GameObject tool = new GameObject("Wrench");
         tool.AddComponent<NetworkIdentity>();

@@ -24,13 +24,6 @@ public class ToolTests : SessionTest
         return component;
     }
 
-    private static T Spawn<T>(T prefab, Vector3 at) where T : Component
-    {
-        T spawned = Object.Instantiate(prefab, at, Quaternion.identity);
-        NetworkServer.Spawn(spawned.gameObject);
-        return spawned;
-    }
-
     private static int Beetles => Object.FindObjectsByType<Beetle>(FindObjectsSortMode.None).Length;
 
     public override void Dispose()
@@ -89,8 +82,11 @@ public class ToolTests : SessionTest
         var starter = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, all));
         Assert.True(starter.volume > 0f);
         Assert.Equal(0.5f * starter.volume, starter.activity, 4);
+        // The host swings the MK2 shovel at the egg from beside it.
         Hold(1);
-        var doubled = Measure(() => sync.RequestDig(inside, 0.5f, 0.3f, Vector3.up, all));
+        Player host = HostSession.Player;
+        host.ServerTeleport(inside + Vector3.right * (terrain.EggMesh.Radius + 1f), Quaternion.identity);
+        var doubled = Measure(() => Assert.Equal(SwingOutcome.Work, Swing(host, inside + Vector3.up)));
         Assert.True(doubled.volume > 0f);
         Assert.Equal(0.5f * doubled.volume / scoop * 2f, doubled.activity, 3);
         // A guest's dig arrives as a command from their connection, with the MK2 shovel in their hands.
@@ -121,13 +117,14 @@ public class ToolTests : SessionTest
         Assert.True(launched.Lit);
         Assert.True(launchedBlast.volume > 0f);
         Assert.Equal(0.5f * launchedBlast.volume / scoop * 0.5f * 2f, launchedBlast.activity, 3);
-        // The blasts' breaks spread over the next frames; no shell plate is there to hit yet.
+        // The blasts' breaks spread over the next frames.
         Frames(10);
 
         // Three MK2 pickaxe hits loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
         Hold(3);
-        plates.AddChunk(1, Vector3.zero, 0.17f);
-        var hits = Measure(() => { for (int i = 0; i < 3; i++) shellSync.ServerProcessHit(plates.transform.position, NetworkServer.localConnection); });
+        EggShellChunk plate = plates.Chunks[0];
+        var hits = Measure(() => { for (int i = 0; i < 3; i++) shellSync.ServerProcessHit(plate.WorldCenter, NetworkServer.localConnection); });
+        Assert.True(plate.loose);
         Assert.Equal(1, shellSync.LooseChunks);
         Assert.Equal(1f * 0.17f / 0.34f * 2f, hits.activity, 3);
     }
