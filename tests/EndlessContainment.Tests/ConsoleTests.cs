@@ -14,8 +14,7 @@ public class ConsoleTests : SessionTest
         LabScene lab = HostSession.Lab;
         Facility facility = Survey();
         PlayerItemHolder hands = HostSession.Player.ItemHolder;
-        HostSession.Player.playerController.steamId = 7656;
-        IncrementalTank.ServerCreditBlastDig(7656, Vector3.zero, 1f, 0, 1f);
+        IncrementalTank.ServerCreditBlastDig(HostSession.Player.playerController.steamId, Vector3.zero, 1f, 0, 1f);
         foreach (CashInMachine box in lab.Boxes)
         {
             box.SecondsPerSale = 600f;

@@ -218,10 +218,9 @@ public class CrisisTests : SessionTest
         Assert.Equal(5f, beam.range, 3);
     }
 
-    /// <summary>The host (with a Steam id) stands 1.8 m clear of the egg's surface, off its +x +z side.</summary>
+    /// <summary>The host stands 1.8 m clear of the egg's surface, off its +x +z side.</summary>
     private static void Beside(EggTerrainSync egg, Player host)
     {
-        host.GetComponent<PlayerController>().steamId = 76561190000000021ul;
         host.ServerTeleport(egg.transform.position + new Vector3(1f, 0f, 1f).normalized * (egg.Terrain.EggMesh.Radius + 1.8f), Quaternion.identity);
         Host.Step(Frame);
     }
@@ -272,7 +271,7 @@ public class CrisisTests : SessionTest
         TendrilPiece[] pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
         Assert.Equal(grown, pieces.Length);
         // The tank came back full from the digs before the save: its contents are sold first.
-        while (IncrementalTank.Instance.ServerNextToSell(76561190000000021ul, out int key, out _)) IncrementalTank.Instance.ServerSell(76561190000000021ul, key);
+        while (IncrementalTank.Instance.ServerNextToSell(host.playerController.steamId, out int key, out _)) IncrementalTank.Instance.ServerSell(host.playerController.steamId, key);
 
         Pickaxe pickaxe = Spawn<Pickaxe>("Pickaxe", Vector3.zero);
         host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(pickaxe.netId);
@@ -283,6 +282,6 @@ public class CrisisTests : SessionTest
             pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
         }
         Assert.Equal(grown - 1, pieces.Length);
-        Assert.True(IncrementalTank.Instance.Peek(76561190000000021ul).total > 0f);
+        Assert.True(IncrementalTank.Instance.Peek(host.playerController.steamId).total > 0f);
     }
 }

@@ -216,8 +216,14 @@ public class EventTests : SessionTest
         long before = egg.Terrain.SolidVoxels;
         TerrainType[] all = egg.Terrain.TypeRegistry.Types;
         if (guest == null) egg.RequestDig(at, 1f, 1f, Vector3.right, all);
-        else egg.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
-            egg.Terrain.transform.InverseTransformPoint(at), 1f, 1f, at, Vector3.right, egg.BuildBreakMask(all), guest);
+        else
+        {
+            egg.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
+                egg.Terrain.transform.InverseTransformPoint(at), 1f, 1f, at, Vector3.right, egg.BuildBreakMask(all), guest);
+            // The guest sells what the hit put in its tank, so a full tank never refuses the next hit.
+            ulong id = IncrementalTank.ServerSteamId(guest);
+            while (IncrementalTank.Instance.ServerNextToSell(id, out int key, out _)) IncrementalTank.Instance.ServerSell(id, key);
+        }
         return before - egg.Terrain.SolidVoxels;
     }
 

@@ -11,7 +11,7 @@ namespace EndlessContainment.Tests;
 
 public class RepairTests : SessionTest
 {
-    private const ulong Me = 76561198000000025UL;
+    private static ulong Me => HostSession.Player.playerController.steamId;
     private const float Coarse = 0.25f;
 
     private static string Notice => (string)typeof(FacilityMenu).GetField("notice", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -28,12 +28,9 @@ public class RepairTests : SessionTest
     private static float Shell(IncrementalTank tank) =>
         tank.Peek(Me)?.units.Where(u => TankKey.TypeOf(u.Key) == ResourceType.Eggshell).Sum(u => u.Value) ?? 0f;
 
-    /// <summary>The host's Steam id, and the lab's tank, pipe and burst event.</summary>
-    private static (IncrementalTank tank, BurstPipe pipe, PipeBurstEvent burst) Lab()
-    {
-        HostSession.Player.GetComponent<PlayerController>().steamId = Me;
-        return (HostSession.Lab.Tank, HostSession.Lab.Pipe, HostSession.Director.Events.OfType<PipeBurstEvent>().Single());
-    }
+    /// <summary>The lab's tank, pipe and burst event.</summary>
+    private static (IncrementalTank tank, BurstPipe pipe, PipeBurstEvent burst) Lab() =>
+        (HostSession.Lab.Tank, HostSession.Lab.Pipe, HostSession.Director.Events.OfType<PipeBurstEvent>().Single());
 
     [Fact]
     public void ABurstPipeBringsAShellParcelWhoseEggshellPatchesTheLeaks()

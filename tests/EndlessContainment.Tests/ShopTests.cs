@@ -13,14 +13,12 @@ public class ShopTests : SessionTest
 {
     private const float Coarse = 0.1f;
 
-    private const ulong HostId = 76561198000000035UL, GuestId = 76561198000000036UL;
+    /// <summary>The Steam ids of the host and of the guest on connection 1.</summary>
+    private static ulong HostId => HostSession.Player.playerController.steamId;
 
-    private static NetworkConnectionToClient Join(int id, ulong steamId)
-    {
-        var conn = Join(id, new Vector3(2f, 0f, 0f));
-        conn.identity.GetComponent<PlayerController>().steamId = steamId;
-        return conn;
-    }
+    private static ulong GuestId => NetworkServer.connections[1].identity.GetComponent<PlayerController>().steamId;
+
+    private static NetworkConnectionToClient Join(int id) => Join(id, new Vector3(2f, 0f, 0f));
 
     /// <summary>The host's body puts on its coat; returns the coat's property block of each material slot.</summary>
     private static MaterialPropertyBlock[] Wear()
@@ -41,8 +39,7 @@ public class ShopTests : SessionTest
     {
         int mark = LogMark;
         HostSession.Start(35, true);
-        HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
-        var guest = Join(1, GuestId);
+        var guest = Join(1);
         var (wardrobe, shop, badge) = (HostSession.Lab.Coats, HostSession.Lab.CoatShop, HostSession.Lab.Badge);
         Assert.Contains("Added 193 outfits to 3 original uniforms.", LogSince(mark));
         shop.BuildCoatList();
@@ -79,7 +76,6 @@ public class ShopTests : SessionTest
     public void TheGoldOutfitCostsAFlatPriceWithoutTaxAndIsWornAsMetal()
     {
         HostSession.Start(135, true);
-        HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
         var (wardrobe, shop, badge) = (HostSession.Lab.Coats, HostSession.Lab.CoatShop, HostSession.Lab.Badge);
         int gold = 3 + 192;
         shop.SelectedCoat = 3 + 128;
@@ -104,7 +100,7 @@ public class ShopTests : SessionTest
     public void AToolFinishBoughtInTheShopTabArrivesPaintedSavedAndSentToEveryClient()
     {
         HostSession.Start(33, true);
-        var guest = Join(1, GuestId);
+        var guest = Join(1);
         IncrementalTools.CrewMoney = 20000;
 
         Menu.Open();
@@ -129,7 +125,7 @@ public class ShopTests : SessionTest
         tool.transform.Find("Handle").GetComponent<Renderer>().GetPropertyBlock(block, 0);
         Assert.False(block.HasColor("_BaseColor"));
         Assert.Contains(guest.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
-        var late = Join(2, 76561198000000037UL);
+        var late = Join(2);
         NetworkServer.Receive(late, new FacilityWire.Request { kind = FacilityWire.Action.Join });
         Assert.Contains(late.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
         // Saved with the item: the tool loaded back from the save is painted again.
@@ -151,7 +147,7 @@ public class ShopTests : SessionTest
     public void WithSeparateWalletsTheBuyersWalletPaysOrAFundingRequestOrdersOnceFunded()
     {
         HostSession.Start(33, true);
-        var guest = Join(1, GuestId);
+        var guest = Join(1);
         IncrementalTools.CrewMoney = 100000;
         var buy = new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 3, revision = 9, subject = 10000 };
         try
