@@ -1,5 +1,5 @@
-// Stand-in for the game's CollisionEventForwarder (host program, not rebuilt): passes a trigger entry
-// forwarded to it on to whoever listens.
+// Stand-in for the game's CollisionEventForwarder (host program, not rebuilt): passes the engine's
+// trigger entries on its object on to whoever listens.
 using System;
 using UnityEngine;
 
@@ -7,7 +7,7 @@ public class CollisionEventForwarder : MonoBehaviour
 {
     public event Action<Collider> TriggerEntered;
 
-    public void Forward(Collider other)
+    private void OnTriggerEnter(Collider other)
     {
         TriggerEntered?.Invoke(other);
     }

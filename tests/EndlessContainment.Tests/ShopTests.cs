@@ -34,6 +34,16 @@ public class ShopTests : SessionTest
         }).ToArray();
     }
 
+    /// <summary>An item let fall into the recycler's hopper from a metre above it (with a body,
+    /// which the scene's item prefabs lack).</summary>
+    private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem
+    {
+        var item = Object.Instantiate(prefab, recycler.DetectionTrigger.transform.position + Vector3.up, Quaternion.identity);
+        item.gameObject.AddComponent<Rigidbody>();
+        NetworkServer.Spawn(item.gameObject);
+        return item;
+    }
+
     [Fact]
     public void ExtraUniformsAreBoughtWithYourOwnBadgeOwnedSavedAndWornWithTheirBands()
     {
@@ -186,22 +196,17 @@ public class ShopTests : SessionTest
     {
         HostSession.Start(34, true);
         var recycler = HostSession.Lab.Recycler;
-        var hopper = recycler.DetectionTrigger;
-        var lantern = Object.Instantiate(LabScene.Lantern, hopper.transform.position, Quaternion.identity);
-        NetworkServer.Spawn(lantern.gameObject);
         long money = IncrementalTools.CrewMoney;
 
         // The lantern falls into the hopper: the engine reports it to the hopper's trigger.
-        recycler.DetectionTrigger.Forward(lantern.GetComponent<Collider>());
+        var lantern = Drop(LabScene.Lantern, recycler);
         Host.Run(2.5f, Coarse);
         Assert.Equal(("lantern", "Lantern", 1000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
         Assert.Equal(money + 1000, IncrementalTools.CrewMoney);
         Assert.True(lantern == null);
 
         // Tools keep their own payout: half the MK2 pickaxe's price.
-        var pickaxe = Object.Instantiate(LabScene.Tools.tiers[3].prefab, hopper.transform.position, Quaternion.identity);
-        NetworkServer.Spawn(pickaxe.gameObject);
-        recycler.DetectionTrigger.Forward(pickaxe.GetComponentInChildren<Collider>());
+        Drop(LabScene.Tools.tiers[3].prefab, recycler);
         Host.Run(2.5f, Coarse);
         Assert.Equal(("pickaxe2", "MK2 pickaxe", 5000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
     }

@@ -124,12 +124,12 @@ namespace UnityEngine
             return null;
         }
 
-        private static void Call(Component c, MethodInfo method)
+        private static void Call(Component c, MethodInfo method, params object[] arguments)
         {
             if (method == null) return;
             try
             {
-                object result = method.Invoke(c, null);
+                object result = method.Invoke(c, arguments);
                 if (result is IEnumerator routine && c is MonoBehaviour mb && !mb.m_Destroyed && mb.gameObject.activeInHierarchy)
                     StartCoroutine(mb, routine);
             }
@@ -141,6 +141,12 @@ namespace UnityEngine
             {
                 Debug.LogException(e, c);
             }
+        }
+
+        // A message with one argument (a physics message such as OnTriggerEnter) to the scripts of an object.
+        internal static void Send(GameObject go, string message, object argument)
+        {
+            foreach (MonoBehaviour b in go.GetComponents<MonoBehaviour>()) Call(b, FindMethod(b.GetType(), message, 1), argument);
         }
 
         private static void Broadcast(Func<Messages, MethodInfo> pick)

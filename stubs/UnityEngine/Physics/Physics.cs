@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's Physics (host engine, not rebuilt): queries answered from the enabled colliders
 // of active objects in loaded scenes, honouring layer masks and trigger handling; casts test the
-// shapes grown by the cast radius. Simulate moves non-kinematic Rigidbodies (gravity, landing, sleeping).
+// shapes grown by the cast radius. Simulate moves non-kinematic Rigidbodies (gravity, landing, sleeping)
+// and tells a trigger that a body moved into it (OnTriggerEnter).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -182,7 +183,8 @@ namespace UnityEngine
         }
 
         // One fixed step for every awake, non-kinematic body: gravity, motion, and landing on the first
-        // non-trigger collider below its own colliders (then it slows and falls asleep once still).
+        // non-trigger collider below its own colliders (then it slows and falls asleep once still); a trigger
+        // that one of its colliders comes to overlap gets OnTriggerEnter with that collider.
         public static void Simulate(float step)
         {
             foreach (Rigidbody body in Object.FindAll<Rigidbody>(false).ToArray())
@@ -231,6 +233,15 @@ namespace UnityEngine
                     if (landed) body.angularVelocity *= 0.5f;
                 }
                 body.linearVelocity = velocity;
+                List<Collider> inside = new List<Collider>();
+                foreach (Collider collider in own)
+                    foreach (Collider trigger in OverlapBox(collider.bounds.center, collider.bounds.extents, Quaternion.identity, AllLayers, QueryTriggerInteraction.Collide))
+                        if (trigger.isTrigger && trigger.attachedRigidbody != body && !inside.Contains(trigger))
+                        {
+                            inside.Add(trigger);
+                            if (!body.triggers.Contains(trigger)) Host.Send(trigger.gameObject, "OnTriggerEnter", collider);
+                        }
+                body.triggers = inside;
                 body.stillSteps = landed && velocity.sqrMagnitude < 0.0025f && body.angularVelocity.sqrMagnitude < 0.01f ? body.stillSteps + 1 : 0;
                 if (body.stillSteps >= 10) body.Sleep();
             }

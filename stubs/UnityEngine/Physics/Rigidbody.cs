@@ -1,10 +1,14 @@
 // Stand-in for UnityEngine's Rigidbody (host engine, not rebuilt): velocities and forces are stored and
-// Physics.Simulate moves non-kinematic bodies (gravity, landing on colliders below, sleeping when still).
+// Physics.Simulate moves non-kinematic bodies (gravity, landing on colliders below, sleeping when still)
+// and keeps the triggers each body is in.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class Rigidbody : Component
     {
         internal int stillSteps;
+        internal List<Collider> triggers = new List<Collider>();
         private bool sleeping;
 
         public bool isKinematic { get; set; }
