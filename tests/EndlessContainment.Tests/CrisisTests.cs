@@ -156,18 +156,31 @@ public class CrisisTests : SessionTest
         HostDig(egg);
         Assert.Equal(digs, egg.Digs);
 
-        Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
         for (int i = 0; i < 3; i++)
         {
-            host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(specimens[i].netId);
+            if (i == 1)
+            {
+                // Saved with one shredded and loaded on a new host: the two left come back, and no more.
+                SaveManager.Save(24);
+                HostSession.Stop();
+                HostSession.Start(24, false);
+                Host.Run(2f, 0.1f);
+                (egg, host) = (HostSession.Lab.Egg, HostSession.Player);
+                digs = egg.Digs;
+                Assert.Equal(2, Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).Length);
+            }
+            Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
+            Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
+            host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(specimen.netId);
             host.ServerTeleport(new Vector3(intake.x - 0.85f, 0f, intake.z), Quaternion.identity);
             Assert.IsType<SpecimenIntake>(Interact(host, intake));
             Host.Run(2.5f, 0.1f);
-            Assert.True(specimens[i] == null);
+            Assert.True(specimen == null);
             if (i < 2) Assert.True(Shows("Specimens processed  " + (i + 1) + " / 3"));
         }
         Assert.True(Shows("All three specimens processed. The egg is softening."));
         Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.Empty(Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None));
         HostDig(egg);
         Assert.Equal(digs + 1, egg.Digs);
     }
