@@ -2,7 +2,7 @@
 // shop. It knows the tier catalogue and role upgrades, sells tiers to a client's BuyMessage (charging
 // the crew's money and taking stock, or telling the buyer why not), orders them through the delivery
 // hatch, spawns the delivered tool, restocks stocked tiers (dynamite) over time, and tells which tier a
-// held tool is.
+// held tool is. The local player's money is the crew's, or the wallet a wallet plug-in hooks in.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -29,8 +29,10 @@ public class IncrementalTools : MonoBehaviour
 
     public static IncrementalTools Instance { get; private set; }
     public static long CrewMoney;
+    // What the local player may spend when a wallet plug-in says so, in place of the crew's money.
+    public static Func<long> LocalWallet;
     public static bool LocalMoneyKnown => Instance != null;
-    public static long LocalCrewMoney => CrewMoney;
+    public static long LocalCrewMoney => LocalWallet != null ? LocalWallet() : CrewMoney;
 
     private static readonly Dictionary<HeldItem, int> s_spawnedTiers = new Dictionary<HeldItem, int>();
 

@@ -1,6 +1,7 @@
 // Stand-in for Mirror's NetworkServer (networking library, replaced by a small working one): the
 // server half of a one-process host. Handlers are keyed by message id and read their message back
-// through Reader<T>; spawning hands out netIds and, in host mode, also fills the local client's map.
+// through Reader<T>, and while they run the server knows whose message it is handling; spawning hands out
+// netIds and, in host mode, also fills the local client's map.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,9 @@ namespace Mirror
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
         public static LocalConnectionToClient localConnection { get; private set; }
+
+        // The connection whose message the handlers are running for (null between messages).
+        public static NetworkConnectionToClient handlingConnection { get; private set; }
 
         public static Action<NetworkConnectionToClient> OnConnectedEvent;
 
@@ -162,7 +166,10 @@ namespace Mirror
                 return;
             }
             conn.lastMessageTime = NetworkTime.localTime;
+            NetworkConnectionToClient outer = handlingConnection;
+            handlingConnection = conn;
             handler.invoke(conn, reader);
+            handlingConnection = outer;
         }
 
         public static void SendToAll<T>(T message, int channelId = Channels.Reliable, bool sendToReadyOnly = false)

@@ -1,19 +1,33 @@
 // Stands in for the optional Separate Wallets plug-in (a peer plug-in, not rebuilt): the static
 // members Endless Containment binds by name (Compatibility.PersonalWallets, ToolFundingAvailable,
-// RunToolPurchase and Wire.HostSupportsWallets) over a small wallet per player. A purchase the buyer's
-// wallet covers is paid and checked out at once; otherwise a funding request opens, and once other
-// players' contributions cover the price the purchase is replayed. The price is the game's for the key's
-// tier. The wallets' cents are put into the crew's money for the game's purchase, which takes them there,
-// so the crew's own money is left as it was; when the game takes none, the payers get them back.
+// RunToolPurchase and Wire.HostSupportsWallets) over a small wallet per player; while the host runs
+// wallets, the money the game reports to the local player is that player's wallet. The buyer is the
+// player whose message the server is handling. A purchase the buyer's wallet covers is paid and checked
+// out at once; otherwise a funding request opens, and once other players' contributions cover the price
+// the purchase is replayed. The price is the game's for the key's tier. The wallets' cents are put into
+// the crew's money for the game's purchase, which takes them there, so the crew's own money is left as it
+// was; when the game takes none, the payers get them back.
 using System;
 using System.Collections.Generic;
+using Mirror;
 
 namespace SeparateWallets
 {
     public static class Wire
     {
-        // The host announces whether it runs personal wallets.
-        public static bool HostSupportsWallets { get; set; }
+        private static bool hostSupportsWallets;
+
+        // The host announces whether it runs personal wallets; while it does, the game's local money is the
+        // local player's wallet.
+        public static bool HostSupportsWallets
+        {
+            get => hostSupportsWallets;
+            set
+            {
+                hostSupportsWallets = value;
+                IncrementalTools.LocalWallet = value ? () => Wallets.Balance(Player.Local.playerController.steamId) : (Func<long>)null;
+            }
+        }
     }
 
     public static class Compatibility
@@ -72,8 +86,8 @@ namespace SeparateWallets
 
         public static bool FundingEnabled = true;
 
-        // The player whose purchase is being handled, as the host sets it.
-        public static ulong Buyer;
+        // The player whose purchase is being handled: the player of the connection whose message the server handles.
+        public static ulong Buyer => NetworkServer.handlingConnection.identity.GetComponent<PlayerController>().steamId;
 
         public static long Balance(ulong player) => balances.TryGetValue(player, out long cents) ? cents : 0L;
 
@@ -129,7 +143,6 @@ namespace SeparateWallets
             balances.Clear();
             Requests.Clear();
             FundingEnabled = true;
-            Buyer = 0ul;
             Wire.HostSupportsWallets = false;
         }
     }

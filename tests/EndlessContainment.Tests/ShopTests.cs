@@ -163,7 +163,6 @@ public class ShopTests : SessionTest
         try
         {
             SeparateWallets.Wire.HostSupportsWallets = true;
-            SeparateWallets.Wallets.Buyer = GuestId;
             SeparateWallets.Wallets.Deposit(GuestId, 10000);
             NetworkServer.Receive(guest, buy);
             Assert.Equal("Order placed. Collect your tool at the delivery platform.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
@@ -184,6 +183,16 @@ public class ShopTests : SessionTest
             Assert.Equal(10000, SeparateWallets.Wallets.Balance(GuestId));
             // The wallets paid both: the crew's money is as it was.
             Assert.Equal(100000, IncrementalTools.CrewMoney);
+
+            // The host's Shop tab shows the host's wallet, which is short of the MK2 price: it offers to fund.
+            SeparateWallets.Wallets.Deposit(HostId, 5000);
+            Menu.Open();
+            GUIHost.Press("Shop");
+            Frames();
+            GUIHost.Press("MK2 pickaxe");
+            Frames();
+            Assert.Contains("Your wallet  $50.00", GUIHost.Texts());
+            Assert.Contains("Fund  $100.00", GUIHost.Texts());
         }
         finally
         {
