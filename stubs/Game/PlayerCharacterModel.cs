@@ -1,5 +1,6 @@
 // Stand-in for the game's PlayerCharacterModel (host program, not rebuilt): the visible body of a
-// player: body mesh, coat renderer tinted for the owner's coat, and the name texture.
+// player: body mesh, coat renderer tinted for the owner's coat (put on again when the owner's coat
+// changes), and the name texture.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,6 +12,15 @@ public class PlayerCharacterModel : MonoBehaviour
     bool _bodyVisible = true;
 
     public SkinnedMeshRenderer BodyMesh => bodyMesh;
+
+    void OnEnable() => CoatWardrobeManager.AnyCoatChanged += CoatChanged;
+    void OnDisable() => CoatWardrobeManager.AnyCoatChanged -= CoatChanged;
+
+    // The owner's coat changed, or anyone's (0, a loaded wardrobe): the coat is put on again.
+    void CoatChanged(ulong steamId)
+    {
+        if (_coatController != null && (steamId == 0 || steamId == _coatController.steamId)) ApplyCoat();
+    }
 
     public void SetOwner(PlayerController owner)
     {

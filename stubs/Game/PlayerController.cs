@@ -1,6 +1,6 @@
 // Stand-in for the game's PlayerController (host program, not rebuilt): the per-connection player
 // record on the player object: its Player, Steam id (taken from Steam's sign-in when the player spawns)
-// and crew index.
+// and crew index; when the player spawns it is made the owner of the player's body model.
 using Mirror;
 
 public class PlayerController : NetworkBehaviour
@@ -16,6 +16,8 @@ public class PlayerController : NetworkBehaviour
     }
 
     public override void OnStartServer() => steamId = Steam.IdOf(connectionToClient);
+
+    public override void OnStartClient() => GetComponentInChildren<PlayerCharacterModel>().SetOwner(this);
 
     void OnEnable() => GameManager.Register(this);
     void OnDisable() => GameManager.Unregister(this);

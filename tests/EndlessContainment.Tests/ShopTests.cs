@@ -20,11 +20,10 @@ public class ShopTests : SessionTest
 
     private static NetworkConnectionToClient Join(int id) => Join(id, new Vector3(2f, 0f, 0f));
 
-    /// <summary>The host's body puts on its coat; returns the coat's property block of each material slot.</summary>
+    /// <summary>The coat the host's body wears: the coat's property block of each material slot.</summary>
     private static MaterialPropertyBlock[] Wear()
     {
         var model = HostSession.Player.GetCharacter().GetModel();
-        model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
         var coat = (Renderer)model.GetType().GetField("coatRenderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(model);
         return Enumerable.Range(0, coat.sharedMaterials.Length).Select(i =>
         {
