@@ -148,6 +148,7 @@ public sealed class LabScene
         GameObject lantern = new GameObject("Lantern");
         lantern.AddComponent<NetworkIdentity>().assetId = 23001;
         lantern.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.3f, 0.2f);
+        lantern.AddComponent<Rigidbody>();
         GameObject lamp = new GameObject("Lamp");
         lamp.transform.SetParent(lantern.transform, false);
         lamp.AddComponent<Light>().range = 5f;
@@ -212,6 +213,7 @@ public sealed class LabScene
         {
             GameObject prefab = new GameObject(tier.key);
             prefab.AddComponent<NetworkIdentity>().assetId = 33001u + (uint)i;
+            prefab.AddComponent<Rigidbody>();
             // The handle and the head are separate parts, each with its own material.
             foreach ((string part, Vector3 at, Vector3 size) in new[] { ("Handle", Vector3.zero, new Vector3(0.05f, 0.9f, 0.05f)), ("Head", Vector3.up * 0.45f, new Vector3(0.3f, 0.08f, 0.08f)) })
             {

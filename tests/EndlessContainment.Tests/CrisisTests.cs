@@ -149,21 +149,34 @@ public class CrisisTests : SessionTest
         HostDig(egg);
         Assert.Equal(digs, egg.Digs);
 
-        Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
         for (int i = 0; i < 3; i++)
         {
-            // The host catches the specimen: aims at it and picks it up.
-            Vector3 at = specimens[i].transform.position;
+            if (i == 1)
+            {
+                // Saved with one shredded and loaded on a new host: the two left come back, and no more.
+                SaveManager.Save(24);
+                HostSession.Stop();
+                HostSession.Start(24, false);
+                Host.Run(2f, 0.1f);
+                (egg, host) = (HostSession.Lab.Egg, HostSession.Player);
+                digs = egg.Digs;
+                Assert.Equal(2, Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).Length);
+            }
+            // The host catches a specimen: aims at it and picks it up.
+            Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
+            Vector3 at = specimen.transform.position;
             host.ServerTeleport(new Vector3(at.x, 0f, at.z - 1.2f), Quaternion.identity);
             host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
+            Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
             host.ServerTeleport(new Vector3(intake.x - 0.85f, 0f, intake.z), Quaternion.identity);
             Assert.IsType<SpecimenIntake>(Interact(host, intake));
             Host.Run(2.5f, 0.1f);
-            Assert.True(specimens[i] == null);
+            Assert.True(specimen == null);
             if (i < 2) Assert.True(Shows("Specimens processed  " + (i + 1) + " / 3"));
         }
         Assert.True(Shows("All three specimens processed. The egg is softening."));
         Assert.Equal(0, HostSession.Director.RunningCount);
+        Assert.Empty(Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None));
         HostDig(egg);
         Assert.Equal(digs + 1, egg.Digs);
     }
@@ -214,10 +227,9 @@ public class CrisisTests : SessionTest
         Assert.Equal(5f, beam.range, 3);
     }
 
-    /// <summary>The host (with a Steam id) stands 1.8 m clear of the egg's surface, off its +x +z side.</summary>
+    /// <summary>The host stands 1.8 m clear of the egg's surface, off its +x +z side.</summary>
     private static void Beside(EggTerrainSync egg, Player host)
     {
-        host.GetComponent<PlayerController>().steamId = 76561190000000021ul;
         host.ServerTeleport(egg.transform.position + new Vector3(1f, 0f, 1f).normalized * (egg.Terrain.EggMesh.Radius + 1.8f), Quaternion.identity);
         Host.Step(Frame);
     }
@@ -268,7 +280,7 @@ public class CrisisTests : SessionTest
         TendrilPiece[] pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
         Assert.Equal(grown, pieces.Length);
         // The tank came back full from the digs before the save: its contents are sold first.
-        while (IncrementalTank.Instance.ServerNextToSell(76561190000000021ul, out int key, out _)) IncrementalTank.Instance.ServerSell(76561190000000021ul, key);
+        while (IncrementalTank.Instance.ServerNextToSell(host.playerController.steamId, out int key, out _)) IncrementalTank.Instance.ServerSell(host.playerController.steamId, key);
 
         Pickaxe pickaxe = Spawn<Pickaxe>("Pickaxe", Vector3.zero);
         host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(pickaxe.netId);
@@ -279,6 +291,6 @@ public class CrisisTests : SessionTest
             pieces = Object.FindObjectsByType<TendrilPiece>(FindObjectsSortMode.None);
         }
         Assert.Equal(grown - 1, pieces.Length);
-        Assert.True(IncrementalTank.Instance.Peek(76561190000000021ul).total > 0f);
+        Assert.True(IncrementalTank.Instance.Peek(host.playerController.steamId).total > 0f);
     }
 }

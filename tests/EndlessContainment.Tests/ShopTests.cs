@@ -13,20 +13,17 @@ public class ShopTests : SessionTest
 {
     private const float Coarse = 0.1f;
 
-    private const ulong HostId = 76561198000000035UL, GuestId = 76561198000000036UL;
+    /// <summary>The Steam ids of the host and of the guest on connection 1.</summary>
+    private static ulong HostId => HostSession.Player.playerController.steamId;
 
-    private static NetworkConnectionToClient Join(int id, ulong steamId)
-    {
-        var conn = Join(id, new Vector3(2f, 0f, 0f));
-        conn.identity.GetComponent<PlayerController>().steamId = steamId;
-        return conn;
-    }
+    private static ulong GuestId => NetworkServer.connections[1].identity.GetComponent<PlayerController>().steamId;
 
-    /// <summary>The host's body puts on its coat; returns the coat's property block of each material slot.</summary>
+    private static NetworkConnectionToClient Join(int id) => Join(id, new Vector3(2f, 0f, 0f));
+
+    /// <summary>The coat the host's body wears: the coat's property block of each material slot.</summary>
     private static MaterialPropertyBlock[] Wear()
     {
         var model = HostSession.Player.GetCharacter().GetModel();
-        model.SetOwner(HostSession.Player.GetComponent<PlayerController>());
         var coat = (Renderer)model.GetType().GetField("coatRenderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(model);
         return Enumerable.Range(0, coat.sharedMaterials.Length).Select(i =>
         {
@@ -36,13 +33,20 @@ public class ShopTests : SessionTest
         }).ToArray();
     }
 
+    /// <summary>An item let fall into the recycler's hopper from a metre above it.</summary>
+    private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem
+    {
+        var item = Object.Instantiate(prefab, recycler.DetectionTrigger.transform.position + Vector3.up, Quaternion.identity);
+        NetworkServer.Spawn(item.gameObject);
+        return item;
+    }
+
     [Fact]
     public void ExtraUniformsAreBoughtWithYourOwnBadgeOwnedSavedAndWornWithTheirBands()
     {
         int mark = LogMark;
         HostSession.Start(35, true);
-        HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
-        var guest = Join(1, GuestId);
+        var guest = Join(1);
         var (wardrobe, shop, badge) = (HostSession.Lab.Coats, HostSession.Lab.CoatShop, HostSession.Lab.Badge);
         Assert.Contains("Added 193 outfits to 3 original uniforms.", LogSince(mark));
         shop.BuildCoatList();
@@ -79,7 +83,6 @@ public class ShopTests : SessionTest
     public void TheGoldOutfitCostsAFlatPriceWithoutTaxAndIsWornAsMetal()
     {
         HostSession.Start(135, true);
-        HostSession.Player.GetComponent<PlayerController>().steamId = HostId;
         var (wardrobe, shop, badge) = (HostSession.Lab.Coats, HostSession.Lab.CoatShop, HostSession.Lab.Badge);
         int gold = 3 + 192;
         shop.SelectedCoat = 3 + 128;
@@ -104,7 +107,7 @@ public class ShopTests : SessionTest
     public void AToolFinishBoughtInTheShopTabArrivesPaintedSavedAndSentToEveryClient()
     {
         HostSession.Start(33, true);
-        var guest = Join(1, GuestId);
+        var guest = Join(1);
         IncrementalTools.CrewMoney = 20000;
 
         Menu.Open();
@@ -129,7 +132,7 @@ public class ShopTests : SessionTest
         tool.transform.Find("Handle").GetComponent<Renderer>().GetPropertyBlock(block, 0);
         Assert.False(block.HasColor("_BaseColor"));
         Assert.Contains(guest.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
-        var late = Join(2, 76561198000000037UL);
+        var late = Join(2);
         NetworkServer.Receive(late, new FacilityWire.Request { kind = FacilityWire.Action.Join });
         Assert.Contains(late.SentOf<FacilityWire.ToolFinish>(), m => m.itemId == tool.netId && m.variant == 3);
         // Saved with the item: the tool loaded back from the save is painted again.
@@ -151,13 +154,12 @@ public class ShopTests : SessionTest
     public void WithSeparateWalletsTheBuyersWalletPaysOrAFundingRequestOrdersOnceFunded()
     {
         HostSession.Start(33, true);
-        var guest = Join(1, GuestId);
+        var guest = Join(1);
         IncrementalTools.CrewMoney = 100000;
         var buy = new FacilityWire.Request { kind = FacilityWire.Action.BuyRecolor, index = 3, revision = 9, subject = 10000 };
         try
         {
             SeparateWallets.Wire.HostSupportsWallets = true;
-            SeparateWallets.Wallets.Buyer = GuestId;
             SeparateWallets.Wallets.Deposit(GuestId, 10000);
             NetworkServer.Receive(guest, buy);
             Assert.Equal("Order placed. Collect your tool at the delivery platform.", guest.SentOf<FacilityWire.ShopReceipt>().Last().text);
@@ -178,6 +180,16 @@ public class ShopTests : SessionTest
             Assert.Equal(10000, SeparateWallets.Wallets.Balance(GuestId));
             // The wallets paid both: the crew's money is as it was.
             Assert.Equal(100000, IncrementalTools.CrewMoney);
+
+            // The host's Shop tab shows the host's wallet, which is short of the MK2 price: it offers to fund.
+            SeparateWallets.Wallets.Deposit(HostId, 5000);
+            Menu.Open();
+            GUIHost.Press("Shop");
+            Frames();
+            GUIHost.Press("MK2 pickaxe");
+            Frames();
+            Assert.Contains("Your wallet  $50.00", GUIHost.Texts());
+            Assert.Contains("Fund  $100.00", GUIHost.Texts());
         }
         finally
         {
@@ -190,22 +202,17 @@ public class ShopTests : SessionTest
     {
         HostSession.Start(34, true);
         var recycler = HostSession.Lab.Recycler;
-        var hopper = recycler.DetectionTrigger;
-        var lantern = Object.Instantiate(LabScene.Lantern, hopper.transform.position, Quaternion.identity);
-        NetworkServer.Spawn(lantern.gameObject);
         long money = IncrementalTools.CrewMoney;
 
         // The lantern falls into the hopper: the engine reports it to the hopper's trigger.
-        recycler.DetectionTrigger.Forward(lantern.GetComponent<Collider>());
+        var lantern = Drop(LabScene.Lantern, recycler);
         Host.Run(2.5f, Coarse);
         Assert.Equal(("lantern", "Lantern", 1000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
         Assert.Equal(money + 1000, IncrementalTools.CrewMoney);
         Assert.True(lantern == null);
 
         // Tools keep their own payout: half the MK2 pickaxe's price.
-        var pickaxe = Object.Instantiate(LabScene.Tools.tiers[3].prefab, hopper.transform.position, Quaternion.identity);
-        NetworkServer.Spawn(pickaxe.gameObject);
-        recycler.DetectionTrigger.Forward(pickaxe.GetComponentInChildren<Collider>());
+        Drop(LabScene.Tools.tiers[3].prefab, recycler);
         Host.Run(2.5f, Coarse);
         Assert.Equal(("pickaxe2", "MK2 pickaxe", 5000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));
     }
