@@ -162,10 +162,10 @@ public class CrisisTests : SessionTest
                 digs = egg.Digs;
                 Assert.Equal(2, Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).Length);
             }
-            // The host catches a specimen: aims at it and picks it up.
+            // The host catches a specimen: walks up to it from the room's side, aims at it and picks it up.
             Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
             Vector3 at = specimen.transform.position;
-            host.ServerTeleport(new Vector3(at.x, 0f, at.z - 1.2f), Quaternion.identity);
+            host.ServerTeleport(at - new Vector3(at.x, 0f, at.z).normalized * 1.2f, Quaternion.identity);
             host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
             Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
             host.ServerTeleport(new Vector3(intake.x - 0.85f, 0f, intake.z), Quaternion.identity);
