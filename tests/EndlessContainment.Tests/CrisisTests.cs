@@ -187,8 +187,7 @@ public class CrisisTests : SessionTest
         HostSession.Start(26, true);
         EggTerrainSync egg = HostSession.Lab.Egg;
         EggTerrain terrain = egg.Terrain;
-        Flashlight lantern = Object.Instantiate(LabScene.Lantern, new Vector3(-8f, 0f, 0f), Quaternion.identity);
-        NetworkServer.Spawn(lantern.gameObject);
+        Flashlight lantern = Spawn(LabScene.Lantern, new Vector3(-8f, 0f, 0f));
         Light beam = lantern.GetComponentInChildren<Light>();
         Host.Step(Frame);
         long Dig()
@@ -237,9 +236,7 @@ public class CrisisTests : SessionTest
     /// <summary>The player's tool strike: what the aim hits is judged by TerrainDigging, and a dig is requested.</summary>
     private static void Strike(Player player, Vector3 at)
     {
-        Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
-        RaycastHit hit = Physics.RaycastAll(eye, (at - eye).normalized, 4f).OrderBy(candidate => candidate.distance)
-            .FirstOrDefault(candidate => candidate.collider.GetComponentInParent<Player>() != player);
+        RaycastHit hit = Reach(player, at);
         if (TerrainDigging.Evaluate(hit, false, out _, out IDiggableTerrain terrain) == TerrainDigging.Result.Dig)
             terrain.RequestDig(hit.point, 1f, 0.3f, hit.normal, null);
         Host.Run(0.3f, 0.1f);

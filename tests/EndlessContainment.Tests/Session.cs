@@ -100,15 +100,18 @@ public abstract class SessionTest : IDisposable
         return target;
     }
 
-    /// <summary>The player swings the tool in their hands at a point: the game's strike on the first thing the aim ray hits
-    /// that is not their own body.</summary>
-    protected static SwingOutcome Swing(Player player, Vector3 at)
+    /// <summary>What a player's tool reaches when aimed at a point: the first thing the aim ray hits that is not
+    /// their own body.</summary>
+    protected static RaycastHit Reach(Player player, Vector3 at)
     {
         Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
-        RaycastHit hit = Physics.RaycastAll(eye, (at - eye).normalized, 4f).OrderBy(candidate => candidate.distance)
+        return Physics.RaycastAll(eye, (at - eye).normalized, 4f).OrderBy(candidate => candidate.distance)
             .FirstOrDefault(candidate => candidate.collider.GetComponentInParent<Player>() != player);
-        return ToolStrike.PickWork(hit, IncrementalTools.LayersFor(player.HeldItem), 0.5f, 0.3f);
     }
+
+    /// <summary>The player swings the tool in their hands at a point: the game's strike on what the tool reaches.</summary>
+    protected static SwingOutcome Swing(Player player, Vector3 at) =>
+        ToolStrike.PickWork(Reach(player, at), IncrementalTools.LayersFor(player.HeldItem), 0.5f, 0.3f);
 
     /// <summary>Runs frames until the facility's survey has placed the consoles.</summary>
     private protected static Facility Survey()

@@ -34,12 +34,8 @@ public class ShopTests : SessionTest
     }
 
     /// <summary>An item let fall into the recycler's hopper from a metre above it.</summary>
-    private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem
-    {
-        var item = Object.Instantiate(prefab, recycler.DetectionTrigger.transform.position + Vector3.up, Quaternion.identity);
-        NetworkServer.Spawn(item.gameObject);
-        return item;
-    }
+    private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem =>
+        Spawn(prefab, recycler.DetectionTrigger.transform.position + Vector3.up);
 
     [Fact]
     public void ExtraUniformsAreBoughtWithYourOwnBadgeOwnedSavedAndWornWithTheirBands()
