@@ -37,6 +37,16 @@ public class CoatWardrobeManager : NetworkBehaviour
         return -1;
     }
 
+    // Tints an outfit with a coat's colour (white for a coat the catalog lacks).
+    public static void Tint(Renderer outfit, int coatIndex)
+    {
+        CoatCatalogEntry entry = instance != null && instance._catalog != null ? instance._catalog.Get(coatIndex) : null;
+        var block = new MaterialPropertyBlock();
+        outfit.GetPropertyBlock(block);
+        block.SetColor("_CoatColor", entry != null ? entry.color : Color.white);
+        outfit.SetPropertyBlock(block);
+    }
+
     public int ServerEnsureEntry(ulong steamId)
     {
         int index = EntryIndex(steamId);

@@ -1,5 +1,5 @@
 // Stand-in for the game's ComputerStation (host program, not rebuilt): a desk computer a player enters;
-// it runs apps on its screen and reads badges at its badge reader.
+// it runs apps on its screen and reads the badge of the player who enters at its badge reader.
 using System;
 using System.Collections.Generic;
 using Mirror;
@@ -16,6 +16,12 @@ public class ComputerStation : InteractionStation
     public Transform KeyboardPoint { get => keyboardPoint; set => keyboardPoint = value; }
     public BadgeReader BadgeReader { get => badgeReader; set => badgeReader = value; }
     public IReadOnlyList<ComputerApp> Apps => _apps;
+
+    protected override void OnEntered(Player player)
+    {
+        if (badgeReader != null)
+            badgeReader.SignIn(player);
+    }
 
     public ComputerApp SpawnApp(GameObject prefab, int difficulty, Action onSolved, Action onCancelled)
     {

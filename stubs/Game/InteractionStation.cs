@@ -15,6 +15,12 @@ public class InteractionStation : NetworkBehaviour
         return isActiveAndEnabled && player != null && (_occupant == null || _occupant == player);
     }
 
+    // On the host the command arrives from the local connection.
+    public void CmdRequestEnter(uint playerNetId, double requestTime)
+    {
+        UserCode_CmdRequestEnter__UInt32__Double__NetworkConnectionToClient(playerNetId, requestTime, NetworkServer.localConnection);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UserCode_CmdRequestEnter__UInt32__Double__NetworkConnectionToClient(uint playerNetId, double requestTime, NetworkConnectionToClient sender)
     {

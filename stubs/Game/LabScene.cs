@@ -35,6 +35,8 @@ using UnityEngine.AI;
 public sealed class LabScene
 {
     public const int DefaultBoxes = 3;
+    // The layer of the trigger volumes (doorways, hoppers), which the interact ray passes through.
+    private const int IgnoreRaycast = 2;
 
     public GarageDoor East, Workbot;
     public AgitationManager Gauge;
@@ -313,6 +315,7 @@ public sealed class LabScene
         {
             GameObject box = Networked("Deposit box " + i);
             box.transform.position = new Vector3(-4f + 2f * i, 0f, 5f);
+            Solid(box, Vector3.one);
             Boxes[i] = box.AddComponent<CashInMachine>();
             Boxes[i].Index = (byte)i;
         }
@@ -428,6 +431,7 @@ public sealed class LabScene
         Recycler.EnterEnd = Child(recycler, "Enter end", new Vector3(0.5f, 0.5f, 0f));
         Transform hopper = Child(recycler, "Hopper", new Vector3(0f, 1f, 0.6f));
         hopper.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        hopper.gameObject.layer = IgnoreRaycast;
         Recycler.DetectionTrigger = hopper.gameObject.AddComponent<CollisionEventForwarder>();
 
         // A tool rack on the west wall by the mat.
@@ -459,6 +463,7 @@ public sealed class LabScene
         // The tool shop's terminal with its upgrade panel, one row per tier.
         GameObject terminal = new GameObject("Upgrade terminal", typeof(UpgradeTerminal));
         terminal.transform.position = new Vector3(-7f, 0f, 5.5f);
+        Solid(terminal, new Vector3(0.8f, 1.2f, 0.8f));
         Upgrades = Child(terminal, "Upgrade panel", Vector3.up).gameObject.AddComponent<UpgradePanel>();
         Serialize(Upgrades, "rows", Tools.tiers.Select((tier, i) =>
         {
@@ -474,6 +479,7 @@ public sealed class LabScene
         Coats = Woken<CoatWardrobeManager>(Networked("Coat wardrobe"), wardrobe => wardrobe.Catalog = catalog);
         ComputerStation station = new GameObject("Uniform computer").AddComponent<ComputerStation>();
         station.transform.position = new Vector3(-7f, 0f, 7f);
+        Solid(station.gameObject, new Vector3(0.8f, 1.2f, 0.8f));
         Badge = station.BadgeReader = station.gameObject.AddComponent<BadgeReader>();
         RectTransform list = new GameObject("Coat list", typeof(RectTransform)).GetComponent<RectTransform>();
         CoatShop = Woken<CoatShopApp>(Networked("Uniform shop"), app => { app.Catalog = catalog; app.OwnerStation = station; app.CoatListContainer = list; });
@@ -496,6 +502,7 @@ public sealed class LabScene
         }).ToArray();
         Wardrobe locker = Child(Quarters[0].gameObject, "Wardrobe", new Vector3(1.5f, 0f, 0f)).gameObject.AddComponent<Wardrobe>();
         locker.OutfitRenderer = Outfit(locker.gameObject, "Preview outfit");
+        Solid(locker.gameObject, new Vector3(0.8f, 2f, 0.6f));
         new GameObject("Poster", typeof(StoryOnly));
 
         // The resource scanner's computer with its keyboard on a desk, an egg stand, a story shop terminal.
@@ -509,7 +516,9 @@ public sealed class LabScene
         GameObject stand = new GameObject("Egg stand", typeof(EggStand));
         stand.transform.position = new Vector3(5f, 0f, -5f);
         GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform.SetParent(stand.transform, false);
-        new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>().transform.position = new Vector3(5f, 0f, 5f);
+        GameObject shop = new GameObject("Shop terminal", typeof(ComputerStation), typeof(ShopApp));
+        shop.transform.position = new Vector3(3f, 0f, 7f);
+        Solid(shop, new Vector3(0.8f, 1.2f, 0.8f));
 
         Networked("Selling machine").AddComponent<DepositMachine>();
         Networked("Shredder").AddComponent<ShreddingMachine>();
@@ -556,6 +565,14 @@ public sealed class LabScene
         return go;
     }
 
+    /// <summary>A solid box on the floor under a piece, so a player's aim finds it.</summary>
+    private static void Solid(GameObject piece, Vector3 size)
+    {
+        BoxCollider box = piece.AddComponent<BoxCollider>();
+        box.center = Vector3.up * (size.y / 2f);
+        box.size = size;
+    }
+
     private static void Floor(string name, Vector3 centre, Vector3 size)
     {
         BoxCollider floor = new GameObject(name).AddComponent<BoxCollider>();
@@ -571,6 +588,7 @@ public sealed class LabScene
         go.transform.SetPositionAndRotation(at, Quaternion.LookRotation(outward));
         BoxCollider doorway = go.AddComponent<BoxCollider>();
         doorway.isTrigger = true;
+        go.layer = IgnoreRaycast;
         doorway.center = new Vector3(0f, 1.1f, 0f);
         doorway.size = new Vector3(2f, 2.2f, 0.3f);
         GameObject leaf = new GameObject("Leaf");

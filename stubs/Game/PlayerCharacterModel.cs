@@ -33,6 +33,8 @@ public class PlayerCharacterModel : MonoBehaviour
     {
         if (coatRenderer == null) return;
         coatRenderer.enabled = _bodyVisible;
+        CoatWardrobeManager manager = CoatWardrobeManager.instance;
+        if (manager != null && _coatController != null) CoatWardrobeManager.Tint(coatRenderer, manager.GetEquipped(_coatController.steamId));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

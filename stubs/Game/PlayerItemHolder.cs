@@ -1,5 +1,6 @@
 // Stand-in for the game's PlayerItemHolder (host program, not rebuilt): the player's hands: what is
-// held and pocketed, where the player aims, and what the aim ray would interact with.
+// held and pocketed, where the player aims, and what the aim ray would interact with (trigger volumes on
+// the Ignore Raycast layer are not in the interact layers).
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Mirror;
@@ -18,7 +19,7 @@ public class PlayerItemHolder : NetworkBehaviour
     [SerializeField] internal NetworkItemSync networkSync;
     [SerializeField] Vector3 aimOrigin;
     [SerializeField] Quaternion aimRotation = Quaternion.identity;
-    [SerializeField] LayerMask interactLayers = ~0;
+    [SerializeField] LayerMask interactLayers = Physics.DefaultRaycastLayers;
     [SerializeField] float interactRange = 2.5f;
 
     public float InteractRange => interactRange;
@@ -53,6 +54,18 @@ public class PlayerItemHolder : NetworkBehaviour
         if (interactable != null && interactable.CanInteract(this))
         {
             target = interactable;
+            return InteractTarget.Interactable;
+        }
+        CashInMachine box = hit.collider.GetComponentInParent<CashInMachine>();
+        if (box != null && box.CanInteract(this))
+        {
+            target = box;
+            return InteractTarget.Interactable;
+        }
+        DeliveryBox crate = hit.collider.GetComponentInParent<DeliveryBox>();
+        if (crate != null && !crate.Opened)
+        {
+            target = crate;
             return InteractTarget.Interactable;
         }
         InteractionStation station = hit.collider.GetComponentInParent<InteractionStation>();

@@ -1,5 +1,10 @@
 // Stand-in for the game's UpgradeTerminal (host program, not rebuilt): the station where the crew opens
-// the upgrade panel to buy tools and role upgrades.
+// the upgrade panel to buy tools and role upgrades; entering it opens the panel for the local player.
 public class UpgradeTerminal : InteractionStation
 {
+    protected override void OnEntered(Player player)
+    {
+        if (player == Player.Local)
+            GetComponentInChildren<UpgradePanel>().Open();
+    }
 }

@@ -1,27 +1,35 @@
 // Stand-in for the game's Wardrobe (host program, not rebuilt): the locker in the quarters where a
-// player browses owned coats on a preview outfit and equips one.
+// player steps through the coats they own on a preview outfit.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Wardrobe : MonoBehaviour
+public class Wardrobe : Interactable
 {
     [SerializeField] private Renderer outfitRenderer;
     [SerializeField] private int _previewCoatIndex;
 
     public Renderer OutfitRenderer { get => outfitRenderer; set => outfitRenderer = value; }
-    public Color PreviewColor { get; private set; } = Color.white;
+
+    // Each use shows the next coat in the catalog that the player owns.
+    public override void Interact(PlayerItemHolder holder)
+    {
+        CoatWardrobeManager manager = CoatWardrobeManager.instance;
+        int count = manager.Catalog.Count;
+        for (int step = 1; step <= count; step++)
+        {
+            int coat = (_previewCoatIndex + step) % count;
+            if (!manager.IsOwned(holder.Player.playerController.steamId, coat))
+                continue;
+            _previewCoatIndex = coat;
+            break;
+        }
+        ApplyPreviewVisual();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyPreviewVisual()
     {
-        CoatWardrobeManager manager = CoatWardrobeManager.instance;
-        CoatCatalogEntry entry = manager != null && manager.Catalog != null ? manager.Catalog.Get(_previewCoatIndex) : null;
-        PreviewColor = entry != null ? entry.color : Color.white;
-        if (outfitRenderer == null)
-            return;
-        var block = new MaterialPropertyBlock();
-        outfitRenderer.GetPropertyBlock(block);
-        block.SetColor("_CoatColor", PreviewColor);
-        outfitRenderer.SetPropertyBlock(block);
+        if (outfitRenderer != null)
+            CoatWardrobeManager.Tint(outfitRenderer, _previewCoatIndex);
     }
 }

@@ -18,7 +18,8 @@ public class ConsoleTests : SessionTest
         foreach (CashInMachine box in lab.Boxes)
         {
             box.SecondsPerSale = 600f;
-            box.Interact(hands);
+            HostSession.Player.ServerTeleport(box.transform.position + Vector3.back * 1.5f, Quaternion.identity);
+            Assert.Same(box, Interact(HostSession.Player, box.transform.position + Vector3.up * 0.5f));
         }
         Assert.Equal("Conveyor jam started.", LabDebug.Start(HostSession.Director, facility.Jam));
         Host.Step(HostSession.Frame);
@@ -34,8 +35,7 @@ public class ConsoleTests : SessionTest
 
         NetworkConnectionToClient peer = Join(8, console);
         StandAt(HostSession.Player, console);
-        console.Interact(hands);
-        Host.Step(HostSession.Frame);
+        Assert.Same(console, Interact(HostSession.Player, console.transform.position + Vector3.up * 1.22f));
         Assert.Contains("Conveyor maintenance", GUIHost.Texts());
         NetworkServer.Receive(peer, new FacilityWire.Request { kind = FacilityWire.Action.OpenConsole, subject = (ulong)state.console });
         Assert.Contains(peer.SentOf<FacilityWire.Notice>(), n => n.text == "Another crew member is using this console.");
@@ -62,8 +62,7 @@ public class ConsoleTests : SessionTest
         Assert.All(lab.Boxes, b => Assert.True(b.CanInteract(HostSession.Player.ItemHolder)));
 
         StandAt(HostSession.Player, console);
-        console.Interact(HostSession.Player.ItemHolder);
-        Host.Step(HostSession.Frame);
+        Assert.Same(console, Interact(HostSession.Player, console.transform.position + Vector3.up * 1.22f));
         Assert.Contains("Survey maintenance", GUIHost.Texts());
         SolveOnScreen(facility.Jam, facility.Echo);
         Assert.Contains("The survey screens are clear.", GUIHost.Texts());

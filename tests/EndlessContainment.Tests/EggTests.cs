@@ -76,7 +76,10 @@ public class EggTests : SessionTest
 
         UpgradePanel panel = HostSession.Lab.Upgrades;
         UpgradeRow row = panel.GetComponentsInChildren<UpgradeRow>().Single(r => r.Index == stick);
-        panel.Open();
+        Vector3 terminal = panel.transform.parent.position;
+        HostSession.Player.ServerTeleport(terminal + Vector3.right * 1.5f, Quaternion.identity);
+        Interact(HostSession.Player, terminal + Vector3.up * 0.6f);
+        Assert.True(panel.IsOpen);
         Assert.Equal("Next egg", row.stateText.text);
         panel.Focus(row);
         Assert.Equal(("Next egg", "Three sticks of each type restock with each egg."),

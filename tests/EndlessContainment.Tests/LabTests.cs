@@ -32,7 +32,10 @@ public class LabTests : SessionTest
         Host.Step(HostSession.Frame);
         Assert.Contains("This shop is out of service.", GUIHost.Texts());
         Assert.Single(shop.basket);
-        Assert.False(shop.GetComponent<ComputerStation>().CanEnter(HostSession.Player));
+        ComputerStation terminal = shop.GetComponent<ComputerStation>();
+        HostSession.Player.ServerTeleport(terminal.transform.position + Vector3.back * 1.5f, Quaternion.identity);
+        Assert.Same(terminal, Interact(HostSession.Player, terminal.transform.position + Vector3.up * 0.6f));
+        Assert.False(terminal.CanEnter(HostSession.Player));
         int spawned = NetworkServer.spawned.Count;
         Object.FindFirstObjectByType<CartTerminal>().ServerUnlocked();
         Assert.Equal(spawned, NetworkServer.spawned.Count);

@@ -95,7 +95,13 @@ public abstract class SessionTest : IDisposable
         Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
         holder.Aim(eye, Quaternion.LookRotation(at - eye));
         holder.FindInteractTarget(out _, out Component target);
-        if (target is Interactable thing) thing.Interact(holder);
+        switch (target)
+        {
+            case Interactable thing: thing.Interact(holder); break;
+            case CashInMachine box: box.Interact(holder); break;
+            case DeliveryBox crate: crate.CmdOpen(); break;
+            case InteractionStation station: station.CmdRequestEnter(player.netId, NetworkTime.time); break;
+        }
         Host.Step(HostSession.Frame);
         return target;
     }

@@ -20,17 +20,32 @@ public class ShopTests : SessionTest
 
     private static NetworkConnectionToClient Join(int id) => Join(id, new Vector3(2f, 0f, 0f));
 
-    /// <summary>The coat the host's body wears: the coat's property block of each material slot.</summary>
-    private static MaterialPropertyBlock[] Wear()
+    /// <summary>The coat the host's body wears.</summary>
+    private static Renderer Coat()
     {
         var model = HostSession.Player.GetCharacter().GetModel();
-        var coat = (Renderer)model.GetType().GetField("coatRenderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(model);
+        return (Renderer)model.GetType().GetField("coatRenderer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(model);
+    }
+
+    /// <summary>An outfit's property block of each material slot (the host's coat by default).</summary>
+    private static MaterialPropertyBlock[] Wear(Renderer coat = null)
+    {
+        coat ??= Coat();
         return Enumerable.Range(0, coat.sharedMaterials.Length).Select(i =>
         {
             var block = new MaterialPropertyBlock();
             coat.GetPropertyBlock(block, i);
             return block;
         }).ToArray();
+    }
+
+    /// <summary>The host walks up to the uniform computer and sits down at it, which reads the host's badge.</summary>
+    private static void SignIn(BadgeReader badge)
+    {
+        Vector3 computer = badge.transform.position;
+        HostSession.Player.ServerTeleport(computer + Vector3.right * 1.5f, Quaternion.identity);
+        Interact(HostSession.Player, computer + Vector3.up * 0.6f);
+        Assert.Same(HostSession.Player, badge.SignedInPlayer);
     }
 
     /// <summary>An item let fall into the recycler's hopper from a metre above it.</summary>
@@ -50,7 +65,7 @@ public class ShopTests : SessionTest
 
         int gradient = 3 + 128;
         IncrementalTools.CrewMoney = 100_000_000;
-        badge.SignIn(HostSession.Player);
+        SignIn(badge);
         shop.SelectedCoat = gradient;
         shop.UserCode_CmdBuy__NetworkConnectionToClient(guest);
         Assert.Contains("Use your own badge to buy a uniform.", guest.SentOf<FacilityWire.Notice>().Select(n => n.text));
@@ -73,6 +88,21 @@ public class ShopTests : SessionTest
         var bands = Wear().Select(block => block.GetColor("_CoatColor")).ToArray();
         Assert.True(bands.Length > 2);
         Assert.NotEqual(bands.First(), bands.Last());
+        // At the wardrobe the host steps the preview from the standard coat on to the gradient, in bands there too.
+        Wardrobe locker = Object.FindFirstObjectByType<Wardrobe>();
+        HostSession.Player.ServerTeleport(locker.transform.position + Vector3.left * 1.2f, Quaternion.identity);
+        Assert.Same(locker, Interact(HostSession.Player, locker.transform.position + Vector3.up));
+        var preview = Wear(locker.OutfitRenderer).Select(block => block.GetColor("_CoatColor")).ToArray();
+        Assert.NotEqual(preview.First(), preview.Last());
+
+        // A palette outfit is worn in its colour.
+        int palette = 3 + 5;
+        shop.SelectedCoat = palette;
+        shop.CmdBuy();
+        Assert.True(wardrobe.ServerEquip(HostId, palette));
+        var worn = new MaterialPropertyBlock();
+        Coat().GetPropertyBlock(worn);
+        Assert.Equal(wardrobe.Catalog.Get(palette).color, worn.GetColor("_CoatColor"));
     }
 
     [Fact]
@@ -86,7 +116,7 @@ public class ShopTests : SessionTest
         shop.SelectedCoat = gold;
         Assert.Equal((5_000_000, 0, 5_000_000), shop.ComputeBreakdown());
         IncrementalTools.CrewMoney = 5_000_000;
-        badge.SignIn(HostSession.Player);
+        SignIn(badge);
         shop.CmdBuy();
         Assert.Equal(0, IncrementalTools.CrewMoney);
         Assert.True(wardrobe.ServerEquip(HostId, gold));
