@@ -1,5 +1,6 @@
 // Stand-in for the game's EggShellManager (host program, not rebuilt): owns the shell chunks,
-// applies damage to them and queues chunks that come loose for release.
+// applies damage to them and queues chunks that come loose for release; a new egg gets them back on,
+// whole, on its surface.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -17,6 +18,7 @@ public class EggShellManager : MonoBehaviour
         var go = new GameObject("Shell chunk " + id);
         go.transform.SetParent(transform, false);
         go.transform.localPosition = localPosition;
+        go.AddComponent<SphereCollider>().radius = 0.25f;
         EggShellChunk chunk = go.AddComponent<EggShellChunk>();
         chunk.ChunkId = id;
         chunk.ApproximateArea = area;
@@ -42,6 +44,19 @@ public class EggShellManager : MonoBehaviour
             if (d <= bestDistance) { bestDistance = d; best = chunk; }
         }
         return best;
+    }
+
+    // Puts every chunk back on, whole, where its direction meets the surface of the egg generated.
+    public void Regrow(EggMeshGenerator egg)
+    {
+        foreach (EggShellChunk chunk in _chunks)
+        {
+            Vector3 local = egg.transform.InverseTransformPoint(chunk.transform.position);
+            chunk.transform.position = egg.transform.TransformPoint(egg.GetOuterPoint(egg.SphereDirOf(local)));
+            chunk.health = 1f;
+            chunk.loose = false;
+        }
+        RebuildRenderMesh();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

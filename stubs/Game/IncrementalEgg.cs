@@ -1,6 +1,7 @@
 // Stand-in for the game's IncrementalEgg (host program, not rebuilt): which egg of the endless mode
 // is in play, the recipe for egg N (authored sequence, then overtime), and applying that recipe to
-// the lab scene's egg: shape, terrain grid and layers, density pass, membrane, deposits and progress.
+// the lab scene's egg: shape, terrain grid and layers, density pass, membrane, shell, deposits and
+// progress.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -150,6 +151,8 @@ public static class IncrementalEgg
         terrain.Initialize();
         EggMembrane membrane = Find<EggMembrane>(scene);
         if (membrane != null) membrane.Generate(mesh, SurfacePadding, terrain.Thickness);
+        EggShellManager shell = Find<EggShellManager>(scene);
+        if (shell != null) shell.Regrow(mesh);
         TerrainDepositManager deposits = Find<TerrainDepositManager>(scene);
         if (deposits != null)
         {

@@ -1,6 +1,8 @@
 // Stand-in for the game's ToolStrike (host program, not rebuilt): resolves a hand tool's swing
-// against what it hit, sending a dig to diggable terrain and playing the terrain layer's hit effect.
+// against what it hit, sending a hit to the egg's shell, or a dig to diggable terrain and playing the
+// terrain layer's hit effect.
 using System.Runtime.CompilerServices;
+using Mirror;
 using UnityEngine;
 
 public static class ToolStrike
@@ -8,6 +10,12 @@ public static class ToolStrike
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static SwingOutcome PickWork(RaycastHit hit, TerrainType[] breakable, float strength, float radius)
     {
+        EggShellSync shell = hit.collider != null ? hit.collider.GetComponentInParent<EggShellSync>() : null;
+        if (shell != null)
+        {
+            shell.ServerProcessHit(hit.point, NetworkServer.localConnection);
+            return SwingOutcome.Work;
+        }
         TerrainDigging.Result result = TerrainDigging.Evaluate(hit, false, out TerrainType refused,
             out IDiggableTerrain terrain, breakable);
         switch (result)

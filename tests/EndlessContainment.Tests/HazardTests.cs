@@ -62,9 +62,16 @@ public class HazardTests : SessionTest
             director.ServerForceRun(eyes, true);
             Host.Run(3.5f, 0.5f);
             Assert.True(eyes.IsRunning);
-            // The egg is mined out, its shell plates and its flesh: the swap carries it away.
+            // The egg is mined out, its shell plates (the host swings a shovel at each from beside it) and its
+            // flesh: the swap carries it away.
             EggShellManager shell = HostSession.Lab.Shell.Shell;
-            foreach (EggShellChunk plate in shell.Chunks) shell.ApplyHit(plate.ChunkId, 1f);
+            Player host = HostSession.Player;
+            host.GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(LabScene.Tools.tiers[0].prefab, Vector3.zero));
+            foreach (EggShellChunk plate in shell.Chunks)
+            {
+                host.ServerTeleport(Vector3.Scale(plate.WorldCenter, new Vector3(1.3f, 0f, 1.3f)), Quaternion.identity);
+                for (int swing = 0; swing < 3; swing++) Assert.Equal(SwingOutcome.Work, Swing(host, plate.WorldCenter));
+            }
             HostSession.Lab.Terrain.ApplyTerraform(Vector3.zero, 1f, 100f, 255, null, null);
             Host.Step(0.5f);
             Assert.True(IncrementalEggSwap.ServerSwapping);
@@ -74,6 +81,9 @@ public class HazardTests : SessionTest
             Host.Run(2f, 0.5f);
             Assert.Equal("Containment Egg 2", IncrementalEgg.Applied.name);
             Assert.Equal(0f, gauge.Agitation);
+            // It comes with its shell on: every plate whole, on its surface.
+            Assert.All(shell.Chunks, plate => Assert.False(plate.loose));
+            Assert.All(shell.Chunks, plate => Assert.Equal(0f, HostSession.Lab.Terrain.DistanceOutsideEgg(plate.WorldCenter), 3));
         }
         finally
         {

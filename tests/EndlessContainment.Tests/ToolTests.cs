@@ -120,10 +120,11 @@ public class ToolTests : SessionTest
         // The blasts' breaks spread over the next frames.
         Frames(10);
 
-        // Three MK2 pickaxe hits loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
+        // Three MK2 pickaxe swings loosen a plate: its area against the starter pickaxe's 0.34 reference, twice.
         Hold(3);
         EggShellChunk plate = plates.Chunks[0];
-        var hits = Measure(() => { for (int i = 0; i < 3; i++) shellSync.ServerProcessHit(plate.WorldCenter, NetworkServer.localConnection); });
+        host.ServerTeleport(Vector3.Scale(plate.WorldCenter, new Vector3(1.3f, 0f, 1.3f)), Quaternion.identity);
+        var hits = Measure(() => { for (int i = 0; i < 3; i++) Swing(host, plate.WorldCenter); });
         Assert.True(plate.loose);
         Assert.Equal(1, shellSync.LooseChunks);
         Assert.Equal(1f * 0.17f / 0.34f * 2f, hits.activity, 3);
