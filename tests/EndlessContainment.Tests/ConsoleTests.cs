@@ -18,8 +18,7 @@ public class ConsoleTests : SessionTest
         foreach (CashInMachine box in lab.Boxes)
         {
             box.SecondsPerSale = 600f;
-            HostSession.Player.ServerTeleport(box.transform.position + Vector3.back * 1.5f, Quaternion.identity);
-            Assert.Same(box, Interact(HostSession.Player, box.transform.position + Vector3.up * 0.5f));
+            Assert.Same(box, Use(HostSession.Player, box.transform.position + Vector3.up * 0.5f, Vector3.back * 1.5f));
         }
         Assert.Equal("Conveyor jam started.", LabDebug.Start(HostSession.Director, facility.Jam));
         Host.Step(HostSession.Frame);

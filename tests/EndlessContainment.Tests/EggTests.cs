@@ -76,9 +76,7 @@ public class EggTests : SessionTest
 
         UpgradePanel panel = HostSession.Lab.Upgrades;
         UpgradeRow row = panel.GetComponentsInChildren<UpgradeRow>().Single(r => r.Index == stick);
-        Vector3 terminal = panel.transform.parent.position;
-        HostSession.Player.ServerTeleport(terminal + Vector3.right * 1.5f, Quaternion.identity);
-        Interact(HostSession.Player, terminal + Vector3.up * 0.6f);
+        Use(HostSession.Player, panel.transform.parent.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
         Assert.True(panel.IsOpen);
         Assert.Equal("Next egg", row.stateText.text);
         panel.Focus(row);

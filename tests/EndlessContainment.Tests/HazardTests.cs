@@ -147,7 +147,7 @@ public class HazardTests : SessionTest
         Assert.All(ShopDelivery.Queue, order => Assert.True(order.kind == ShopDelivery.Kind.Tool && order.rush && order.paidCents == 0));
         Host.Run(8f, 0.5f);
         Assert.Equal(2, ShopDelivery.Boxes.Count);
-        foreach (DeliveryBox box in ShopDelivery.Boxes.ToArray()) box.CmdOpen();
+        for (int i = 0; i < 2; i++) Assert.IsType<DeliveryBox>(Use(HostSession.Player, ShopDelivery.Boxes[0].transform.position, Vector3.right));
         Assert.Equal(2, ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == lantern));
 
         Host.Run(45f, 0.5f);

@@ -33,8 +33,7 @@ public class LabTests : SessionTest
         Assert.Contains("This shop is out of service.", GUIHost.Texts());
         Assert.Single(shop.basket);
         ComputerStation terminal = shop.GetComponent<ComputerStation>();
-        HostSession.Player.ServerTeleport(terminal.transform.position + Vector3.back * 1.5f, Quaternion.identity);
-        Assert.Same(terminal, Interact(HostSession.Player, terminal.transform.position + Vector3.up * 0.6f));
+        Assert.Same(terminal, Use(HostSession.Player, terminal.transform.position + Vector3.up * 0.6f, Vector3.back * 1.5f));
         Assert.False(terminal.CanEnter(HostSession.Player));
         int spawned = NetworkServer.spawned.Count;
         Object.FindFirstObjectByType<CartTerminal>().ServerUnlocked();

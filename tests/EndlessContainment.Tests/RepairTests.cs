@@ -48,7 +48,7 @@ public class RepairTests : SessionTest
 
         Host.Run(3f, Coarse);
         Assert.Empty(ShopDelivery.Queue);
-        Assert.Single(ShopDelivery.Boxes).CmdOpen();
+        Assert.Same(Assert.Single(ShopDelivery.Boxes), Use(HostSession.Player, ShopDelivery.Boxes[0].transform.position, Vector3.right));
         var egg = Object.FindObjectsByType<RepairShell>(FindObjectsSortMode.None).Single();
         Assert.True(Vector3.Distance(egg.transform.position, IncrementalLab.Instance.Mat.position) < 1f);
 

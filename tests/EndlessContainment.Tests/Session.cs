@@ -106,6 +106,13 @@ public abstract class SessionTest : IDisposable
         return target;
     }
 
+    /// <summary>The player steps up to a point from one side and presses Interact on what the aim finds there.</summary>
+    protected static Component Use(Player player, Vector3 at, Vector3 side)
+    {
+        player.ServerTeleport(new Vector3(at.x, 0f, at.z) + side, Quaternion.identity);
+        return Interact(player, at);
+    }
+
     /// <summary>What a player's tool reaches when aimed at a point: the first thing the aim ray hits that is not
     /// their own body.</summary>
     protected static RaycastHit Reach(Player player, Vector3 at)

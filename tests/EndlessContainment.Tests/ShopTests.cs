@@ -42,9 +42,7 @@ public class ShopTests : SessionTest
     /// <summary>The host walks up to the uniform computer and sits down at it, which reads the host's badge.</summary>
     private static void SignIn(BadgeReader badge)
     {
-        Vector3 computer = badge.transform.position;
-        HostSession.Player.ServerTeleport(computer + Vector3.right * 1.5f, Quaternion.identity);
-        Interact(HostSession.Player, computer + Vector3.up * 0.6f);
+        Use(HostSession.Player, badge.transform.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
         Assert.Same(HostSession.Player, badge.SignedInPlayer);
     }
 
@@ -90,8 +88,7 @@ public class ShopTests : SessionTest
         Assert.NotEqual(bands.First(), bands.Last());
         // At the wardrobe the host steps the preview from the standard coat on to the gradient, in bands there too.
         Wardrobe locker = Object.FindFirstObjectByType<Wardrobe>();
-        HostSession.Player.ServerTeleport(locker.transform.position + Vector3.left * 1.2f, Quaternion.identity);
-        Assert.Same(locker, Interact(HostSession.Player, locker.transform.position + Vector3.up));
+        Assert.Same(locker, Use(HostSession.Player, locker.transform.position + Vector3.up, Vector3.left * 1.2f));
         var preview = Wear(locker.OutfitRenderer).Select(block => block.GetColor("_CoatColor")).ToArray();
         Assert.NotEqual(preview.First(), preview.Last());
 
@@ -149,7 +146,7 @@ public class ShopTests : SessionTest
         Assert.Equal("endless-containment:paint:3:pickaxe2", Assert.Single(ShopDelivery.Queue).key);
 
         Host.Run(25f, 0.5f);
-        Assert.Single(ShopDelivery.Boxes).CmdOpen();
+        Assert.Same(Assert.Single(ShopDelivery.Boxes), Use(HostSession.Player, ShopDelivery.Boxes[0].transform.position, Vector3.right));
         var tool = Object.FindObjectsByType<Pickaxe>(FindObjectsSortMode.None).Single();
         Assert.Equal(3, IncrementalTools.TierIndexOf(tool));
         var block = new MaterialPropertyBlock();
