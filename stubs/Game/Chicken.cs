@@ -92,6 +92,12 @@ public class Chicken : HeldItem
     {
         if (Holder == null) return;
         ServerReleaseToWorld();
+    }
+
+    // Let go by whoever held it, the chicken notes when it was dropped.
+    public override void ServerReleaseToWorld()
+    {
+        base.ServerReleaseToWorld();
         LastDropTime = Time.time;
     }
 }

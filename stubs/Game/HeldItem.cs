@@ -1,5 +1,6 @@
 // Stand-in for the game's HeldItem (host program, not rebuilt): a networked item a player can carry
-// in hand or in a pocket slot, drop into the world, lock against pickup and save as a string table.
+// in hand or in a pocket slot (it goes with its holder), drop into the world, lock against pickup and save
+// as a string table.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;
@@ -47,14 +48,26 @@ public class HeldItem : NetworkBehaviour
         _holder = holder;
         _pocketed = pocketed;
         if (TryGetComponent(out Rigidbody body)) body.isKinematic = holder != null;
-        if (holder != null && holder.Player != null) transform.position = holder.Player.WorldPosition + Vector3.up;
+        LateUpdate();
     }
 
-    public void ServerReleaseToWorld()
+    // A carried item goes with its holder, in front of the body at hand height.
+    void LateUpdate()
+    {
+        if (_holder == null || _holder.Player == null) return;
+        Transform body = _holder.Player.GetCharacter().transform;
+        transform.position = body.position + body.rotation * new Vector3(0f, 1f, 0.6f);
+    }
+
+    public virtual void ServerReleaseToWorld()
     {
         _holder = null;
         _pocketed = false;
-        if (TryGetComponent(out Rigidbody body)) body.isKinematic = false;
+        if (TryGetComponent(out Rigidbody body))
+        {
+            body.isKinematic = false;
+            body.WakeUp();
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

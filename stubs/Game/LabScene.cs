@@ -114,7 +114,8 @@ public sealed class LabScene
     {
         TerrainDepositType Deposit(string name, ResourceType resource)
         {
-            Geode geode = Prefab(name, typeof(Geode)).GetComponent<Geode>();
+            Geode geode = Prefab(name, typeof(BoxCollider), typeof(Rigidbody), typeof(Geode)).GetComponent<Geode>();
+            geode.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
             geode.Resource = resource;
             TerrainDepositType type = Asset<TerrainDepositType>(name);
             type.resourceType = resource;
@@ -158,7 +159,7 @@ public sealed class LabScene
         lanternItem = Asset<ShopItemData>("Lantern");
         lanternItem.spawnPrefab = lantern;
         BeetlePrefab = Prefab("Beetle", typeof(NavMeshAgent), typeof(Beetle)).GetComponent<Beetle>();
-        GameObject hen = Prefab("Chicken", typeof(BoxCollider), typeof(Chicken));
+        GameObject hen = Prefab("Chicken", typeof(BoxCollider), typeof(Rigidbody), typeof(Chicken));
         hen.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.5f);
         hen.GetComponent<NetworkIdentity>().assetId = 24001;
         SpawnPrefabs.Add(hen);

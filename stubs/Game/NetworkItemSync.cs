@@ -1,5 +1,5 @@
 // Stand-in for the game's NetworkItemSync (host program, not rebuilt): the server's record of what a
-// player holds in hand (synced as a netId) and in each pocket slot, with the pickup commands.
+// player holds in hand (synced as a netId) and in each pocket slot, with the pickup and drop commands.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;
@@ -77,6 +77,15 @@ public class NetworkItemSync : NetworkBehaviour
         HeldItem item = Find(itemNetId);
         if (item == null || item.PickupLocked) return;
         ServerPutInPocket(item);
+    }
+
+    // The player lets go of the item in their hands: it falls from where they held it.
+    public void UserCode_CmdDrop()
+    {
+        HeldItem item = _held;
+        if (item == null) return;
+        ServerClearHeldItem();
+        item.ServerReleaseToWorld();
     }
 
     static HeldItem Find(uint itemNetId)

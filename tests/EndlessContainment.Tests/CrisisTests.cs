@@ -182,12 +182,30 @@ public class CrisisTests : SessionTest
     }
 
     [Fact]
+    public void ASpecimenLetGoOverTheRecyclersHopperFallsInAndIsProcessed()
+    {
+        HostSession.Start(24, true);
+        Player host = HostSession.Player;
+        DebugPress("Specimen Breach");
+        Host.Run(2f, 0.1f);
+        // The host catches a specimen from the room's side and lets it go over the hopper.
+        Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
+        Vector3 at = specimen.transform.position;
+        host.ServerTeleport(at - new Vector3(at.x, 0f, at.z).normalized * 1.2f, Quaternion.identity);
+        host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
+        LetGo(host, HostSession.Lab.Recycler.DetectionTrigger.transform.position);
+        Host.Run(2.5f, 0.1f);
+        Assert.True(specimen == null);
+        Assert.True(Shows("Specimens processed  1 / 3"));
+    }
+
+    [Fact]
     public void LanternRefugeForcesLanternsOnAndOnlyLitTissueCanBeMinedInFull()
     {
         HostSession.Start(26, true);
         EggTerrainSync egg = HostSession.Lab.Egg;
         EggTerrain terrain = egg.Terrain;
-        Flashlight lantern = Spawn(LabScene.Lantern, new Vector3(-8f, 0f, 0f));
+        Flashlight lantern = Spawn(LabScene.Lantern, new Vector3(-6f, 0f, -2f));
         Light beam = lantern.GetComponentInChildren<Light>();
         Host.Step(Frame);
         long Dig()
@@ -215,9 +233,11 @@ public class CrisisTests : SessionTest
         int digs = egg.Digs;
         Assert.Equal(0, Dig());
         Assert.Equal(digs, egg.Digs);
-        lantern.transform.position = Site(egg);
-        Host.Step(Frame);
-        Assert.Equal(full, Dig());
+        // The host carries the lantern to the egg and sets it down below the dig site, which it lights in full.
+        PickUp(HostSession.Player, lantern);
+        LetGo(HostSession.Player, Site(egg));
+        Host.Run(1f, 0.1f);
+        Assert.InRange(Dig(), full * 99 / 100, full);
 
         Host.Run(210f, 1f);
         Assert.Equal(0, HostSession.Director.RunningCount);

@@ -100,6 +100,23 @@ public abstract class SessionTest : IDisposable
         return target;
     }
 
+    /// <summary>The player walks up to a loose item from its -z side, aims at it and picks it up into their hands.</summary>
+    protected static void PickUp(Player player, HeldItem item)
+    {
+        Vector3 at = item.transform.position;
+        player.ServerTeleport(new Vector3(at.x, 0f, at.z - 1.2f), Quaternion.identity);
+        Assert.Same(item, Interact(player, at));
+        player.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(item.netId);
+    }
+
+    /// <summary>The player carries what is in their hands over a point (they face +z, hands a metre up) and lets go.</summary>
+    protected static void LetGo(Player player, Vector3 over)
+    {
+        player.ServerTeleport(new Vector3(over.x, 0f, over.z - 0.6f), Quaternion.identity);
+        Host.Step(HostSession.Frame);
+        player.GetComponent<NetworkItemSync>().UserCode_CmdDrop();
+    }
+
     /// <summary>What a player's tool reaches when aimed at a point: the first thing the aim ray hits that is not
     /// their own body.</summary>
     protected static RaycastHit Reach(Player player, Vector3 at)

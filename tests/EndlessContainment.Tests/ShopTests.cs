@@ -33,9 +33,14 @@ public class ShopTests : SessionTest
         }).ToArray();
     }
 
-    /// <summary>An item let fall into the recycler's hopper from a metre above it.</summary>
-    private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem =>
-        Spawn(prefab, recycler.DetectionTrigger.transform.position + Vector3.up);
+    /// <summary>An item the host picks up from the floor near the recycler, carries over its hopper and lets go.</summary>
+    private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem
+    {
+        T item = Spawn(prefab, new Vector3(5f, 0f, -5f));
+        PickUp(HostSession.Player, item);
+        LetGo(HostSession.Player, recycler.DetectionTrigger.transform.position);
+        return item;
+    }
 
     [Fact]
     public void ExtraUniformsAreBoughtWithYourOwnBadgeOwnedSavedAndWornWithTheirBands()
@@ -200,7 +205,7 @@ public class ShopTests : SessionTest
         var recycler = HostSession.Lab.Recycler;
         long money = IncrementalTools.CrewMoney;
 
-        // The lantern falls into the hopper: the engine reports it to the hopper's trigger.
+        // The host lets the lantern fall into the hopper: the engine reports it to the hopper's trigger.
         var lantern = Drop(LabScene.Lantern, recycler);
         Host.Run(2.5f, Coarse);
         Assert.Equal(("lantern", "Lantern", 1000), (recycler.LastRecycledKey, recycler.LastRecycledName, recycler.LastPaidCents));

@@ -13,17 +13,6 @@ public class ToolTests : SessionTest
 {
     private const float Coarse = 0.1f;
 
-    /// <summary>A prefab: a project asset, not in the lab itself.</summary>
-    private static T Prefab<T>(string name, params System.Type[] with) where T : Component
-    {
-        var prefab = new GameObject(name);
-        prefab.AddComponent<NetworkIdentity>();
-        foreach (var other in with) prefab.AddComponent(other);
-        T component = prefab.AddComponent<T>();
-        Host.MakeAsset(prefab);
-        return component;
-    }
-
     private static int Beetles => Object.FindObjectsByType<Beetle>(FindObjectsSortMode.None).Length;
 
     public override void Dispose()
@@ -134,12 +123,11 @@ public class ToolTests : SessionTest
     {
         HostSession.Start(28, true);
         Beetle beetle = LabScene.BeetlePrefab;
-        var deposit = Prefab<FreedDeposit>("Deposit", typeof(BoxCollider));
-        deposit.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
-        deposit.Resource = ResourceType.Metal;
+        FreedDeposit ore = LabScene.Ore.freedDepositPrefab;
+        FreedDeposit near = Spawn(ore, new Vector3(3f, 0.15f, 0f)), far = Spawn(ore, new Vector3(-4f, 0.15f, 0f)), held = Spawn(ore, new Vector3(1f, 0.15f, 0f));
+        // The host picks up the nearest ore and holds it: the beetles leave it.
+        PickUp(HostSession.Player, held);
         Beetle first = Spawn(beetle, Vector3.zero), second = Spawn(beetle, new Vector3(0.5f, 0f, 0f));
-        first.hunger = second.hunger = 0.9f;
-        FreedDeposit near = Spawn(deposit, new Vector3(3f, 0.15f, 0f)), far = Spawn(deposit, new Vector3(-4f, 0.15f, 0f));
 
         Host.Step(Coarse);
         // Both beetles have the near deposit closest; the second finds it reserved and goes for the other.
@@ -147,6 +135,7 @@ public class ToolTests : SessionTest
         Assert.Equal(-4f, second.GetComponent<NavMeshAgent>().destination.x, 3);
         Host.Run(4f, Coarse);
         Assert.True(near == null && far == null);
+        Assert.Same(held, HostSession.Player.HeldItem);
         Assert.Equal((1, 1), (first.EatEffects, second.EatEffects));
         Assert.True(first.hunger < 0.5f && second.hunger < 0.5f);
     }
