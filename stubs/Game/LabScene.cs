@@ -21,7 +21,8 @@
 // lamp hangs over the egg; the flood's water covers the main floor. The crew quarters, each with its
 // floor, lie beyond the south wall. The story
 // content that the mode setup removes or puts out of service: story-only pieces, a scanner desk, an egg
-// stand, a story shop, the selling, shredding, cart and exit machines, a cart seat, the bot fleet with
+// stand, a story shop, the selling and shredding machines (by the south wall, each with its intake), the
+// cart and exit machines, a cart seat, the bot fleet with
 // its garage terminal and the daily tasks. The tool tiers, the role upgrades and the player prefab are in
 // Resources where the game loads them (the player with its view camera and screen shaker, body and coat);
 // the chicken, tool, lantern and puzzle prefabs are the network manager's spawnable prefabs (SpawnPrefabs).
@@ -512,8 +513,9 @@ public sealed class LabScene
         GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform.SetParent(stand.transform, false);
         new GameObject("Shop terminal", typeof(ComputerStation)).AddComponent<ShopApp>().transform.position = new Vector3(5f, 0f, 5f);
 
-        Networked("Selling machine").AddComponent<DepositMachine>();
-        Networked("Shredder").AddComponent<ShreddingMachine>();
+        // The selling machine and the shredder by the south wall, each with its intake's trigger.
+        Woken<DepositMachine>(Networked("Selling machine"), machine => Serialize(machine, "intakeTrigger", Intake(machine.gameObject, new Vector3(-4f, 0f, -7.5f))));
+        Woken<ShreddingMachine>(Networked("Shredder"), machine => Serialize(machine, "intakeTrigger", Intake(machine.gameObject, new Vector3(4f, 0f, -7.5f))));
         Serialize(Networked("Cart terminal").AddComponent<CartTerminal>(), "cartPrefab", Prefab("Golf cart"));
         Networked("Exit door").AddComponent<ExitDoor>();
         new GameObject("Cart seat").AddComponent<GolfCartDriverSeat>();
@@ -533,6 +535,15 @@ public sealed class LabScene
         fill(component);
         go.SetActive(true);
         return component;
+    }
+
+    /// <summary>A machine placed at a point, with an intake a metre up whose trigger entries are passed on.</summary>
+    private static CollisionEventForwarder Intake(GameObject machine, Vector3 at)
+    {
+        machine.transform.position = at;
+        Transform intake = Child(machine, "Intake", Vector3.up);
+        intake.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        return intake.gameObject.AddComponent<CollisionEventForwarder>();
     }
 
     private static Transform Child(GameObject parent, string name, Vector3 at)

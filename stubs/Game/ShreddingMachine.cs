@@ -1,11 +1,13 @@
-// Stand-in for the game's ShreddingMachine (host program, not rebuilt): the story shredder; its trigger
-// handler shreds an item that falls in on the server.
+// Stand-in for the game's ShreddingMachine (host program, not rebuilt): the story shredder; its intake
+// trigger's handler shreds an item that falls in on the server.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
 
 public class ShreddingMachine : NetworkBehaviour
 {
+    [SerializeField] private CollisionEventForwarder intakeTrigger;
+
     public int ShreddedCount { get; private set; }
 
     // Offset from an object's pivot to the centre of its renderers' bounds.
@@ -20,6 +22,12 @@ public class ShreddingMachine : NetworkBehaviour
         for (int i = 1; i < renderers.Length; i++)
             bounds.Encapsulate(renderers[i].bounds);
         return bounds.center - target.transform.position;
+    }
+
+    // What enters the intake's trigger is passed on to the handler.
+    private void Awake()
+    {
+        intakeTrigger.TriggerEntered += HandleTriggerEnter;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -39,6 +39,16 @@ public class LabTests : SessionTest
         lab.Workbot.ServerClose();
         lab.Workbot.ServerOpen();
         Assert.False(lab.Workbot.IsOpen);
+        // The host lets a shovel fall into the selling machine's and the shredder's intakes: neither takes it.
+        foreach (Component machine in new Component[] { Object.FindFirstObjectByType<DepositMachine>(), Object.FindFirstObjectByType<ShreddingMachine>() })
+        {
+            Vector3 intake = machine.GetComponentInChildren<CollisionEventForwarder>().transform.position;
+            HeldItem shovel = Spawn(LabScene.Tools.tiers[0].prefab, intake + new Vector3(0f, -1f, 2f));
+            PickUp(HostSession.Player, shovel);
+            LetGo(HostSession.Player, intake);
+            Host.Run(1f, 0.1f);
+            Assert.True(shovel != null);
+        }
     }
 
     [Fact]
