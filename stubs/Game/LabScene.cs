@@ -8,8 +8,8 @@
 // A main room floor around the lab (x and z within 8.5 of it, top at 0), and in its walls: a garage door
 // east (wall section) with a side room floor beyond, a swing door west (wall section) with no floor
 // beyond, a boarded swing door south with a side room floor beyond, and the workbot garage door north.
-// Deposit boxes stand in the main room; a danger board with its readout and the outage card are there
-// too. The egg stands at the lab's centre: mesh, terrain with its network sync and heal director,
+// Deposit boxes stand along the main room's north wall, clear of the egg; a danger board with its
+// readout and the outage card are there too. The egg stands at the lab's centre: mesh, terrain with its network sync and heal director,
 // material registry (a tissue and a plating type), membrane, deposits and progress, its shell with six
 // plates, and the swap that carries a finished egg out, applied from the authored sequence (three size
 // templates). The event director holds the game's world events: the power cut with its lantern item, the
@@ -21,7 +21,8 @@
 // lamp hangs over the egg; the flood's water covers the main floor. The crew quarters, each with its
 // floor, lie beyond the south wall. The story
 // content that the mode setup removes or puts out of service: story-only pieces, a scanner desk, an egg
-// stand, a story shop, the selling, shredding, cart and exit machines, a cart seat, the bot fleet with
+// stand, a story shop, the selling and shredding machines (by the south wall, each with its intake), the
+// cart and exit machines, a cart seat, the bot fleet with
 // its garage terminal and the daily tasks. The tool tiers, the role upgrades and the player prefab are in
 // Resources where the game loads them (the player with its view camera and screen shaker, body and coat);
 // the chicken, tool, lantern and puzzle prefabs are the network manager's spawnable prefabs (SpawnPrefabs).
@@ -116,7 +117,8 @@ public sealed class LabScene
     {
         TerrainDepositType Deposit(string name, ResourceType resource)
         {
-            Geode geode = Prefab(name, typeof(Geode)).GetComponent<Geode>();
+            Geode geode = Prefab(name, typeof(BoxCollider), typeof(Rigidbody), typeof(Geode)).GetComponent<Geode>();
+            geode.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
             geode.Resource = resource;
             TerrainDepositType type = Asset<TerrainDepositType>(name);
             type.resourceType = resource;
@@ -160,7 +162,7 @@ public sealed class LabScene
         lanternItem = Asset<ShopItemData>("Lantern");
         lanternItem.spawnPrefab = lantern;
         BeetlePrefab = Prefab("Beetle", typeof(NavMeshAgent), typeof(Beetle)).GetComponent<Beetle>();
-        GameObject hen = Prefab("Chicken", typeof(BoxCollider), typeof(Chicken));
+        GameObject hen = Prefab("Chicken", typeof(BoxCollider), typeof(Rigidbody), typeof(Chicken));
         hen.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.5f);
         hen.GetComponent<NetworkIdentity>().assetId = 24001;
         SpawnPrefabs.Add(hen);
@@ -314,8 +316,8 @@ public sealed class LabScene
         for (int i = 0; i < boxes; i++)
         {
             GameObject box = Networked("Deposit box " + i);
-            box.transform.position = new Vector3(-4f + 2f * i, 0f, 5f);
-            Solid(box, Vector3.one);
+            box.transform.position = new Vector3(-6f + 1.5f * i, 0f, 7.5f);
+            Solid(box, new Vector3(0.8f, 1f, 0.8f));
             Boxes[i] = box.AddComponent<CashInMachine>();
             Boxes[i].Index = (byte)i;
         }
@@ -520,8 +522,9 @@ public sealed class LabScene
         shop.transform.position = new Vector3(3f, 0f, 7f);
         Solid(shop, new Vector3(0.8f, 1.2f, 0.8f));
 
-        Networked("Selling machine").AddComponent<DepositMachine>();
-        Networked("Shredder").AddComponent<ShreddingMachine>();
+        // The selling machine and the shredder by the south wall, each with its intake's trigger.
+        Woken<DepositMachine>(Networked("Selling machine"), machine => Serialize(machine, "intakeTrigger", Intake(machine.gameObject, new Vector3(-4f, 0f, -7.5f))));
+        Woken<ShreddingMachine>(Networked("Shredder"), machine => Serialize(machine, "intakeTrigger", Intake(machine.gameObject, new Vector3(4f, 0f, -7.5f))));
         Serialize(Networked("Cart terminal").AddComponent<CartTerminal>(), "cartPrefab", Prefab("Golf cart"));
         Networked("Exit door").AddComponent<ExitDoor>();
         new GameObject("Cart seat").AddComponent<GolfCartDriverSeat>();
@@ -541,6 +544,16 @@ public sealed class LabScene
         fill(component);
         go.SetActive(true);
         return component;
+    }
+
+    /// <summary>A machine placed at a point, with an intake a metre up whose trigger entries are passed on.</summary>
+    private static CollisionEventForwarder Intake(GameObject machine, Vector3 at)
+    {
+        machine.transform.position = at;
+        Transform intake = Child(machine, "Intake", Vector3.up);
+        intake.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+        intake.gameObject.layer = IgnoreRaycast;
+        return intake.gameObject.AddComponent<CollisionEventForwarder>();
     }
 
     private static Transform Child(GameObject parent, string name, Vector3 at)
