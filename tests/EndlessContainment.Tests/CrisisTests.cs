@@ -72,8 +72,7 @@ public class CrisisTests : SessionTest
         Assert.Equal(0, crate.LandedCount);
         Assert.Empty(ShopDelivery.Queue);
 
-        crate.CmdOpen();
-        Host.Step(Frame);
+        Assert.Same(crate, Use(HostSession.Player, crate.transform.position, Vector3.right));
         Assert.NotNull(Object.FindFirstObjectByType<ParcelFog>());
         Host.Run(59f, 0.5f);
         Assert.Equal(1, HostSession.Director.RunningCount);
@@ -115,7 +114,7 @@ public class CrisisTests : SessionTest
         // Saved while venting: the fog for the rest of the minute.
         DebugPress("Unmanifested Parcel");
         Host.Run(4f, 0.25f);
-        ShopDelivery.Boxes[0].CmdOpen();
+        Assert.IsType<DeliveryBox>(Use(HostSession.Player, ShopDelivery.Boxes[0].transform.position, Vector3.right));
         Host.Run(20f, 0.5f);
         Reload();
         Host.Run(1f, 0.25f);
@@ -226,7 +225,7 @@ public class CrisisTests : SessionTest
         Assert.InRange(weak, 1, full - 1);
         DeliveryBox crate = Assert.Single(ShopDelivery.Boxes);
         Assert.Equal(EmergencyLanterns.DeliveryKey, crate.Order.key);
-        crate.CmdOpen();
+        Assert.Same(crate, Use(HostSession.Player, crate.transform.position, Vector3.right));
         Host.Run(3f, 0.25f);
         Flashlight delivered = Object.FindObjectsByType<Flashlight>(FindObjectsSortMode.None).Single(light => light != lantern);
         Assert.True(delivered.NetworkisOn);
