@@ -96,10 +96,10 @@ public class EventTests : SessionTest
     {
         HostSession.Start(Slot, true);
         Transform home = HostSession.Lab.Quarters[0].SpawnPoint, away = HostSession.Lab.Quarters[1].SpawnPoint;
-        HostSession.Player.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
+        Player mover = HostSession.Player;
+        mover.ServerTeleport(new Vector3(3f, 0f, 0f), Quaternion.identity);
         NetworkConnectionToClient guest = Join(1, new Vector3(-3f, 0f, 0f));
-        Player mover = guest.identity.GetComponent<Player>();
-        mover.playerController.index = 1;
+        Player still = guest.identity.GetComponent<Player>();
         Host.Step(Dt);
 
         Assert.Equal("Floor Claim started.", DebugPress("Floor Claim"));
@@ -111,11 +111,12 @@ public class EventTests : SessionTest
             mover.ServerTeleport(at + new Vector3(0f, 0f, t % 4f < 2f ? 0.15f : -0.15f), Quaternion.identity);
             Host.Step(Dt);
         }
-        Assert.Equal(home.position, HostSession.Player.WorldPosition);
-        Assert.NotEqual(away.position, mover.WorldPosition);
+        // The still guest is sent to their own quarters.
+        Assert.Equal(away.position, still.WorldPosition);
+        Assert.NotEqual(home.position, mover.WorldPosition);
         List<uint> printed = guest.SentOf<WorldEventMessage>().Where(m => m.index == index && m.kind == WorldEventMessage.Message)
             .SelectMany(m => Prints(m.payload)).Distinct().ToList();
-        Assert.Contains(HostSession.Player.netId, printed);
+        Assert.Contains(still.netId, printed);
         Assert.True(claim.IsRunning);
         Assert.Empty(errors);
     }
