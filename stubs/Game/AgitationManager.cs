@@ -1,6 +1,6 @@
 // Stand-in for the game's AgitationManager (host program, not rebuilt): the egg's agitation gauge.
-// Activity from digs, mining and shell hits fills it on the server; it cools down over time and is
-// full at its maximum.
+// Activity from digs, mining and shell hits fills it on the server; each marked threshold it rises past
+// is reported to the creature warning; it cools down over time and is full at its maximum.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -14,6 +14,7 @@ public class AgitationManager : NetworkBehaviour
     [SerializeField] float shellActivityPerHit = 1f;
     [SerializeField] float terrainActivityPerDig = 0.5f;
     [SerializeField] float activityPerDig = 0.25f;
+    [SerializeField] float markSpacing = 10f;
     float _agitation;
     bool _gridReady;
     Vector3 _lastHotSpot;
@@ -38,7 +39,10 @@ public class AgitationManager : NetworkBehaviour
     {
         if (!NetworkServer.active || activity <= 0f) return;
         _lastHotSpot = worldPos;
+        float before = _agitation;
         _agitation = Mathf.Min(maxAgitation, _agitation + activity);
+        for (int marks = Mathf.FloorToInt(_agitation / markSpacing) - Mathf.FloorToInt(before / markSpacing); marks > 0; marks--)
+            CreatureWarningDirector.instance.ServerReportSolve();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,6 +1,7 @@
 // Stand-in for the game's CreatureWarningDirector (host program, not rebuilt): counts sedation solves
-// in a cycle and, at milestones, raises a creature warning that the crew calms at the calming
-// terminal by solving one of its puzzles.
+// (the agitation gauge's marked thresholds) in a cycle and, at milestones, raises a creature warning,
+// opening one of its puzzles on the calming terminal; solving it calms the warning, and a calmed warning
+// closes its puzzle.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -22,6 +23,7 @@ public class CreatureWarningDirector : NetworkBehaviour
     [SerializeField] int solvesPerWarning = 3;
     int _solvesThisCycle;
     bool _warningActive;
+    ComputerApp _puzzle;
 
     public int SolvesThisCycle => _solvesThisCycle;
     public bool WarningActive => _warningActive;
@@ -42,6 +44,8 @@ public class CreatureWarningDirector : NetworkBehaviour
         if (_warningActive) return false;
         _warningActive = true;
         if (calmingStation != null && calmingStation.alarm != null) calmingStation.alarm.enabled = true;
+        GameObject prefab = ComputerApp.PickPuzzlePrefab(puzzlePrefabs, ComputerApp.GetCurrentDay());
+        _puzzle = calmingStation.station.SpawnApp(prefab, PuzzleHistory.NextDifficulty(prefab), ServerCancelWarning, null);
         return true;
     }
 
@@ -55,6 +59,7 @@ public class CreatureWarningDirector : NetworkBehaviour
     {
         _warningActive = false;
         if (calmingStation != null && calmingStation.alarm != null) calmingStation.alarm.enabled = false;
+        calmingStation.station.CloseApp(_puzzle);
     }
 
     public void ServerResetCycle() => _solvesThisCycle = 0;

@@ -86,23 +86,31 @@ public class HazardTests : SessionTest
     public void SedationMilestonesAreRaisedWithTheHostChance()
     {
         HostSession.Start(26, true);
-        CreatureWarningDirector warning = HostSession.Lab.Warning;
+        var (gauge, warning, station) = (HostSession.Lab.Gauge, HostSession.Lab.Warning, HostSession.Lab.Sedation);
         ConfigEntry<int> chance = Entry<int>("Host", "SedationMilestoneChancePercent");
+        // The host stands at the sedation computer.
+        Player host = HostSession.Player;
+        host.ServerTeleport(station.transform.position - new Vector3(1.5f, 0f, 1.5f), Quaternion.identity);
         try
         {
-            foreach (int percent in new[] { 0, 100 })
+            foreach (int percent in new[] { 100, 0 })
             {
                 chance.Value = percent;
-                warning.ServerResetCycle();
                 int raised = 0;
-                for (int solve = 0; solve < 10; solve++)
+                for (int mark = 0; mark < 4; mark++)
                 {
-                    warning.ServerReportSolve();
-                    if (warning.WarningActive) raised++;
-                    warning.ServerCancelWarning();
+                    // The gauge rises past its next marked threshold (11 at the host's rate).
+                    gauge.AddActivity(Vector3.zero, 55f);
+                    if (!warning.WarningActive) continue;
+                    // The warning's puzzle is open on the computer; the host aims at it, presses Interact and solves it.
+                    raised++;
+                    Assert.Same(station, Interact(host, station.transform.position + Vector3.up * 0.5f));
+                    Assert.Single(station.Apps).Solve();
+                    Assert.False(warning.WarningActive);
+                    Assert.Empty(station.Apps);
                 }
-                // Milestones come from the third solve of a cycle on.
-                Assert.Equal(percent == 0 ? 0 : 8, raised);
+                // Milestones come from the third threshold of a cycle on.
+                Assert.Equal(percent == 0 ? 0 : 2, raised);
             }
         }
         finally { chance.Value = 60; }
