@@ -206,7 +206,7 @@ public sealed class LabScene
             ("shovel1", "MK1 shovel", typeof(Shovel), 2500), ("shovel2", "MK2 shovel", typeof(Shovel), 7500),
             ("pickaxe1", "MK1 pickaxe", typeof(Pickaxe), 5000), ("pickaxe2", "MK2 pickaxe", typeof(Pickaxe), 10000),
             ("rig1", "Mining rig", typeof(MiningRig), 25000), ("dynamite1", "Dynamite", typeof(Dynamite), 1500),
-            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher), 15000),
+            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher), 15000), ("jackhammer1", "Jackhammer", typeof(Jackhammer), 30000),
         };
         Tools = Asset<ToolTierList>("ToolTiers");
         Tools.tiers = tiers.Select((tier, i) =>

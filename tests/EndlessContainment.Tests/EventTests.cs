@@ -161,7 +161,7 @@ public class EventTests : SessionTest
     {
         HostSession.Start(Slot, true);
         ComputerStation station = HostSession.Lab.Sedation;
-        Jackhammer drill = Spawn<Jackhammer>("Jackhammer", Vector3.zero);
+        Jackhammer drill = (Jackhammer)Spawn(LabScene.Tools.tiers[LabScene.Tools.IndexOf("jackhammer1")].prefab, Vector3.zero);
         drill.OnUseStart();
         Assert.True(drill.IsRunning);
         Assert.Equal("Backbeat started.", DebugPress("Backbeat"));
