@@ -210,7 +210,7 @@ public sealed class LabScene
             ("shovel1", "MK1 shovel", typeof(Shovel), 2500), ("shovel2", "MK2 shovel", typeof(Shovel), 7500),
             ("pickaxe1", "MK1 pickaxe", typeof(Pickaxe), 5000), ("pickaxe2", "MK2 pickaxe", typeof(Pickaxe), 10000),
             ("rig1", "Mining rig", typeof(MiningRig), 25000), ("dynamite1", "Dynamite", typeof(Dynamite), 1500),
-            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher), 15000),
+            ("launcher1", "Dynamite launcher", typeof(DynamiteLauncher), 15000), ("jackhammer1", "Jackhammer", typeof(Jackhammer), 30000),
         };
         Tools = Asset<ToolTierList>("ToolTiers");
         Tools.tiers = tiers.Select((tier, i) =>
@@ -455,6 +455,7 @@ public sealed class LabScene
         // The sedation computer, whose puzzle calms the creature warning, and the warning's alarm.
         GameObject sedation = Networked("Sedation computer");
         sedation.transform.position = new Vector3(7f, 0f, 7f);
+        sedation.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
         Sedation = sedation.AddComponent<ComputerStation>();
         Light alarm = Child(sedation, "Alarm light", Vector3.up * 2.5f).gameObject.AddComponent<Light>();
         alarm.enabled = false;
