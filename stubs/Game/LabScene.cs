@@ -455,7 +455,7 @@ public sealed class LabScene
         // The sedation computer, whose puzzle calms the creature warning, and the warning's alarm.
         GameObject sedation = Networked("Sedation computer");
         sedation.transform.position = new Vector3(7f, 0f, 7f);
-        sedation.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
+        Solid(sedation, new Vector3(0.8f, 1.2f, 0.8f));
         Sedation = sedation.AddComponent<ComputerStation>();
         Light alarm = Child(sedation, "Alarm light", Vector3.up * 2.5f).gameObject.AddComponent<Light>();
         alarm.enabled = false;

@@ -184,6 +184,7 @@ public class EventTests : SessionTest
         station.CloseApp(left);
         Host.Step(Dt);
         Assert.NotSame(left, Assert.Single(station.Apps));
+        Assert.Same(station, Use(HostSession.Player, station.transform.position + Vector3.up * 0.5f, new Vector3(-1.5f, 0f, -1.5f)));
         station.Apps[0].Solve();
         Assert.False(backbeat.IsRunning);
         Assert.Null(backbeat.Save());
