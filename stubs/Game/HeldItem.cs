@@ -1,6 +1,6 @@
 // Stand-in for the game's HeldItem (host program, not rebuilt): a networked item a player can carry
-// in hand or in a pocket slot (it goes with its holder), drop into the world, lock against pickup and save
-// as a string table.
+// in hand or in a pocket slot (it goes with its holder, its colliders off), drop into the world, lock
+// against pickup and save as a string table.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;
@@ -48,6 +48,7 @@ public class HeldItem : NetworkBehaviour
         _holder = holder;
         _pocketed = pocketed;
         if (TryGetComponent(out Rigidbody body)) body.isKinematic = holder != null;
+        foreach (Collider part in GetComponentsInChildren<Collider>()) part.enabled = holder == null;
         LateUpdate();
     }
 
@@ -68,6 +69,7 @@ public class HeldItem : NetworkBehaviour
             body.isKinematic = false;
             body.WakeUp();
         }
+        foreach (Collider part in GetComponentsInChildren<Collider>()) part.enabled = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

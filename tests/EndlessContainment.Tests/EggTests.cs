@@ -101,7 +101,7 @@ public class EggTests : SessionTest
         Assert.Equal(new[] { tissueHit, platingHit, tissueHit, anyHit }, new[] { Hit(0), Hit(1), Hit(3), Hit(4) });
         // A shovel swing at the egg's tissue sounds like the authored tissue.
         Player host = HostSession.Player;
-        host.GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(LabScene.Tools.tiers[0].prefab, Vector3.zero));
+        Hand(host, LabScene.Tools.tiers[0].prefab);
         host.ServerTeleport(egg.Terrain.transform.position + Vector3.right * (egg.Terrain.EggMesh.Radius + 1f), Quaternion.identity);
         Assert.Equal(SwingOutcome.Work, Swing(host, egg.Terrain.transform.position + Vector3.up));
         Assert.Same(tissueHit.Sound, SoundFX.Played[^1].sound);

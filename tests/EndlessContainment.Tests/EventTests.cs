@@ -39,12 +39,11 @@ public class EventTests : SessionTest
         HostSession.Start(Slot, true);
         CameraShaker shaker = CameraShaker.Instance;
         NetworkConnectionToClient guest = Join(1, new Vector3(4f, 0f, 0f));
-        HostSession.Player.ServerTeleport(new Vector3(-4f, 0f, 0f), Quaternion.identity);
         CartCargoBed bed = HostSession.Lab.Rack;
         HeldItem racked = Item("Crate", bed.transform.position);
         Assert.True(bed.ServerStow(racked));
-        HeldItem held = Item("Lamp", Vector3.zero);
-        HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
+        HeldItem held = Item("Lamp", new Vector3(-4f, 0f, 1.2f));
+        PickUp(HostSession.Player, held);
         Survey();
 
         OnlyInPool<ContainmentTremorEvent>();
@@ -78,9 +77,8 @@ public class EventTests : SessionTest
     {
         HostSession.Start(Slot, true);
         CameraShaker shaker = CameraShaker.Instance;
-        HostSession.Player.ServerTeleport(new Vector3(-4f, 0f, 0f), Quaternion.identity);
-        HeldItem held = Item("Lamp", Vector3.zero);
-        HostSession.Player.GetComponent<NetworkItemSync>().ServerPutInHands(held);
+        HeldItem held = Item("Lamp", new Vector3(-4f, 0f, 1.2f));
+        PickUp(HostSession.Player, held);
         Survey();
         Setting("Accessibility", "TremorScreenShake", false);
         Setting("Host", "TossHeldItems", false);

@@ -66,7 +66,7 @@ public class HazardTests : SessionTest
             // flesh: the swap carries it away.
             EggShellManager shell = HostSession.Lab.Shell.Shell;
             Player host = HostSession.Player;
-            host.GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(LabScene.Tools.tiers[0].prefab, Vector3.zero));
+            Hand(host, LabScene.Tools.tiers[0].prefab);
             foreach (EggShellChunk plate in shell.Chunks)
             {
                 host.ServerTeleport(Vector3.Scale(plate.WorldCenter, new Vector3(1.3f, 0f, 1.3f)), Quaternion.identity);

@@ -120,6 +120,14 @@ public abstract class SessionTest : IDisposable
         player.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(item.netId);
     }
 
+    /// <summary>A copy of a prefab set down in front of the player, who picks it up.</summary>
+    protected static T Hand<T>(Player player, T prefab) where T : HeldItem
+    {
+        T item = Spawn(prefab, player.WorldPosition + Vector3.forward * 1.2f);
+        PickUp(player, item);
+        return item;
+    }
+
     /// <summary>The player carries what is in their hands over a point (they face +z, hands a metre up) and lets go.</summary>
     protected static void LetGo(Player player, Vector3 over)
     {

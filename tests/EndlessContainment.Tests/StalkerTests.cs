@@ -21,11 +21,7 @@ public class StalkerTests : SessionTest
         host.ServerTeleport(new Vector3(5f, 0f, 5f), Quaternion.identity);
         Camera eye = host.ViewCamera;
         Look(eye, new Vector3(-20f, 1.6f, -20f));
-        GameObject tool = new GameObject("Wrench");
-        tool.AddComponent<NetworkIdentity>();
-        HeldItem held = tool.AddComponent<HeldItem>();
-        NetworkServer.Spawn(tool);
-        Assert.True(host.GetComponent<NetworkItemSync>().ServerPutInHands(held));
+        HeldItem held = Hand(host, LabScene.Tools.tiers[0].prefab);
         NetworkConnectionToClient guestConn = Join(1, new Vector3(-7f, 0f, -7f));
         ConfigEntry<int> volume = Config
             .TryGetEntry("Accessibility", "StalkerFootstepVolumePercent", out ConfigEntry<int> entry) ? entry : null;

@@ -32,7 +32,6 @@ public class ToolTests : SessionTest
         var (gauge, sync, terrain, shellSync) = (lab.Gauge, lab.Egg, lab.Terrain, lab.Shell);
         var plates = shellSync.Shell;
         var all = terrain.TypeRegistry.Types;
-        var items = HostSession.Player.GetComponent<NetworkItemSync>();
 
         // The host sets the tools' agitation on the F7 tool agitation page.
         Menu.Open();
@@ -58,12 +57,7 @@ public class ToolTests : SessionTest
             action();
             return ((gauge.Agitation - before) / 0.2f, (solid - terrain.SolidVoxels) * terrain.VoxelVolume);
         }
-        HeldItem Hold(int tier)
-        {
-            var tool = Spawn(tiers[tier].prefab, Vector3.zero);
-            items.ServerPutInHands(tool);
-            return tool;
-        }
+        HeldItem Hold(int tier) => Hand(HostSession.Player, tiers[tier].prefab);
         float scoop = 2f / 3f * Mathf.PI * 0.3f * 0.3f * 0.3f * 0.7f;
         Vector3 inside = terrain.transform.position;
 
@@ -81,7 +75,7 @@ public class ToolTests : SessionTest
         // A guest's dig arrives as a command from their connection, with the MK2 shovel in their hands.
         var guest = new NetworkConnectionToClient(1);
         NetworkServer.OnConnected(guest);
-        HostSession.AddPlayer(guest, Vector3.zero).GetComponent<NetworkItemSync>().ServerPutInHands(Spawn(tiers[1].prefab, Vector3.zero));
+        Hand(HostSession.AddPlayer(guest, inside + Vector3.left * (terrain.EggMesh.Radius + 1f)), tiers[1].prefab);
         var guestDig = Measure(() => sync.UserCode_CmdRequestDig__Vector3__Single__Single__Vector3__Vector3__Byte__NetworkConnectionToClient(
             Vector3.zero, 0.5f, 0.3f, inside, Vector3.up, sync.BuildBreakMask(all), guest));
         Assert.True(guestDig.volume > 0f);
