@@ -62,14 +62,8 @@ public class HeldItem : NetworkBehaviour
 
     public virtual void ServerReleaseToWorld()
     {
-        _holder = null;
-        _pocketed = false;
-        if (TryGetComponent(out Rigidbody body))
-        {
-            body.isKinematic = false;
-            body.WakeUp();
-        }
-        foreach (Collider part in GetComponentsInChildren<Collider>()) part.enabled = true;
+        ServerSetHolder(null, false);
+        if (TryGetComponent(out Rigidbody body)) body.WakeUp();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

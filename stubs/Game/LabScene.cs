@@ -8,24 +8,24 @@
 // A main room floor around the lab (x and z within 8.5 of it, top at 0), and in its walls: a garage door
 // east (wall section) with a side room floor beyond, a swing door west (wall section) with no floor
 // beyond, a boarded swing door south with a side room floor beyond, and the workbot garage door north.
-// Deposit boxes stand along the main room's north wall, clear of the egg; a danger board with its
-// readout and the outage card are there too. The egg stands at the lab's centre: mesh, terrain with its network sync and heal director,
-// material registry (a tissue and a plating type), membrane, deposits and progress, its shell with six
-// plates, and the swap that carries a finished egg out, applied from the authored sequence (three size
-// templates). The event director holds the game's world events: the power cut with its lantern item, the
-// beetle swarm, the pipe burst, the eyeballs and the magnetic field (both shake consequences) and the
-// tentacle; the agitation gauge and the creature warning with its
-// sedation computer drive them. In the main room's corners, clear of the egg: the delivery mat under its
-// hatch, the recycler, the sedation computer, and the tool and uniform shops; a tool rack by the mat, the
+// Deposit boxes stand along the main room's north wall, clear of the egg; a danger board with its readout
+// and the outage card are there too. The egg stands at the lab's centre: mesh, terrain with its network
+// sync and heal director, material registry (a tissue and a plating type), membrane, deposits and
+// progress, its shell with six plates, and the swap that carries a finished egg out, applied from the
+// authored sequence (three size templates). The event director holds the game's world events: the power
+// cut with its lantern item, the beetle swarm, the pipe burst, the eyeballs and the magnetic field (both
+// shake consequences) and the tentacle; the agitation gauge and the creature warning with its sedation
+// computer drive them. In the main room's corners, clear of the egg: the delivery mat under its hatch,
+// the recycler, the sedation computer, and the tool and uniform shops; a tool rack by the mat, the
 // collector depot, and a collector in the east room. A pipe with two leaks runs along the east wall; a
 // lamp hangs over the egg; the flood's water covers the main floor. The crew quarters, each with its
-// floor, lie beyond the south wall. The story
-// content that the mode setup removes or puts out of service: story-only pieces, a scanner desk, an egg
-// stand, a story shop, the selling and shredding machines (by the south wall, each with its intake), the
-// cart and exit machines, a cart seat, the bot fleet with
-// its garage terminal and the daily tasks. The tool tiers, the role upgrades and the player prefab are in
-// Resources where the game loads them (the player with its view camera and screen shaker, body and coat);
-// the chicken, tool, lantern and puzzle prefabs are the network manager's spawnable prefabs (SpawnPrefabs).
+// floor, lie beyond the south wall. The story content that the mode setup removes or puts out of service:
+// story-only pieces, a scanner desk, an egg stand, a story shop, the selling and shredding machines (by
+// the south wall, each with its intake), the cart and exit machines, a cart seat, the bot fleet with its
+// garage terminal and the daily tasks. Doorways and intakes are trigger volumes on the Ignore Raycast
+// layer. The tool tiers, the role upgrades and the player prefab are in Resources where the game loads
+// them (the player with its view camera and screen shaker, body and coat); the chicken, tool, lantern and
+// puzzle prefabs are the network manager's spawnable prefabs (SpawnPrefabs).
 using System;
 using System.Linq;
 using System.Reflection;
