@@ -14,6 +14,16 @@ public class CrisisTests : SessionTest
 
     private static bool Shows(string text) => GUIHost.Texts().Contains(text);
 
+    /// <summary>The host catches a specimen: walks up to it from the room's side, aims at it and picks it up.</summary>
+    private static Chicken Catch(Player host)
+    {
+        Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
+        Vector3 at = specimen.transform.position;
+        host.ServerTeleport(at - new Vector3(at.x, 0f, at.z).normalized * 1.2f, Quaternion.identity);
+        host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
+        return specimen;
+    }
+
     [Fact]
     public void HitchhikerGrowthsHoldMachinesUntilFourFifthsArePeeled()
     {
@@ -161,11 +171,7 @@ public class CrisisTests : SessionTest
                 digs = egg.Digs;
                 Assert.Equal(2, Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).Length);
             }
-            // The host catches a specimen: walks up to it from the room's side, aims at it and picks it up.
-            Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
-            Vector3 at = specimen.transform.position;
-            host.ServerTeleport(at - new Vector3(at.x, 0f, at.z).normalized * 1.2f, Quaternion.identity);
-            host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
+            Chicken specimen = Catch(host);
             Vector3 intake = Facility.Instance.Specimens.Guide.transform.position;
             host.ServerTeleport(new Vector3(intake.x - 0.85f, 0f, intake.z), Quaternion.identity);
             Assert.IsType<SpecimenIntake>(Interact(host, intake));
@@ -187,11 +193,8 @@ public class CrisisTests : SessionTest
         Player host = HostSession.Player;
         DebugPress("Specimen Breach");
         Host.Run(2f, 0.1f);
-        // The host catches a specimen from the room's side and lets it go over the hopper.
-        Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
-        Vector3 at = specimen.transform.position;
-        host.ServerTeleport(at - new Vector3(at.x, 0f, at.z).normalized * 1.2f, Quaternion.identity);
-        host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
+        // The host catches a specimen and lets it go over the hopper.
+        Chicken specimen = Catch(host);
         LetGo(host, HostSession.Lab.Recycler.DetectionTrigger.transform.position);
         Host.Run(2.5f, 0.1f);
         Assert.True(specimen == null);
