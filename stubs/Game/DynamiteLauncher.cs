@@ -1,5 +1,6 @@
 // Stand-in for the game's DynamiteLauncher (host program, not rebuilt): a thumper-type tool that
-// fires a lit dynamite charge; the server lights the charge with the shooter's credit.
+// fires a lit dynamite charge out of the shooter's pocket; the server lights the charge with the shooter's
+// credit.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -12,6 +13,11 @@ public class DynamiteLauncher : Thumper
         NetworkConnectionToClient sender)
     {
         if (charge == null || !charge.TryGetComponent(out Dynamite dynamite)) return;
+        if (dynamite.Holder != null)
+        {
+            dynamite.Holder.networkSync.ServerTakeItem(dynamite);
+            dynamite.ServerReleaseToWorld();
+        }
         dynamite.transform.SetPositionAndRotation(position, rotation);
         if (dynamite.TryGetComponent(out Rigidbody body)) body.linearVelocity = velocity;
         dynamite.Ignite(IncrementalTank.ServerSteamId(sender));

@@ -1,6 +1,6 @@
 // Stand-in for the game's EggShellManager (host program, not rebuilt): owns the shell chunks,
-// applies damage to them and queues chunks that come loose for release; a new egg gets them back on,
-// whole, on its surface.
+// applies damage to them and queues chunks that come loose (and take no more hits) for release; a new
+// egg gets them back on, whole, on its surface.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -55,6 +55,7 @@ public class EggShellManager : MonoBehaviour
             chunk.transform.position = egg.transform.TransformPoint(egg.GetOuterPoint(egg.SphereDirOf(local)));
             chunk.health = 1f;
             chunk.loose = false;
+            chunk.GetComponent<Collider>().enabled = true;
         }
         RebuildRenderMesh();
     }
@@ -73,6 +74,7 @@ public class EggShellManager : MonoBehaviour
         chunk.health -= damage;
         if (chunk.health > 0f) return false;
         chunk.loose = true;
+        chunk.GetComponent<Collider>().enabled = false;
         _pendingRelease.Add((chunk.gameObject, new List<int> { chunkId }));
         RebuildRenderMesh();
         return true;

@@ -52,6 +52,17 @@ public class EggShellSync : NetworkBehaviour
         SendHit(hitter, null, false, point);
     }
 
+    // A client's tool hit on the shell (on the host the command arrives from the local connection).
+    public void CmdHitShell(Vector3 point)
+    {
+        UserCode_CmdHitShell__Vector3__NetworkConnectionToClient(point, NetworkServer.localConnection);
+    }
+
+    public void UserCode_CmdHitShell__Vector3__NetworkConnectionToClient(Vector3 point, NetworkConnectionToClient sender)
+    {
+        ServerProcessHit(point, sender);
+    }
+
     // A strong hit starts a break that spreads over three frames.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerStartBreak(Vector3 point, NetworkConnectionToClient hitter)

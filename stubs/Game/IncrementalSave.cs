@@ -1,6 +1,6 @@
 // Stand-in for the game's IncrementalSave (host program, not rebuilt): fills an incremental world save
-// from the running lab (egg number, terrain grid, loose items but no live chickens, coats, pipes, delivery
-// orders, tanks) and applies one back to it (server).
+// from the running lab (egg number, terrain grid, items loose or carried but no live chickens, coats, pipes,
+// delivery orders, tanks) and applies one back to it (server).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -23,7 +23,7 @@ public static class IncrementalSave
         data.items.Clear();
         foreach (NetworkIdentity identity in NetworkServer.spawned.Values)
         {
-            if (identity == null || !identity.TryGetComponent(out HeldItem item) || item.Holder != null || item is Chicken) continue;
+            if (identity == null || !identity.TryGetComponent(out HeldItem item) || item is Chicken) continue;
             SavedItem saved = new SavedItem { assetId = identity.assetId, position = item.transform.position, rotation = item.transform.rotation };
             Dictionary<string, string> table = item.GetItemSaveData();
             if (table != null)

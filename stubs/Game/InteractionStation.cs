@@ -1,5 +1,5 @@
 // Stand-in for the game's InteractionStation (host program, not rebuilt): a seat or console a player
-// enters; the server admits one occupant at a time.
+// enters; the server admits one occupant at a time, until they leave.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -35,6 +35,20 @@ public class InteractionStation : NetworkBehaviour
     }
 
     protected virtual void OnEntered(Player player)
+    {
+    }
+
+    // The occupant's leave request frees the station.
+    public void CmdRequestLeave(uint playerNetId)
+    {
+        Player player = _occupant;
+        if (player == null || player.netId != playerNetId)
+            return;
+        _occupant = null;
+        OnLeft(player);
+    }
+
+    protected virtual void OnLeft(Player player)
     {
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's PlayerItemHolder (host program, not rebuilt): the player's hands: what is
 // held and pocketed, where the player aims, and what the aim ray would interact with (trigger volumes on
-// the Ignore Raycast layer are not in the interact layers).
+// the Ignore Raycast layer are not in the interact layers), and the Interact press that acts on it.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Mirror;
@@ -75,6 +75,21 @@ public class PlayerItemHolder : NetworkBehaviour
             return InteractTarget.Station;
         }
         return InteractTarget.None;
+    }
+
+    // The Interact press: picks up the item the aim finds, or uses, opens or enters what it finds.
+    public Component OnInteractPressed()
+    {
+        FindInteractTarget(out _, out Component target);
+        switch (target)
+        {
+            case HeldItem item: Sync.UserCode_CmdPickUp__UInt32(item.netId); break;
+            case Interactable thing: thing.Interact(this); break;
+            case CashInMachine box: box.Interact(this); break;
+            case DeliveryBox crate: crate.CmdOpen(); break;
+            case InteractionStation station: station.CmdRequestEnter(Player.netId, NetworkTime.time); break;
+        }
+        return target;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,6 @@
 // Stand-in for the game's PowerTool (host program, not rebuilt): a motor-driven tool (Jackhammer,
-// Chainsaw, Melter) that runs while the use button is held; the server owns the running flag.
+// Chainsaw, Melter) that runs while the use button is held (a guest's while it is held) and strikes at a
+// steady rate; the server owns the running flag.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,6 +9,8 @@ public class PowerTool : HeldItem
     protected bool predictedRunning;
     protected bool isRunning;
     private bool _clickLatched;
+    [SerializeField] private float strikeInterval = 0.1f;
+    private float _sinceStrike;
 
     public bool IsRunning => isRunning;
     public int Strikes { get; private set; }
@@ -23,7 +26,13 @@ public class PowerTool : HeldItem
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Update()
     {
-        if (isRunning && !_clickLatched && isServer) StopRunning();
+        if (isRunning && !_clickLatched && Holder == null && isServer) StopRunning();
+        if (!isRunning || !isServer)
+        {
+            _sinceStrike = 0f;
+            return;
+        }
+        for (_sinceStrike += Time.deltaTime; _sinceStrike >= strikeInterval; _sinceStrike -= strikeInterval) OnStrike();
     }
 
     private void StopRunning()

@@ -2,7 +2,6 @@
 // against what it hit, sending a hit to the egg's shell, or a dig to diggable terrain and playing the
 // terrain layer's hit effect.
 using System.Runtime.CompilerServices;
-using Mirror;
 using UnityEngine;
 
 public static class ToolStrike
@@ -13,7 +12,7 @@ public static class ToolStrike
         EggShellSync shell = hit.collider != null ? hit.collider.GetComponentInParent<EggShellSync>() : null;
         if (shell != null)
         {
-            shell.ServerProcessHit(hit.point, NetworkServer.localConnection);
+            shell.CmdHitShell(hit.point);
             return SwingOutcome.Work;
         }
         TerrainDigging.Result result = TerrainDigging.Evaluate(hit, false, out TerrainType refused,

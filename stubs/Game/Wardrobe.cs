@@ -1,5 +1,5 @@
 // Stand-in for the game's Wardrobe (host program, not rebuilt): the locker in the quarters where a
-// player steps through the coats they own on a preview outfit.
+// player steps through the coats they own on a preview outfit and puts on the one shown.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,7 +10,7 @@ public class Wardrobe : Interactable
 
     public Renderer OutfitRenderer { get => outfitRenderer; set => outfitRenderer = value; }
 
-    // Each use shows the next coat in the catalog that the player owns.
+    // Each use shows the next coat in the catalog that the player owns, and puts it on.
     public override void Interact(PlayerItemHolder holder)
     {
         CoatWardrobeManager manager = CoatWardrobeManager.instance;
@@ -24,6 +24,7 @@ public class Wardrobe : Interactable
             break;
         }
         ApplyPreviewVisual();
+        manager.ServerEquip(holder.Player.playerController.steamId, _previewCoatIndex);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

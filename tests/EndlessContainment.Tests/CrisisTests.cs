@@ -20,7 +20,7 @@ public class CrisisTests : SessionTest
         Chicken specimen = Object.FindObjectsByType<Chicken>(FindObjectsSortMode.None).First();
         Vector3 at = specimen.transform.position;
         host.ServerTeleport(at - new Vector3(at.x, 0f, at.z).normalized * 1.2f, Quaternion.identity);
-        host.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(Assert.IsType<Chicken>(Interact(host, at)).netId);
+        Assert.IsType<Chicken>(Interact(host, at));
         return specimen;
     }
 

@@ -132,7 +132,7 @@ public class HazardTests : SessionTest
         HostSession.Start(12, true);
         EventDirector director = HostSession.Director;
         PowerCutEvent cut = (PowerCutEvent)director.Events[0];
-        Join(1, new Vector3(3f, 0f, 0f));
+        Player guest = Join(1, new Vector3(3f, 0f, 0f)).identity.GetComponent<Player>();
         // The crew's machines: a rig planted on the egg, a collector on its way to the depot.
         Light lamp = HostSession.Lab.Lamp;
         MiningRig rig = Spawn<MiningRig>("Rig", new Vector3(1f, 0f, 1f));
@@ -156,9 +156,12 @@ public class HazardTests : SessionTest
         Host.Run(8f, 0.5f);
         Assert.Equal(2, ShopDelivery.Boxes.Count);
         for (int i = 0; i < 2; i++) Assert.IsType<DeliveryBox>(Use(HostSession.Player, ShopDelivery.Boxes[0].transform.position, Vector3.right));
-        Assert.Equal(2, ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == lantern));
+        int Lanterns() => ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == lantern);
+        Assert.Equal(2, Lanterns());
 
         Host.Run(45f, 0.5f);
+        // Saved with one lantern in the guest's hands.
+        PickUp(guest, ItemRestSync.ServerItems.OfType<Flashlight>().First(light => light.netIdentity.assetId == lantern));
         SaveManager.Save(12);
         float left = Hazards.Remaining;
         Assert.InRange(left, 119f, 122f);
@@ -181,5 +184,7 @@ public class HazardTests : SessionTest
         Assert.True(resumed.IsRunning);
         Assert.InRange(HostSession.Director.PowerRestoreSecondsLeft, left - 1f, left + 0.5f);
         Assert.True(EmergencyLanterns.Issued);
+        Assert.Equal(2, Lanterns());
+        Assert.Empty(ShopDelivery.Queue);
     }
 }

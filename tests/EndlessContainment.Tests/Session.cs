@@ -94,14 +94,7 @@ public abstract class SessionTest : IDisposable
         PlayerItemHolder holder = player.ItemHolder;
         Vector3 eye = player.WorldPosition + Vector3.up * 1.6f;
         holder.Aim(eye, Quaternion.LookRotation(at - eye));
-        holder.FindInteractTarget(out _, out Component target);
-        switch (target)
-        {
-            case Interactable thing: thing.Interact(holder); break;
-            case CashInMachine box: box.Interact(holder); break;
-            case DeliveryBox crate: crate.CmdOpen(); break;
-            case InteractionStation station: station.CmdRequestEnter(player.netId, NetworkTime.time); break;
-        }
+        Component target = holder.OnInteractPressed();
         Host.Step(HostSession.Frame);
         return target;
     }
@@ -114,11 +107,7 @@ public abstract class SessionTest : IDisposable
     }
 
     /// <summary>The player walks up to a loose item from its -z side, aims at it and picks it up into their hands.</summary>
-    protected static void PickUp(Player player, HeldItem item)
-    {
-        Assert.Same(item, Use(player, item.transform.position, Vector3.back * 1.2f));
-        player.GetComponent<NetworkItemSync>().UserCode_CmdPickUp__UInt32(item.netId);
-    }
+    protected static void PickUp(Player player, HeldItem item) => Assert.Same(item, Use(player, item.transform.position, Vector3.back * 1.2f));
 
     /// <summary>A copy of a prefab set down in front of the player, who picks it up.</summary>
     protected static T Hand<T>(Player player, T prefab) where T : HeldItem

@@ -46,6 +46,14 @@ public class ShopTests : SessionTest
         Assert.Same(HostSession.Player, badge.SignedInPlayer);
     }
 
+    /// <summary>The host walks up to the wardrobe and presses Interact: the next coat they own is shown and put on.</summary>
+    private static Wardrobe Dress()
+    {
+        Wardrobe locker = Object.FindFirstObjectByType<Wardrobe>();
+        Assert.Same(locker, Use(HostSession.Player, locker.transform.position + Vector3.up, Vector3.left * 1.2f));
+        return locker;
+    }
+
     /// <summary>An item the host picks up from the floor near the recycler, carries over its hopper and lets go.</summary>
     private static T Drop<T>(T prefab, ToolRecycler recycler) where T : HeldItem
     {
@@ -79,7 +87,8 @@ public class ShopTests : SessionTest
         Assert.Equal(money - total, IncrementalTools.CrewMoney);
         Assert.True(wardrobe.IsOwned(HostId, gradient));
         Assert.False(wardrobe.IsOwned(GuestId, gradient));
-        Assert.True(wardrobe.ServerEquip(HostId, gradient));
+        // At the wardrobe the host steps from the standard coat on to the gradient.
+        Wardrobe locker = Dress();
 
         SaveManager.Save(35);
         SaveManager.Load(35);
@@ -91,20 +100,25 @@ public class ShopTests : SessionTest
         var bands = Wear().Select(block => block.GetColor("_CoatColor")).ToArray();
         Assert.True(bands.Length > 2);
         Assert.NotEqual(bands.First(), bands.Last());
-        // At the wardrobe the host steps the preview from the standard coat on to the gradient, in bands there too.
-        Wardrobe locker = Object.FindFirstObjectByType<Wardrobe>();
-        Assert.Same(locker, Use(HostSession.Player, locker.transform.position + Vector3.up, Vector3.left * 1.2f));
+        // The wardrobe's preview shows it in bands too.
         var preview = Wear(locker.OutfitRenderer).Select(block => block.GetColor("_CoatColor")).ToArray();
         Assert.NotEqual(preview.First(), preview.Last());
 
-        // A palette outfit is worn in its colour.
+        // A palette outfit, two steps on at the wardrobe (past the standard coat), is worn in its colour.
         int palette = 3 + 5;
         shop.SelectedCoat = palette;
         shop.CmdBuy();
-        Assert.True(wardrobe.ServerEquip(HostId, palette));
+        Dress();
+        Dress();
         var worn = new MaterialPropertyBlock();
         Coat().GetPropertyBlock(worn);
         Assert.Equal(wardrobe.Catalog.Get(palette).color, worn.GetColor("_CoatColor"));
+
+        // Once the host leaves the computer, the guest sits down at it and signs in with their own badge.
+        Player rookie = guest.identity.GetComponent<Player>();
+        badge.GetComponent<ComputerStation>().CmdRequestLeave(HostSession.Player.netId);
+        Use(rookie, badge.transform.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
+        Assert.Same(rookie, badge.SignedInPlayer);
     }
 
     [Fact]
@@ -121,7 +135,7 @@ public class ShopTests : SessionTest
         SignIn(badge);
         shop.CmdBuy();
         Assert.Equal(0, IncrementalTools.CrewMoney);
-        Assert.True(wardrobe.ServerEquip(HostId, gold));
+        Dress();
         Assert.All(Wear(), block => Assert.Equal(0.92f, block.GetFloat("_Metallic")));
     }
 
