@@ -1,6 +1,6 @@
 // Stand-in for the game's PowerTool (host program, not rebuilt): a motor-driven tool (Jackhammer,
-// Chainsaw, Melter) that runs while the use button is held (a guest's while it is held) and strikes at a
-// steady rate; the server owns the running flag.
+// Chainsaw, Melter) that runs while the use button is held (a guest's tool, while the guest holds it)
+// and strikes at a steady rate; the server owns the running flag.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
