@@ -14,17 +14,18 @@ public class Wardrobe : Interactable
     public override void Interact(PlayerItemHolder holder)
     {
         CoatWardrobeManager manager = CoatWardrobeManager.instance;
+        ulong steamId = holder.Player.playerController.steamId;
         int count = manager.Catalog.Count;
         for (int step = 1; step <= count; step++)
         {
             int coat = (_previewCoatIndex + step) % count;
-            if (!manager.IsOwned(holder.Player.playerController.steamId, coat))
+            if (!manager.IsOwned(steamId, coat))
                 continue;
             _previewCoatIndex = coat;
             break;
         }
         ApplyPreviewVisual();
-        manager.ServerEquip(holder.Player.playerController.steamId, _previewCoatIndex);
+        manager.ServerEquip(steamId, _previewCoatIndex);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using Mirror;
@@ -156,12 +157,12 @@ public class HazardTests : SessionTest
         Host.Run(8f, 0.5f);
         Assert.Equal(2, ShopDelivery.Boxes.Count);
         for (int i = 0; i < 2; i++) Assert.IsType<DeliveryBox>(Use(HostSession.Player, ShopDelivery.Boxes[0].transform.position, Vector3.right));
-        int Lanterns() => ItemRestSync.ServerItems.OfType<Flashlight>().Count(light => light.netIdentity.assetId == lantern);
-        Assert.Equal(2, Lanterns());
+        IEnumerable<Flashlight> Lanterns() => ItemRestSync.ServerItems.OfType<Flashlight>().Where(light => light.netIdentity.assetId == lantern);
+        Assert.Equal(2, Lanterns().Count());
 
         Host.Run(45f, 0.5f);
         // Saved with one lantern in the guest's hands.
-        PickUp(guest, ItemRestSync.ServerItems.OfType<Flashlight>().First(light => light.netIdentity.assetId == lantern));
+        PickUp(guest, Lanterns().First());
         SaveManager.Save(12);
         float left = Hazards.Remaining;
         Assert.InRange(left, 119f, 122f);
@@ -184,7 +185,7 @@ public class HazardTests : SessionTest
         Assert.True(resumed.IsRunning);
         Assert.InRange(HostSession.Director.PowerRestoreSecondsLeft, left - 1f, left + 0.5f);
         Assert.True(EmergencyLanterns.Issued);
-        Assert.Equal(2, Lanterns());
+        Assert.Equal(2, Lanterns().Count());
         Assert.Empty(ShopDelivery.Queue);
     }
 }

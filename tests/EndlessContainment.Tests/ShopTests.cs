@@ -39,11 +39,12 @@ public class ShopTests : SessionTest
         }).ToArray();
     }
 
-    /// <summary>The host walks up to the uniform computer and sits down at it, which reads the host's badge.</summary>
-    private static void SignIn(BadgeReader badge)
+    /// <summary>A player (the host by default) walks up to the uniform computer and sits down at it, which reads their badge.</summary>
+    private static void SignIn(BadgeReader badge, Player player = null)
     {
-        Use(HostSession.Player, badge.transform.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
-        Assert.Same(HostSession.Player, badge.SignedInPlayer);
+        player ??= HostSession.Player;
+        Use(player, badge.transform.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
+        Assert.Same(player, badge.SignedInPlayer);
     }
 
     /// <summary>The host walks up to the wardrobe and presses Interact: the next coat they own is shown and put on.</summary>
@@ -115,10 +116,8 @@ public class ShopTests : SessionTest
         Assert.Equal(wardrobe.Catalog.Get(palette).color, worn.GetColor("_CoatColor"));
 
         // Once the host leaves the computer, the guest sits down at it and signs in with their own badge.
-        Player rookie = guest.identity.GetComponent<Player>();
         badge.GetComponent<ComputerStation>().CmdRequestLeave(HostSession.Player.netId);
-        Use(rookie, badge.transform.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
-        Assert.Same(rookie, badge.SignedInPlayer);
+        SignIn(badge, guest.identity.GetComponent<Player>());
     }
 
     [Fact]
