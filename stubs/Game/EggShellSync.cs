@@ -1,6 +1,7 @@
 // Stand-in for the game's EggShellSync (host program, not rebuilt): the networked front of the
 // shell. Server hits report to the agitation gauge and send chunk hits; queued breaks send one hit
-// per frame; a chunk hit RPC damages the chunk and reports it loose.
+// per frame, a blast's reaching the chunks within its radius; a chunk hit RPC damages the chunk and
+// reports it loose.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +21,7 @@ public class EggShellSync : NetworkBehaviour
     [SerializeField] private EggShellManager _shell;
     [SerializeField] private float hitDamage = 0.34f;
     [SerializeField] private float hitReach = 0.6f;
+    private float _blastReach;
     private readonly List<Break> _pending = new List<Break>();
     private bool _swapping;
 
@@ -75,6 +77,7 @@ public class EggShellSync : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerBlastBreak(Vector3 centre, float radius)
     {
+        _blastReach = radius;
         _pending.Add(new Break { point = centre, blast = true, hitsLeft = Mathf.Max(1, Mathf.CeilToInt(radius * 3f)) });
     }
 
@@ -103,12 +106,12 @@ public class EggShellSync : NetworkBehaviour
     }
 
     // Sends one hit on the chunk nearest the point to every client (the host runs it at once); with no
-    // chunk within reach the hit names none (-1) and damages nothing.
+    // chunk within reach (a tool's, or the last blast's radius) the hit names none (-1) and damages nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendHit(NetworkConnectionToClient hitter, MiningRig rig, bool blast, Vector3 point)
     {
         if (Shell == null) return;
-        EggShellChunk chunk = Shell.Nearest(point, hitReach);
+        EggShellChunk chunk = Shell.Nearest(point, blast ? _blastReach : hitReach);
         RpcHitChunk(chunk != null ? chunk.ChunkId : -1, blast ? 1f : hitDamage);
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's InteractionStation (host program, not rebuilt): a seat or console a player
-// enters; the server admits one occupant at a time, until they leave.
+// enters; the server admits one occupant at a time, until they leave. The occupant's CurrentStation is
+// the station while they are in it.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
@@ -30,6 +31,7 @@ public class InteractionStation : NetworkBehaviour
         if (!CanEnter(player))
             return;
         _occupant = player;
+        player.CurrentStation = this;
         _enteredAt = requestTime;
         OnEntered(player);
     }
@@ -45,6 +47,7 @@ public class InteractionStation : NetworkBehaviour
         if (player == null || player.netId != playerNetId)
             return;
         _occupant = null;
+        player.CurrentStation = null;
         OnLeft(player);
     }
 

@@ -10,22 +10,23 @@
 // beyond, a boarded swing door south with a side room floor beyond, and the workbot garage door north.
 // Deposit boxes stand along the main room's north wall, clear of the egg; a danger board with its readout
 // and the outage card are there too. The egg stands at the lab's centre: mesh, terrain with its network
-// sync and heal director, material registry (a tissue and a plating type), membrane, deposits and
-// progress, its shell with six plates, and the swap that carries a finished egg out, applied from the
-// authored sequence (three size templates). The event director holds the game's world events: the power
-// cut with its lantern item, the beetle swarm, the pipe burst, the eyeballs and the magnetic field (both
-// shake consequences) and the tentacle; the agitation gauge and the creature warning with its sedation
-// computer drive them. In the main room's corners, clear of the egg: the delivery mat under its hatch,
-// the recycler, the sedation computer, and the tool and uniform shops; a tool rack by the mat, the
-// collector depot, and a collector in the east room. A pipe with two leaks runs along the east wall; a
-// lamp hangs over the egg; the flood's water covers the main floor. The crew quarters, each with its
-// floor, lie beyond the south wall. The story content that the mode setup removes or puts out of service:
-// story-only pieces, a scanner desk, an egg stand, a story shop, the selling and shredding machines (by
-// the south wall, each with its intake), the cart and exit machines, a cart seat, the bot fleet with its
-// garage terminal and the daily tasks. Doorways and intakes are trigger volumes on the Ignore Raycast
-// layer. The tool tiers, the role upgrades and the player prefab are in Resources where the game loads
-// them (the player with its view camera and screen shaker, body and coat); the chicken, tool, lantern and
-// puzzle prefabs are the network manager's spawnable prefabs (SpawnPrefabs).
+// sync and heal director, material registry (a tissue and a plating type), membrane, deposits, progress
+// and the sweep of its last crumbs, its shell with six plates, and the swap that carries a finished egg
+// out, applied from the authored sequence (three size templates). The event director holds the game's
+// world events: the power cut with its lantern item, the beetle swarm, the pipe burst, the eyeballs and
+// the magnetic field (both shake consequences) and the tentacle; the agitation gauge and the creature
+// warning with its sedation computer drive them. In the main room's corners, clear of the egg: the
+// delivery mat under its hatch, the recycler, the sedation computer, and the tool and uniform shops; a
+// tool rack by the mat, the collector depot, a collector in the east room, and a purchased delivery drone
+// at its pad by the east wall. A pipe with two leaks runs along the east wall; a lamp hangs over the egg;
+// the flood's water covers the main floor. The crew quarters, each with its floor, lie beyond the south
+// wall. The story content that the mode setup removes or puts out of service: story-only pieces, a
+// scanner desk, an egg stand, a story shop, the selling and shredding machines (by the south wall, each
+// with its intake), the cart and exit machines, a solid cart seat, the bot fleet with its garage terminal
+// and the daily tasks. Doorways and intakes are trigger volumes on the Ignore Raycast layer. The tool
+// tiers, the role upgrades and the player prefab are in Resources where the game loads them (the player
+// with its view camera and screen shaker, body and coat); the chicken, tool, lantern and puzzle prefabs
+// are the network manager's spawnable prefabs (SpawnPrefabs).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -55,6 +56,7 @@ public sealed class LabScene
     public CartCargoBed Rack;
     public CollectorDepot Depot;
     public IncrementalCollector Collector;
+    public DeliveryDrone Drone;
     public CoatWardrobeManager Coats;
     public CoatShopApp CoatShop;
     public BadgeReader Badge;
@@ -355,6 +357,7 @@ public sealed class LabScene
         EggProgress progress = root.AddComponent<EggProgress>();
         progress.Terrain = Terrain;
         progress.Shell = plates;
+        Serialize(root.AddComponent<EggSweep>(), "_progress", progress);
         IncrementalEggSwap swap = Networked("Egg swap").AddComponent<IncrementalEggSwap>();
         Serialize(swap, "_terrainSync", Egg);
         Serialize(swap, "shellSync", Shell);
@@ -451,6 +454,10 @@ public sealed class LabScene
         Collector = bot.AddComponent<IncrementalCollector>();
         Serialize(Collector, "_driver", bot.AddComponent<CollectorDriver>());
         Serialize(Collector, "depot", Depot);
+        GameObject drone = Networked("Delivery drone");
+        drone.transform.position = new Vector3(7f, 0f, -4f);
+        Drone = drone.AddComponent<DeliveryDrone>();
+        Drone.IsPurchased = true;
 
         // The sedation computer, whose puzzle calms the creature warning, and the warning's alarm.
         GameObject sedation = Networked("Sedation computer");
@@ -528,7 +535,10 @@ public sealed class LabScene
         Woken<ShreddingMachine>(Networked("Shredder"), machine => Serialize(machine, "intakeTrigger", Intake(machine.gameObject, new Vector3(4f, 0f, -7.5f))));
         Serialize(Networked("Cart terminal").AddComponent<CartTerminal>(), "cartPrefab", Prefab("Golf cart"));
         Networked("Exit door").AddComponent<ExitDoor>();
-        new GameObject("Cart seat").AddComponent<GolfCartDriverSeat>();
+        GameObject seat = new GameObject("Cart seat");
+        seat.transform.position = new Vector3(5f, 0f, 7f);
+        Solid(seat, new Vector3(0.6f, 1f, 0.6f));
+        seat.AddComponent<GolfCartDriverSeat>();
         new GameObject("Daily tasks").AddComponent<DailyTaskManager>();
         BotFleetManager fleet = new GameObject("Bot fleet").AddComponent<BotFleetManager>();
         GarageTerminal garage = Networked("Workbot garage terminal").AddComponent<GarageTerminal>();

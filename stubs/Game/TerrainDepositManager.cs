@@ -1,9 +1,11 @@
 // Stand-in for the game's TerrainDepositManager (host program, not rebuilt): buries the recipe's
 // deposits in the egg terrain. Candidates are drawn inside the egg and kept when CandidateAllowed
-// and PlacementSafe accept them and they keep the minimum spacing.
+// and PlacementSafe accept them and they keep the minimum spacing. A freed deposit comes out as its
+// type's loose item at its spot, spawned for every client.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Mirror;
 using UnityEngine;
 
 public class TerrainDepositManager : MonoBehaviour, IDepositHost
@@ -62,6 +64,9 @@ public class TerrainDepositManager : MonoBehaviour, IDepositHost
     public void OnDepositFreed(Deposit deposit)
     {
         Freed++;
+        if (!NetworkServer.active || deposit.type == null || deposit.type.freedDepositPrefab == null) return;
+        FreedDeposit item = Instantiate(deposit.type.freedDepositPrefab, HostTransform.TransformPoint(deposit.localPosition), Quaternion.identity);
+        NetworkServer.Spawn(item.gameObject);
     }
 
     // Buries every deposit the recipe lists; the draw is seeded, so a seed gives the same layout.

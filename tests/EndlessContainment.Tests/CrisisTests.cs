@@ -32,9 +32,7 @@ public class CrisisTests : SessionTest
         MiningRig rig = Spawn<MiningRig>("Autominer", new Vector3(1.2f, 0f, 0f));
         rig.ServerPlant(terrain);
         CollectorDriver driver = HostSession.Lab.Collector.GetComponent<CollectorDriver>();
-        DeliveryDrone drone = Spawn<DeliveryDrone>("Drone", new Vector3(0f, 0f, 1.2f));
-        drone.IsPurchased = true;
-        drone.ServerLand();
+        DeliveryDrone drone = HostSession.Lab.Drone;
 
         Assert.Equal("The Hitchhiker started.", DebugPress("The Hitchhiker"));
         Host.Run(1f, 0.1f);

@@ -62,12 +62,16 @@ public class MenuTests : SessionTest
         Tap(Key.F7);
         Assert.False(Shown("Endless Containment"));
         player.IsDetached = false;
-        // The toolbox shop's panel holds the input until it is closed.
+        // Seated at the toolbox shop's terminal, the host has no F7 menu, panel open or closed, until they leave it.
         var shop = HostSession.Lab.Upgrades;
-        shop.Open();
+        var terminal = shop.GetComponentInParent<UpgradeTerminal>();
+        Use(player, terminal.transform.position + Vector3.up * 0.6f, Vector3.right * 1.5f);
         Tap(Key.F7);
         Assert.False(Shown("Endless Containment"));
         shop.Close();
+        Tap(Key.F7);
+        Assert.False(Shown("Endless Containment"));
+        terminal.CmdRequestLeave(player.netId);
         Tap(Key.F7);
         Assert.True(Shown("Endless Containment"));
         Assert.False(player.GameplayInput.enabled);
