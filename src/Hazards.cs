@@ -726,7 +726,11 @@ namespace EndlessContainment
 
             Material material = new Material(shader) { name = name, color = color, hideFlags = HideFlags.DontSave };
             if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", color);
-            if (emissive && material.HasProperty("_EmissionColor")) material.EnableKeyword("_EMISSION");
+            if (emissive && material.HasProperty("_EmissionColor"))
+            {
+                material.EnableKeyword("_EMISSION");
+                material.SetColor("_EmissionColor", color);
+            }
             // Lit materials get a smoothness of 0.43 and unlit ones 0.
             if (material.HasProperty("_Smoothness")) material.SetFloat("_Smoothness", unlit ? 0f : 0.43f);
             if (unlit)

@@ -124,8 +124,11 @@ namespace EndlessContainment
             // Non-finite points, weights or radii are refused outright.
             if (!RigidbodyFallProtection.IsFinite(point) || float.IsNaN(weight) || float.IsInfinity(weight)
                 || float.IsNaN(radius) || float.IsInfinity(radius)) return false;
-            if (weight <= 0f || radius <= 0f) return true; // aura loops should cost nothing
             double now = GameTime.Now;
+            // Aura loops and wind-down pulses cost nothing and count as no hit, but still keep
+            // out of a locked site.
+            if (weight <= 0f || radius <= 0f)
+                return !sites.Exists(site => site.lockedUntil > now && (point - site.position).sqrMagnitude <= Radius * Radius);
             Site nearest = null;
             // Starting best at Radius squared limits the search to open sites within Radius and
             // picks the nearest of them.

@@ -126,8 +126,10 @@ namespace EndlessContainment
                 }
 
                 // Dropped 0.32 below the gate because Supports accepts points from 0.2 below to
-                // 0.6 above a desk top, so a screen from 0.12 to 0.92 above a desk marks it.
-                controls.Add(point - Vector3.up * 0.32f);
+                // 0.6 above a desk top, so a screen from 0.12 to 0.92 above a desk marks it. A
+                // working station's screen marks no desk, so the desk it rests on stays.
+                if (station == null || !workingStations.Contains(station))
+                    controls.Add(point - Vector3.up * 0.32f);
             }
 
             // Materialised because the lambdas below read the stands and the loop after Remove

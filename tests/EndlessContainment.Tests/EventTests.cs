@@ -141,6 +141,9 @@ public class EventTests : SessionTest
         Assert.InRange(removed.Count, 7, 11);
         Assert.Equal(0, removed[^1]);
         for (int i = 1; i < removed.Count - 1; i++) Assert.True(removed[i] < removed[i - 1], string.Join(",", removed));
+        // A rig's zero-radius wind-down pulse keeps out of the locked site too.
+        float weight = 1f, radius = 0f;
+        Assert.False(ListeningEvent.Allow(site, ref weight, ref radius));
         Assert.Equal(removed[0], Dig(egg, egg.transform.position - new Vector3(1.9f, 0f, 0f), null));
         Host.Run(0.5f, Dt);
         int index = HostSession.Director.IndexOf(listening);

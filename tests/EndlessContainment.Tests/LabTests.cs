@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Mirror;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace EndlessContainment.Tests;
@@ -11,7 +14,7 @@ public class LabTests : SessionTest
     public void LabSetupKeepsRunObjectsAndTakesStoryContentOutOfService()
     {
         int mark = LogMark;
-        HostSession.Start(9, true);
+        Scene scene = HostSession.Start(9, true);
         LabScene lab = HostSession.Lab;
 
         string[] log = LogSince(mark);
@@ -51,6 +54,16 @@ public class LabTests : SessionTest
             Host.Run(1f, 0.1f);
             Assert.True(shovel != null);
         }
+        // A resource screen on the sedation computer, which stays in service, leaves the desk it rests on.
+        GameObject desk = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        desk.name = "Desk";
+        desk.transform.position = lab.Sedation.transform.position;
+        ScanScreenGate screen = new GameObject("Resource screen").AddComponent<ScanScreenGate>();
+        screen.transform.SetParent(lab.Sedation.transform, false);
+        screen.transform.position = desk.transform.position + Vector3.up;
+        typeof(ScanScreenGate).GetField("channel", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(screen, ScanChannel.Resource);
+        StoryRoomContents.Apply(scene, new HashSet<ComputerStation> { lab.Sedation });
+        Assert.True(desk != null);
     }
 
     [Fact]
