@@ -125,10 +125,6 @@ namespace EndlessContainment
             if (!RigidbodyFallProtection.IsFinite(point) || float.IsNaN(weight) || float.IsInfinity(weight)
                 || float.IsNaN(radius) || float.IsInfinity(radius)) return false;
             double now = GameTime.Now;
-            // Aura loops and wind-down pulses cost nothing and count as no hit, but still keep
-            // out of a locked site.
-            if (weight <= 0f || radius <= 0f)
-                return !sites.Exists(site => site.lockedUntil > now && (point - site.position).sqrMagnitude <= Radius * Radius);
             Site nearest = null;
             // Starting best at Radius squared limits the search to open sites within Radius and
             // picks the nearest of them.
@@ -146,6 +142,9 @@ namespace EndlessContainment
                 }
                 else if (site.lockedUntil == 0 && distance < best) { best = distance; nearest = site; }
             }
+            // Aura loops and wind-down pulses keep out of locked sites like any dig, but cost
+            // nothing and count as no hit.
+            if (weight <= 0f || radius <= 0f) return true;
             if (nearest == null)
             {
                 // When the site list is full, a hit far from any open site passes at full weight
