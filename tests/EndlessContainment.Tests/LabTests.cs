@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -61,7 +60,7 @@ public class LabTests : SessionTest
         ScanScreenGate screen = new GameObject("Resource screen").AddComponent<ScanScreenGate>();
         screen.transform.SetParent(lab.Sedation.transform, false);
         screen.transform.position = desk.transform.position + Vector3.up;
-        typeof(ScanScreenGate).GetField("channel", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(screen, ScanChannel.Resource);
+        Members.Field<ScanScreenGate>("channel").SetValue(screen, ScanChannel.Resource);
         StoryRoomContents.Apply(scene, new HashSet<ComputerStation> { lab.Sedation });
         Assert.True(desk != null);
     }
