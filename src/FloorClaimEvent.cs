@@ -217,14 +217,14 @@ namespace EndlessContainment
         /// as movement.
         /// </summary>
         internal static bool HasMoved(Vector3 position, Vector3 previous, Vector3 steady) =>
-            (position - previous).sqrMagnitude > .037f * .037f || (position - steady).sqrMagnitude > .085f * .085f;
+            (position - previous).sqrMagnitude > FrameMotion * FrameMotion || (position - steady).sqrMagnitude > MoveDistance * MoveDistance;
 
         private static void StepMark(Claim claim, bool grounded, bool moving, ClaimSurface surface, float dt)
         {
             Vector3 target = grounded ? surface.Point : default;
             // Crumbs are only recorded while grounded and at least 0.23 from the last one, up to
             // 160 in total.
-            if (grounded && claim.trail.Count < 160 && (target - claim.lastTrail.Point).sqrMagnitude >= .23f * .23f)
+            if (grounded && claim.trail.Count < 160 && (target - claim.lastTrail.Point).sqrMagnitude >= TrailSpacing * TrailSpacing)
             {
                 claim.trail.Enqueue(surface);
                 claim.lastTrail = surface;
@@ -257,7 +257,7 @@ namespace EndlessContainment
             // A receded print is removed, so a later still sample can start a fresh one.
             if (claim.motion == Motion.Receding && claim.age <= 0) Reset(claim);
         }
-        private static bool Reached(Vector3 from, Vector3 to) => (from - to).sqrMagnitude <= .095f * .095f;
+        private static bool Reached(Vector3 from, Vector3 to) => (from - to).sqrMagnitude <= ArriveDistance * ArriveDistance;
         private static bool RunAlongTrail(Claim claim, Vector3 destination, float dt)
         {
             // Example: dt 0.06 gives a budget of 0.192, spent as one 0.16 step and one 0.032 step.
