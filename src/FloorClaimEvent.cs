@@ -231,7 +231,7 @@ namespace EndlessContainment
             }
             // A print that was settled on the same moving frame as the current footing stays
             // settled even if its point has drifted.
-            bool familySettled = claim.settled && surface.MovementFrame != null && claim.location.MovementFrame == surface.MovementFrame;
+            bool settledOnFrame = claim.settled && surface.MovementFrame != null && claim.location.MovementFrame == surface.MovementFrame;
             // Cleared first so that only the growing branch can leave the print settled.
             claim.settled = false;
             if (!grounded || moving)
@@ -239,7 +239,7 @@ namespace EndlessContainment
                 claim.motion = Motion.Receding;
                 claim.blockedFor = 0;
             }
-            else if (familySettled || Reached(claim.location.Point, target))
+            else if (settledOnFrame || Reached(claim.location.Point, target))
             {
                 // The player stands still where the print sits, within 0.095, or stays on the
                 // frame it settled on. Growth resumes and the print snaps to the current footing.
@@ -522,7 +522,7 @@ namespace EndlessContainment
                     chunk.mesh.GetTriangles(sourceIndices, submesh);
                     for (int index = 0; index < sourceIndices.Count; index += 3)
                     {
-                        for (int corner = 0; corner < 3; corner++) { int source_index = sourceIndices[index + corner]; triangle[corner] = new Vertex { position = source.MultiplyPoint3x4(sourceVertices[source_index]), normal = source.MultiplyVector(sourceNormals[source_index]) }; }
+                        for (int corner = 0; corner < 3; corner++) { int sourceIndex = sourceIndices[index + corner]; triangle[corner] = new Vertex { position = source.MultiplyPoint3x4(sourceVertices[sourceIndex]), normal = source.MultiplyVector(sourceNormals[sourceIndex]) }; }
                         AddTriangle();
                     }
                 }
@@ -542,11 +542,11 @@ namespace EndlessContainment
                 bool insideNow = current.position.sqrMagnitude <= RadiusSquared;
                 if (insideBefore != insideNow)
                 {
-                    float point = Boundary(previous.position, current.position, insideBefore);
+                    float t = Boundary(previous.position, current.position, insideBefore);
                     clipped[count++] = new Vertex
                     {
-                        position = Vector3.LerpUnclamped(previous.position, current.position, point),
-                        normal = Vector3.LerpUnclamped(previous.normal, current.normal, point)
+                        position = Vector3.LerpUnclamped(previous.position, current.position, t),
+                        normal = Vector3.LerpUnclamped(previous.normal, current.normal, t)
                     };
                 }
                 if (insideNow) clipped[count++] = current;
@@ -555,7 +555,7 @@ namespace EndlessContainment
             // A triangle lying wholly outside the sphere leaves fewer than three points and is
             // dropped.
             if (count < 3) return;
-            int base_index = vertices.Count;
+            int baseIndex = vertices.Count;
             for (int i = 0; i < count; i++)
             {
                 Vector3 normal = clipped[i].normal.normalized;
@@ -566,7 +566,7 @@ namespace EndlessContainment
             // Fans the clipped polygon from its first point: three points give one triangle and
             // four give two.
             for (int i = 1; i < count - 1; i++)
-            { indices.Add(base_index); indices.Add(base_index + i); indices.Add(base_index + i + 1); }
+            { indices.Add(baseIndex); indices.Add(baseIndex + i); indices.Add(baseIndex + i + 1); }
         }
         /// <summary>
         /// Solves |a + t(b − a)|² = 1.44 for t; rayLength is the squared length. Example: a =
