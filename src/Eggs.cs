@@ -231,7 +231,7 @@ namespace EndlessContainment
                 value.isVein = slot >= FleshVeinSlot;
                 value.paintAs = null;
                 // Plating and membrane stay free of veins.
-                value.sealedFromVeins = slot == 1 || slot == 2;
+                value.sealedFromVeins = slot == HardPlatingSlot || slot == MembraneSlot;
                 value.boundaryNoiseAmplitude = 0F;
                 value.boundaryNoiseFrequency = 0F;
                 if (template == null)
@@ -243,7 +243,7 @@ namespace EndlessContainment
                     if (material.HasProperty("_Color")) material.SetColor("_Color", colours[slot]);
                     paletteObjects.Add(material);
                     value.material = material;
-                    value.hard = slot == 1 || resource == ResourceType.Bone ||
+                    value.hard = slot == HardPlatingSlot || resource == ResourceType.Bone ||
                         resource == ResourceType.Plastic;
                 }
                 if (slot == HardPlatingSlot) value.hard = true;
