@@ -324,10 +324,10 @@ namespace EndlessContainment
             if (___s_r0 <= 0F || ___s_c0.x <= 0) return true;
             // Example: r0 1, pad 0.1, width 4 and 12 points give a cell of 2.2 / 44 = 0.05; at
             // scale 1 the smallest feature is 0.1, so the result is max(1, 4 * 0.05 / 0.1) = 2.
-            float per = 2F * (___s_r0 + ___s_pad) / (___s_c0.x *
+            float cell = 2F * (___s_r0 + ___s_pad) / (___s_c0.x *
                 Mathf.Max(1, ___s_points - 1));
             float smallest = ___s_r0 * recipe.scale * .1F;
-            __result = Mathf.Max(1F, 4F * per / smallest);
+            __result = Mathf.Max(1F, 4F * cell / smallest);
             return false;
         }
     }
