@@ -222,53 +222,53 @@ namespace EndlessContainment
                     t.material != null);
                 // Always a clone, so edits never touch the shared asset; with no asset for this
                 // resource, the tissue material is cloned and tinted.
-                var value = UnityEngine.Object.Instantiate(template != null ? template : source);
-                paletteObjects.Add(value);
-                value.hideFlags = HideFlags.DontSave;
-                value.name = resource.ToString();
-                value.resourceType = resource;
+                var layer = UnityEngine.Object.Instantiate(template != null ? template : source);
+                paletteObjects.Add(layer);
+                layer.hideFlags = HideFlags.DontSave;
+                layer.name = resource.ToString();
+                layer.resourceType = resource;
                 // Slots from FleshVeinSlot upward are the four vein bands.
-                value.isVein = slot >= FleshVeinSlot;
-                value.paintAs = null;
+                layer.isVein = slot >= FleshVeinSlot;
+                layer.paintAs = null;
                 // Plating and membrane stay free of veins.
-                value.sealedFromVeins = slot == HardPlatingSlot || slot == MembraneSlot;
-                value.boundaryNoiseAmplitude = 0F;
-                value.boundaryNoiseFrequency = 0F;
+                layer.sealedFromVeins = slot == HardPlatingSlot || slot == MembraneSlot;
+                layer.boundaryNoiseAmplitude = 0F;
+                layer.boundaryNoiseFrequency = 0F;
                 if (template == null)
                 {
                     var material = new Material(source.material);
-                    material.name = value.name;
+                    material.name = layer.name;
                     material.hideFlags = HideFlags.DontSave;
                     if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", colours[slot]);
                     if (material.HasProperty("_Color")) material.SetColor("_Color", colours[slot]);
                     paletteObjects.Add(material);
-                    value.material = material;
-                    value.hard = slot == HardPlatingSlot || resource == ResourceType.Bone ||
+                    layer.material = material;
+                    layer.hard = slot == HardPlatingSlot || resource == ResourceType.Bone ||
                         resource == ResourceType.Plastic;
                 }
-                if (slot == HardPlatingSlot) value.hard = true;
-                if (slot == HardPlatingSlot) value.depthThreshold = CurrentLayout.PlatingStart;
-                if (slot == MembraneSlot) value.depthThreshold = CurrentLayout.MembraneStart;
-                if (slot == InnerTissueSlot) value.depthThreshold = CurrentLayout.InnerTissueStart;
-                if (value.isVein)
+                if (slot == HardPlatingSlot) layer.hard = true;
+                if (slot == HardPlatingSlot) layer.depthThreshold = CurrentLayout.PlatingStart;
+                if (slot == MembraneSlot) layer.depthThreshold = CurrentLayout.MembraneStart;
+                if (slot == InnerTissueSlot) layer.depthThreshold = CurrentLayout.InnerTissueStart;
+                if (layer.isVein)
                 {
                     // Spacing never drops below 0.42. Example: extent 2 and a draw of 0.35 give
                     // 0.70, cluster radii 0.133 to 0.217 and length 0.35.
                     float spacing = Mathf.Max(.42F, extent * random.Between(.30F, .43F));
-                    value.veinShape = TerrainType.VeinShape.Curve;
-                    value.veinSeed = random.Between(1F, 450F);
-                    value.clusterSpacing = spacing;
-                    value.clusterChance = .90F;
-                    value.clusterPiecesMin = 2;
-                    value.clusterPiecesMax = 4;
-                    value.clusterRadiusMin = spacing * .19F;
-                    value.clusterRadiusMax = spacing * .31F;
-                    value.clusterLength = spacing * .50F;
-                    value.veinMinDepth = .02F;
-                    value.veinMaxDepth = .98F;
-                    value.veinMinHeight = 0F;
+                    layer.veinShape = TerrainType.VeinShape.Curve;
+                    layer.veinSeed = random.Between(1F, 450F);
+                    layer.clusterSpacing = spacing;
+                    layer.clusterChance = .90F;
+                    layer.clusterPiecesMin = 2;
+                    layer.clusterPiecesMax = 4;
+                    layer.clusterRadiusMin = spacing * .19F;
+                    layer.clusterRadiusMax = spacing * .31F;
+                    layer.clusterLength = spacing * .50F;
+                    layer.veinMinDepth = .02F;
+                    layer.veinMaxDepth = .98F;
+                    layer.veinMinHeight = 0F;
                 }
-                chosen[slot] = value;
+                chosen[slot] = layer;
             }
             // The registry keeps its original scene list while its active types become the eight
             // palette slots.
