@@ -103,7 +103,7 @@ namespace EndlessContainment
         /// Ceiling division; for example, 37 voxels with 8 threads per group give (37 + 7) / 8 = 5
         /// groups.
         /// </summary>
-        private static int Groups(int n, uint span) => (n + (int)span - 1) / (int)span;
+        private static int Groups(int n, uint groupSize) => (n + (int)groupSize - 1) / (int)groupSize;
     }
 
     [HarmonyPatch(typeof(EggTerrain), "HealRoutine")]
@@ -452,9 +452,9 @@ namespace EndlessContainment
             // any other non-null result is kept. These nested Resolve calls re-enter this postfix
             // but return at once, since a null layer and the copper layer both fail the first
             // check.
-            HitEffectProfile fired = __instance.Resolve(
+            HitEffectProfile fallback = __instance.Resolve(
                 new ImpactSurface(SurfaceType.Terrain, null, true));
-            if (__result != null && __result != fired) return;
+            if (__result != null && __result != fallback) return;
             // Otherwise the registry's first soft copper layer is resolved, and its profile
             // replaces the result only when it differs from the fallback and has a sound.
             TerrainType authored = Array.Find(Eggs.Registry.Types, layer =>
@@ -462,7 +462,7 @@ namespace EndlessContainment
             if (authored == null) return;
             HitEffectProfile profile = __instance.Resolve(
                 new ImpactSurface(SurfaceType.Terrain, authored, true));
-            if (profile != null && profile != fired && profile.Sound != null)
+            if (profile != null && profile != fallback && profile.Sound != null)
                 __result = profile;
         }
     }
