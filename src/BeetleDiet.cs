@@ -113,7 +113,7 @@ namespace EndlessContainment
             var found = new List<FreedDeposit>();
             // Candidates are food, unreserved and within range of this beetle.
             foreach (var item in ItemRestSync.ServerItems) if (item is FreedDeposit d && IsFood(d) && !reservations.Contains(d.netId) && (d.transform.position - transform.position).sqrMagnitude <= range * range) found.Add(d);
-            found.Sort((a, b) => { var aa = (a.transform.position - transform.position).sqrMagnitude; return aa.CompareTo((b.transform.position - transform.position).sqrMagnitude); });
+            found.Sort((a, b) => (a.transform.position - transform.position).sqrMagnitude.CompareTo((b.transform.position - transform.position).sqrMagnitude));
             foreach (var candidate in found)
             {
                 // The nearest candidate with a usable route is taken.
