@@ -40,25 +40,25 @@ namespace EndlessContainment
         internal static ulong Create(int seed)
         {
             LayoutRandom routeChoices = new LayoutRandom(seed, 0);
-            int[] route = new int[Cells]; int cell = 0, row = 1;
+            int[] route = new int[Cells]; int column = 0, row = 1;
             route[Inlet] = West;
-            while (cell < Size)
+            while (column < Size)
             {
                 // The last column must end on row 2 so the path reaches the outlet. For example,
                 // if column 0 draws target 3, cell 4 gains South, cell 8 gains North and South,
                 // and cell 12 gains North and then East.
-                int target = cell == Size - 1 ? 2 : routeChoices.Index(Size);
+                int target = column == Size - 1 ? 2 : routeChoices.Index(Size);
                 while (row != target)
                 {
                     bool down = target > row;
-                    route[row * Size + cell] |= down ? South : North;
+                    route[row * Size + column] |= down ? South : North;
                     row += down ? 1 : -1;
-                    route[row * Size + cell] |= down ? North : South;
+                    route[row * Size + column] |= down ? North : South;
                 }
                 // The East bit on the last column's row-2 cell is what faces the outlet side that
                 // IsSolved checks.
-                route[row * Size + cell] |= East; cell++;
-                if (cell != Size) route[row * Size + cell] |= West;
+                route[row * Size + column] |= East; column++;
+                if (column != Size) route[row * Size + column] |= West;
             }
             ulong board = 0;
             for (int i = 0; i < Cells; i++)
