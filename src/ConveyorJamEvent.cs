@@ -90,7 +90,7 @@ namespace EndlessContainment
         {
             if ((Ports(board, Inlet) & West) == 0 || (Ports(board, Outlet) & East) == 0) return false;
             // The starting frontier of 16 is 1 << 4, the bit for the inlet cell.
-            int seen = 0, frontier = Cells;
+            int seen = 0, frontier = 1 << Inlet;
             while (frontier != 0)
             {
                 // Takes the lowest pending cell. It always exists because frontier is non-zero
