@@ -258,11 +258,11 @@ namespace EndlessContainment
         }
         private static void StopInterruptedSales(CashInMachine station)
         {
-            var active = (System.Collections.IList)sellers.GetValue(station); bool stopped = IsJammed(station);
+            var active = (System.Collections.IList)sellers.GetValue(station); bool jammed = IsJammed(station);
             // Walks backwards so indices still to visit stay valid if stopping a sale removes it.
             // A jammed station loses every sale; otherwise only sales whose origin box is jammed
             // are stopped, and only when the origin field was found.
-            for (int i = active.Count - 1; i >= 0; i--) if (stopped || (saleOrigin != null && IsJammed((CashInMachine)saleOrigin.GetValue(active[i])))) stopSale.Invoke(station, new object[] { i });
+            for (int i = active.Count - 1; i >= 0; i--) if (jammed || (saleOrigin != null && IsJammed((CashInMachine)saleOrigin.GetValue(active[i])))) stopSale.Invoke(station, new object[] { i });
         }
 
         public override void ServerTick() => TickPuzzle(this);
