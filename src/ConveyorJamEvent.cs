@@ -397,14 +397,14 @@ namespace EndlessContainment
         /// </summary>
         internal void DrawOverlay(Action close)
         {
-            float cell = Mathf.Clamp(Mathf.Min(Screen.width, Screen.height) / 11f, 35f, 70f), w = cell * 4f + 56f, h = cell * 4f + 100f;
+            float cell = Mathf.Clamp(Mathf.Min(Screen.width, Screen.height) / 11f, 35f, 70f), w = cell * ConveyorPuzzle.Size + 56f, h = cell * ConveyorPuzzle.Size + 100f;
             var rect = new Rect(Screen.width - w - 18f, (Screen.height - h) / 2f, w, h); GUI.Box(rect, "");
             GUI.Label(new Rect(rect.x + 14f, rect.y + 8f, w - 20f, 22f), state.survey ? "Survey maintenance" : "Conveyor maintenance");
             GUI.Label(new Rect(rect.x + 14f, rect.y + 29f, w - 20f, 22f), "Rotate tiles to join IN and OUT.");
             Vector2 origin = new Vector2(rect.x + 28f, rect.y + 56f);
             for (int i = 0; i < ConveyorPuzzle.Cells; i++)
             {
-                var tile = new Rect(origin.x + (i % 4) * cell, origin.y + (i / 4) * cell, cell - 2f, cell - 2f);
+                var tile = new Rect(origin.x + (i % ConveyorPuzzle.Size) * cell, origin.y + (i / ConveyorPuzzle.Size) * cell, cell - 2f, cell - 2f);
                 // Tiles are laid out row-major like the puzzle. Each click sends the revision the
                 // client last saw, and the server drops it if it is stale.
                 if (GUI.Button(tile, "")) FacilityWire.Send(new FacilityWire.Request { kind = FacilityWire.Action.RotateTile, index = i, subject = (ulong)state.console, revision = state.revision });
@@ -413,7 +413,7 @@ namespace EndlessContainment
             // IN sits beside row 1 on the left edge, matching the inlet cell 4. OUT sits beside
             // row 2 on the right edge, matching the outlet cell 11.
             GUI.Label(new Rect(origin.x - 20f, origin.y + cell * 1.37f, 23f, 22f), "IN");
-            GUI.Label(new Rect(origin.x + cell * 4f, origin.y + cell * 2.37f, 30f, 22f), "OUT");
+            GUI.Label(new Rect(origin.x + cell * ConveyorPuzzle.Size, origin.y + cell * 2.37f, 30f, 22f), "OUT");
             if (GUI.Button(new Rect(rect.x + 14f, rect.yMax - 34f, w - 28f, 26f), "Leave console")) close();
         }
         private static void DrawPipe(Rect rect, int ports)
