@@ -24,7 +24,7 @@ namespace EndlessContainment
         /// <summary>
         /// One stub per tile and direction: 16 tiles of the 4x4 board, four directions each.
         /// </summary>
-        private readonly GameObject[,] pipes = new GameObject[16, 4];
+        private readonly GameObject[,] pipes = new GameObject[ConveyorPuzzle.Cells, 4];
         /// <summary>
         /// Four shared materials picked by index in Block: 0 for pedestal, faceplate and tiles, 1
         /// for bezel, screen, keys and vents, 2 for glowing pipes and connectors, 3 for the single
@@ -88,10 +88,10 @@ namespace EndlessContainment
             // Tile i sits in column i % 4 and row i / 4, 0.107 apart and centred on the screen: i
             // = 0 gives x = 0.1605, y = 1.4005, and i = 15 gives x = -0.1605, y = 1.0795, so row 0
             // is at the top and columns step toward local -x.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ConveyorPuzzle.Cells; i++)
             {
-                float x = (1.5f - i % 4) * 0.107f;
-                float y = 1.24f + (1.5f - i / 4) * 0.107f;
+                float x = (1.5f - i % ConveyorPuzzle.Size) * 0.107f;
+                float y = 1.24f + (1.5f - i / ConveyorPuzzle.Size) * 0.107f;
                 Block("Tile", display.transform, new Vector3(x, y, 0.28f), new Vector3(0.102f, 0.102f, 0.012f), 0);
                 Block("Connector", display.transform, new Vector3(x, y, 0.30f), new Vector3(0.028f, 0.028f, 0.015f), 2);
                 for (int d = 0; d < directions.Length; d++)
@@ -180,7 +180,7 @@ namespace EndlessContainment
             if (!owner) return;
             // A stub is visible only when the tile's port mask has that direction's bit; for
             // example, a mask of 5 shows the up and down stubs.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ConveyorPuzzle.Cells; i++)
                 for (int d = 0; d < directions.Length; d++)
                     pipes[i, d].SetActive((ConveyorPuzzle.Ports(jam.State.board, i) & directions[d]) != 0);
         }
