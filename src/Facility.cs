@@ -64,7 +64,7 @@ namespace EndlessContainment
         static readonly FieldInfo sectionDoor = Members.Field<LabWallSection>("_door");
         static readonly FieldInfo sectionSign = Members.Field<LabWallSection>("_sign");
         static readonly FieldInfo sectionCover = Members.Field<LabWallSection>("_cover");
-        static readonly FieldInfo games = Members.Field<EventDirector>("events");
+        static readonly FieldInfo directorEvents = Members.Field<EventDirector>("events");
         static readonly FieldInfo floodRenderer = Members.Field<LabFlood>("waterRenderer");
         static readonly FieldInfo swingOpening = Members.Field<SwingDoor>("_doorwayCollider");
         static readonly FieldInfo garageOpening = Members.Field<GarageDoor>("_doorwayCollider");
@@ -269,7 +269,7 @@ namespace EndlessContainment
 
             EventDirector director = Members.InScene<EventDirector>(scene).FirstOrDefault();
             if (director == null) return;
-            WorldEvent[] current = (WorldEvent[])games.GetValue(director) ?? Array.Empty<WorldEvent>();
+            WorldEvent[] current = (WorldEvent[])directorEvents.GetValue(director) ?? Array.Empty<WorldEvent>();
             // A list longer than 21 is first reduced to non-null entries Hazards.EligibleType
             // accepts; if it still exceeds 21, no hazards are added, so the final list holds at
             // most 32 entries once the 11 below are appended.
@@ -294,7 +294,7 @@ namespace EndlessContainment
                                    Specimens, LanternRefuge, FloorClaim };
             // Concat builds a new array, so the director gets a fresh list and the original one is
             // left as it was.
-            games.SetValue(director, current.Concat(added).ToArray());
+            directorEvents.SetValue(director, current.Concat(added).ToArray());
         }
 
         void Update()
