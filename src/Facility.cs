@@ -440,15 +440,15 @@ namespace EndlessContainment
             var sites = new List<Vector3>();
             foreach (var door in doorways)
             {
-                Transform transform = door.Item1.transform;
+                Transform doorTransform = door.Item1.transform;
                 // Doorways with no floor within 1 unit of the main floor height are ignored.
-                if (!FloorAt(DoorwayPosition(transform, door.Item2), floorY, out Vector3 doorway) ||
+                if (!FloorAt(DoorwayPosition(doorTransform, door.Item2), floorY, out Vector3 doorway) ||
                     Mathf.Abs(doorway.y - floorY) > 1f) continue;
                 Vector3 fromMain = Flat(doorway - origin);
                 // Doorways within 2 units of the origin horizontally (squared distance 4) are
                 // ignored.
                 if (fromMain.sqrMagnitude < 4f) continue;
-                Vector3 outward = PassageDirection(doorway, transform.forward);
+                Vector3 outward = PassageDirection(doorway, doorTransform.forward);
                 if (!door.Item5 && !MainSideOfDoor(doorway, outward)) continue;
 
                 // Every qualifying doorway becomes a limit plane, even a closed one that gets no
