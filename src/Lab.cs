@@ -252,11 +252,11 @@ namespace EndlessContainment
                 // The children are copied into an array before the panels are created. Otherwise
                 // the new Agitation panel would be among the board's children and would be moved
                 // into itself.
-                var comparisons = Enumerable.Range(0, board.childCount)
+                var children = Enumerable.Range(0, board.childCount)
                     .Select(delegate(int i) { return board.GetChild(i); }).ToArray();
                 var danger = Panel(board, "Agitation", -.25f);
-                foreach (var comparison in comparisons)
-                    comparison.SetParent(danger, false);
+                foreach (var child in children)
+                    child.SetParent(danger, false);
                 var survey = Panel(board, "Survey", .25f);
                 Fill(Object.Instantiate(template, survey, false));
                 SurveyFlesh.Attach(danger);
