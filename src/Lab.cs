@@ -114,14 +114,14 @@ namespace EndlessContainment
             {
                 // The private calmingStation value is read by reflection, and the cast yields null
                 // when it holds no Terminal, which skips the block.
-                var table = station.GetValue(warning) as CreatureWarningDirector.Terminal;
-                if (table != null)
+                var terminal = station.GetValue(warning) as CreatureWarningDirector.Terminal;
+                if (terminal != null)
                 {
-                    KeepTerminal(table.station, scene);
-                    if (table.station != null)
-                        terminals.Add(table.station);
-                    Keep(table.waypoint);
-                    Keep(table.alarm);
+                    KeepTerminal(terminal.station, scene);
+                    if (terminal.station != null)
+                        terminals.Add(terminal.station);
+                    Keep(terminal.waypoint);
+                    Keep(terminal.alarm);
                 }
             }
 
