@@ -118,7 +118,7 @@ namespace EndlessContainment
                     // Only Protocol.PeerVersion marks the connection verified. Other versions are
                     // ignored, so that peer is disconnected at OnServerReady. The trailing true is
                     // Mirror's requireAuthentication flag.
-                    if (message.version == 25)
+                    if (message.version == Protocol.PeerVersion)
                     {
                         Protocol.Verified.Add(conn);
                     }
@@ -146,7 +146,7 @@ namespace EndlessContainment
             // readies. A host skips it because its local connection is exempt.
             if (Run.Active && !Mirror.NetworkServer.active)
             {
-                Mirror.NetworkClient.Send(new Protocol.Ready { version = 25 });
+                Mirror.NetworkClient.Send(new Protocol.Ready { version = Protocol.PeerVersion });
             }
         }
     }
@@ -234,7 +234,7 @@ namespace EndlessContainment
             // Reuses the entry parsed at load when there is one, or creates one for a fresh save
             // object.
             ContainmentSave save = ContainmentSave.Snapshots.GetOrCreateValue(data);
-            save.containmentSchema = 1;
+            save.containmentSchema = Run.Schema;
             save.containmentSeed = Run.Seed;
             save.containmentFirstEgg = Run.FirstEgg;
             save.containmentPowerSeconds = Hazards.Remaining;
