@@ -166,8 +166,8 @@ namespace EndlessContainment
             NetworkServer.RegisterHandler<StalkerView>(delegate(NetworkConnectionToClient peer, StalkerView view)
             {
                 if (!Run.Active || !Hazards.PowerOut || SaveManager.LoadInProgress || !IsCrew(peer) ||
-                    peer.identity == null || !peer.identity.TryGetComponent<PlayerController>(out var it)) return;
-                Facility.Instance?.Stalker?.ReceiveView(it.player, view);
+                    peer.identity == null || !peer.identity.TryGetComponent<PlayerController>(out var controller)) return;
+                Facility.Instance?.Stalker?.ReceiveView(controller.player, view);
             }, true);
         }
 
@@ -239,7 +239,7 @@ namespace EndlessContainment
         private static void OnRequest(NetworkConnectionToClient peer, Request request)
         {
             if (!Run.Active || SaveManager.LoadInProgress || !IsCrew(peer) || peer.identity == null ||
-                !peer.identity.TryGetComponent<PlayerController>(out var it) || it.player == null) return;
+                !peer.identity.TryGetComponent<PlayerController>(out var controller) || controller.player == null) return;
             var facility = Facility.Instance;
             if (facility == null) return;
             switch (request.kind)
@@ -251,7 +251,7 @@ namespace EndlessContainment
                     if (facility.Surveyed) facility.SendLayout(peer);
                     facility.Jam?.SendState(peer);
                     PipeRepairs.SendState(peer);
-                    Uniforms.Send(peer, it.steamId);
+                    Uniforms.Send(peer, controller.steamId);
                     ToolPaintStore.SendAll(peer);
                     facility.Listening?.ServerReplayTo(peer);
                     facility.Hitchhiker?.ServerReplayTo(peer);
@@ -266,16 +266,16 @@ namespace EndlessContainment
                 // All three console actions go to the same Jam handler, which receives the whole
                 // request.
                 case Action.OpenConsole: case Action.RotateTile: case Action.LeaveConsole:
-                    facility.Jam?.Handle(peer, it.player, request); break;
+                    facility.Jam?.Handle(peer, controller.player, request); break;
                 // PatchPipe and ChipShell receive the PlayerController itself rather than its
                 // player.
-                case Action.PatchPipe: PipeRepairs.TryPatch(peer, it, request.subject, request.index); break;
-                case Action.BuyRecolor: ToolPaintStore.Buy(peer, it.player, request); break;
-                case Action.PickGrowth: facility.Hitchhiker?.TryPick(peer, it.player, request.subject, request.index, request.revision); break;
-                case Action.MineTendril: facility.Tendrils?.TryMine(peer, it.player, request.index, request.revision); break;
+                case Action.PatchPipe: PipeRepairs.TryPatch(peer, controller, request.subject, request.index); break;
+                case Action.BuyRecolor: ToolPaintStore.Buy(peer, controller.player, request); break;
+                case Action.PickGrowth: facility.Hitchhiker?.TryPick(peer, controller.player, request.subject, request.index, request.revision); break;
+                case Action.MineTendril: facility.Tendrils?.TryMine(peer, controller.player, request.index, request.revision); break;
                 // ShredSpecimen is the only routed action that does not pass the peer on.
-                case Action.ShredSpecimen: facility.Specimens?.FeedFromHands(it.player, request.subject); break;
-                case Action.ChipShell: PipeRepairs.TryChip(peer, it, request.revision); break;
+                case Action.ShredSpecimen: facility.Specimens?.FeedFromHands(controller.player, request.subject); break;
+                case Action.ChipShell: PipeRepairs.TryChip(peer, controller, request.revision); break;
                 // Reading and editing settings share one handler, but only ReadHostSettings
                 // carries settingsCode on the wire.
                 case Action.ReadHostSettings: case Action.EditHostSettings: HostSessionSettings.Handle(peer, request); break;
