@@ -108,7 +108,7 @@ namespace EndlessContainment
                 // Each multiplier takes four bytes, so a count above the remaining bytes divided
                 // by 4 cannot be satisfied. Together with the 512 cap, this bounds the allocation
                 // before it happens. For example, 10 remaining bytes allow at most 2 entries.
-                if (count > 512 || count > r.Remaining / 4) throw new System.IO.InvalidDataException("Invalid tool settings count.");
+                if (count > ToolAgitationSettings.MaxModels || count > r.Remaining / 4) throw new System.IO.InvalidDataException("Invalid tool settings count.");
                 m.toolMultipliers = new int[count];
                 for (var i = 0; i < count; i++) m.toolMultipliers[i] = r.ReadInt();
                 return m;
@@ -124,13 +124,13 @@ namespace EndlessContainment
                 // Stage 1 is the only stage that carries a position. Other stages send one byte,
                 // and the reader leaves feet, yaw and height at their defaults.
                 w.WriteByte(m.stage);
-                if (m.stage != 1) return;
+                if (m.stage != BlackoutStalker.Visible) return;
                 w.WriteVector3(m.feet); w.WriteFloat(m.yaw); w.WriteFloat(m.height);
             },
             r =>
             {
                 var pose = new StalkerPose { stage = r.ReadByte() };
-                if (pose.stage == 1) { pose.feet = r.ReadVector3(); pose.yaw = r.ReadFloat(); pose.height = r.ReadFloat(); }
+                if (pose.stage == BlackoutStalker.Visible) { pose.feet = r.ReadVector3(); pose.yaw = r.ReadFloat(); pose.height = r.ReadFloat(); }
                 return pose;
             });
             Pair<StalkerTrip>((w, m) =>
