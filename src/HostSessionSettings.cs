@@ -56,7 +56,7 @@ internal static class HostSessionSettings {
             if (FacilityWire.IsCrew(conn)) conn.Send(snapshot);
     }
     internal static bool ValidValue(Field field, int value) =>
-        value >= 0 && (field == Field.Agitation && value <= 500
+        value >= 0 && (field == Field.Agitation && value <= Hazards.MaxAgitationPercent
             || field == Field.Sedation && value <= 100
             || field == Field.ToolAgitation && ToolAgitationSettings.IsValid(value)
             || (field == Field.Tremor || field == Field.Event) && value <= 1);
@@ -88,7 +88,7 @@ internal static class HostSessionSettings {
     internal static bool Apply(Field field, int value, ulong slot, Access access) {
         if (!ValidValue(field, value) || (access != Access.Permanent && access != Access.Session)) return false;
         bool save = access == Access.Permanent;
-        if (field == Field.ToolAgitation) return slot < 512
+        if (field == Field.ToolAgitation) return slot < ToolAgitationSettings.MaxModels
             && ToolAgitationSettings.Apply((int)slot, value, save);
         if (field == Field.Event) {
             IReadOnlyList<WorldEvent> registry = EventDirector.instance?.Events;
