@@ -147,7 +147,7 @@ internal sealed class FacilityMenu : MonoBehaviour
             "Tremors drop and toss items held by players in the lab.");
         agitation = plugin.Config.Bind("Host", "AgitationMultiplierPercent", 100,
             new ConfigDescription("Percent of the standard agitation buildup rate. Zero stops new buildup.",
-                new AcceptableValueRange<int>(0, 500)));
+                new AcceptableValueRange<int>(0, Hazards.MaxAgitationPercent)));
         sedation = plugin.Config.Bind("Host", "SedationMilestoneChancePercent", 60,
             new ConfigDescription("Chance of a sedation puzzle at each marked agitation threshold.",
                 new AcceptableValueRange<int>(0, 100)));
@@ -667,7 +667,7 @@ internal sealed class FacilityMenu : MonoBehaviour
         GUILayout.BeginHorizontal();
         // Dragging applies at once and copies the new value into the text field so the two stay in
         // step.
-        var slider = Mathf.RoundToInt(GUILayout.HorizontalSlider(value, 0f, 500f));
+        var slider = Mathf.RoundToInt(GUILayout.HorizontalSlider(value, 0f, Hazards.MaxAgitationPercent));
         if (slider != value) { SetHostSetting(HostSessionSettings.Field.Agitation, slider);
             agitationInput = slider.ToString(CultureInfo.InvariantCulture); }
         // The text field takes at most three characters, so values up to 999 can be typed.
@@ -677,7 +677,7 @@ internal sealed class FacilityMenu : MonoBehaviour
         // NumberStyles.None rejects signs and spaces. For example, "650" parses but fails the
         // 0–500 range, which keeps Apply disabled.
         var valid = int.TryParse(agitationInput, NumberStyles.None, CultureInfo.InvariantCulture,
-            out var percent) && percent is >= 0 and <= 500;
+            out var percent) && percent is >= 0 and <= Hazards.MaxAgitationPercent;
         var wasEnabled = GUI.enabled;
         GUI.enabled = wasEnabled && valid && percent != AgitationPercent;
         if (GUILayout.Button("Apply", GUILayout.Width(58f))) SetHostSetting(HostSessionSettings.Field.Agitation, percent);
@@ -739,7 +739,7 @@ internal sealed class FacilityMenu : MonoBehaviour
         if (GUILayout.Button("Tool agitation")) requestedToolAgitation = true;
         guestScroll = GUILayout.BeginScrollView(guestScroll);
         // Slider changes stay local drafts until Apply; the tremor toggle below sends at once.
-        DrawGuestPercent("Agitation multiplier", snapshot.agitation, 500,
+        DrawGuestPercent("Agitation multiplier", snapshot.agitation, Hazards.MaxAgitationPercent,
             HostSessionSettings.Field.Agitation, ref guestAgitation);
         DrawGuestPercent("Sedation chance per agitation milestone", snapshot.sedation, 100,
             HostSessionSettings.Field.Sedation, ref guestSedation);
