@@ -769,17 +769,17 @@ internal sealed class FacilityMenu : MonoBehaviour
         var tiers = ToolAgitationSettings.Tiers;
         // A host reads live values by tier key; a guest reads the snapshot array by tier index and
         // waits until it exists.
-        var settings = host ? null : HostSessionSettings.Remote?.toolMultipliers;
-        if (incremental == null || tiers == null || (!host && settings == null)) { GUILayout.Label("Waiting for tool settings."); return; }
+        var multipliers = host ? null : HostSessionSettings.Remote?.toolMultipliers;
+        if (incremental == null || tiers == null || (!host && multipliers == null)) { GUILayout.Label("Waiting for tool settings."); return; }
         toolAgitationScroll = GUILayout.BeginScrollView(toolAgitationScroll);
         for (var index = 0; index < tiers.Length; index++)
         {
             var tier = tiers[index];
             // Rows that cannot be adjusted are hidden, and so, for guests, are rows past the
             // snapshot array or holding an invalid value.
-            if (!ToolAgitationSettings.IsAdjustable(tier) || !host && (index >= settings.Length
-                || !ToolAgitationSettings.IsValid(settings[index]))) continue;
-            var current = host ? ToolAgitationSettings.Current(tier.key) : settings[index];
+            if (!ToolAgitationSettings.IsAdjustable(tier) || !host && (index >= multipliers.Length
+                || !ToolAgitationSettings.IsValid(multipliers[index]))) continue;
+            var current = host ? ToolAgitationSettings.Current(tier.key) : multipliers[index];
             var shown = toolAgitationDrafts.TryGetValue(index, out var draft)
                 ? draft : ToolAgitationSettings.Format(current);
             GUILayout.BeginHorizontal();
