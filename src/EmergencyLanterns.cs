@@ -70,8 +70,8 @@ namespace EndlessContainment
                 assetId = net.assetId;
                 // Prefers the key of the tool tier whose prefab is this same Flashlight; a null
                 // Instance or List, or no matching tier, falls back to DeliveryKey.
-                ToolTierList.Tier type = IncrementalTools.Instance?.List?.tiers.FirstOrDefault(t => t != null && t.prefab == light);
-                orderKey = string.IsNullOrEmpty(type?.key) ? DeliveryKey : type.key;
+                ToolTierList.Tier tier = IncrementalTools.Instance?.List?.tiers.FirstOrDefault(t => t != null && t.prefab == light);
+                orderKey = string.IsNullOrEmpty(tier?.key) ? DeliveryKey : tier.key;
                 // Adds the prefab to Mirror's client prefab table only when its asset id is not
                 // already there, so it is never registered twice.
                 if (!NetworkClient.prefabs.ContainsKey(net.assetId)) NetworkClient.RegisterPrefab(item.spawnPrefab);
