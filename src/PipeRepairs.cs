@@ -416,9 +416,9 @@ namespace EndlessContainment
 			// A partly broken layer offers its rest; otherwise the highest repair cost among
 			// leaking pipes, at least 1, is offered. With costs 2 and 5 and room for 3, the player
 			// gets 3, remainingInLayer becomes 2 and the layer stays; the next hit offers 2.
-			var leak = remainingInLayer > 0 ? remainingInLayer : BurstPipe.All
+			var offered = remainingInLayer > 0 ? remainingInLayer : BurstPipe.All
 				.Where(p => p != null && p.IsLeaking).Max(p => Math.Max(1, p.RepairCost));
-			var revealed = RepairTank.AddEmergency(controller.steamId, leak);
+			var revealed = RepairTank.AddEmergency(controller.steamId, offered);
 			if (revealed <= 0)
 			{
 				FacilityWire.To(peer, "Your tank has no room for repair eggshell. Patch a leak or sell other materials to make room."); return;
@@ -427,7 +427,7 @@ namespace EndlessContainment
 			nextHit = Time.unscaledTime + 0.26f;
 			emergency.TryGetValue(controller.steamId, out var got);
 			emergency[controller.steamId] = got + revealed;
-			remainingInLayer = leak - revealed;
+			remainingInLayer = offered - revealed;
 			// A layer is removed only once it is fully credited.
 			if (remainingInLayer <= 0) { supply.layers--; Publish(); }
 			var suffix = remainingInLayer > 0 ? " The rest of this layer is still on the egg." : "";
