@@ -92,14 +92,14 @@ internal static class ToolAgitationSettings
     private static ConfigEntry<string> Setting(string key)
     {
         if (config == null) return null;
-        if (!settings.TryGetValue(key, out ConfigEntry<string> value))
+        if (!settings.TryGetValue(key, out ConfigEntry<string> entry))
         {
             // Binds on first use of each key with a default of "1".
-            value = config.Bind("Tool Agitation", key, "1",
+            entry = config.Bind("Tool Agitation", key, "1",
                 "Multiplier for measured agitation from this tool. Enter 0 to 2 with up to five decimal places.");
-            settings.Add(key, value);
+            settings.Add(key, entry);
         }
-        return value;
+        return entry;
     }
 
     internal static int Current(string key)
