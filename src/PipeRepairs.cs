@@ -449,8 +449,8 @@ namespace EndlessContainment
 			// The subject is a network id, so values beyond the uint range are rejected before the
 			// lookup.
 			if (subject > uint.MaxValue ||
-				!NetworkServer.spawned.TryGetValue((uint)subject, out var id) ||
-				!id.TryGetComponent(out BurstPipe pipe) ||
+				!NetworkServer.spawned.TryGetValue((uint)subject, out var identity) ||
+				!identity.TryGetComponent(out BurstPipe pipe) ||
 				index < 0 || index >= pipe.LeakCount ||
 				Facility.Instance == null) return;
 			var leak = ((PipeLeak[])PipeRepairs.leaks.GetValue(pipe))[index];
