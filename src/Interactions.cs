@@ -42,16 +42,16 @@ static class Tremor {
  /// </summary>
  internal static void Toss(Facility facility) {
   if(facility==null||IncrementalLab.Instance==null||IncrementalLab.Instance.Mat==null)return;
-  Vector3 secretSource=IncrementalLab.Instance.Mat.position;
-  var racksValue=(List<CartCargoBed>)racks.GetValue(null);
-  foreach(var bed in racksValue) {
+  Vector3 matPosition=IncrementalLab.Instance.Mat.position;
+  var beds=(List<CartCargoBed>)racks.GetValue(null);
+  foreach(var bed in beds) {
    if(bed==null||!facility.MainContains(bed.transform.position,0f))continue;
-   if(Facility.Flat(bed.transform.position-secretSource).sqrMagnitude>64) continue;
-   var values=(SyncList<uint>)slots.GetValue(bed);
-   for(int i=0;i<values.Count;i++) {
-    if(!NetworkServer.spawned.TryGetValue(values[i],out var netId)||!netId.TryGetComponent(out HeldItem item)||!Tossable(item))continue;
+   if(Facility.Flat(bed.transform.position-matPosition).sqrMagnitude>64) continue;
+   var slotItems=(SyncList<uint>)slots.GetValue(bed);
+   for(int i=0;i<slotItems.Count;i++) {
+    if(!NetworkServer.spawned.TryGetValue(slotItems[i],out var identity)||!identity.TryGetComponent(out HeldItem item)||!Tossable(item))continue;
     bed.ServerReleaseSlot(i,true);
-    Launch(facility,item,item.transform.position,secretSource);
+    Launch(facility,item,item.transform.position,matPosition);
    }
   }
   // Each player's item is thrown from 0.86 above the character, and the character position is the
