@@ -181,7 +181,7 @@ static class UniformFinishes {
   var random=new LayoutRandom(106123179,0);
   for(int i=0;i<designs.Length;i++){var d=designs[i];
   int percentage=i==0?300:i==GradientCount-1?500:300+random.Index(201);
-  yield return new CoatCatalogEntry{id=Uniforms.ExtraId(128+i),nameKey=d.Item1,priceCents=i==GradientCount?GoldCents:GradientPrice(highest,percentage),color=ColorAt(i,.5f),swatch=createSwatches?MakeSwatch(i):null,ownedByDefault=false};
+  yield return new CoatCatalogEntry{id=Uniforms.ExtraId(Uniforms.FirstGradient+i),nameKey=d.Item1,priceCents=i==GradientCount?GoldCents:GradientPrice(highest,percentage),color=ColorAt(i,.5f),swatch=createSwatches?MakeSwatch(i):null,ownedByDefault=false};
   }
  }
 

@@ -17,7 +17,7 @@ namespace EndlessContainment
         {
             // Out-of-range indices are never owned. For example, index 130 is case 2, bit 2, and
             // index 192 reaches the gold case.
-            if (index < 0 || index >= 193) return false;
+            if (index < 0 || index >= Uniforms.AddedCount) return false;
             ulong bit = 1UL << index % 64;
             switch (index / 64)
             {
@@ -31,7 +31,7 @@ namespace EndlessContainment
         internal UniformOwnership With(int index)
         {
             // Out-of-range indices leave the set unchanged rather than throwing.
-            if (index < 0 || index >= 193) return this;
+            if (index < 0 || index >= Uniforms.AddedCount) return this;
             ulong bit = 1UL << index % 64;
             switch (index / 64)
             {

@@ -62,7 +62,7 @@ namespace EndlessContainment
                 int rgb = ReserveColor(preferred, used);
                 yield return new CoatCatalogEntry
                 {
-                    id = Uniforms.ExtraId(64 + i),
+                    id = Uniforms.ExtraId(Uniforms.OriginalAddedCount + i),
                     nameKey = name,
                     color = FromRgb(rgb),
                     priceCents = Uniforms.Price(highest, 125 + random.Index(151)),

@@ -56,7 +56,7 @@ namespace EndlessContainment
         /// </summary>
         internal const int OriginalAddedCount = 64;
         internal const int FirstGradient = OriginalAddedCount * 2;
-        internal const int GoldIndex = FirstGradient + 64;
+        internal const int GoldIndex = FirstGradient + UniformFinishes.GradientCount;
         internal const int AddedCount = GoldIndex + 1;
         /// <summary>
         /// One base hue per family of eight generated entries; Generate picks the row with id / 8.
