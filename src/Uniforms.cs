@@ -175,10 +175,10 @@ namespace EndlessContainment
         /// </summary>
         internal static int Price(int baseCents, int percent)
         {
-            long random = ((long)baseCents * percent + 50) / 100;
-            long add = ((long)baseCents * 125 + 99) / 100;
-            long luxury = ((long)baseCents * 275) / 100;
-            return (int)Math.Min(int.MaxValue, Math.Max(add, Math.Min(luxury, random)));
+            long requested = ((long)baseCents * percent + 50) / 100;
+            long floor = ((long)baseCents * 125 + 99) / 100;
+            long ceiling = ((long)baseCents * 275) / 100;
+            return (int)Math.Min(int.MaxValue, Math.Max(floor, Math.Min(ceiling, requested)));
         }
 
         /// <summary>
@@ -225,8 +225,8 @@ namespace EndlessContainment
         {
             if (index < 0 || !IsExtra(index))
                 return -1;
-            int value = index - firstExtra;
-            return value >= FirstGradient ? value - FirstGradient : -1;
+            int offset = index - firstExtra;
+            return offset >= FirstGradient ? offset - FirstGradient : -1;
         }
 
         const string IdPrefix = "ec-uniform-";
@@ -306,9 +306,9 @@ namespace EndlessContainment
             if (firstExtra < 0)
                 return;
             UniformOwnership mask = Get(id);
-            for (int value = 0; value < AddedCount; value++)
-                if (mask.Contains(value))
-                    result.Add(firstExtra + value);
+            for (int offset = 0; offset < AddedCount; offset++)
+                if (mask.Contains(offset))
+                    result.Add(firstExtra + offset);
         }
 
         /// <summary>
@@ -325,9 +325,9 @@ namespace EndlessContainment
                 {
                     List<string> result = new List<string>(player.ownedCoatIds ?? []);
                     result.RemoveAll(id => id?.StartsWith(IdPrefix, StringComparison.Ordinal) == true);
-                    for (int value = 0; value < AddedCount; value++)
-                        if (mask.Contains(value))
-                            result.Add(ExtraId(value));
+                    for (int offset = 0; offset < AddedCount; offset++)
+                        if (mask.Contains(offset))
+                            result.Add(ExtraId(offset));
                     player.ownedCoatIds = result.ToArray();
                 }
         }
@@ -691,9 +691,9 @@ namespace EndlessContainment
         /// </summary>
         void RefreshMaterials()
         {
-            Material[] value = outfit.sharedMaterials;
-            if (displayed >= 0 && value.Length == bandMaterials.Length && value.Length != 0 && value[0] != bandMaterials[0])
-                materials[ramp.slots[0].Item1] = value[0];
+            Material[] current = outfit.sharedMaterials;
+            if (displayed >= 0 && current.Length == bandMaterials.Length && current.Length != 0 && current[0] != bandMaterials[0])
+                materials[ramp.slots[0].Item1] = current[0];
             for (int index = 0; index < ramp.slots.Length; index++)
                 bandMaterials[index] = materials[Mathf.Min(ramp.slots[index].Item1, materials.Length - 1)];
             outfit.sharedMaterials = bandMaterials;
