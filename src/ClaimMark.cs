@@ -633,10 +633,10 @@ internal readonly struct ClaimSurface
     internal static ClaimSurface Read(NetworkReader reader)
     {
         Vector3 point = reader.ReadVector3(), normal = reader.ReadVector3();
-        uint frame = reader.ReadUInt();
-        return frame == 0u ?
+        uint id = reader.ReadUInt();
+        return id == 0u ?
             new(point, normal, null) :
-            new(point, normal, frame, reader.ReadBool(), reader.ReadVector3(), reader.ReadVector3());
+            new(point, normal, id, reader.ReadBool(), reader.ReadVector3(), reader.ReadVector3());
     }
 }
 
@@ -650,7 +650,7 @@ internal static class ClaimGround
     /// <summary>
     /// One shared hit buffer, so hits beyond 48 on a ray are dropped.
     /// </summary>
-    private static readonly RaycastHit[] geometry = new RaycastHit[48];
+    private static readonly RaycastHit[] hits = new RaycastHit[48];
     private static readonly Vector3[] edges =
     {
         Vector3.right * 0.17f, Vector3.left * 0.17f, Vector3.forward * 0.17f, Vector3.back * 0.17f
@@ -723,13 +723,13 @@ internal static class ClaimGround
     {
         // RaycastNonAlloc does not sort its hits, so the loop keeps the nearest one that passes
         // every filter.
-        int count = Physics.RaycastNonAlloc(from, direction, geometry, distance,
+        int count = Physics.RaycastNonAlloc(from, direction, hits, distance,
             ~0, QueryTriggerInteraction.Ignore);
         float nearest = float.PositiveInfinity;
         closest = default;
         for (int i = 0; i < count; i++)
         {
-            RaycastHit hit = geometry[i];
+            RaycastHit hit = hits[i];
             Collider collider = hit.collider;
             // The default support has no collider and matches everything, so only the facing and
             // ground filters apply.
