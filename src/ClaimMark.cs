@@ -622,7 +622,7 @@ internal readonly struct ClaimSurface
         writer.WriteVector3(Point);
         writer.WriteVector3(Normal);
         // A surface without a resolved frame writes id 0 even if an id was stored.
-        uint id = (uint)(Frame != null ? frameId : 0);
+        uint id = Frame != null ? frameId : 0;
         writer.WriteUInt(id);
         if (id == 0u) return;
         writer.WriteBool(bridge);
