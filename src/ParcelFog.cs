@@ -173,14 +173,14 @@ internal sealed class ParcelFog : MonoBehaviour
         foreach (MeshRenderer renderer in scene.InScene<MeshRenderer>())
         {
             if (renderer == null || !renderer.gameObject.activeInHierarchy || !IsFloor(renderer.transform)) continue;
-            Bounds local = renderer.bounds;
+            Bounds bounds = renderer.bounds;
             // Only flat slabs pass: 4 × 0.2 × 3 is kept since 0.2 ≤ 1.5, while 1 × 0.8 × 1 is
             // dropped since 0.8 > 0.5.
-            if (local.size.x < 0.85f || local.size.z < 0.85f ||
-                local.size.y > Mathf.Min(local.size.x, local.size.z) * 0.5f) continue;
-            float top = local.max.y;
-            Bounds deck = new Bounds(new Vector3(local.center.x, top, local.center.z),
-                new Vector3(local.size.x, 0f, local.size.z));
+            if (bounds.size.x < 0.85f || bounds.size.z < 0.85f ||
+                bounds.size.y > Mathf.Min(bounds.size.x, bounds.size.z) * 0.5f) continue;
+            float top = bounds.max.y;
+            Bounds deck = new Bounds(new Vector3(bounds.center.x, top, bounds.center.z),
+                new Vector3(bounds.size.x, 0f, bounds.size.z));
             IncludeFloor(floors, deck);
         }
     }
@@ -426,7 +426,7 @@ internal sealed class ParcelCrystalFog
         {
             if (!examined.Add(renderer)) continue;
             // Depth writing is only added for mesh and skinned mesh renderers.
-            bool isolatedMesh = renderer is MeshRenderer || renderer is SkinnedMeshRenderer;
+            bool isMesh = renderer is MeshRenderer || renderer is SkinnedMeshRenderer;
             Material[] original = renderer.sharedMaterials;
             Material[] replacement = null;
             for (int i = 0; i < original.Length; i++)
@@ -435,7 +435,7 @@ internal sealed class ParcelCrystalFog
                 if (source == null) continue;
                 // Example: queue 3000 becomes 3997, below both fog queues; 2000 stays unchanged.
                 int queue = Mathf.Min(source.renderQueue, ParcelFog.GroundRenderQueue - 2);
-                bool depth = isolatedMesh && source.HasProperty(DepthWrite) &&
+                bool depth = isMesh && source.HasProperty(DepthWrite) &&
                     source.HasProperty(DestinationBlend) &&
                     NeedsDepth(queue, source.GetFloat(DepthWrite), (BlendMode)source.GetInt(DestinationBlend));
                 // A material needing neither change keeps its slot, and the array is cloned only
@@ -470,14 +470,14 @@ internal sealed class ParcelCrystalFog
             if (renderer == null) continue;
             Material[] current = renderer.sharedMaterials;
             (Material[] original, Material[] replacement) = record.Value;
-            bool complete = false;
+            bool restored = false;
             for (int i = 0; i < Mathf.Min(replacement.Length, current.Length); i++)
                 if (original[i] != replacement[i] && current[i] == replacement[i])
                 {
                     current[i] = original[i];
-                    complete = true;
+                    restored = true;
                 }
-            if (complete) renderer.sharedMaterials = current;
+            if (restored) renderer.sharedMaterials = current;
         }
         changed.Clear();
         examined.Clear();
