@@ -152,7 +152,7 @@ namespace EndlessContainment
             // Subject above int.MaxValue is refused so the cast to int cents below cannot go
             // negative.
             if (current != null || player.IsAsleep || player.IsRagdolled || player.IsDetached || list == null || tier < 0 ||
-                tier >= list.Length || !Valid(request.revision) || request.subject > 2147483647u ||
+                tier >= list.Length || !Valid(request.revision) || request.subject > int.MaxValue ||
                 Category(list[tier]) == Family.None || ShopDelivery.Instance == null)
             {
                 Report(peer, "That tool finish is unavailable.");
