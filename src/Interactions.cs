@@ -149,7 +149,7 @@ static class UniformFinishes {
  /// </summary>
  internal const int GradientCount=64, GoldCents=5000000;
  static readonly HashSet<Sprite> swatches=new HashSet<Sprite>();
- static readonly (string n,int a,int b)[] designs={
+ static readonly (string name,int low,int high)[] designs={
   ("Ember Glow",0x531f27,0xfa9358),("Smoldering Copper",0x49292b,0xe0a080),("Saffron Dusk",0x774035,0xf9c46a),("Burnt Honey",0x643f2a,0xf3cc8f),("Red Canyon",0x582d32,0xda7968),
   ("Terracotta Dawn",0x7c4342,0xffb88c),("Autumn Orchard",0x593529,0xcd8c42),("Apricot Smoke",0x755b58,0xf5c4ac),("Burgundy Rose",0x3e1729,0xcc657d),("Peony Fade",0x742949,0xf6b4c4),
   ("Raspberry Sorbet",0x68204d,0xf58e9a),("Dusty Magnolia",0x654958,0xe5c6c9),("Mulberry Ice",0x4b254f,0xd4a9d6),("Orchid Bloom",0x5d3678,0xeb9fbe),("Heather Frost",0x504758,0xd4c0e0),
@@ -181,7 +181,7 @@ static class UniformFinishes {
   var random=new LayoutRandom(106123179,0);
   for(int i=0;i<designs.Length;i++){var d=designs[i];
   int percentage=i==0?300:i==GradientCount-1?500:300+random.Index(201);
-  yield return new CoatCatalogEntry{id=Uniforms.ExtraId(Uniforms.FirstGradient+i),nameKey=d.Item1,priceCents=i==GradientCount?GoldCents:GradientPrice(highest,percentage),color=ColorAt(i,.5f),swatch=createSwatches?MakeSwatch(i):null,ownedByDefault=false};
+  yield return new CoatCatalogEntry{id=Uniforms.ExtraId(Uniforms.FirstGradient+i),nameKey=d.name,priceCents=i==GradientCount?GoldCents:GradientPrice(highest,percentage),color=ColorAt(i,.5f),swatch=createSwatches?MakeSwatch(i):null,ownedByDefault=false};
   }
  }
 
@@ -192,8 +192,8 @@ static class UniformFinishes {
  /// </summary>
  internal static Color ColorAt(int finish,float height){
   var d=designs[finish];var gold=(Color)UniformPalette.FromRgb(0xfff2b0);
-  if(finish==GradientCount)return Color.Lerp(Color.Lerp((Color)UniformPalette.FromRgb(d.Item2),(Color)UniformPalette.FromRgb(d.Item3),height),gold,Mathf.Pow(Mathf.Max(0,1-Mathf.Abs(height-.65f)*2),5)*.8f);
-  return Color.Lerp((Color)UniformPalette.FromRgb(d.Item2),(Color)UniformPalette.FromRgb(d.Item3),height);
+  if(finish==GradientCount)return Color.Lerp(Color.Lerp((Color)UniformPalette.FromRgb(d.low),(Color)UniformPalette.FromRgb(d.high),height),gold,Mathf.Pow(Mathf.Max(0,1-Mathf.Abs(height-.65f)*2),5)*.8f);
+  return Color.Lerp((Color)UniformPalette.FromRgb(d.low),(Color)UniformPalette.FromRgb(d.high),height);
  }
  /// <summary>
  /// A 4×40 strip whose row y uses height y/39, so the bottom row is the first color and the top row
@@ -201,7 +201,7 @@ static class UniformFinishes {
  /// tracked so that Clear can destroy it.
  /// </summary>
  static Sprite MakeSwatch(int i){
-  var s=new Texture2D(4,40,TextureFormat.RGBA32,false){name=designs[i].n,hideFlags=HideFlags.DontSave,wrapMode=TextureWrapMode.Clamp};
+  var s=new Texture2D(4,40,TextureFormat.RGBA32,false){name=designs[i].name,hideFlags=HideFlags.DontSave,wrapMode=TextureWrapMode.Clamp};
   var px=new Color[160];for(int y=0;y<40;y++)for(int x=0;x<4;x++)px[y*4+x]=ColorAt(i,y/39f);
   s.SetPixels(px);s.Apply(false,true);var output=Sprite.Create(s,new Rect(0,0,4,40),new Vector2(.5f,.5f));output.hideFlags=HideFlags.DontSave;swatches.Add(output);return output;
  }
