@@ -138,8 +138,8 @@ internal sealed class BlackoutStalker : MonoBehaviour
     // A quaternion dotted with itself gives its squared norm, so rotations far from unit length
     // are rejected. The negated comparisons also reject NaN, because every comparison with NaN is
     // false. The eye must lie within 3 metres of the player.
-    float forward = Quaternion.Dot(view.rotation, view.rotation);
-    if (!CanWatch(player) || !((view.eye - player.WorldPosition).sqrMagnitude <= 9) || !(forward >= .9f) || !(forward <= 1.1f) ||
+    float squaredNorm = Quaternion.Dot(view.rotation, view.rotation);
+    if (!CanWatch(player) || !((view.eye - player.WorldPosition).sqrMagnitude <= 9) || !(squaredNorm >= .9f) || !(squaredNorm <= 1.1f) ||
         !(view.halfHeight > .05f) || !(view.halfHeight < 4) || !(view.aspect > .25f) || !(view.aspect < 8)) return;
     if (!cameras.TryGetValue(player, out var observed)) cameras.Add(player, observed = new());
     observed.view = view; observed.receivedAt = GameTime.Now;
@@ -247,9 +247,9 @@ internal sealed class BlackoutStalker : MonoBehaviour
       // The path check starts 0.48 metres in from the threshold, so a site that is walled off from
       // the doorway is rejected.
       if (!ClearPath(threshold + outward * .48f, grounded, height)) continue;
-      var seen = crew.FirstOrDefault(player => cameras.TryGetValue(player, out var view) &&
-                                               now - view.receivedAt <= ViewLifetime && CanSee(view.view, grounded, height));
-      roomSites.Add((grounded, seen));
+      var viewer = crew.FirstOrDefault(player => cameras.TryGetValue(player, out var observed) &&
+                                                 now - observed.receivedAt <= ViewLifetime && CanSee(observed.view, grounded, height));
+      roomSites.Add((grounded, viewer));
     }
     if (roomSites.Count == 0) { site = default; witness = null; return false; }
     // Sites that someone can currently see are preferred. The witness sets the spawn facing, and
@@ -338,13 +338,13 @@ internal sealed class BlackoutStalker : MonoBehaviour
     // The push points from the figure toward the player and tilts slightly upward. When the two
     // overlap almost exactly, it follows the figure's facing instead.
     flat = flat.sqrMagnitude > .001f ? flat.normalized : Quaternion.Euler(0, pose.yaw, 0) * Vector3.forward;
-    var direction = (flat + Vector3.up * .13f).normalized * 60f;
+    var impulse = (flat + Vector3.up * .13f).normalized * 60f;
     // With no floor within 0.4 metres of the player's height about 0.9 metres ahead, the push
     // becomes a weaker straight-up impulse.
-    if (!Facility.FloorAt(feet + flat * .9f, feet.y, out var horizonalY) || Mathf.Abs(horizonalY.y - feet.y) > .4f) direction = Vector3.up * 18;
+    if (!Facility.FloorAt(feet + flat * .9f, feet.y, out var floor) || Mathf.Abs(floor.y - feet.y) > .4f) impulse = Vector3.up * 18;
     pose = new() { stage = Respawning }; respawnAt = now + UnityEngine.Random.Range(MinRespawn, MaxRespawn);
     // Only the tripped player's connection receives the trip message.
-    player.connectionToClient.Send(new FacilityWire.StalkerTrip { playerId = player.netId, impulse = direction, contact = feet + Vector3.up * .85f });
+    player.connectionToClient.Send(new FacilityWire.StalkerTrip { playerId = player.netId, impulse = impulse, contact = feet + Vector3.up * .85f });
     Publish();
     return true;
   }
@@ -355,8 +355,8 @@ internal sealed class BlackoutStalker : MonoBehaviour
     if (!Facility.FloorAt(wanted, level, out site) || Mathf.Abs(site.y - level) > .36f) return false;
     // The capsule starts 0.34 metres above the floor, so low steps and floor clutter below that
     // height do not block a site.
-    var top = site + Vector3.up * .34f;
-    return !Physics.OverlapCapsule(top, site + Vector3.up * (height - BodyRadius), BodyRadius, ~0, QueryTriggerInteraction.Ignore).Any(Obstacle);
+    var bottom = site + Vector3.up * .34f;
+    return !Physics.OverlapCapsule(bottom, site + Vector3.up * (height - BodyRadius), BodyRadius, ~0, QueryTriggerInteraction.Ignore).Any(Obstacle);
   }
 
   static bool ClearPath(Vector3 from, Vector3 to, float height)
