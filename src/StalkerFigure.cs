@@ -51,8 +51,8 @@ internal sealed class StalkerFigure : MonoBehaviour
         {
             return 0;
         }
-        KinematicCharacterController.KinematicCharacterMotor actuatedMotor = (KinematicCharacterController.KinematicCharacterMotor)motor.GetValue(worker);
-        CapsuleCollider capsule = actuatedMotor?.Capsule;
+        KinematicCharacterController.KinematicCharacterMotor characterMotor = (KinematicCharacterController.KinematicCharacterMotor)motor.GetValue(worker);
+        CapsuleCollider capsule = characterMotor?.Capsule;
         float scale = capsule ? capsule.transform.lossyScale.y : worker.transform.lossyScale.y;
         return (float)standHeight.GetValue(worker) * Mathf.Abs(scale);
     }
@@ -161,7 +161,7 @@ internal sealed class StalkerFigure : MonoBehaviour
             bakedMeshes.Add(baked);
             return baked;
         }
-        return renderer is MeshRenderer && renderer.TryGetComponent(out MeshFilter mesh) ? mesh.sharedMesh : null;
+        return renderer is MeshRenderer && renderer.TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
     }
 
     /// <summary>
