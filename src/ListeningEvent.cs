@@ -227,11 +227,11 @@ namespace EndlessContainment
                     surfaces[site.id] = patch;
                 }
                 // Knocking only when a patch changes to locked plays the sound once per lock.
-                bool provisional = site.lockedUntil > GameTime.Now;
+                bool locked = site.lockedUntil > GameTime.Now;
                 // Hardness is the share of the hit limit used, e.g. 4 of 8 hits gives 0.5.
                 patch.Hardness = UnityEngine.Mathf.Clamp01((float)site.hits / UnityEngine.Mathf.Max(1, site.limit));
-                if (provisional && !patch.Locked) Knock(patch.gameObject);
-                patch.Locked = provisional;
+                if (locked && !patch.Locked) Knock(patch.gameObject);
+                patch.Locked = locked;
             }
         }
 
