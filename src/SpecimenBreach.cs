@@ -241,8 +241,8 @@ internal sealed class SpecimenBreachEvent : WorldEvent {
 				continue;
 			}
 			if (chicken.Holder != null || processing == chicken || RobotCargo.IsCarried(chicken)) continue;
-			bool settled = specimen.airborneUntil > 0d ? specimen.airborneUntil <= now : !Facility.Instance.MainContains(chicken.transform.position) && !specimen.stationary;
-			if (settled) Land(specimen);
+			bool needsLanding = specimen.airborneUntil > 0d ? specimen.airborneUntil <= now : !Facility.Instance.MainContains(chicken.transform.position) && !specimen.stationary;
+			if (needsLanding) Land(specimen);
 		}
 		if (changed) Publish();
 	}
@@ -503,10 +503,10 @@ internal sealed class SpecimenIntake : Interactable {
 		=> recycler != null && collider != null && (collider.transform.IsChildOf(recycler.transform) || (hopper != null && collider.transform.IsChildOf(hopper)));
 
 	internal static SpecimenIntake Create(SpecimenBreachEvent owner, ToolRecycler machine, Vector3 entry) {
-		var obj = new GameObject("Specimen recycler intake");
-		obj.transform.SetParent(machine.transform, true);
-		obj.transform.position = entry;
-		var intake = obj.AddComponent<SpecimenIntake>();
+		var go = new GameObject("Specimen recycler intake");
+		go.transform.SetParent(machine.transform, true);
+		go.transform.position = entry;
+		var intake = go.AddComponent<SpecimenIntake>();
 		intake.owner = owner;
 		intake.recycler = machine;
 		intake.hopper = SpecimenRecycler.Hopper(machine);
