@@ -294,10 +294,10 @@ namespace EndlessContainment
                 foreach (var source in sources) maxRadius = Mathf.Max(maxRadius,
                     Radius - Vector3.Distance(source.position, point));
                 if (terrain == null) terrain = Members.InScene<EggTerrain>(gameObject.scene).FirstOrDefault();
-                float maxLocal = terrain != null ? Mathf.Abs(terrain.transform.lossyScale.x) : 1f;
+                float terrainScale = terrain != null ? Mathf.Abs(terrain.transform.lossyScale.x) : 1f;
                 // Turns the world reach into terrain-local units using the x scale; a terrain
                 // scaled by 2 halves the 2.48 to 1.24. The 0.001 floor avoids dividing by zero.
-                float cropRadius = maxRadius / Mathf.Max(.001f, maxLocal);
+                float cropRadius = maxRadius / Mathf.Max(.001f, terrainScale);
                 if (boundedShape && radius > cropRadius) return false;
                 radius = Mathf.Min(radius, cropRadius);
             }
