@@ -234,10 +234,10 @@ internal sealed class RefugeEggShadow : IDisposable
         {
             // The coating is pushed along normals; dividing by the X scale keeps the world offset
             // near 0.004, so at scale 2 the local push is 0.002.
-            float normaled = 0.004f / Mathf.Max(0.001f,
+            float push = 0.004f / Mathf.Max(0.001f,
                 Mathf.Abs(source.transform.lossyScale.x));
             for (int i = 0; i < vertices.Length; i++)
-                points[i] += normals[i] * normaled;
+                points[i] += normals[i] * push;
         }
         var overlay = new Mesh
         {
@@ -315,10 +315,10 @@ internal sealed class RefugeEggShadow : IDisposable
                 int opacity = Mathf.RoundToInt(LanternRefugeEvent.ShadowOpacity(fade, exposure) * 255f);
                 minimum = Math.Min(minimum, opacity);
                 maximum = Math.Max(maximum, opacity);
-                var point = MaskUv(opacity);
-                if (skin.uv[i] != point)
+                var uv = MaskUv(opacity);
+                if (skin.uv[i] != uv)
                 {
-                    skin.uv[i] = point;
+                    skin.uv[i] = uv;
                     dirty = true;
                 }
             }
@@ -425,14 +425,14 @@ internal sealed class RefugeRoomLight : IDisposable
             volume.isGlobal = true;
             volume.priority = 80;
             profile = ScriptableObject.CreateInstance<UnityEngine.Rendering.VolumeProfile>();
-            var color = profile.Add<UnityEngine.Rendering.Universal.ColorAdjustments>(false);
+            var adjustments = profile.Add<UnityEngine.Rendering.Universal.ColorAdjustments>(false);
             // Post exposure is set 0.8 below the value in the volume stack when the volume is
             // first built, or to -0.8 if the stack has none; later changes to that value are not
             // followed.
             float exposure = UnityEngine.Rendering.VolumeManager.instance.stack
                 .GetComponent<UnityEngine.Rendering.Universal.ColorAdjustments>()
                 ?.postExposure.value ?? 0f;
-            color.postExposure.Override(exposure - 0.8f);
+            adjustments.postExposure.Override(exposure - 0.8f);
             volume.sharedProfile = profile;
         }
         // The volume goes on the lowest layer in the camera's volume mask, so the camera picks it
