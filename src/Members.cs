@@ -273,7 +273,7 @@ internal sealed class RefugeEggShadow : IDisposable
         var bounds = source.bounds;
         nearby.Clear();
         foreach (var light in lights)
-            if (bounds.SqrDistance(light.position) < 41.990406f) nearby.Add(light);
+            if (bounds.SqrDistance(light.position) < LanternRefugeEvent.Radius * LanternRefugeEvent.Radius) nearby.Add(light);
         // Zero fade restores the original materials; full fade with no light in reach swaps to
         // opaque black, which needs dark to exist.
         if (fade <= 0f || (fade >= 1f && nearby.Count == 0 && dark != null))
