@@ -425,14 +425,14 @@ namespace EndlessContainment
         protected override void OnServerEnd()
         {
             var restored = lamps.Where(pair => pair.Key != null && pair.Key.netId != 0 && pair.Value.authority)
-                .Take(ushort.MaxValue).Select(pair => (pair.Key.netId, RestoreAsOn(pair.Key, pair.Value)))
+                .Take(ushort.MaxValue).Select(pair => (id: pair.Key.netId, on: RestoreAsOn(pair.Key, pair.Value)))
                 .ToArray();
             start = end = 0;
             Restore();
             ServerBroadcast(writer => {
                 Write(writer);
                 writer.WriteUShort((ushort)restored.Length);
-                foreach (var lamp in restored) { writer.WriteUInt(lamp.Item1); writer.WriteBool(lamp.Item2); }
+                foreach (var lamp in restored) { writer.WriteUInt(lamp.id); writer.WriteBool(lamp.on); }
             });
         }
         // Clients restore their lanterns when the event is stopped.
