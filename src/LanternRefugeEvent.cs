@@ -294,10 +294,10 @@ namespace EndlessContainment
                 foreach (var source in sources) maxRadius = Mathf.Max(maxRadius,
                     Radius - Vector3.Distance(source.position, point));
                 if (terrain == null) terrain = Members.InScene<EggTerrain>(gameObject.scene).FirstOrDefault();
-                float maxLocal = terrain != null ? Mathf.Abs(terrain.transform.lossyScale.x) : 1f;
+                float terrainScale = terrain != null ? Mathf.Abs(terrain.transform.lossyScale.x) : 1f;
                 // Turns the world reach into terrain-local units using the x scale; a terrain
                 // scaled by 2 halves the 2.48 to 1.24. The 0.001 floor avoids dividing by zero.
-                float cropRadius = maxRadius / Mathf.Max(.001f, maxLocal);
+                float cropRadius = maxRadius / Mathf.Max(.001f, terrainScale);
                 if (boundedShape && radius > cropRadius) return false;
                 radius = Mathf.Min(radius, cropRadius);
             }
@@ -425,14 +425,14 @@ namespace EndlessContainment
         protected override void OnServerEnd()
         {
             var restored = lamps.Where(pair => pair.Key != null && pair.Key.netId != 0 && pair.Value.authority)
-                .Take(ushort.MaxValue).Select(pair => (pair.Key.netId, RestoreAsOn(pair.Key, pair.Value)))
+                .Take(ushort.MaxValue).Select(pair => (id: pair.Key.netId, on: RestoreAsOn(pair.Key, pair.Value)))
                 .ToArray();
             start = end = 0;
             Restore();
             ServerBroadcast(writer => {
                 Write(writer);
                 writer.WriteUShort((ushort)restored.Length);
-                foreach (var lamp in restored) { writer.WriteUInt(lamp.Item1); writer.WriteBool(lamp.Item2); }
+                foreach (var lamp in restored) { writer.WriteUInt(lamp.id); writer.WriteBool(lamp.on); }
             });
         }
         // Clients restore their lanterns when the event is stopped.
