@@ -243,22 +243,22 @@ internal sealed class TissueTendrilEvent : WorldEvent
 
     /// <summary>
     /// Nearest raycast hit that ignores the given player's own colliders and the item that player
-    /// is holding. nearestSqr actually holds a plain distance.
+    /// is holding. nearest actually holds a plain distance.
     /// </summary>
     static bool FirstSurface(Vector3 from, Vector3 direction, float distance, Player player,
         out RaycastHit chosen)
     {
         chosen = default;
-        var nearestSqr = float.PositiveInfinity;
+        var nearest = float.PositiveInfinity;
         foreach (var hit in Physics.RaycastAll(from, direction, distance, ~0,
                      QueryTriggerInteraction.Ignore))
         {
-            if (hit.distance >= nearestSqr) continue;
+            if (hit.distance >= nearest) continue;
             if (hit.collider.GetComponentInParent<Player>() == player) continue;
             var held = hit.collider.GetComponentInParent<HeldItem>();
             if (held && held.Holder && held == player.HeldItem) continue;
             chosen = hit;
-            nearestSqr = hit.distance;
+            nearest = hit.distance;
         }
         return chosen.collider != null;
     }
@@ -549,11 +549,11 @@ internal sealed class TissueTendrilEvent : WorldEvent
         // longer than the distance then has to hit a tendril piece.
         if (delta.sqrMagnitude > 3.6f * 3.6f || delta.sqrMagnitude < 0.0001f ||
             !FirstSurface(origin, delta.normalized, delta.magnitude + 0.21f, player, out var hit)) return;
-        var declaredPiece = hit.collider.GetComponentInParent<TendrilPiece>();
+        var hitPiece = hit.collider.GetComponentInParent<TendrilPiece>();
         // The raycast may land on a neighbouring piece only when that hit is within 0.45 of the
         // requested piece's closest point; the piece actually hit is the one mined.
-        if (declaredPiece == null || !sections.ContainsKey(declaredPiece.Id) ||
-            (declaredPiece != piece && (hit.point - closest).sqrMagnitude > 0.45f * 0.45f)) return;
+        if (hitPiece == null || !sections.ContainsKey(hitPiece.Id) ||
+            (hitPiece != piece && (hit.point - closest).sqrMagnitude > 0.45f * 0.45f)) return;
         nextHit[peer] = GameTime.Now + (held is PowerTool ? 0.105 : 0.24);
         // A standard hit removes 0.45 health, so a full section takes three hits: 1 to 0.55 to
         // 0.10 to gone, with only the last 0.10 credited.
@@ -561,7 +561,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
             ? RootRadius : 0.45f;
         amount *= LanternRefugeEvent.Active?.MiningStrength(hit.point) ?? 1f;
         if (amount <= 0.001f) return;
-        Mine(declaredPiece.Id, amount, peer);
+        Mine(hitPiece.Id, amount, peer);
         Publish();
     }
 
