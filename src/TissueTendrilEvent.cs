@@ -558,7 +558,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
         // A standard hit removes 0.45 health, so a full section takes three hits: 1 to 0.55 to
         // 0.10 to gone, with only the last 0.10 credited.
         var amount = held is Melter || held is Wrecker || held is Chainsaw
-            ? RootRadius : 0.45f;
+            ? 0.65f : 0.45f;
         amount *= LanternRefugeEvent.Active?.MiningStrength(hit.point) ?? 1f;
         if (amount <= 0.001f) return;
         Mine(hitPiece.Id, amount, peer);
