@@ -427,7 +427,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
     /// lengths outside 0.015 to 1. A just-added zero-length section fails this check.
     /// </summary>
     static bool Valid(TendrilSegmentSave section) => section != null && section.health > 0f &&
-        section.radius is > 0.06f and <= 0.65999997f && section.EndRadius > 0.06f && section.EndRadius <= section.radius + 0.001f &&
+        section.radius is > 0.06f and <= RootRadius + 0.01f && section.EndRadius > 0.06f && section.EndRadius <= section.radius + 0.001f &&
         (section.end - section.start).sqrMagnitude is > 0.015f * 0.015f and < 1f;
 
     internal TendrilSegmentSave[] Save() => sections.Values.Where(Valid).ToArray();
