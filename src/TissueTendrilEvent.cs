@@ -349,11 +349,11 @@ internal sealed class TissueTendrilEvent : WorldEvent
         var wanted = target - arm.tip;
         var toward = wanted.sqrMagnitude > 0.0001f ? wanted.normalized : arm.forward;
         var forward = Vector3.RotateTowards(arm.forward, toward, 243f * Mathf.Deg2Rad * delta, 0f);
-        const float track = 0.88f;
+        const float probeScale = 0.88f;
         var step = Mathf.Min(remaining, GrowthSpeed(elapsedGrowth) * delta);
         // The probe sphere shrinks with the section's health, down to 60 percent at zero health,
         // and then by 0.88, so the cast is thinner than the drawn tip.
-        var radius = section.EndRadius * Mathf.Lerp(0.6f, 1f, section.health) * track;
+        var radius = section.EndRadius * Mathf.Lerp(0.6f, 1f, section.health) * probeScale;
         var contact = FirstTipContact(arm, forward, step, radius, out var tipContact);
         // On contact the tip stops at the contact distance, so it touches the obstacle without
         // passing through it.
