@@ -75,14 +75,14 @@ internal sealed class HitchhikerEvent : WorldEvent {
 
     static Vector3[] Sites(NetworkBehaviour target) {
         Transform tr = target.transform;
-        Bounds local = new Bounds(tr.position + Vector3.up * 0.32f, new Vector3(0.6f, 0.52f, 0.6f));
+        Bounds bounds = new Bounds(tr.position + Vector3.up * 0.32f, new Vector3(0.6f, 0.52f, 0.6f));
         Collider body = target.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger && c.enabled
                 && c.bounds.size.y >= 0.2f && c.bounds.size.y < 1.9f && c.bounds.extents.x < 1.6f && c.bounds.extents.z < 1.6f)
             .OrderByDescending(c => c.bounds.size.x * c.bounds.size.y * c.bounds.size.z).FirstOrDefault();
-        if (body != null) local = body.bounds;
-        Vector3 point = local.center;
-        point.y = Mathf.Min(local.max.y, tr.position.y + 1.25f) - 0.08f;
-        Vector3 local0 = tr.InverseTransformPoint(point);
+        if (body != null) bounds = body.bounds;
+        Vector3 point = bounds.center;
+        point.y = Mathf.Min(bounds.max.y, tr.position.y + 1.25f) - 0.08f;
+        Vector3 localPoint = tr.InverseTransformPoint(point);
         Vector3[] result = new Vector3[NodesPerMachine];
         for (int i = 0; i < result.Length; i++) {
             float a = Mathf.PI * 2f * i / NodesPerMachine + 0.3f;
@@ -90,9 +90,9 @@ internal sealed class HitchhikerEvent : WorldEvent {
             Ray ray = new Ray(point + dir * 2.4f, -dir);
             Vector3 surface = body != null && body.Raycast(ray, out RaycastHit hit, 2.5f)
                 ? hit.point + 0.035f * hit.normal
-                : point + dir * Mathf.Clamp(local.extents.magnitude * 0.69f, 0.26f, 0.7f);
+                : point + dir * Mathf.Clamp(bounds.extents.magnitude * 0.69f, 0.26f, 0.7f);
             result[i] = tr.InverseTransformPoint(surface);
-            if ((result[i] - local0).sqrMagnitude < 0.04f)
+            if ((result[i] - localPoint).sqrMagnitude < 0.04f)
                 result[i] += tr.InverseTransformDirection(dir) * 0.22f;
         }
         return result;
