@@ -201,7 +201,7 @@ internal sealed class HitchGrowth : Interactable {
     internal static HitchGrowth Create(Transform parent, uint machine, int index, int outbreak, Vector3 at,
             Material material) {
         GameObject go = new GameObject("Hitchhiker growth"); go.transform.SetParent(parent, false); go.transform.localPosition = at;
-        SphereCollider box = go.AddComponent<SphereCollider>(); box.radius = 0.21f; box.isTrigger = true;
+        SphereCollider sphere = go.AddComponent<SphereCollider>(); sphere.radius = 0.21f; sphere.isTrigger = true;
         HitchGrowth growth = go.AddComponent<HitchGrowth>();
         growth.machine = machine; growth.index = index; growth.outbreak = outbreak;
         for (int i = 0; i < 3; i++) {
