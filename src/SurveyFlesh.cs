@@ -18,19 +18,19 @@ namespace EndlessContainment
 
         internal static void Attach(RectTransform screen)
         {
-            var value = new GameObject("Survey flesh",
+            var overlay = new GameObject("Survey flesh",
                 typeof(RectTransform), typeof(CanvasRenderer), typeof(RawImage));
-            var flesh = value.AddComponent<SurveyFlesh>();
-            flesh.rect = (RectTransform)value.transform;
+            var flesh = overlay.AddComponent<SurveyFlesh>();
+            flesh.rect = (RectTransform)overlay.transform;
             flesh.rect.SetParent(screen, false);
             flesh.rect.anchorMin = Vector2.zero;
             flesh.rect.anchorMax = Vector2.one;
             flesh.rect.offsetMin = flesh.rect.offsetMax = Vector2.zero;
-            flesh.image = value.GetComponent<RawImage>();
+            flesh.image = overlay.GetComponent<RawImage>();
             flesh.image.raycastTarget = false;
             flesh.texture = MakeTexture();
             flesh.image.texture = flesh.texture;
-            value.SetActive(false);
+            overlay.SetActive(false);
         }
 
         /// <summary>
