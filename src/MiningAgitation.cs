@@ -26,8 +26,8 @@ namespace EndlessContainment
             /// Both settings are read on every access, e.g. 150,000 and 100,000 give 1.5 × 1.0 =
             /// 1.5.
             /// </summary>
-            internal float Multiplier => ToolAgitationSettings.Current(key) / 100_000f
-                * (ToolAgitationSettings.Current(launcher) / 100_000f);
+            internal float Multiplier => ToolAgitationSettings.Current(key) / (float)ToolAgitationSettings.One
+                * (ToolAgitationSettings.Current(launcher) / (float)ToolAgitationSettings.One);
         }
 
         /// <summary>
