@@ -292,7 +292,7 @@ namespace EndlessContainment
         private static bool CompactFurniture(Transform root)
         {
             var bounds = root.GetComponentsInChildren<Renderer>(true).Select(renderer => renderer.bounds)
-                .Where(bounds => bounds.size.sqrMagnitude > 0.0001f).ToArray();
+                .Where(bound => bound.size.sqrMagnitude > 0.0001f).ToArray();
             if (bounds.Length == 0)
             {
                 return false;
@@ -440,13 +440,13 @@ namespace EndlessContainment
                 var bounds = parent.GetComponentsInChildren<Renderer>(true).Select(renderer => renderer.bounds)
                     .Concat(parent.GetComponentsInChildren<Collider>(true)
                         .Where(collider => !collider.isTrigger).Select(collider => collider.bounds))
-                    .Where(bounds => bounds.size.sqrMagnitude > 0.0001f).ToArray();
+                    .Where(bound => bound.size.sqrMagnitude > 0.0001f).ToArray();
                 if (bounds.Length == 0)
                 {
                     continue;
                 }
 
-                if (bounds.Any(bounds => !Fits(bounds, anchor, radius, below, above)) ||
+                if (bounds.Any(bound => !Fits(bound, anchor, radius, below, above)) ||
                     parent.GetComponentsInChildren<InteractionStation>(true).Length > 1 ||
                     parent.GetComponentsInChildren<HeldItem>(true).Length > 0)
                 {
