@@ -165,8 +165,8 @@ namespace EndlessContainment
                 // A location is kept only if it has a static mesh or a solid static collider
                 // somewhere below it, outside workbot branches.
                 bool hasMesh = location.GetComponentsInChildren<MeshRenderer>(true).Any(ShellRenderer);
-                bool hasBall = location.GetComponentsInChildren<Collider>(true).Any(ShellCollider);
-                if (!hasMesh && !hasBall)
+                bool hasCollider = location.GetComponentsInChildren<Collider>(true).Any(ShellCollider);
+                if (!hasMesh && !hasCollider)
                 {
                     continue;
                 }
