@@ -243,22 +243,22 @@ internal sealed class TissueTendrilEvent : WorldEvent
 
     /// <summary>
     /// Nearest raycast hit that ignores the given player's own colliders and the item that player
-    /// is holding. nearestSqr actually holds a plain distance.
+    /// is holding. nearest actually holds a plain distance.
     /// </summary>
     static bool FirstSurface(Vector3 from, Vector3 direction, float distance, Player player,
         out RaycastHit chosen)
     {
         chosen = default;
-        var nearestSqr = float.PositiveInfinity;
+        var nearest = float.PositiveInfinity;
         foreach (var hit in Physics.RaycastAll(from, direction, distance, ~0,
                      QueryTriggerInteraction.Ignore))
         {
-            if (hit.distance >= nearestSqr) continue;
+            if (hit.distance >= nearest) continue;
             if (hit.collider.GetComponentInParent<Player>() == player) continue;
             var held = hit.collider.GetComponentInParent<HeldItem>();
             if (held && held.Holder && held == player.HeldItem) continue;
             chosen = hit;
-            nearestSqr = hit.distance;
+            nearest = hit.distance;
         }
         return chosen.collider != null;
     }
@@ -349,11 +349,11 @@ internal sealed class TissueTendrilEvent : WorldEvent
         var wanted = target - arm.tip;
         var toward = wanted.sqrMagnitude > 0.0001f ? wanted.normalized : arm.forward;
         var forward = Vector3.RotateTowards(arm.forward, toward, 243f * Mathf.Deg2Rad * delta, 0f);
-        const float track = 0.88f;
+        const float probeScale = 0.88f;
         var step = Mathf.Min(remaining, GrowthSpeed(elapsedGrowth) * delta);
         // The probe sphere shrinks with the section's health, down to 60 percent at zero health,
         // and then by 0.88, so the cast is thinner than the drawn tip.
-        var radius = section.EndRadius * Mathf.Lerp(0.6f, 1f, section.health) * track;
+        var radius = section.EndRadius * Mathf.Lerp(0.6f, 1f, section.health) * probeScale;
         var contact = FirstTipContact(arm, forward, step, radius, out var tipContact);
         // On contact the tip stops at the contact distance, so it touches the obstacle without
         // passing through it.
@@ -427,7 +427,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
     /// lengths outside 0.015 to 1. A just-added zero-length section fails this check.
     /// </summary>
     static bool Valid(TendrilSegmentSave section) => section != null && section.health > 0f &&
-        section.radius is > 0.06f and <= 0.65999997f && section.EndRadius > 0.06f && section.EndRadius <= section.radius + 0.001f &&
+        section.radius is > 0.06f and <= RootRadius + 0.01f && section.EndRadius > 0.06f && section.EndRadius <= section.radius + 0.001f &&
         (section.end - section.start).sqrMagnitude is > 0.015f * 0.015f and < 1f;
 
     internal TendrilSegmentSave[] Save() => sections.Values.Where(Valid).ToArray();
@@ -549,19 +549,19 @@ internal sealed class TissueTendrilEvent : WorldEvent
         // longer than the distance then has to hit a tendril piece.
         if (delta.sqrMagnitude > 3.6f * 3.6f || delta.sqrMagnitude < 0.0001f ||
             !FirstSurface(origin, delta.normalized, delta.magnitude + 0.21f, player, out var hit)) return;
-        var declaredPiece = hit.collider.GetComponentInParent<TendrilPiece>();
+        var hitPiece = hit.collider.GetComponentInParent<TendrilPiece>();
         // The raycast may land on a neighbouring piece only when that hit is within 0.45 of the
         // requested piece's closest point; the piece actually hit is the one mined.
-        if (declaredPiece == null || !sections.ContainsKey(declaredPiece.Id) ||
-            (declaredPiece != piece && (hit.point - closest).sqrMagnitude > 0.45f * 0.45f)) return;
+        if (hitPiece == null || !sections.ContainsKey(hitPiece.Id) ||
+            (hitPiece != piece && (hit.point - closest).sqrMagnitude > 0.45f * 0.45f)) return;
         nextHit[peer] = GameTime.Now + (held is PowerTool ? 0.105 : 0.24);
         // A standard hit removes 0.45 health, so a full section takes three hits: 1 to 0.55 to
         // 0.10 to gone, with only the last 0.10 credited.
         var amount = held is Melter || held is Wrecker || held is Chainsaw
-            ? RootRadius : 0.45f;
+            ? 0.65f : 0.45f;
         amount *= LanternRefugeEvent.Active?.MiningStrength(hit.point) ?? 1f;
         if (amount <= 0.001f) return;
-        Mine(declaredPiece.Id, amount, peer);
+        Mine(hitPiece.Id, amount, peer);
         Publish();
     }
 
