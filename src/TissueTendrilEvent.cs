@@ -243,7 +243,7 @@ internal sealed class TissueTendrilEvent : WorldEvent
 
     /// <summary>
     /// Nearest raycast hit that ignores the given player's own colliders and the item that player
-    /// is holding. nearest actually holds a plain distance.
+    /// is holding.
     /// </summary>
     static bool FirstSurface(Vector3 from, Vector3 direction, float distance, Player player,
         out RaycastHit chosen)

@@ -168,7 +168,7 @@ namespace EndlessContainment
 
             List<Point> points = new List<Point>();
             List<List<int>> submeshes = new List<List<int>>();
-            List<(int, float)> slots = new List<(int, float)>();
+            List<(int subMesh, float height)> slots = new List<(int subMesh, float height)>();
             // These buffers are reused for every triangle. Clipping a triangle against two planes
             // yields at most five vertices, so six slots suffice.
             Sample[] triangle = new Sample[3], temporary = new Sample[6], output = new Sample[6];
@@ -272,7 +272,7 @@ namespace EndlessContainment
         internal sealed class Ramp
         {
             internal Mesh mesh;
-            internal (int, float)[] slots;
+            internal (int subMesh, float height)[] slots;
         }
 
         private struct Sample
@@ -395,7 +395,7 @@ namespace EndlessContainment
             mesh.boneWeights = skin;
         }
 
-        private static void AddSkin(System.ValueTuple<int, float>[] result, ref int count, BoneWeight weight, float scale)
+        private static void AddSkin((int bone, float weight)[] result, ref int count, BoneWeight weight, float scale)
         {
             // A clipped vertex on an edge has a zero weight for the opposite corner, which then
             // contributes nothing.
@@ -406,12 +406,12 @@ namespace EndlessContainment
             AddWeight(result, ref count, weight.boneIndex3, weight.weight3 * scale);
         }
 
-        private static void AddWeight(System.ValueTuple<int, float>[] result, ref int count, int bone, float weight)
+        private static void AddWeight((int bone, float weight)[] result, ref int count, int bone, float weight)
         {
             if (weight <= 0) return;
             // A bone met again from another corner adds to its existing entry instead of taking a
             // new slot.
-            for (int i = 0; i < count; i++) if (result[i].Item1 == bone) { result[i].Item2 += weight; return; }
+            for (int i = 0; i < count; i++) if (result[i].bone == bone) { result[i].weight += weight; return; }
             result[count++] = (bone, weight);
         }
 

@@ -634,7 +634,7 @@ namespace EndlessContainment
                 // Each slot starts from the renderer-wide block, so values already set there carry
                 // into every band.
                 outfit.GetPropertyBlock(block);
-                block.SetColor(Shader.PropertyToID("_CoatColor"), UniformFinishes.ColorAt(finish, slot.Item2));
+                block.SetColor(Shader.PropertyToID("_CoatColor"), UniformFinishes.ColorAt(finish, slot.height));
                 // Gold is finish offset 192 - 128 = 64.
                 if (finish == Uniforms.GoldIndex - Uniforms.FirstGradient)
                     SetMetal(block, bandMaterials[index]);
@@ -693,9 +693,9 @@ namespace EndlessContainment
         {
             Material[] current = outfit.sharedMaterials;
             if (displayed >= 0 && current.Length == bandMaterials.Length && current.Length != 0 && current[0] != bandMaterials[0])
-                materials[ramp.slots[0].Item1] = current[0];
+                materials[ramp.slots[0].subMesh] = current[0];
             for (int index = 0; index < ramp.slots.Length; index++)
-                bandMaterials[index] = materials[Mathf.Min(ramp.slots[index].Item1, materials.Length - 1)];
+                bandMaterials[index] = materials[Mathf.Min(ramp.slots[index].subMesh, materials.Length - 1)];
             outfit.sharedMaterials = bandMaterials;
         }
         /// <summary>
