@@ -439,7 +439,7 @@ namespace EndlessContainment
     }
 
     [HarmonyPatch(typeof(IncrementalTools), nameof(IncrementalTools.Init))]
-    static class RemoveEveryLayer
+    static class RemoveToolBudgetUpgrades
     {
         static void Prefix(ref RoleUpgradeList upgrades)
         {

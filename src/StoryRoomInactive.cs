@@ -25,19 +25,19 @@ internal static class NoStoryShredding
 [HarmonyPatch(typeof(ShopApp), "UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient")]
 internal static class NoStoryShop
 {
-    static bool Prefix(NetworkConnectionToClient sender) => StoryEquipment.Refuse(sender);
+    static bool Prefix(NetworkConnectionToClient sender) => StoryEquipment.Allow(sender);
 }
 
 [HarmonyPatch(typeof(ToolboxShopApp), "UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient")]
 internal static class NoStoryToolShop
 {
-    static bool Prefix(NetworkConnectionToClient sender) => StoryEquipment.Refuse(sender);
+    static bool Prefix(NetworkConnectionToClient sender) => StoryEquipment.Allow(sender);
 }
 
 [HarmonyPatch(typeof(ScannerShopApp), "UserCode_CmdStartCheckout__Boolean__NetworkConnectionToClient")]
 internal static class NoStoryScannerShop
 {
-    static bool Prefix(NetworkConnectionToClient sender) => StoryEquipment.Refuse(sender);
+    static bool Prefix(NetworkConnectionToClient sender) => StoryEquipment.Allow(sender);
 }
 
 internal static class StoryEquipment
@@ -46,7 +46,7 @@ internal static class StoryEquipment
     /// Returns whether checkout may proceed. During a run it instead sends the sender an
     /// out-of-service message and skips checkout.
     /// </summary>
-    internal static bool Refuse(NetworkConnectionToClient sender)
+    internal static bool Allow(NetworkConnectionToClient sender)
     {
         if (!Run.Active)
         {
