@@ -115,7 +115,7 @@ internal sealed class ParcelFog : MonoBehaviour
         // so opacity steps down above the floor layer then fades linearly.
         if (height < 0f || height >= Height) return 0f;
         if (height <= FloorLayer) return 0.8f;
-        return GroundHeight * (Height - height) / (Height - FloorLayer);
+        return 0.4f * (Height - height) / (Height - FloorLayer);
     }
 
     internal static float SliceOpacity(float height, float depth)
