@@ -87,7 +87,7 @@ namespace EndlessContainment
         /// </summary>
         public override bool ServerCanRun() => Puzzles() is { } p
             && terminal?.station != null && terminal.station.isActiveAndEnabled && terminal.station.netId != 0
-            && System.Linq.Enumerable.Any(p, prefab => prefab != null);
+            && p.Any(prefab => prefab != null);
         protected override void OnServerBegin()
         {
             // Pending is consumed here, so only the first begin after a load resumes.

@@ -54,7 +54,7 @@ internal static class CaptureTerrainSource
         };
         if (source == nameof(MiningAgitation.FromPeer))
         {
-            System.Reflection.ParameterInfo connection = __originalMethod.GetParameters()
+            ParameterInfo connection = __originalMethod.GetParameters()
                 .Single(parameter => parameter.ParameterType == typeof(NetworkConnectionToClient));
             // Slot 0 holds the instance, so parameter position + 1 loads the connection for
             // FromPeer.
